@@ -1,0 +1,15 @@
+namespace System.Runtime.CompilerServices;
+
+/// <summary>
+/// Allowed once per module; Version holds the number given to the constructor.
+/// </summary>
+[AttributeUsage(AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
+internal sealed class RefSafetyRulesAttribute : Attribute
+{
+    public readonly int Version;
+
+    public RefSafetyRulesAttribute(int version)
+    {
+        this.Version = version;
+    }
+}
