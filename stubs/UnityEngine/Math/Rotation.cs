@@ -190,5 +190,13 @@ namespace UnityEngine
                 return r;
             }
         }
+        public static bool operator ==(Matrix4x4 a, Matrix4x4 b)
+        {
+            for (int c = 0; c < 4; c++) if (a.GetColumn(c) != b.GetColumn(c)) return false;
+            return true;
+        }
+        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !(a == b);
+        public override bool Equals(object o) { if (o is not Matrix4x4 m) return false; for (int i = 0; i < 16; i++) if (!this[i].Equals(m[i])) return false; return true; }
+        public override int GetHashCode() { var h = 0; for (int i = 0; i < 16; i++) h = h * 31 + this[i].GetHashCode(); return h; }
     }
 }
