@@ -1,52 +1,216 @@
+// Stand-in for Unity's rendering support types (GPU buffers, readbacks, device info), written from the plugin's calls: not the engine. Nothing is drawn; data stays on the CPU.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using Unity.Collections;
+using UnityEngine.Rendering;
+
 namespace UnityEngine
 {
-    public class Mesh : Object {}
-    public class Material : Object {}
-    public class Shader : Object {}
-    public class Texture : Object {}
-    public class Texture2D : Texture {}
-    public class Texture3D : Texture {}
-    public class Cubemap : Texture {}
-    public class RenderTexture : Texture {}
-    public class Renderer : Component {}
-    public class MeshRenderer : Renderer {}
-    public class SkinnedMeshRenderer : Renderer {}
-    public class MeshFilter : Component {}
-    public class LineRenderer : Renderer {}
-    public class Light : Behaviour {}
-    public class ReflectionProbe : Behaviour {}
-    public class Camera : Behaviour {}
-    public class ParticleSystem : Component { public struct Particle {} }
-    public class ParticleSystemRenderer : Renderer {}
-    public class MaterialPropertyBlock {}
-    public static class Graphics {}
-    public static class SystemInfo {}
-    public static class GL {}
-    public class AudioClip : Object {}
-    public class AudioSource : Behaviour {}
-    public class AnimationClip : Object {}
-    public class Animator : Behaviour {}
     public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment, Static }
-    public struct BoneWeight {}
-    public class GraphicsBuffer : System.IDisposable { public void Dispose() {} }
-    public enum TextureFormat { RGBA32=4 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
+    public enum LightType { Spot, Directional, Point, Rectangle, Disc }
+    public enum LightShadows { None, Hard, Soft }
+    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+
+    public struct BoneWeight
+    {
+        public float weight0, weight1, weight2, weight3;
+        public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
+    }
+
+    public sealed class GraphicsBuffer : IDisposable
+    {
+        [Flags] public enum Target { Vertex = 1, Index = 2, Structured = 16, Raw = 32 }
+        internal byte[] data;
+        public Target target { get; }
+        public int count { get; }
+        public int stride { get; }
+        public GraphicsBuffer(Target target, int count, int stride) { this.target = target; this.count = count; this.stride = stride; data = new byte[count * stride]; }
+        internal GraphicsBuffer(Target target, int count, int stride, byte[] bytes) : this(target, count, stride) { Buffer.BlockCopy(bytes, 0, data, 0, Math.Min(bytes.Length, data.Length)); }
+        public void GetData<T>(T[] array) where T : struct => GetData(array, 0, 0, Math.Min(array.Length, data.Length / Unsafe.SizeOf<T>()));
+        public void GetData<T>(T[] array, int managedBufferStartIndex, int computeBufferStartIndex, int count) where T : struct
+        {
+            int s = Unsafe.SizeOf<T>();
+            data.AsSpan(computeBufferStartIndex * s, count * s).CopyTo(MemoryMarshal.AsBytes(array.AsSpan(managedBufferStartIndex, count)));
+        }
+        public void SetData<T>(T[] array) where T : struct => SetData(array, 0, 0, array.Length);
+        public void SetData<T>(T[] array, int managedBufferStartIndex, int graphicsBufferStartIndex, int count) where T : struct
+        {
+            int s = Unsafe.SizeOf<T>();
+            MemoryMarshal.AsBytes(array.AsSpan(managedBufferStartIndex, count)).CopyTo(data.AsSpan(graphicsBufferStartIndex * s, count * s));
+        }
+        public void Release() {}
+        public void Dispose() {}
+    }
+
+    public static class SystemInfo
+    {
+        public static bool supportsAsyncGPUReadback => true;
+        public static int maxTextureSize => 4096;
+        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Direct3D11;
+        public static CopyTextureSupport copyTextureSupport => CopyTextureSupport.Basic | CopyTextureSupport.Copy3D | CopyTextureSupport.DifferentTypes | CopyTextureSupport.TextureToRT | CopyTextureSupport.RTToTexture;
+        // A device without block-compressed formats (no DXT, no BC7).
+        public static bool SupportsTextureFormat(TextureFormat format) => Texture.Bpp(format) > 0;
+    }
+
+    public static class GL
+    {
+        public static bool sRGBWrite { get; set; }
+    }
+
+    public static class Graphics
+    {
+        public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, new Vector2(1, 1), new Vector2(0, 0));
+        // Each destination pixel samples the source at uv * scale + offset (bilinear unless point filtered).
+        public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset)
+        {
+            if (dest == null) dest = RenderTexture.active;
+            if (dest == null || source == null) return;
+            dest.Created();
+            int w = dest.width, h = dest.height;
+            var pixels = new Color32[w * h];
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                    pixels[y * w + x] = source.Sample((x + .5f) / w * scale.x + offset.x, (y + .5f) / h * scale.y + offset.y);
+            dest.Store(pixels, 0);
+            if (dest.mips > 1 && dest.autoGenerateMips) dest.BuildMips();
+        }
+        public static void CopyTexture(Texture src, Texture dst)
+        {
+            if (src.w != dst.w || src.h != dst.h) throw new ArgumentException("Graphics.CopyTexture called with mismatching sizes");
+            for (int m = 0; m < Math.Min(src.mips, dst.mips); m++) dst.Store(src.Pixels(m), m);
+        }
+        public static void CopyTexture(Texture src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight, Texture dst, int dstElement, int dstMip, int dstX, int dstY)
+        {
+            if (srcX < 0 || srcY < 0 || srcX + srcWidth > src.MipW(srcMip) || srcY + srcHeight > src.MipH(srcMip) || dstX < 0 || dstY < 0 ||
+                dstX + srcWidth > dst.MipW(dstMip) || dstY + srcHeight > dst.MipH(dstMip)) throw new ArgumentException("Graphics.CopyTexture called with region out of bounds");
+            for (int y = 0; y < srcHeight; y++)
+                for (int x = 0; x < srcWidth; x++)
+                    dst.Put(dstMip, dstX + x, dstY + y, src.Texel(srcMip, srcX + x, srcY + y));
+        }
+    }
+}
+
+namespace UnityEngine.Experimental.Rendering
+{
+    public enum GraphicsFormat { None = 0, R8_SRGB = 1, R8G8B8_SRGB = 3, R8G8B8A8_SRGB = 4, R8_UNorm = 5, R8G8B8_UNorm = 7, R8G8B8A8_UNorm = 8, B8G8R8A8_SRGB = 59, B8G8R8A8_UNorm = 63, RGBA_DXT1_SRGB = 96, RGBA_DXT1_UNorm = 97, RGBA_DXT5_SRGB = 100, RGBA_DXT5_UNorm = 101, RGBA_BC7_SRGB = 102, RGBA_BC7_UNorm = 103 }
 }
 
 namespace UnityEngine.Rendering
 {
     public struct ScriptableRenderContext {}
-    public static class RenderPipelineManager {}
-    public static class AsyncGPUReadback {}
-    public struct AsyncGPUReadbackRequest {}
-    public enum MeshUpdateFlags { Default=0 }
-    public struct SubMeshDescriptor {}
+
+    public static class RenderPipelineManager
+    {
+        public static event Action<ScriptableRenderContext, Camera> beginCameraRendering, endCameraRendering;
+        // Called by the frame loop (or a test) for each camera that renders this frame.
+        internal static void RenderCamera(Camera camera)
+        {
+            beginCameraRendering?.Invoke(default, camera);
+            endCameraRendering?.Invoke(default, camera);
+        }
+        internal static void RenderAllCameras() { foreach (var c in Camera.allCameras) RenderCamera(c); }
+    }
+
+    public struct AsyncGPUReadbackRequest
+    {
+        internal byte[] bytes;
+        public bool hasError { get; internal set; }
+        public bool done => true;
+        public int width { get; internal set; }
+        public int height { get; internal set; }
+        public int layerCount => 1;
+        public int layerDataSize => bytes?.Length ?? 0;
+        public NativeArray<T> GetData<T>(int layer = 0) where T : struct => new NativeArray<T>(bytes, 0, bytes.Length / Unsafe.SizeOf<T>());
+        public void WaitForCompletion() {}
+    }
+
+    // The data is copied when requested and the callback runs at once, before Request returns.
+    public static class AsyncGPUReadback
+    {
+        static AsyncGPUReadbackRequest Done(AsyncGPUReadbackRequest r, Action<AsyncGPUReadbackRequest> callback) { callback?.Invoke(r); return r; }
+        public static AsyncGPUReadbackRequest Request(GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback = null) =>
+            Done(new AsyncGPUReadbackRequest { bytes = (byte[])src.data.Clone(), width = src.data.Length, height = 1 }, callback);
+        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback = null)
+        {
+            var copy = new Texture();
+            copy.Allocate(src.MipW(mipIndex), src.MipH(mipIndex), dstFormat, false);
+            copy.Store(src.Pixels(mipIndex), 0);
+            return Done(new AsyncGPUReadbackRequest { bytes = copy.raw, width = copy.w, height = copy.h }, callback);
+        }
+        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex = 0, Action<AsyncGPUReadbackRequest> callback = null) =>
+            Request(src, mipIndex, src.fmt, callback);
+    }
+
+    public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontResetBoneBounds = 2, DontNotifyMeshUsers = 4, DontRecalculateBounds = 8 }
     public enum IndexFormat { UInt16, UInt32 }
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21, Metal = 16 }
+    [Flags] public enum CopyTextureSupport { None = 0, Basic = 1, Copy3D = 2, DifferentTypes = 4, TextureToRT = 8, RTToTexture = 16 }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
+    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
+    public enum ReflectionProbeMode { Baked, Realtime, Custom }
+    public enum ReflectionProbeClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
+    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7, BlendWeight, BlendIndices }
+    public enum VertexAttributeFormat { Float32, Float16, UNorm8, SNorm8, UNorm16, SNorm16, UInt8, SInt8, UInt16, SInt16, UInt32, SInt32 }
+
+    public struct VertexAttributeDescriptor
+    {
+        public VertexAttribute attribute { get; set; }
+        public VertexAttributeFormat format { get; set; }
+        public int dimension { get; set; }
+        public int stream { get; set; }
+        public VertexAttributeDescriptor(VertexAttribute attribute = VertexAttribute.Position, VertexAttributeFormat format = VertexAttributeFormat.Float32, int dimension = 3, int stream = 0)
+        { this.attribute = attribute; this.format = format; this.dimension = dimension; this.stream = stream; }
+        internal int Size => dimension * (format switch { VertexAttributeFormat.Float32 or VertexAttributeFormat.UInt32 or VertexAttributeFormat.SInt32 => 4,
+            VertexAttributeFormat.UNorm8 or VertexAttributeFormat.SNorm8 or VertexAttributeFormat.UInt8 or VertexAttributeFormat.SInt8 => 1, _ => 2 });
+        public override string ToString() => $"(attr={attribute} fmt={format} dim={dimension} stream={stream})";
+    }
+
+    public struct SubMeshDescriptor
+    {
+        public Bounds bounds { get; set; }
+        public MeshTopology topology { get; set; }
+        public int indexStart { get; set; }
+        public int indexCount { get; set; }
+        public int baseVertex { get; set; }
+        public int firstVertex { get; set; }
+        public int vertexCount { get; set; }
+        public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles)
+        { this.indexStart = indexStart; this.indexCount = indexCount; this.topology = topology; bounds = default; baseVertex = firstVertex = vertexCount = 0; }
+    }
 }
 
 namespace Unity.Collections
 {
-    public struct NativeArray<T> where T : struct {}
+    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+
+    // A view over managed bytes: writes through the indexer change the owner's data (a texture's pixels, a readback).
+    public struct NativeArray<T> : IDisposable, IEnumerable<T> where T : struct
+    {
+        internal byte[] buffer;
+        internal int offset, length;
+        internal NativeArray(byte[] buffer, int offset, int length) { this.buffer = buffer; this.offset = offset; this.length = length; }
+        public NativeArray(T[] array, Allocator allocator) : this(MemoryMarshal.AsBytes(array.AsSpan()).ToArray(), 0, array.Length) {}
+        public NativeArray(int length, Allocator allocator) : this(new byte[length * Unsafe.SizeOf<T>()], 0, length) {}
+        internal Span<T> Span => buffer == null ? Span<T>.Empty : MemoryMarshal.Cast<byte, T>(buffer.AsSpan(offset, length * Unsafe.SizeOf<T>()));
+        public int Length => length;
+        public bool IsCreated => buffer != null;
+        public T this[int index] { get => Span[index]; set => Span[index] = value; }
+        public T[] ToArray() => Span.ToArray();
+        public void CopyFrom(T[] array) => array.AsSpan().CopyTo(Span);
+        public void CopyTo(T[] array) => Span.CopyTo(array);
+        public void Dispose() {}
+        public static void Copy(T[] src, int srcIndex, NativeArray<T> dst, int dstIndex, int length) => src.AsSpan(srcIndex, length).CopyTo(dst.Span.Slice(dstIndex, length));
+        public static void Copy(NativeArray<T> src, int srcIndex, T[] dst, int dstIndex, int length) => src.Span.Slice(srcIndex, length).CopyTo(dst.AsSpan(dstIndex, length));
+        public static void Copy(NativeArray<T> src, NativeArray<T> dst) => src.Span.CopyTo(dst.Span);
+        public IEnumerator<T> GetEnumerator() { for (int i = 0; i < length; i++) yield return this[i]; }
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
 }
