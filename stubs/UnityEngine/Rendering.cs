@@ -108,20 +108,39 @@ namespace UnityEngine.Rendering
     public static class RenderPipelineManager
     {
         public static event Action<ScriptableRenderContext, Camera> beginCameraRendering, endCameraRendering;
-        // Called by the frame loop (or a test) for each camera that renders this frame.
+        static RenderPipelineManager() => RenderLoop.Start();
+        // Each active camera renders once per frame, after LateUpdate (see RenderLoop).
         internal static void RenderCamera(Camera camera)
         {
-            beginCameraRendering?.Invoke(default, camera);
-            endCameraRendering?.Invoke(default, camera);
+            Camera.current = camera;
+            StandIn.Engine.Raise(beginCameraRendering, default(ScriptableRenderContext), camera);
+            StandIn.Engine.Raise(endCameraRendering, default(ScriptableRenderContext), camera);
+            Camera.current = null;
         }
         internal static void RenderAllCameras() { foreach (var c in Camera.allCameras) RenderCamera(c); }
+    }
+
+    // Work done at the end of each frame: finished GPU readbacks, then the cameras' render events.
+    internal static class RenderLoop
+    {
+        static readonly List<Action> pending = new();
+        static RenderLoop() => StandIn.Engine.AfterUpdate += Run;
+        internal static void Start() {}
+        internal static void Later(Action a) => pending.Add(a);
+        static void Run()
+        {
+            var p = pending.ToArray();
+            pending.Clear();
+            foreach (var a in p) StandIn.Engine.Raise(a);
+            RenderPipelineManager.RenderAllCameras();
+        }
     }
 
     public struct AsyncGPUReadbackRequest
     {
         internal byte[] bytes;
         public bool hasError { get; internal set; }
-        public bool done => true;
+        public bool done { get; internal set; }
         public int width { get; internal set; }
         public int height { get; internal set; }
         public int layerCount => 1;
@@ -130,10 +149,16 @@ namespace UnityEngine.Rendering
         public void WaitForCompletion() {}
     }
 
-    // The data is copied when requested and the callback runs at once, before Request returns.
+    // The data is copied when requested; the request is done, and the callback runs, at the end of the frame.
     public static class AsyncGPUReadback
     {
-        static AsyncGPUReadbackRequest Done(AsyncGPUReadbackRequest r, Action<AsyncGPUReadbackRequest> callback) { callback?.Invoke(r); return r; }
+        static AsyncGPUReadbackRequest Done(AsyncGPUReadbackRequest r, Action<AsyncGPUReadbackRequest> callback)
+        {
+            var d = r;
+            d.done = true;
+            RenderLoop.Later(() => callback?.Invoke(d));
+            return r;
+        }
         public static AsyncGPUReadbackRequest Request(GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback = null) =>
             Done(new AsyncGPUReadbackRequest { bytes = (byte[])src.data.Clone(), width = src.data.Length, height = 1 }, callback);
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback = null)

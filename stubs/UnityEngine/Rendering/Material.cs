@@ -82,6 +82,7 @@ namespace UnityEngine
         Dictionary<string, string> tags = new();
         int queue = -1;
         internal Renderer owner;
+        internal override void OnCloned() { owner = null; CopyPropertiesFromMaterial(this); }
 
         public Material(Shader shader) { sh = shader; }
         public Material(Material source)

@@ -351,6 +351,7 @@ namespace UnityEngine
 
         // ---- copies for MeshFilter.mesh and SkinnedMeshRenderer.BakeMesh ----
         internal Component owner;
+        internal override void OnCloned() => owner = null;
         internal Matrix4x4[] BindPoses() => binds;
         internal void CopyFrom(Mesh s)
         {

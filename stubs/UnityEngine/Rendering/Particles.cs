@@ -148,19 +148,25 @@ namespace UnityEngine
         }
 
         static int seeds;
-        readonly System.Random rng = new System.Random(++seeds);
-        readonly MainModule mainM = new();
-        readonly EmissionModule emissionM = new();
-        readonly ShapeModule shapeM = new();
-        readonly VelocityOverLifetimeModule velocityM = new();
-        readonly SizeOverLifetimeModule sizeM = new();
-        readonly ColorOverLifetimeModule colorM = new();
-        readonly RotationBySpeedModule rotationM = new();
-        readonly NoiseModule noiseM = new();
+        System.Random rng = new System.Random(++seeds);
+        MainModule mainM = new();
+        EmissionModule emissionM = new();
+        ShapeModule shapeM = new();
+        VelocityOverLifetimeModule velocityM = new();
+        SizeOverLifetimeModule sizeM = new();
+        ColorOverLifetimeModule colorM = new();
+        RotationBySpeedModule rotationM = new();
+        NoiseModule noiseM = new();
         readonly List<Particle> live = new();
         bool playing, emitting, paused, awake;
         float clock = Time.time, age, owed;
         const float Step = 1f / 60f;
+        T Dup<T>(T m) => (T)typeof(T).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(m, null);
+        internal override void OnCloned()
+        {
+            rng = new System.Random(++seeds); mainM = Dup(mainM); emissionM = Dup(emissionM); shapeM = Dup(shapeM); velocityM = Dup(velocityM);
+            sizeM = Dup(sizeM); colorM = Dup(colorM); rotationM = Dup(rotationM); noiseM = Dup(noiseM);
+        }
 
         // The renderer that Unity adds with the system is added on first use.
         T Use<T>(T module)

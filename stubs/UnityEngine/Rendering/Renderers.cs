@@ -24,6 +24,8 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
         public uint renderingLayerMask { get; set; } = 1;
         public bool allowOcclusionWhenDynamic { get; set; } = true;
+        public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
+        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
         public Material sharedMaterial
         {
@@ -86,6 +88,8 @@ namespace UnityEngine
         public Mesh additionalVertexStreams { get; set; }
         internal override Bounds? Local() { var f = GetComponent<MeshFilter>(); return f && f.sharedMesh ? f.sharedMesh.bounds : null; }
     }
+
+    public class LODGroup : Component {}
 
     public enum SkinQuality { Auto, Bone1, Bone2, Bone4 }
 
