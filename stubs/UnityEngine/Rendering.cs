@@ -15,7 +15,6 @@ namespace UnityEngine
     public enum LightType { Spot, Directional, Point, Rectangle, Disc }
     public enum LightShadows { None, Hard, Soft }
     public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     public struct BoneWeight
     {
@@ -27,24 +26,15 @@ namespace UnityEngine
     {
         [Flags] public enum Target { Vertex = 1, Index = 2, Structured = 16, Raw = 32 }
         internal byte[] data;
-        public Target target { get; }
         public int count { get; }
         public int stride { get; }
-        public GraphicsBuffer(Target target, int count, int stride) { this.target = target; this.count = count; this.stride = stride; data = new byte[count * stride]; }
+        public GraphicsBuffer(Target target, int count, int stride) { this.count = count; this.stride = stride; data = new byte[count * stride]; }
         internal GraphicsBuffer(Target target, int count, int stride, byte[] bytes) : this(target, count, stride) { Buffer.BlockCopy(bytes, 0, data, 0, Math.Min(bytes.Length, data.Length)); }
-        public void GetData<T>(T[] array) where T : struct => GetData(array, 0, 0, Math.Min(array.Length, data.Length / Unsafe.SizeOf<T>()));
         public void GetData<T>(T[] array, int managedBufferStartIndex, int computeBufferStartIndex, int count) where T : struct
         {
             int s = Unsafe.SizeOf<T>();
             data.AsSpan(computeBufferStartIndex * s, count * s).CopyTo(MemoryMarshal.AsBytes(array.AsSpan(managedBufferStartIndex, count)));
         }
-        public void SetData<T>(T[] array) where T : struct => SetData(array, 0, 0, array.Length);
-        public void SetData<T>(T[] array, int managedBufferStartIndex, int graphicsBufferStartIndex, int count) where T : struct
-        {
-            int s = Unsafe.SizeOf<T>();
-            MemoryMarshal.AsBytes(array.AsSpan(managedBufferStartIndex, count)).CopyTo(data.AsSpan(graphicsBufferStartIndex * s, count * s));
-        }
-        public void Release() {}
         public void Dispose() {}
     }
 
@@ -143,10 +133,7 @@ namespace UnityEngine.Rendering
         public bool done { get; internal set; }
         public int width { get; internal set; }
         public int height { get; internal set; }
-        public int layerCount => 1;
-        public int layerDataSize => bytes?.Length ?? 0;
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct => new NativeArray<T>(bytes, 0, bytes.Length / Unsafe.SizeOf<T>());
-        public void WaitForCompletion() {}
     }
 
     // The data is copied when requested; the request is done, and the callback runs, at the end of the frame.
@@ -168,8 +155,6 @@ namespace UnityEngine.Rendering
             copy.Store(src.Pixels(mipIndex), 0);
             return Done(new AsyncGPUReadbackRequest { bytes = copy.raw, width = copy.w, height = copy.h }, callback);
         }
-        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex = 0, Action<AsyncGPUReadbackRequest> callback = null) =>
-            Request(src, mipIndex, src.fmt, callback);
     }
 
     public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontResetBoneBounds = 2, DontNotifyMeshUsers = 4, DontRecalculateBounds = 8 }
@@ -195,7 +180,6 @@ namespace UnityEngine.Rendering
         { this.attribute = attribute; this.format = format; this.dimension = dimension; this.stream = stream; }
         internal int Size => dimension * (format switch { VertexAttributeFormat.Float32 or VertexAttributeFormat.UInt32 or VertexAttributeFormat.SInt32 => 4,
             VertexAttributeFormat.UNorm8 or VertexAttributeFormat.SNorm8 or VertexAttributeFormat.UInt8 or VertexAttributeFormat.SInt8 => 1, _ => 2 });
-        public override string ToString() => $"(attr={attribute} fmt={format} dim={dimension} stream={stream})";
     }
 
     public struct SubMeshDescriptor
@@ -214,28 +198,18 @@ namespace UnityEngine.Rendering
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
 
     // A view over managed bytes: writes through the indexer change the owner's data (a texture's pixels, a readback).
-    public struct NativeArray<T> : IDisposable, IEnumerable<T> where T : struct
+    public struct NativeArray<T> : IDisposable where T : struct
     {
         internal byte[] buffer;
         internal int offset, length;
         internal NativeArray(byte[] buffer, int offset, int length) { this.buffer = buffer; this.offset = offset; this.length = length; }
-        public NativeArray(T[] array, Allocator allocator) : this(MemoryMarshal.AsBytes(array.AsSpan()).ToArray(), 0, array.Length) {}
-        public NativeArray(int length, Allocator allocator) : this(new byte[length * Unsafe.SizeOf<T>()], 0, length) {}
         internal Span<T> Span => buffer == null ? Span<T>.Empty : MemoryMarshal.Cast<byte, T>(buffer.AsSpan(offset, length * Unsafe.SizeOf<T>()));
         public int Length => length;
-        public bool IsCreated => buffer != null;
         public T this[int index] { get => Span[index]; set => Span[index] = value; }
         public T[] ToArray() => Span.ToArray();
-        public void CopyFrom(T[] array) => array.AsSpan().CopyTo(Span);
-        public void CopyTo(T[] array) => Span.CopyTo(array);
         public void Dispose() {}
         public static void Copy(T[] src, int srcIndex, NativeArray<T> dst, int dstIndex, int length) => src.AsSpan(srcIndex, length).CopyTo(dst.Span.Slice(dstIndex, length));
-        public static void Copy(NativeArray<T> src, int srcIndex, T[] dst, int dstIndex, int length) => src.Span.Slice(srcIndex, length).CopyTo(dst.AsSpan(dstIndex, length));
-        public static void Copy(NativeArray<T> src, NativeArray<T> dst) => src.Span.CopyTo(dst.Span);
-        public IEnumerator<T> GetEnumerator() { for (int i = 0; i < length; i++) yield return this[i]; }
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -4,177 +4,128 @@ using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
 
-namespace UnityEngine
+namespace UnityEngine;
+
+// Named values by Shader.PropertyToID id: floats and ints as float, colors and vectors as Vector4, textures.
+internal sealed class Props
 {
-    // Named values by Shader.PropertyToID id: floats and ints as float, colors and vectors as Vector4, textures.
-    internal sealed class Props
+    internal Dictionary<int, object> map = new();
+    internal Props Copy() => new Props { map = new Dictionary<int, object>(map) };
+    internal bool Has(int id) => map.ContainsKey(id);
+    internal void Set(int id, object v) => map[id] = v;
+    internal float F(int id) => map.TryGetValue(id, out var v) && v is float f ? f : 0f;
+    internal Vector4 V(int id) => map.TryGetValue(id, out var v) && v is Vector4 f ? f : default;
+    internal Color C(int id) { var v = V(id); return new Color(v.x, v.y, v.z, v.w); }
+    internal Texture T(int id) => map.TryGetValue(id, out var v) ? v as Texture : null;
+    internal static Vector4 V(Color c) => new Vector4(c.r, c.g, c.b, c.a);
+    internal static ShaderPropertyType Type(object v) => v is float ? ShaderPropertyType.Float : v is Vector4 ? ShaderPropertyType.Vector : ShaderPropertyType.Texture;
+}
+
+public sealed class Shader : Object
+{
+    static readonly Dictionary<string, Shader> found = new();
+    static readonly Dictionary<string, int> ids = new();
+    static readonly List<string> names = new();
+    static readonly Props globals = new();
+    readonly List<(int id, ShaderPropertyType type)> props = new();
+
+    Shader() {}
+    // Any name resolves: the same name gives the same shader.
+    public static Shader Find(string name)
     {
-        internal Dictionary<int, object> map = new();
-        internal Props Copy() => new Props { map = new Dictionary<int, object>(map) };
-        internal bool Has(int id) => map.ContainsKey(id);
-        internal void Set(int id, object v) => map[id] = v;
-        internal float F(int id) => map.TryGetValue(id, out var v) && v is float f ? f : 0f;
-        internal Vector4 V(int id) => map.TryGetValue(id, out var v) && v is Vector4 f ? f : default;
-        internal Color C(int id) { var v = V(id); return new Color(v.x, v.y, v.z, v.w); }
-        internal Texture T(int id) => map.TryGetValue(id, out var v) ? v as Texture : null;
-        internal static Vector4 V(Color c) => new Vector4(c.r, c.g, c.b, c.a);
-        internal static ShaderPropertyType Type(object v) => v is float ? ShaderPropertyType.Float : v is Vector4 ? ShaderPropertyType.Vector : ShaderPropertyType.Texture;
+        if (name == null) return null;
+        if (!found.TryGetValue(name, out var s) || !s) found[name] = s = new Shader { name = name };
+        return s;
     }
-
-    public sealed class Shader : Object
+    public bool isSupported => true;
+    public int renderQueue => 2000;
+    public static int PropertyToID(string name)
     {
-        static readonly Dictionary<string, Shader> found = new();
-        static readonly Dictionary<string, int> ids = new();
-        static readonly List<string> names = new();
-        static readonly Props globals = new();
-        readonly List<(int id, ShaderPropertyType type)> props = new();
-
-        Shader() {}
-        // Any name resolves: the same name gives the same shader.
-        public static Shader Find(string name)
-        {
-            if (name == null) return null;
-            if (!found.TryGetValue(name, out var s) || !s) found[name] = s = new Shader { name = name };
-            return s;
-        }
-        public bool isSupported => true;
-        public int renderQueue => 2000;
-        public static int PropertyToID(string name)
-        {
-            if (!ids.TryGetValue(name, out int id)) { ids[name] = id = names.Count + 1; names.Add(name); }
-            return id;
-        }
-        internal static string Name(int id) => id > 0 && id <= names.Count ? names[id - 1] : "";
-        internal void Declare(int id, ShaderPropertyType type) { if (!Has(id)) props.Add((id, type)); }
-        internal bool Has(int id) => props.Exists(p => p.id == id);
-        public int GetPropertyCount() => props.Count;
-        public string GetPropertyName(int propertyIndex) => Name(props[propertyIndex].id);
-        public int GetPropertyNameId(int propertyIndex) => props[propertyIndex].id;
-        public ShaderPropertyType GetPropertyType(int propertyIndex) => props[propertyIndex].type;
-        public int FindPropertyIndex(string propertyName) => props.FindIndex(p => p.id == PropertyToID(propertyName));
-
-        public static void SetGlobalFloat(string name, float value) => globals.Set(PropertyToID(name), value);
-        public static void SetGlobalFloat(int nameID, float value) => globals.Set(nameID, value);
-        public static float GetGlobalFloat(string name) => globals.F(PropertyToID(name));
-        public static float GetGlobalFloat(int nameID) => globals.F(nameID);
-        public static void SetGlobalInt(string name, int value) => globals.Set(PropertyToID(name), (float)value);
-        public static int GetGlobalInt(string name) => (int)globals.F(PropertyToID(name));
-        public static void SetGlobalColor(string name, Color value) => globals.Set(PropertyToID(name), Props.V(value));
-        public static void SetGlobalColor(int nameID, Color value) => globals.Set(nameID, Props.V(value));
-        public static Color GetGlobalColor(string name) => globals.C(PropertyToID(name));
-        public static Color GetGlobalColor(int nameID) => globals.C(nameID);
-        public static void SetGlobalVector(string name, Vector4 value) => globals.Set(PropertyToID(name), value);
-        public static void SetGlobalVector(int nameID, Vector4 value) => globals.Set(nameID, value);
-        public static Vector4 GetGlobalVector(string name) => globals.V(PropertyToID(name));
-        public static Vector4 GetGlobalVector(int nameID) => globals.V(nameID);
-        public static void SetGlobalTexture(string name, Texture value) => globals.Set(PropertyToID(name), value);
-        public static void SetGlobalTexture(int nameID, Texture value) => globals.Set(nameID, value);
-        public static Texture GetGlobalTexture(string name) => globals.T(PropertyToID(name));
-        public static Texture GetGlobalTexture(int nameID) => globals.T(nameID);
+        if (!ids.TryGetValue(name, out int id)) { ids[name] = id = names.Count + 1; names.Add(name); }
+        return id;
     }
+    internal static string Name(int id) => id > 0 && id <= names.Count ? names[id - 1] : "";
+    internal void Declare(int id, ShaderPropertyType type) { if (!Has(id)) props.Add((id, type)); }
+    internal bool Has(int id) => props.Exists(p => p.id == id);
+    public int GetPropertyCount() => props.Count;
+    public string GetPropertyName(int propertyIndex) => Name(props[propertyIndex].id);
+    public int GetPropertyNameId(int propertyIndex) => props[propertyIndex].id;
+    public ShaderPropertyType GetPropertyType(int propertyIndex) => props[propertyIndex].type;
 
-    public class Material : Object
+    public static void SetGlobalFloat(string name, float value) => globals.Set(PropertyToID(name), value);
+    public static void SetGlobalFloat(int nameID, float value) => globals.Set(nameID, value);
+    public static float GetGlobalFloat(int nameID) => globals.F(nameID);
+    public static void SetGlobalColor(int nameID, Color value) => globals.Set(nameID, Props.V(value));
+    public static Color GetGlobalColor(int nameID) => globals.C(nameID);
+    public static void SetGlobalVector(int nameID, Vector4 value) => globals.Set(nameID, value);
+    public static Vector4 GetGlobalVector(int nameID) => globals.V(nameID);
+    public static void SetGlobalTexture(int nameID, Texture value) => globals.Set(nameID, value);
+    public static Texture GetGlobalTexture(int nameID) => globals.T(nameID);
+}
+
+public class Material : Object
+{
+    Shader sh;
+    Props values = new();
+    Dictionary<int, Vector4> st = new();
+    List<string> keywords = new();
+    Dictionary<string, string> tags = new();
+    int queue = -1;
+    internal Renderer owner;
+    internal override void OnCloned() { owner = null; CopyPropertiesFromMaterial(this); }
+
+    public Material(Shader shader) { sh = shader; }
+    public Material(Material source)
     {
-        Shader sh;
-        Props values = new();
-        Dictionary<int, Vector4> st = new();
-        List<string> keywords = new();
-        Dictionary<string, string> tags = new();
-        int queue = -1;
-        internal Renderer owner;
-        internal override void OnCloned() { owner = null; CopyPropertiesFromMaterial(this); }
-
-        public Material(Shader shader) { sh = shader; }
-        public Material(Material source)
-        {
-            sh = source.sh; name = source.name;
-            CopyPropertiesFromMaterial(source);
-        }
-        public Shader shader { get => sh; set => sh = value; }
-        public int renderQueue { get => queue >= 0 ? queue : sh ? sh.renderQueue : 2000; set => queue = value; }
-        public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            values = mat.values.Copy(); st = new(mat.st); keywords = new(mat.keywords); tags = new(mat.tags);
-            queue = mat.queue; enableInstancing = mat.enableInstancing;
-        }
-        void Set(int id, object v) { values.Set(id, v); if (sh) sh.Declare(id, Props.Type(v)); }
-        public bool HasProperty(int nameID) => values.Has(nameID) || (sh && sh.Has(nameID));
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-        public void SetFloat(string name, float value) => Set(Shader.PropertyToID(name), value);
-        public void SetFloat(int nameID, float value) => Set(nameID, value);
-        public float GetFloat(string name) => values.F(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => values.F(nameID);
-        public void SetInt(string name, int value) => Set(Shader.PropertyToID(name), (float)value);
-        public void SetInt(int nameID, int value) => Set(nameID, (float)value);
-        public int GetInt(string name) => (int)values.F(Shader.PropertyToID(name));
-        public int GetInt(int nameID) => (int)values.F(nameID);
-        public void SetColor(string name, Color value) => Set(Shader.PropertyToID(name), Props.V(value));
-        public void SetColor(int nameID, Color value) => Set(nameID, Props.V(value));
-        public Color GetColor(string name) => values.C(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => values.C(nameID);
-        public void SetVector(string name, Vector4 value) => Set(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => Set(nameID, value);
-        public Vector4 GetVector(string name) => values.V(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => values.V(nameID);
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public void SetTexture(int nameID, Texture value) { values.Set(nameID, value); if (sh) sh.Declare(nameID, ShaderPropertyType.Texture); }
-        public Texture GetTexture(string name) => values.T(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => values.T(nameID);
-        Vector4 ST(int id) => st.TryGetValue(id, out var v) ? v : new Vector4(1, 1, 0, 0);
-        public void SetTextureScale(int nameID, Vector2 value) { var v = ST(nameID); st[nameID] = new Vector4(value.x, value.y, v.z, v.w); }
-        public void SetTextureScale(string name, Vector2 value) => SetTextureScale(Shader.PropertyToID(name), value);
-        public void SetTextureOffset(int nameID, Vector2 value) { var v = ST(nameID); st[nameID] = new Vector4(v.x, v.y, value.x, value.y); }
-        public void SetTextureOffset(string name, Vector2 value) => SetTextureOffset(Shader.PropertyToID(name), value);
-        public Vector2 GetTextureScale(int nameID) { var v = ST(nameID); return new Vector2(v.x, v.y); }
-        public Vector2 GetTextureScale(string name) => GetTextureScale(Shader.PropertyToID(name));
-        public Vector2 GetTextureOffset(int nameID) { var v = ST(nameID); return new Vector2(v.z, v.w); }
-        public Vector2 GetTextureOffset(string name) => GetTextureOffset(Shader.PropertyToID(name));
-        public string[] GetTexturePropertyNames()
-        {
-            var r = new List<string>();
-            foreach (var kv in values.map) if (kv.Value is Texture || kv.Value == null) r.Add(Shader.Name(kv.Key));
-            return r.ToArray();
-        }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
-        public string[] shaderKeywords { get => keywords.ToArray(); set => keywords = new List<string>(value ?? Array.Empty<string>()); }
-        public void EnableKeyword(string keyword) { if (!keywords.Contains(keyword)) keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-        public void SetOverrideTag(string tag, string val) { if (string.IsNullOrEmpty(val)) tags.Remove(tag); else tags[tag] = val; }
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => tags.TryGetValue(tag, out var v) ? v : defaultValue;
+        sh = source.sh; name = source.name;
+        CopyPropertiesFromMaterial(source);
     }
-
-    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4 }
-
-    public sealed class MaterialPropertyBlock
+    public Shader shader { get => sh; set => sh = value; }
+    public int renderQueue { get => queue >= 0 ? queue : sh ? sh.renderQueue : 2000; set => queue = value; }
+    public bool enableInstancing { get; set; }
+    public void CopyPropertiesFromMaterial(Material mat)
     {
-        internal Props values = new();
-        public bool isEmpty => values.map.Count == 0;
-        public void Clear() => values.map.Clear();
-        public void SetFloat(string name, float value) => values.Set(Shader.PropertyToID(name), value);
-        public void SetFloat(int nameID, float value) => values.Set(nameID, value);
-        public float GetFloat(string name) => values.F(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => values.F(nameID);
-        public void SetInt(string name, int value) => values.Set(Shader.PropertyToID(name), (float)value);
-        public void SetColor(string name, Color value) => values.Set(Shader.PropertyToID(name), Props.V(value));
-        public void SetColor(int nameID, Color value) => values.Set(nameID, Props.V(value));
-        public Color GetColor(string name) => values.C(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => values.C(nameID);
-        public void SetVector(string name, Vector4 value) => values.Set(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => values.Set(nameID, value);
-        public Vector4 GetVector(string name) => values.V(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => values.V(nameID);
-        public void SetTexture(string name, Texture value) => values.Set(Shader.PropertyToID(name), value);
-        public void SetTexture(int nameID, Texture value) => values.Set(nameID, value);
-        public Texture GetTexture(string name) => values.T(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => values.T(nameID);
-        public bool HasProperty(string name) => values.Has(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => values.Has(nameID);
+        values = mat.values.Copy(); st = new(mat.st); keywords = new(mat.keywords); tags = new(mat.tags);
+        queue = mat.queue; enableInstancing = mat.enableInstancing;
     }
+    void Set(int id, object v) { values.Set(id, v); if (sh) sh.Declare(id, Props.Type(v)); }
+    public bool HasProperty(int nameID) => values.Has(nameID) || (sh && sh.Has(nameID));
+    public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
+    public void SetFloat(string name, float value) => Set(Shader.PropertyToID(name), value);
+    public void SetFloat(int nameID, float value) => Set(nameID, value);
+    public float GetFloat(int nameID) => values.F(nameID);
+    public void SetInt(string name, int value) => Set(Shader.PropertyToID(name), (float)value);
+    public void SetColor(string name, Color value) => Set(Shader.PropertyToID(name), Props.V(value));
+    public void SetColor(int nameID, Color value) => Set(nameID, Props.V(value));
+    public Color GetColor(string name) => values.C(Shader.PropertyToID(name));
+    public Color GetColor(int nameID) => values.C(nameID);
+    public void SetVector(string name, Vector4 value) => Set(Shader.PropertyToID(name), value);
+    public void SetVector(int nameID, Vector4 value) => Set(nameID, value);
+    public Vector4 GetVector(string name) => values.V(Shader.PropertyToID(name));
+    public Vector4 GetVector(int nameID) => values.V(nameID);
+    public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
+    public void SetTexture(int nameID, Texture value) { values.Set(nameID, value); if (sh) sh.Declare(nameID, ShaderPropertyType.Texture); }
+    public Texture GetTexture(string name) => values.T(Shader.PropertyToID(name));
+    public Texture GetTexture(int nameID) => values.T(nameID);
+    Vector4 ST(int id) => st.TryGetValue(id, out var v) ? v : new Vector4(1, 1, 0, 0);
+    public void SetTextureScale(int nameID, Vector2 value) { var v = ST(nameID); st[nameID] = new Vector4(value.x, value.y, v.z, v.w); }
+    public void SetTextureScale(string name, Vector2 value) => SetTextureScale(Shader.PropertyToID(name), value);
+    public void SetTextureOffset(int nameID, Vector2 value) { var v = ST(nameID); st[nameID] = new Vector4(v.x, v.y, value.x, value.y); }
+    public Vector2 GetTextureScale(int nameID) { var v = ST(nameID); return new Vector2(v.x, v.y); }
+    public Vector2 GetTextureOffset(int nameID) { var v = ST(nameID); return new Vector2(v.z, v.w); }
+    public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+    public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+    public string[] shaderKeywords { get => keywords.ToArray(); set => keywords = new List<string>(value ?? Array.Empty<string>()); }
+    public void EnableKeyword(string keyword) { if (!keywords.Contains(keyword)) keywords.Add(keyword); }
+    public void SetOverrideTag(string tag, string val) { if (string.IsNullOrEmpty(val)) tags.Remove(tag); else tags[tag] = val; }
+}
+
+public sealed class MaterialPropertyBlock
+{
+    internal Props values = new();
+    public void SetFloat(string name, float value) => values.Set(Shader.PropertyToID(name), value);
+    public void SetFloat(int nameID, float value) => values.Set(nameID, value);
+    public void SetColor(string name, Color value) => values.Set(Shader.PropertyToID(name), Props.V(value));
+    public void SetVector(string name, Vector4 value) => values.Set(Shader.PropertyToID(name), value);
+    public void SetTexture(string name, Texture value) => values.Set(Shader.PropertyToID(name), value);
 }
