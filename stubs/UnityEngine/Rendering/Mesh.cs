@@ -77,11 +77,7 @@ public sealed class Mesh : Object
     void SetChannel(VertexAttribute a, int dim, VertexAttributeFormat format, float[] values, string what)
     {
         int n = values.Length / dim;
-        if (a == VertexAttribute.Position)
-        {
-            if (ifmt == IndexFormat.UInt16 && n > 65535) { Debug.LogError($"Mesh.vertices is too large. A mesh may not have more than 65535 vertices with 16-bit indices ('{name}')."); return; }
-            if (n != count) Resize(n);
-        }
+        if (a == VertexAttribute.Position) { if (n != count) Resize(n); }
         else if (n != count && n != 0)
         {
             Debug.LogError($"Mesh.{what} is out of bounds. The supplied array needs to be the same size as the Mesh.vertices array.");
@@ -198,15 +194,20 @@ public sealed class Mesh : Object
     public int[] GetIndices(int submesh, bool applyBaseVertex = true) => CanRead("indices") ? Part(submesh, applyBaseVertex) : Array.Empty<int>();
     public int[] GetTriangles(int submesh, bool applyBaseVertex = true) =>
         subs[submesh].topology == MeshTopology.Triangles ? GetIndices(submesh, applyBaseVertex) : Array.Empty<int>();
-    public int[] triangles
+    // For colliders (the physics stand-in): the positions and all triangles, whatever isReadable says.
+    internal Vector3[] Points => V3(data[(int)VertexAttribute.Position]);
+    internal int[] Triangles
     {
         get
         {
-            if (!CanRead("triangles")) return Array.Empty<int>();
             var all = new List<int>();
             for (int s = 0; s < subs.Length; s++) if (subs[s].topology == MeshTopology.Triangles) all.AddRange(Part(s, true));
             return all.ToArray();
         }
+    }
+    public int[] triangles
+    {
+        get => CanRead("triangles") ? Triangles : Array.Empty<int>();
         set { subMeshCount = 1; SetIndices(value, 0, value.Length, MeshTopology.Triangles, 0, true, 0); }
     }
     public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetIndices(triangles, 0, triangles.Length, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
@@ -218,7 +219,7 @@ public sealed class Mesh : Object
         if (indicesStart < 0 || indicesLength < 0 || indicesStart + indicesLength > indices.Length) throw new ArgumentOutOfRangeException(nameof(indicesLength));
         if (topology == MeshTopology.Triangles && indicesLength % 3 != 0) { Debug.LogError("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3."); return; }
         for (int i = indicesStart; i < indicesStart + indicesLength; i++)
-            if (indices[i] + baseVertex < 0 || indices[i] + baseVertex >= count)
+            if (indices[i] + baseVertex < 0 || indices[i] + baseVertex >= count || ifmt == IndexFormat.UInt16 && indices[i] > 65535)
             { Debug.LogError($"Failed setting triangles. Some indices are referencing out of bounds vertices. IndexCount: {indicesLength}, VertexCount: {count}"); return; }
         var all = new List<int>();
         var s = (SubMeshDescriptor[])subs.Clone();
