@@ -39,6 +39,7 @@ public sealed class AudioSource : Behaviour
     bool playing;
     float started;
     public AudioClip clip { get; set; }
+    public float volume { get; set; } = 1;
     public bool loop { get; set; }
     // Playing until stopped, or until a non-looping clip has run its length.
     public bool isPlaying => playing && clip && isActiveAndEnabled && (loop || Time.time - started < clip.length);

@@ -152,12 +152,14 @@ public class Texture : Object
 
 public class Texture2D : Texture
 {
+    public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) {}
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) {}
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear, bool createUninitialized = false)
     { Allocate(width, height, textureFormat, mipChain); this.linear = linear; }
 
     public Color32[] GetPixels32(int miplevel = 0) { Readable(); return Pixels(miplevel); }
     public void SetPixels32(Color32[] colors, int miplevel = 0) { Readable(); Store(colors, miplevel); }
+    public void SetPixels(Color[] colors, int miplevel = 0) => SetPixels32(Array.ConvertAll(colors, c => (Color32)c), miplevel);
     public NativeArray<T> GetRawTextureData<T>() where T : struct { Readable(); return new NativeArray<T>(raw, 0, raw.Length / Unsafe.SizeOf<T>()); }
     public NativeArray<T> GetPixelData<T>(int mipLevel) where T : struct { Readable(); return new NativeArray<T>(raw, MipOffset(mipLevel), MipBytes(mipLevel) / Unsafe.SizeOf<T>()); }
     public void SetPixelData<T>(NativeArray<T> data, int mipLevel, int sourceDataStartIndex = 0) where T : struct => SetPixelBytes(MemoryMarshal.AsBytes(data.Span.Slice(sourceDataStartIndex)), mipLevel);
@@ -223,11 +225,13 @@ public static class ImageConversion
 
 public sealed class Texture3D : Texture
 {
+    Texture3D() : this(1, 1, 1, TextureFormat.RGBA32, false) {}
     public Texture3D(int width, int height, int depth, TextureFormat textureFormat, bool mipChain) { Allocate(width, height * depth, textureFormat, false); h = height; }
 }
 
 public sealed class Cubemap : Texture
 {
+    Cubemap() : this(1, TextureFormat.RGBA32, false) {}
     public Cubemap(int width, TextureFormat textureFormat, bool mipChain) { Allocate(width, width * 6, textureFormat, false); h = width; }
 }
 
