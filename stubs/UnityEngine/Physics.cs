@@ -207,7 +207,8 @@ namespace UnityEngine
         public float distance;
         public Collider collider;
         public int triangleIndex;
-        public Transform transform => collider != null ? collider.transform : null;
+        // The body's transform when the collider is on a rigidbody, else the collider's.
+        public Transform transform => collider == null ? null : collider.attachedRigidbody is Rigidbody r && r != null ? r.transform : collider.transform;
     }
 
     public static class PhysicsSceneExtensions
