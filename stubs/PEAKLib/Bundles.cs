@@ -1,0 +1,156 @@
+// Stand-in for PEAKLib's asset bundles, reading the agreed placeholder format (.peakbundle text): not the library.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Logging;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace PEAKLib.Core
+{
+    public static class BundleLoader
+    {
+        public static event Action OnAllBundlesLoaded;
+        private static readonly List<(BaseUnityPlugin Plugin, string File, Action<PeakBundle> Done)> queue = new();
+        private static MonoBehaviour runner;
+        private static readonly ManualLogSource log = new("PEAKLib.Core");
+
+        // Queued; the bundle is read on a later frame, and OnAllBundlesLoaded fires once the queue is empty.
+        public static void LoadBundleWithName(BaseUnityPlugin plugin, string fileName, Action<PeakBundle> callback)
+        {
+            queue.Add((plugin, fileName, callback));
+            if (!runner) (runner = plugin).StartCoroutine(Run());
+        }
+
+        private static IEnumerator Run()
+        {
+            yield return null;
+            while (queue.Count > 0)
+            {
+                var (plugin, file, done) = queue[0];
+                queue.RemoveAt(0);
+                if (!plugin) continue;
+                string path = Path.Combine(Path.GetDirectoryName(plugin.Info.Location), file);
+                PeakBundle bundle;
+                try { bundle = new PeakBundle(plugin, File.ReadAllText(path)); }
+                catch (Exception e) { log.LogError($"Could not load bundle {path}: {e.Message}"); continue; }
+                done?.Invoke(bundle);
+            }
+            runner = null;
+            OnAllBundlesLoaded?.Invoke();
+        }
+    }
+
+    public class PeakBundle
+    {
+        private sealed class Entry
+        {
+            public Type Type;
+            public Type[] Components;
+            public readonly List<(string Path, Type[] Components)> Children = new();
+        }
+
+        private readonly Dictionary<string, Entry> entries = new(StringComparer.Ordinal);
+        private readonly BaseUnityPlugin plugin;
+        private readonly Type[] types;
+        private static GameObject shelf;
+        public ModDefinition Mod { get; }
+
+        // "<address>\t<Type>[\t<Comp,...>]" per asset; "  <child/path>\t<Comp,...>" lines add children to the prefab above.
+        internal PeakBundle(BaseUnityPlugin plugin, string text)
+        {
+            this.plugin = plugin;
+            Mod = ModDefinition.GetOrCreate(plugin.Info);
+            types = typeof(Object).Assembly.GetTypes().Concat(plugin.GetType().Assembly.GetTypes())
+                .Where(t => typeof(Object).IsAssignableFrom(t)).ToArray();
+            Entry last = null;
+            foreach (string line in text.Split('\n').Select(l => l.TrimEnd('\r')))
+            {
+                if (line.Trim().Length == 0 || line.TrimStart().StartsWith('#')) continue;
+                string[] cols = line.Split('\t');
+                if (line.StartsWith("  "))
+                    last.Children.Add((cols[0].Trim(), Resolve(cols.Length > 1 ? cols[1] : "")));
+                else
+                    entries[cols[0]] = last = new Entry { Type = Resolve(cols[1])[0], Components = Resolve(cols.Length > 2 ? cols[2] : "") };
+            }
+        }
+
+        private Type[] Resolve(string names) => names.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select(n => types.FirstOrDefault(t => t.Name == n) ?? throw new TypeLoadException("Unknown type " + n)).ToArray();
+
+        public bool Contains(string address) => entries.ContainsKey(address);
+
+        // A fresh blank object each time; null when the address is not listed or lists another type.
+        public T LoadAsset<T>(string address) where T : Object
+        {
+            if (!entries.TryGetValue(address, out Entry entry) || !typeof(T).IsAssignableFrom(entry.Type)) return null;
+            string name = Path.GetFileNameWithoutExtension(address);
+            return (T)(entry.Type == typeof(GameObject) ? Prefab(name, entry) : Blank(entry.Type, name));
+        }
+
+        // Completes on a later frame, as an asynchronous load does.
+        public AssetBundleRequest LoadAssetAsync<T>(string address) where T : Object
+        {
+            var request = new AssetBundleRequest();
+            plugin.StartCoroutine(Finish<T>(request, address));
+            return request;
+        }
+
+        private IEnumerator Finish<T>(AssetBundleRequest request, string address) where T : Object
+        {
+            yield return null;
+            request.asset = LoadAsset<T>(address);
+            request.isDone = true;
+        }
+
+        private static Object Blank(Type type, string name)
+        {
+            Object asset;
+            if (type == typeof(Texture2D))
+            {
+                var texture = new Texture2D(2, 2);
+                texture.SetPixels(Enumerable.Repeat(Color.white, 4).ToArray());
+                texture.Apply();
+                asset = texture;
+            }
+            else if (type == typeof(Material)) asset = new Material((Shader)Blank(typeof(Shader), "Blank"));
+            else if (type == typeof(AudioClip)) asset = AudioClip.Create(name, 44100, 1, 44100, false);
+            else asset = (Object)Activator.CreateInstance(type, true);
+            asset.name = name;
+            return asset;
+        }
+
+        // Prefabs wait under an inactive, persistent holder, so their components stay asleep until instantiated.
+        private static GameObject Prefab(string name, Entry entry)
+        {
+            if (!shelf)
+            {
+                shelf = new GameObject("PeakBundle assets");
+                shelf.SetActive(false);
+                Object.DontDestroyOnLoad(shelf);
+            }
+            var root = new GameObject(name);
+            root.transform.SetParent(shelf.transform, false);
+            foreach (Type component in entry.Components) root.AddComponent(component);
+            foreach (var (path, components) in entry.Children)
+            {
+                Transform at = root.transform;
+                foreach (string part in path.Split('/'))
+                {
+                    Transform next = at.Find(part);
+                    if (next == null)
+                    {
+                        next = new GameObject(part).transform;
+                        next.SetParent(at, false);
+                    }
+                    at = next;
+                }
+                foreach (Type component in components) at.gameObject.AddComponent(component);
+            }
+            return root;
+        }
+    }
+}
