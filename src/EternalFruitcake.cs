@@ -124,7 +124,7 @@ namespace PeakWinterEvent
                     || !__instance.item.photonView.IsMine) return;
                 // The bruise goes only to the target's owner, and a target with no owner is
                 // skipped.
-                Player owner = target.photonView.Owner;
+                Photon.Realtime.Player owner = target.photonView.Owner;
                 if (owner != null)
                     __instance.item.photonView.RPC("RPC_WinterFruitcakeBruise", owner, target.photonView.ViewID);
             }

@@ -145,7 +145,7 @@ namespace PeakWinterEvent
                 sendSpawn = !PhotonNetwork.OfflineMode; retrySpawn = 0f;
             }
             if (!sendSpawn || Time.unscaledTime < retrySpawn) return;
-            Player self = PhotonNetwork.LocalPlayer;
+            Photon.Realtime.Player self = PhotonNetwork.LocalPlayer;
             sendSpawn = !self.SetCustomProperties(new ExitGames.Client.Photon.Hashtable
             { [SpawnKey] = new object[] { spawnScope, c.photonView.ViewID, spawnTime } });
             retrySpawn = Time.unscaledTime + 1f;

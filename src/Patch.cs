@@ -510,7 +510,7 @@ internal sealed class WinterModConfig : System.IDisposable
         private static void Postfix(string ___selectedMod, System.Collections.Generic.List<SettingsUICell> ___m_spawnedCells)
         {
             // Only this mod's settings page gets the warning.
-            if (___selectedMod != BepInEx.Bootstrap.Chainloader.PluginInfos["hiccup.peak.winterevent"].Metadata.Name) return;
+            if (___selectedMod != BepInEx.Bootstrap.Chainloader.PluginInfos[WinterPlugin.Id].Metadata.Name) return;
 
             foreach (SettingsUICell cell in ___m_spawnedCells)
             {

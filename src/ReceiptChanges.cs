@@ -56,8 +56,8 @@ internal sealed class ReceiptChanges : IInRoomCallbacks
         }
     }
 
-    public void OnPlayerEnteredRoom(Player player) { }
-    public void OnPlayerLeftRoom(Player player) { }
-    public void OnPlayerPropertiesUpdate(Player player, Hashtable changes) { }
-    public void OnMasterClientSwitched(Player player) { }
+    public void OnPlayerEnteredRoom(Photon.Realtime.Player player) { }
+    public void OnPlayerLeftRoom(Photon.Realtime.Player player) { }
+    public void OnPlayerPropertiesUpdate(Photon.Realtime.Player player, Hashtable changes) { }
+    public void OnMasterClientSwitched(Photon.Realtime.Player player) { }
 }

@@ -27,7 +27,7 @@ internal static class SnowmanLoot
 
     /// <summary>Decides by a seeded coin so every peer agrees whether a reward exists.</summary>
     internal static bool HasReward(Guid run, int route)
-        => new Random(Seed(run, route)).Next(2) == 0;
+        => new System.Random(Seed(run, route)).Next(2) == 0;
 
     /// <summary>
     /// Resolves the luggage spawn pool that applies at a point, preferring the

@@ -21,8 +21,8 @@ namespace PeakWinterEvent
     [BepInDependency("com.github.PEAKModding.PEAKLib.Items", "1.6.2")]
     [BepInDependency("com.github.PEAKModding.PEAKLib.UI", "1.7.2")]
     [BepInDependency("com.github.PEAKModding.PEAKLib.ModConfig", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.github.trailcartographer.VacationPlanner", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.summitfan.peak.truefinalascent", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(VacationPlannerCompat.PluginId, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(FinalAscentCompat.PluginId, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class WinterPlugin : BaseUnityPlugin
     {
         internal const string Id = "glacierdev.peak.winterevent";

@@ -136,6 +136,20 @@ internal static class WinterAssets
     }
 
     /// <summary>
+    /// The cached asset, else a finished preload, else a synchronous load. Null when the main
+    /// bundle or the asset is missing; a null is not cached, so a later call tries again.
+    /// </summary>
+    internal static T Load<T>(string key) where T : UnityEngine.Object
+    {
+        if (assets.TryGetValue(key, out UnityEngine.Object asset)) return asset as T;
+        if (pending.Remove(key, out AssetBundleRequest request)) asset = request.asset;
+        else if (bundles.TryGetValue(FileName, out PeakBundle bundle)) asset = bundle.LoadAsset<T>(Address(key));
+        if (!asset) return null;
+        assets.Add(key, asset);
+        return asset as T;
+    }
+
+    /// <summary>
     /// Example: key "cuff" gives "assets/peakwinter/cuff.asset".
     /// </summary>
     private static string Address(string key) => "assets/peakwinter/" + key + ".asset";

@@ -388,6 +388,13 @@ namespace PeakWinterEvent {
             // Below v = .41 the illustration is stretched, reaching about .795 (.41 × 1.939).
             return v >= .41f ? default : Ink(u, v * 1.9390244f);
         }
+
+        /// <summary>Nearest texel of the illustration at (u, v) within source, clamped to the sheet.</summary>
+        private Color32 Ink(float u, float v) {
+            var x = Mathf.Clamp(Mathf.FloorToInt((source.x + u * source.width) * CookieSize), 0, CookieSize - 1);
+            var y = Mathf.Clamp(Mathf.FloorToInt((source.y + v * source.height) * CookieSize), 0, CookieSize - 1);
+            return illustration[y * CookieSize + x];
+        }
     }
 
     internal readonly struct GingerbreadLook : IEquatable<GingerbreadLook> {
