@@ -136,14 +136,15 @@ internal static class WinterAssets
     }
 
     /// <summary>
-    /// The cached asset, else a finished preload, else a synchronous load. Null when the main
-    /// bundle or the asset is missing; a null is not cached, so a later call tries again.
+    /// The cached asset, else the asset of a preload (dropped from pending), else a synchronous
+    /// load. Null when the main bundle or the asset is missing; a null is not cached, so a later
+    /// call tries again.
     /// </summary>
     internal static T Load<T>(string key) where T : UnityEngine.Object
     {
         if (assets.TryGetValue(key, out UnityEngine.Object asset)) return asset as T;
         if (pending.Remove(key, out AssetBundleRequest request)) asset = request.asset;
-        else if (bundles.TryGetValue(FileName, out PeakBundle bundle)) asset = bundle.LoadAsset<T>(Address(key));
+        if (!asset && bundles.TryGetValue(FileName, out PeakBundle bundle)) asset = bundle.LoadAsset<T>(Address(key));
         if (!asset) return null;
         assets.Add(key, asset);
         return asset as T;
