@@ -67,7 +67,7 @@ namespace PeakWinterEvent
             Vector2[] edges = [new(-.090f, .065f), new(-.132f, -.001f), new(-.166f, -.034f), new(-.208f, -.049f)];
             // The first point (-.090, .065) lies about .111 from the axis, so the strip starts
             // flush on the outer roll surface.
-            Vector3 EdgeAt(int i, float sideZ) => new(edges[i].x, edges[i].y, sideZ) * scale;
+            Vector3 EdgeAt(int i, float sideZ) => new Vector3(edges[i].x, edges[i].y, sideZ) * scale;
             for (int i = 0; i < edges.Length - 1; i++)
             {
                 var a = EdgeAt(i, -.300f); var b = EdgeAt(i + 1, -.300f);

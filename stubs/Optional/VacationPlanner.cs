@@ -29,9 +29,9 @@ namespace VacationPlanner
             Tallies++;
         }
 
-        public void OnPlayerEnteredRoom(Player newPlayer) {}
-        public void OnPlayerLeftRoom(Player otherPlayer) {}
-        public void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps) {}
-        public void OnMasterClientSwitched(Player newMasterClient) {}
+        public void OnPlayerEnteredRoom(Photon.Realtime.Player newPlayer) {}
+        public void OnPlayerLeftRoom(Photon.Realtime.Player otherPlayer) {}
+        public void OnPlayerPropertiesUpdate(Photon.Realtime.Player targetPlayer, Hashtable changedProps) {}
+        public void OnMasterClientSwitched(Photon.Realtime.Player newMasterClient) {}
     }
 }
