@@ -404,7 +404,7 @@ public class RopeBoneVisualizer : MonoBehaviour { public Rope rope; public Mater
 public class JungleVine : MonoBehaviourPun, IInteractible
 {
     public Transform colliderRoot;
-    public Vector3 colliderOffset;
+    public float colliderOffset;
     public Vector3 from, mid, to;
     public int boneCount = 20;
     public Transform[] bones = new Transform[0];
@@ -415,7 +415,7 @@ public class JungleVine : MonoBehaviourPun, IInteractible
         for (int i = 0; i < boneCount; i++)
         {
             float t = (i + 0.5f) / boneCount;
-            colliderRoot.GetChild(i).position = Vector3.Lerp(Vector3.Lerp(from, mid, t), Vector3.Lerp(mid, to, t), t) + colliderOffset;
+            colliderRoot.GetChild(i).position = Vector3.Lerp(Vector3.Lerp(from, mid, t), Vector3.Lerp(mid, to, t), t) + Vector3.down * colliderOffset;
         }
     }
     public bool IsInteractible(Character interactor) => !interactor.data.isVineClimbing;

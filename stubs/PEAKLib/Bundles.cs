@@ -103,7 +103,7 @@ namespace PEAKLib.Core
         {
             yield return null;
             request.asset = LoadAsset<T>(address);
-            request.isDone = true;
+            request.Finish();
         }
 
         private static Object Blank(Type type, string name)
