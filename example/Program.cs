@@ -1,0 +1,40 @@
+// Plays the host's part: sets up the stand-in host, loads WinterPlugin through the BepInEx
+// stand-in, loads the scenes named on the command line and shows what the plugin did in each.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using Photon.Pun;
+using StandIn;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+string[] scenes = args.Length > 0 ? args : new[] { "Title", "Airport", "Level_0" };
+string pluginFolder = AppContext.BaseDirectory;
+string work = Path.Combine(pluginFolder, "host");
+Directory.CreateDirectory(Engine.PersistentDataPath = Path.Combine(work, "persistent"));
+Directory.CreateDirectory(Paths.ConfigPath = Path.Combine(work, "config"));
+GameHost.Install();
+PhotonNetwork.OfflineMode = true;
+Chainloader.LoadPlugin(typeof(PeakWinterEvent.WinterPlugin), pluginFolder);
+Engine.Step(30);
+foreach (string name in scenes)
+{
+    int logged = ManualLogSource.Lines.Count;
+    SceneManager.LoadScene(name);
+    var before = new HashSet<GameObject>(Engine.Objects(SceneManager.GetActiveScene()));
+    Engine.Step(180);
+    Console.WriteLine($"== {name}");
+    foreach (string line in ManualLogSource.Lines.Skip(logged)) Console.WriteLine("  log: " + line);
+    var made = Engine.Objects(SceneManager.GetActiveScene()).Where(o => !before.Contains(o) && (!o.transform.parent || before.Contains(o.transform.parent.gameObject))).ToList();
+    Console.WriteLine($"  made by the plugin: {made.Count} object(s)");
+    foreach (GameObject o in made) Console.WriteLine("    " + PathOf(o.transform));
+}
+UnityEngine.Object.Destroy(Chainloader.PluginInfos["glacierdev.peak.winterevent"].Instance.gameObject);
+Engine.Step();
+Console.WriteLine("Plugin destroyed.");
+
+static string PathOf(Transform t) => t.parent ? PathOf(t.parent) + "/" + t.name : t.name;
