@@ -319,7 +319,7 @@ public class LootData : MonoBehaviour
             GameObject pick = fallback;
             if (total > 0)
             {
-                int roll = UnityEngine.Random.Range(0, total);
+                int roll = HelperFunctions.Rng.Next(total);
                 foreach (var (id, w) in weights)
                     if ((roll -= w) < 0) { if (ItemDatabase.TryGetItem(id, out var it)) pick = it.gameObject; if (!canRepeat) weights.Remove(id); break; }
             }

@@ -44,8 +44,7 @@ public class MapHandler : Singleton<MapHandler>
         var map = Instance;
         if (!map) return;
         map.currentSegment = segment;
-        for (int i = 0; i < map.segments.Length; i++)
-            if (map.segments[i]?.segmentParent) map.segments[i].segmentParent.SetActive(i == (int)segment);
+        if (Peak.VoidBiome.instance) Peak.VoidBiome.instance.isActive = segment == Segment.Peak;
         if (CurrentMapSegment?.reconnectSpawnPos && Character.localCharacter)
             Character.localCharacter.transform.position = CurrentMapSegment.reconnectSpawnPos.position;
     }
@@ -93,6 +92,7 @@ public static class GlobalEvents
 public static class HelperFunctions
 {
     public enum LayerType { AllPhysical, TerrainMap, Terrain, Map, AllPhysicalExceptCharacter, CharacterAndDefault, Default }
+    internal static readonly System.Random Rng = new();
     public const int MapLayer = 10, CharacterLayer = 12, TerrainLayer = 20;
     public static LayerMask terrainMapMask = (1 << TerrainLayer) | (1 << MapLayer);
     public static LayerMask AllPhysical = 1 | (1 << TerrainLayer) | (1 << MapLayer) | (1 << CharacterLayer);
@@ -178,8 +178,8 @@ public class WindChillZone : MonoBehaviourPun
         bool next = !windActive;
         photonView.RPC("RPCA_ToggleWind", RpcTarget.All, next, RandomWindDirection(), GetNextWindTime(next));
     }
-    public float GetNextWindTime(bool windActive) => windActive ? UnityEngine.Random.Range(windTimeRangeOn.x, windTimeRangeOn.y) : UnityEngine.Random.Range(windTimeRangeOff.x, windTimeRangeOff.y);
-    public Vector3 RandomWindDirection() => Vector3.Lerp(Vector3.right * (UnityEngine.Random.value > 0.5f ? 1 : -1), Vector3.forward, 0.2f).normalized;
+    public float GetNextWindTime(bool windActive) { Vector2 r = windActive ? windTimeRangeOn : windTimeRangeOff; return Mathf.Lerp(r.x, r.y, (float)HelperFunctions.Rng.NextDouble()); }
+    public Vector3 RandomWindDirection() => Vector3.Lerp(Vector3.right * (HelperFunctions.Rng.Next(2) == 0 ? 1 : -1), Vector3.forward, 0.2f).normalized;
     [PunRPC] public void RPCA_ToggleWind(bool set, Vector3 windDir, float untilSwitch)
     {
         windActive = set;
@@ -225,7 +225,6 @@ public class StormAudio : MonoBehaviour
 {
     public StormVisual stormVisual;
     public AudioSource loopStorm;
-    void Update() { if (loopStorm) loopStorm.volume = stormVisual ? stormVisual.visualStrength : 0f; }
 }
 
 public class Campfire : MonoBehaviourPun, IInteractible
@@ -291,7 +290,7 @@ public class ChildMaterialSwapper : MonoBehaviour
     public void ApplyRandomTheme()
     {
         if (themes.Length == 0) return;
-        var m = themes[UnityEngine.Random.Range(0, themes.Length)];
+        var m = themes[HelperFunctions.Rng.Next(themes.Length)];
         foreach (var r in GetComponentsInChildren<MeshRenderer>(true)) r.sharedMaterial = m;
     }
 }
@@ -335,7 +334,7 @@ public class PeakHandler : Singleton<PeakHandler>
 {
     public GameObject endCutscene, endCutsceneFinal, peakSequence;
     public Animator endCutsceneAnimator;
-    public Character firstCutsceneScout;
+    public Animator firstCutsceneScout;
     public Transform[] cutsceneScoutRefs = new Transform[0];
     public bool summonedHelicopter, isPlayingCinematic;
     public void SummonHelicopter()
@@ -404,7 +403,7 @@ public class RopeBoneVisualizer : MonoBehaviour { public Rope rope; public Mater
 public class JungleVine : MonoBehaviourPun, IInteractible
 {
     public Transform colliderRoot;
-    public Vector3 colliderOffset;
+    public float colliderOffset;
     public Vector3 from, mid, to;
     public int boneCount = 20;
     public Transform[] bones = new Transform[0];
@@ -415,7 +414,7 @@ public class JungleVine : MonoBehaviourPun, IInteractible
         for (int i = 0; i < boneCount; i++)
         {
             float t = (i + 0.5f) / boneCount;
-            colliderRoot.GetChild(i).position = Vector3.Lerp(Vector3.Lerp(from, mid, t), Vector3.Lerp(mid, to, t), t) + colliderOffset;
+            colliderRoot.GetChild(i).position = Vector3.Lerp(Vector3.Lerp(from, mid, t), Vector3.Lerp(mid, to, t), t) + Vector3.down * colliderOffset;
         }
     }
     public bool IsInteractible(Character interactor) => !interactor.data.isVineClimbing;
