@@ -143,7 +143,6 @@ public class Character : MonoBehaviourPun
     public void FeedItem(Item item)
     {
         if (!item) return;
-        foreach (var a in item.GetComponents<Action_RestoreHunger>()) refs.afflictions.SubtractStatus(CharacterAfflictions.STATUSTYPE.Hunger, a.restorationAmount);
         item.photonView.RPC("Consume", RpcTarget.All, photonView.ViewID);
     }
     [PunRPC] public void RPCA_Revive(Vector3 position)

@@ -72,7 +72,7 @@ public class Item : MonoBehaviourPun
     public ItemUIData UIData = new();
     public ItemInstanceData data;
     public ItemState itemState;
-    public Character holderCharacter, trueHolderCharacter, lastHolderCharacter, lastThrownCharacter;
+    public Character holderCharacter, trueHolderCharacter, lastHolderCharacter, lastThrownCharacter, consumer;
     public Rigidbody rig;
     public Collider[] colliders;
     public Renderer mainRenderer;
@@ -91,7 +91,7 @@ public class Item : MonoBehaviourPun
     public float totalSecondaryUsingTime => usingTimePrimary;
 
     // A copy gets its own UI data and, once awake, its own instance data.
-    internal override void OnCloned() { base.OnCloned(); UIData = UIData?.Copy(); data = null; }
+    internal override void OnCloned() { base.OnCloned(); UIData = UIData?.Copy(); data = null; OnPrimaryStarted = OnPrimaryFinishedCast = OnPrimaryCancelled = OnConsumed = null; }
     void Awake()
     {
         rig = GetComponent<Rigidbody>();
@@ -100,6 +100,11 @@ public class Item : MonoBehaviourPun
         data ??= new ItemInstanceData(Guid.NewGuid());
     }
     void Start() => SetItemInstanceData(data);
+    void Update()
+    {
+        if (isUsingPrimary) ContinueUsePrimary();
+        if (isUsingSecondary) ContinueUseSecondary();
+    }
     void OnEnable() { if (!ALL_ITEMS.Contains(this)) ALL_ITEMS.Add(this); }
     void OnDisable() => ALL_ITEMS.Remove(this);
 
@@ -144,6 +149,8 @@ public class Item : MonoBehaviourPun
     [PunRPC] public void Consume(int consumerViewID)
     {
         if (consuming) return;
+        var view = PhotonView.Find(consumerViewID);
+        consumer = view ? view.GetComponent<Character>() : holderCharacter;
         var e = ConsumeDelayed(false);
         if (e.MoveNext()) StartCoroutine(e);
     }
@@ -485,13 +492,49 @@ public class RopeSpool : ItemComponent
 }
 public class ItemPhysicsSyncer : MonoBehaviour { public int forcedFrames; public void ForceSyncForFrames(int frames) => forcedFrames = frames; }
 public class ItemImpactSFX : MonoBehaviour { public AudioClip[] impact = new AudioClip[0]; public float velMult = 1; }
-public class ItemAction : MonoBehaviour { public bool OnPressed, OnHeld, OnCastFinished, OnConsumed; public Item item; void Awake() => item = GetComponent<Item>(); }
-public class Action_RestoreHunger : ItemAction { public float restorationAmount; }
-public class Action_Consume : ItemAction { }
-public class Action_ReduceUses : ItemAction { public bool consumeOnFullyUsed; }
-public class Action_GiveExtraStamina : ItemAction { public float amount; }
+// An item's effect, run when its use is cast or when the item is consumed, on whoever consumes it.
+public class ItemAction : MonoBehaviour
+{
+    public bool OnPressed, OnHeld, OnCastFinished, OnConsumed;
+    public Item item;
+    protected Character Target => item.consumer ? item.consumer : item.holderCharacter;
+    void Awake()
+    {
+        item = GetComponent<Item>();
+        if (!item) return;
+        item.OnPrimaryFinishedCast += () => { if (this && OnCastFinished) RunAction(); };
+        item.OnConsumed += () => { if (this && OnConsumed) RunAction(); };
+    }
+    public virtual void RunAction() { }
+}
+public class Action_RestoreHunger : ItemAction
+{
+    public float restorationAmount;
+    public override void RunAction() { if (Target) Target.refs.afflictions.SubtractStatus(CharacterAfflictions.STATUSTYPE.Hunger, restorationAmount); }
+}
+public class Action_Consume : ItemAction
+{
+    public override void RunAction() => item.photonView.RPC("Consume", RpcTarget.All, Target ? Target.photonView.ViewID : -1);
+}
+public class Action_ReduceUses : ItemAction
+{
+    public bool consumeOnFullyUsed;
+    public override void RunAction()
+    {
+        var uses = item.GetData<OptionableIntItemData>(DataEntryKey.ItemUses);
+        if (!uses.HasData) { uses.HasData = true; uses.Value = item.totalUses; }
+        uses.Value--;
+        item.SetUseRemainingPercentage(item.totalUses > 0 ? uses.Value / (float)item.totalUses : 0);
+        if (uses.Value <= 0 && consumeOnFullyUsed) item.photonView.RPC("Consume", RpcTarget.All, Target ? Target.photonView.ViewID : -1);
+    }
+}
+public class Action_GiveExtraStamina : ItemAction
+{
+    public float amount;
+    public override void RunAction() { if (Target) Target.data.extraStamina += amount; }
+}
 public class Action_WarpToBiome : ItemAction
 {
     public Segment segmentToWarpTo;
-    public void RunAction() { if (MapHandler.Instance) MapHandler.JumpToSegment(segmentToWarpTo); }
+    public override void RunAction() { if (MapHandler.Instance) MapHandler.JumpToSegment(segmentToWarpTo); }
 }

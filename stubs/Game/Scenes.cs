@@ -103,6 +103,7 @@ public static class GameHost
         ("ChainShooter", "Chain Launcher", new[] { "RopeCannon (1)/GunBody", "Chain/Rope" }),
         ("Fannypack", "Fannypack", new[] { "Held", "Ground" }),
         ("Backpack", "Backpack", new[] { "Held", "Ground" }),
+        ("Gem", "Gem", new[] { "Cube (2)" }),
     };
 
     // Registers the game's prefabs (items, luggage, the rope anchor) and sets the scene builder.
@@ -133,13 +134,16 @@ public static class GameHost
                 {
                     case "TrailMix":
                         go.transform.Find("TrailMix").gameObject.AddComponent<MeshCollider>().sharedMesh = Box();
-                        go.AddComponent<Action_RestoreHunger>().restorationAmount = 0.1f;
+                        var food = go.AddComponent<Action_RestoreHunger>();
+                        food.restorationAmount = 0.1f; food.OnConsumed = true;
                         go.AddComponent<Action_Consume>().OnCastFinished = true;
-                        go.AddComponent<Action_GiveExtraStamina>().amount = 0.1f;
+                        var boost = go.AddComponent<Action_GiveExtraStamina>();
+                        boost.amount = 0.1f; boost.OnConsumed = true;
                         item.usingTimePrimary = 1.2f;
                         item.canUseOnFriend = true;
                         break;
                     case "Snowball": go.AddComponent<Snowball>(); break;
+                    case "Gem": go.AddComponent<Action_WarpToBiome>().segmentToWarpTo = Segment.TheSummit; break;
                     case "Item_Coconut": go.AddComponent<Bonkable>().item = item; break;
                     case "RopeSpool":
                         var spool = go.AddComponent<RopeSpool>();
@@ -154,7 +158,7 @@ public static class GameHost
                 }
                 Engine.ResourceAssets["0_Items/" + name] = go;
                 ItemDatabase.Add(item);
-                foreach (var pool in new[] { (SpawnPool)1024, (SpawnPool)2048 })
+                if (name != "Gem") foreach (var pool in new[] { (SpawnPool)1024, (SpawnPool)2048 })
                     (LootData.AllSpawnWeightData.TryGetValue(pool, out var table) ? table : LootData.AllSpawnWeightData[pool] = new())[item.itemID] = 10;
             }
             foreach (var (name, pool) in new[] { ("LuggageSmall", 1024), ("LuggageBig", 2048), ("LuggageEpic", 4096) })
@@ -312,7 +316,7 @@ public static class GameHost
         Model(statue.transform, "Mesh", "M_Statue", 2);
         for (int i = 0; i < 4; i++) statue.amuletObjects[i] = Model(statue.transform, "Mesh/Amulet " + i, "M_Amulet").gameObject;
         statue.gemSpot = At(statue.transform, "GemSpot").transform;
-        statue.gemPrefab = (GameObject)Engine.ResourceAssets["0_Items/AncientIdol"];
+        statue.gemPrefab = (GameObject)Engine.ResourceAssets["0_Items/Gem"];
         var ending = At(map, "Peak", typeof(PeakHandler)).GetComponent<PeakHandler>();
         ending.transform.position = statue.transform.position + Vector3.forward * 30;
         var seq = At(ending.transform, "PeakSequence", typeof(PhotonView), typeof(PeakSequence));

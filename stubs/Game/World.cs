@@ -86,7 +86,6 @@ public static class Quicksave
 public static class GlobalEvents
 {
     public static Action<Item> OnItemThrown;
-    public static void TriggerItemThrown(Item item) => OnItemThrown?.Invoke(item);
 }
 
 public static class HelperFunctions
