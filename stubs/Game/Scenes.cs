@@ -244,9 +244,14 @@ public static class GameHost
         zone.bounds = new Bounds(Vector3.zero, Vector3.one * 60);
         zone.outerBounds = new Bounds(Vector3.zero, Vector3.one * 70);
         SpecialDayManager.instance.AddZone(zone);
+        Spawn("BingBong_Prop Variant", new Vector3(3, 1, 2));
         var myres = At(null, "scoutmaster Myres");
         At(myres.transform, "Legs", typeof(SkinnedMeshRenderer)).GetComponent<SkinnedMeshRenderer>().sharedMaterial = Mat("M_Scoutmaster");
     }
+
+    // A live copy of a stock item, lying on the ground as a room object would.
+    static Item Spawn(string prefab, Vector3 position) =>
+        UnityEngine.Object.Instantiate((GameObject)Engine.ResourceAssets["0_Items/" + prefab], position, Quaternion.identity).GetComponent<Item>();
 
     static MeshCollider Ground(Transform parent, string path, string material, Vector3 position, Quaternion rotation, float width, float length)
     {
@@ -273,7 +278,7 @@ public static class GameHost
         {
             ("Biome_1/Beach", Segment.Beach, Biome.BiomeType.Shore, new(2.9f, 841, -435), "M_Rock"),
             (variant % 2 == 0 ? "Biome_2/Tropics" : "Biome_2/Roots", Segment.Alpine, variant % 2 == 0 ? Biome.BiomeType.Tropics : Biome.BiomeType.Roots, new(2.9f, 720, 166), "M_Forest_rock"),
-            (variant % 2 == 0 ? "Biome_3/Alpine" : "Biome_3/Mesa", Segment.Desert, variant % 2 == 0 ? Biome.BiomeType.Alpine : Biome.BiomeType.Mesa, new(2.9f, 1092, 725), variant % 2 == 0 ? "M_Rock_ice" : "M_DesertSand"),
+            (variant % 2 == 0 ? "Biome_3/Mesa" : "Biome_3/Alpine", Segment.Desert, variant % 2 == 0 ? Biome.BiomeType.Desert : Biome.BiomeType.Alpine, new(2.9f, 1092, 725), variant % 2 == 0 ? "M_DesertSand" : "M_Rock_ice"),
             ("Biome_4/Caldera", Segment.Caldera, Biome.BiomeType.Caldera, new(2.9f, 1300, 1300), "M_Rock_Volcano"),
             ("Biome_4/Caldera/Volcano", Segment.Kiln, Biome.BiomeType.Caldera, new(2.9f, 1500, 1700), "M_Rock_Volcano"),
             ("VOID/Beach/Beach_Segment", Segment.Peak, Biome.BiomeType.Shore, new(2.9f, 1800, 2100), "M_Rock"),
@@ -293,6 +298,8 @@ public static class GameHost
             fire.transform.position = floor + along * 400 - down * 0.2f;
             fire.GetComponent<Campfire>().advanceToSegment = seg + 1;
             if (seg == Segment.Beach) fire.GetComponent<Campfire>().state = Campfire.FireState.Lit;
+            Spawn("Marshmallow", fire.transform.position + Vector3.right * 2);
+            if (seg == Segment.Kiln) Spawn("AncientIdol", fire.transform.position + Vector3.left * 3);
             for (int i = 0; i < 3; i++)
             {
                 var bag = UnityEngine.Object.Instantiate((GameObject)Engine.ResourceAssets[i == 2 ? "0_Items/LuggageBig" : "0_Items/LuggageSmall"], parent.transform, false);
