@@ -348,11 +348,10 @@ public class Player : MonoBehaviourPun
 
 public static class PlayerHandler
 {
-    static readonly Dictionary<int, Player> players = new();
-    public static void Register(Player p) { if (p.photonView.Owner != null) players[p.photonView.Owner.ActorNumber] = p; }
-    public static void Unregister(Player p) { foreach (var kv in players) if (kv.Value == p) { players.Remove(kv.Key); break; } }
-    public static bool TryGetPlayer(int actorNumber, out Player player) => players.TryGetValue(actorNumber, out player) && player;
-    public static IEnumerable<Player> GetAllPlayers() => players.Values;
+    static readonly List<Player> players = new();
+    public static void Register(Player p) { if (!players.Contains(p)) players.Add(p); }
+    public static void Unregister(Player p) => players.Remove(p);
+    public static bool TryGetPlayer(int actorNumber, out Player player) => player = players.Find(p => p && p.photonView.OwnerActorNr == actorNumber);
 }
 
 public class CharacterCustomizationData

@@ -121,7 +121,7 @@ public class Item : MonoBehaviourPun
         return data.TryGetDataEntry(key, out T v) ? v : data.RegisterNewEntry<T>(key);
     }
     public void SetUseRemainingPercentage(float percentage) => GetData<FloatItemData>(DataEntryKey.UseRemainingPercentage).Value = percentage;
-    public string GetName() => LocalizedText.GetText("NAME_" + UIData.itemName);
+    public string GetName() { string key = "NAME_" + UIData.itemName, text = LocalizedText.GetText(key); return text == key ? UIData.itemName : text; }
     public string GetInteractionText() => LocalizedText.GetText("PICKUP");
 
     public bool CanUsePrimary() => overrideUsability.IsSome ? overrideUsability.Value : !consuming && itemState == ItemState.Held;
@@ -398,7 +398,6 @@ public class Luggage : Spawner, IInteractible
             var spots = new List<Transform>(spawnSpots.Length > 0 ? spawnSpots : new[] { transform });
             SpawnItems(spots);
         }
-        ALL_LUGGAGE.Remove(this);
     }
 }
 

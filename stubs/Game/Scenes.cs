@@ -143,7 +143,7 @@ public static class GameHost
                         item.canUseOnFriend = true;
                         break;
                     case "Snowball": go.AddComponent<Snowball>(); break;
-                    case "Gem": go.AddComponent<Action_WarpToBiome>().segmentToWarpTo = Segment.TheSummit; break;
+                    case "Gem": var warp = go.AddComponent<Action_WarpToBiome>(); warp.segmentToWarpTo = Segment.TheSummit; warp.OnCastFinished = true; break;
                     case "Item_Coconut": go.AddComponent<Bonkable>().item = item; break;
                     case "RopeSpool":
                         var spool = go.AddComponent<RopeSpool>();
@@ -197,7 +197,7 @@ public static class GameHost
         if (name is "Title" or "MainMenu") { Title(); return; }
         if (name != "Airport" && name != "WilIsland" && !name.StartsWith("Level_")) return;
         if (!PhotonNetwork.InRoom) PhotonNetwork.OfflineMode = true;
-        At(null, "GAME", typeof(RunManager), typeof(DayNightManager), typeof(Interaction), typeof(SpecialDayManager), typeof(GUIManager));
+        At(null, "GAME", typeof(RunManager), typeof(DayNightManager), typeof(Interaction), typeof(SpecialDayManager), typeof(GUIManager), typeof(Customization));
         var map = At(null, "Map").transform;
         if (name == "Airport") Airport(map); else Level(map, name);
         Scout(name == "Airport" ? new Vector3(0, 1, 0) : MapHandler.Instance.segments[0].reconnectSpawnPos.position);

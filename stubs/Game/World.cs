@@ -39,12 +39,16 @@ public class MapHandler : Singleton<MapHandler>
         foreach (var s in segments) if (s != null && s.biome == biome) return true;
         return false;
     }
+    internal void SetSegment(Segment segment)
+    {
+        currentSegment = segment;
+        if (Peak.VoidBiome.instance) Peak.VoidBiome.instance.isActive = segment == Segment.Peak;
+    }
     public static void JumpToSegment(Segment segment)
     {
         var map = Instance;
         if (!map) return;
-        map.currentSegment = segment;
-        if (Peak.VoidBiome.instance) Peak.VoidBiome.instance.isActive = segment == Segment.Peak;
+        map.SetSegment(segment);
         if (CurrentMapSegment?.reconnectSpawnPos && Character.localCharacter)
             Character.localCharacter.transform.position = CurrentMapSegment.reconnectSpawnPos.position;
     }
@@ -127,7 +131,8 @@ public class FogConfig : MonoBehaviour
 {
     public static FogConfig currentFog;
     public float fogDensity = 0.01f;
-    public void SetFog() => currentFog = this;
+    // The fog of the storm the observed scout stands in is the current one.
+    void Update() { var zone = GetComponentInParent<WindChillZone>(); if (!zone || zone.observedCharacterInsideBounds) currentFog = this; }
 }
 
 public class BakedVolumeLight : MonoBehaviour
@@ -240,6 +245,7 @@ public class Campfire : MonoBehaviourPun, IInteractible
     [PunRPC] public void Light_Rpc()
     {
         state = FireState.Lit;
+        if (MapHandler.Instance && advanceToSegment > MapHandler.CurrentSegmentNumber) MapHandler.Instance.SetSegment(advanceToSegment);
         if (PhotonNetwork.IsMasterClient) Quicksave.SaveNow();
     }
     public string GetName() => "Campfire";
@@ -510,6 +516,7 @@ namespace Peak
         public void Interact_CastFinished(Character interactor)
         {
             AmuletBase amulet = HeldAmulet(interactor);
+            if (!amulet && interactor.data.currentItem && interactor.data.currentItem.GetComponent<Action_WarpToBiome>()) { photonView.RPC("RPC_InsertAmulet", RpcTarget.MasterClient, -2); return; }
             if (!amulet) return;
             photonView.RPC("RPC_InsertAmulet", RpcTarget.MasterClient, amulet.amuletIndex);
             interactor.data.currentItem.photonView.RPC("Consume", RpcTarget.All, interactor.photonView.ViewID);
