@@ -204,6 +204,11 @@ public class CharacterMovement : MonoBehaviour
     void FixedUpdate()
     {
         if (!character || character.data.dead) return;
+        var data = character.data;
+        bool grounded = Physics.Raycast(character.Center, Vector3.down, out RaycastHit hit, 2f, HelperFunctions.terrainMapMask, QueryTriggerInteraction.Ignore);
+        if (grounded) { data.groundPos = hit.point; data.sinceGrounded = 0; data.isJumping = false; }
+        else data.sinceGrounded += Time.deltaTime;
+        data.isGrounded = grounded;
         if (jumpPressed) { jumpPressed = false; TryToJump(); }
         if (jetpackHeld) TryJetpack();
         if (input != Vector2.zero) character.AddForce(new Vector3(input.x, 0, input.y) * GetMovementForce());
@@ -212,6 +217,7 @@ public class CharacterMovement : MonoBehaviour
     {
         if (!character.data.isGrounded) return;
         character.data.isGrounded = false;
+        character.data.isJumping = true;
         character.AddForce(Vector3.up * jumpImpulse);
     }
     public void TryJetpack() => character.AddForce(Vector3.up * movementForce);

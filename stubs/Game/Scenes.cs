@@ -293,7 +293,7 @@ public static class GameHost
             Vector3 floor = centre + (Quaternion.Euler(65, 0, 0) * Vector3.forward) * 60f;
             Ground(parent.transform, seg == Segment.Peak ? "Ground" : "Terrain", ground, floor, slope, 260, 900);
             var spawn = At(parent.transform, "Spawn").transform;
-            spawn.position = floor - along * 400 - down * 1.5f;
+            spawn.position = floor - along * 400 - down * 0.2f;
             var fire = At(parent.transform, "Campfire", typeof(PhotonView), typeof(Campfire));
             fire.transform.position = floor + along * 400 - down * 0.2f;
             fire.GetComponent<Campfire>().advanceToSegment = seg + 1;
