@@ -10,7 +10,6 @@ public enum BodypartType { Hip, Mid, Torso, Head, Arm_L, Arm_R, Hand_L, Hand_R, 
 public class Bodypart : MonoBehaviour
 {
     public BodypartType partType;
-    public Rigidbody Rig => GetComponent<Rigidbody>();
 }
 
 public class CharacterData : MonoBehaviour
@@ -21,7 +20,7 @@ public class CharacterData : MonoBehaviour
     public MonoBehaviour carrierCondor;
     public Vector3 groundPos, lookDirection_Flat = Vector3.forward;
     public bool dead, passedOut, fullyPassedOut, fullyConscious = true, isSkeleton, isGrounded = true, isClimbing, isRopeClimbing, isVineClimbing, isInWater, isSprinting;
-    public Character carrier, carriedPlayer;
+    public Character carrier;
     public Vector3 climbPos, climbNormal;
     public MonoBehaviour currentClimbHandle;
     public float sinceGrounded, currentStamina = 1, extraStamina, fallSeconds;
@@ -36,7 +35,6 @@ public class CharacterRagdoll : MonoBehaviour
 public class CharacterAnimations : MonoBehaviour { public StormAudio stormAudio; }
 public class CharacterRopeHandling : MonoBehaviour { public Character character; public void Stop() { if (character) character.data.isRopeClimbing = false; } }
 public class CharacterVineClimbing : MonoBehaviour { public Character character; public void Stop() { if (character) character.data.isVineClimbing = false; } }
-public class CharacterCustomization : MonoBehaviour { public Renderer[] PlayerRenderers = new Renderer[0]; }
 
 public class CharacterItems : MonoBehaviour
 {
@@ -77,8 +75,6 @@ public class Character : MonoBehaviourPun
         public CharacterAnimations animations;
         public CharacterInteractible interactible;
         public CharacterBackpackHandler backpackHandler;
-        public CharacterVoiceHandler voice;
-        public CharacterCustomization customization;
         public CharacterRagdoll ragdoll;
         public PhotonView view;
         public Animator animator;
@@ -117,8 +113,6 @@ public class Character : MonoBehaviourPun
             animations = GetComponentInChildren<CharacterAnimations>(true),
             interactible = GetComponent<CharacterInteractible>(),
             backpackHandler = GetComponent<CharacterBackpackHandler>(),
-            voice = GetComponentInChildren<CharacterVoiceHandler>(true),
-            customization = GetComponentInChildren<CharacterCustomization>(true),
             ragdoll = GetComponentInChildren<CharacterRagdoll>(true),
             animator = GetComponentInChildren<Animator>(true),
             mainRenderer = GetComponentInChildren<SkinnedMeshRenderer>(true),
@@ -128,7 +122,7 @@ public class Character : MonoBehaviourPun
             if (p.partType == BodypartType.Hip) refs.hip = p;
             if (p.partType == BodypartType.Head) refs.head = p;
         }
-        foreach (var c in new MonoBehaviour[] { refs.afflictions, refs.items, refs.movement, refs.climbing, refs.ropeHandling, refs.vineClimbing, refs.interactible, refs.backpackHandler, refs.voice })
+        foreach (var c in new MonoBehaviour[] { refs.afflictions, refs.items, refs.movement, refs.climbing, refs.ropeHandling, refs.vineClimbing, refs.interactible, refs.backpackHandler })
             if (c) c.GetType().GetField("character")?.SetValue(c, this);
         AllCharacters.Add(this);
         if (IsLocal) localCharacter = observedCharacter = this;
@@ -190,7 +184,6 @@ public class CharacterAfflictions : MonoBehaviour
         int i = (int)statusType;
         currentStatuses[i] = Mathf.Clamp(currentStatuses[i] - amount, 0f, 1f);
     }
-    public void SetStatus(STATUSTYPE statusType, float amount) => currentStatuses[(int)statusType] = Mathf.Clamp01(amount);
     public void ClearAllStatus() => Array.Clear(currentStatuses, 0, currentStatuses.Length);
 }
 
@@ -228,13 +221,6 @@ public class CharacterClimbing : MonoBehaviour
     public Character character;
     public float climbingStamMinimumMultiplier = 1;
     public bool CanClimb() => character && !character.data.dead && !character.data.fullyPassedOut && character.data.currentStamina > 0;
-    public void StartClimbing(RaycastHit hit)
-    {
-        if (!CanClimb()) return;
-        character.data.isClimbing = true;
-        character.data.climbPos = hit.point;
-        character.data.climbNormal = hit.normal;
-    }
     public void CheckFallDamage(RaycastHit hit)
     {
         if (character.data.sinceGrounded > 1.5f) character.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, (character.data.sinceGrounded - 1.5f) * 0.1f);

@@ -60,7 +60,7 @@ public class Item : MonoBehaviourPun
     {
         public string itemName;
         public Texture2D icon, altIcon;
-        public bool hasAltIcon, hasColorBlindIcon, hasMainInteract = true, hasSecondInteract, hasScrollingInteract, hideSecondInteract, hideFuel, canDrop = true, canPocket = true, canBackpack = true, canThrow = true;
+        public bool hasAltIcon, hasColorBlindIcon, hasMainInteract = true, hasSecondInteract, hasScrollingInteract, hideSecondInteract, hideFuel;
         public string mainInteractPrompt, secondaryInteractPrompt;
         public Texture2D GetIcon() => hasAltIcon && altIcon ? altIcon : icon;
         public ItemUIData Copy() => (ItemUIData)MemberwiseClone();
@@ -72,7 +72,7 @@ public class Item : MonoBehaviourPun
     public ItemUIData UIData = new();
     public ItemInstanceData data;
     public ItemState itemState;
-    public Character holderCharacter, trueHolderCharacter, lastHolderCharacter, lastThrownCharacter, consumer;
+    public Character holderCharacter, trueHolderCharacter, lastThrownCharacter, consumer;
     public Rigidbody rig;
     public Collider[] colliders;
     public Renderer mainRenderer;
@@ -214,8 +214,6 @@ public class BackpackReference
     public enum BackpackType { Backpack, Character, Grave }
     public BackpackType type;
     public PhotonView view;
-    public static BackpackReference GetFromBackpackItem(Item item) => new() { type = BackpackType.Backpack, view = item.photonView };
-    public static BackpackReference GetFromEquippedBackpack(Character character) => new() { type = BackpackType.Character, view = character.photonView };
     public ItemInstanceData GetData() => type == BackpackType.Character
         ? view.GetComponent<Character>()?.player?.backpackSlot?.data : view.GetComponent<Item>()?.data;
     public bool TryGetBackpackItem(out Backpack backpack)
@@ -246,7 +244,7 @@ public class InventoryItemUI : MonoBehaviour
 
 public class BackpackWheelSlice : MonoBehaviour
 {
-    public struct SliceData { public bool isBackpackWear, isStashSlot; public BackpackReference backpackReference; public byte slotID; }
+    public struct SliceData { public bool isBackpackWear; public BackpackReference backpackReference; }
     public UnityEngine.UI.RawImage image;
     public SliceData data;
     public void InitPickupBackpack(BackpackReference backpack)
@@ -494,7 +492,7 @@ public class ItemImpactSFX : MonoBehaviour { public AudioClip[] impact = new Aud
 // An item's effect, run when its use is cast or when the item is consumed, on whoever consumes it.
 public class ItemAction : MonoBehaviour
 {
-    public bool OnPressed, OnHeld, OnCastFinished, OnConsumed;
+    public bool OnCastFinished, OnConsumed;
     public Item item;
     protected Character Target => item.consumer ? item.consumer : item.holderCharacter;
     void Awake()

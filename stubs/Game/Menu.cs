@@ -38,8 +38,7 @@ public class LocalizedText : MonoBehaviour
 public class MainCamera : MonoBehaviour
 {
     public static MainCamera instance;
-    public Camera cam;
-    void Awake() { instance = this; cam = GetComponent<Camera>(); }
+    void Awake() => instance = this;
 }
 public class MainCameraMovement : MonoBehaviour { public static bool IsSpectating; }
 
@@ -95,7 +94,6 @@ namespace Zorro.Core
     public struct Optionable<T>
     {
         public bool IsSome;
-        public bool IsNone => !IsSome;
         public T Value;
         public static Optionable<T> Some(T value) => new() { IsSome = true, Value = value };
         public static Optionable<T> None => default;

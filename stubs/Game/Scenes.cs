@@ -368,7 +368,7 @@ public static class GameHost
         body.sharedMaterial = Mat("M_Scout");
         body.rootBone = go.transform.Find("Scout/Armature/Hip");
         At(go.transform, "Scout/Sash", typeof(MeshRenderer));
-        At(go.transform, "Scout", typeof(CharacterRagdoll), typeof(CharacterCustomization), typeof(CharacterVoiceHandler), typeof(FootStepPlayer), typeof(Animator));
+        At(go.transform, "Scout", typeof(CharacterRagdoll), typeof(CharacterVoiceHandler), typeof(FootStepPlayer), typeof(Animator));
         At(go.transform, "Scout/Animations", typeof(CharacterAnimations), typeof(StormAudio)).GetComponent<CharacterAnimations>().stormAudio = go.transform.Find("Scout/Animations").GetComponent<StormAudio>();
         var fanny = At(go.transform, "Scout/Fannypack", typeof(BackpackOnBackVisuals));
         fanny.GetComponent<BackpackOnBackVisuals>().character = go.AddComponent<Character>();

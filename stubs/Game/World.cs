@@ -58,10 +58,8 @@ public class RunManager : MonoBehaviour
 {
     public static RunManager Instance;
     public Guid RunId = Guid.NewGuid();
-    public float timeSinceRunStarted;
     void Awake() => Instance = this;
     void OnDestroy() { if (Instance == this) Instance = null; }
-    void Update() => timeSinceRunStarted += Time.deltaTime;
 }
 
 public static class RunSettings
@@ -84,7 +82,6 @@ public static class Quicksave
         w.Write(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name ?? "");
         w.Write((byte)MapHandler.CurrentSegmentNumber);
     }
-    public static void Delete() { if (Exists) SaveFile.Delete(); }
 }
 
 public static class GlobalEvents
@@ -123,7 +120,7 @@ public static class HelperFunctions
 public class DayNightManager : MonoBehaviour
 {
     public static DayNightManager instance;
-    public float snowstormWindFactor, rainstormWindFactor, specialDaySkyBlend, timeOfDay = 9;
+    public float snowstormWindFactor, rainstormWindFactor, specialDaySkyBlend;
     void Awake() => instance = this;
 }
 
@@ -288,7 +285,7 @@ public class StatusEmitter : MonoBehaviour
         if (k > 0) c.refs.afflictions.AddStatus(statusType, k); else c.refs.afflictions.SubtractStatus(CharacterAfflictions.STATUSTYPE.Cold, -k);
     }
 }
-public class Capybara : MonoBehaviour { public Animator anim; void OnEnable() { } }
+public class Capybara : MonoBehaviour { void OnEnable() { } }
 public class ChildMaterialSwapper : MonoBehaviour
 {
     public Material[] themes = new Material[0];
@@ -322,15 +319,13 @@ public class SpecialDayManager : MonoBehaviour
 {
     public static SpecialDayManager instance;
     public SpecialDayZone[] zones = new SpecialDayZone[0];
-    public SpecialDayZone currentZone;
     void Awake() => instance = this;
     public void AddZone(SpecialDayZone zone) => zones = [.. zones, zone];
     void Update()
     {
         Vector3 p = Character.observedCharacter ? Character.observedCharacter.Center : Vector3.zero;
         float best = 0;
-        currentZone = null;
-        foreach (var z in zones) if (z && z.isActiveAndEnabled && z.Blend(p) > best) { best = z.Blend(p); currentZone = z; }
+        foreach (var z in zones) if (z && z.isActiveAndEnabled) best = Mathf.Max(best, z.Blend(p));
         if (DayNightManager.instance) DayNightManager.instance.specialDaySkyBlend = best;
     }
 }
@@ -411,7 +406,6 @@ public class JungleVine : MonoBehaviourPun, IInteractible
     public float colliderOffset;
     public Vector3 from, mid, to;
     public int boneCount = 20;
-    public Transform[] bones = new Transform[0];
     public void ForceBuildVine()
     {
         if (!colliderRoot) { colliderRoot = new GameObject("Colliders").transform; colliderRoot.SetParent(transform, false); }
@@ -435,17 +429,7 @@ public class JungleVine : MonoBehaviourPun, IInteractible
 public class VineShooter : ItemComponent
 {
     public GameObject vinePrefab, disableOnFire;
-    public float maxLength = 30;
     public override void Awake() => base.Awake();
-    public void ShootVine(Vector3 from, Vector3 to)
-    {
-        var go = Instantiate(vinePrefab, from, Quaternion.identity);
-        go.SetActive(true);
-        var vine = go.GetComponent<JungleVine>();
-        vine.from = from; vine.to = to; vine.mid = (from + to) / 2 + Vector3.down;
-        vine.ForceBuildVine();
-        if (disableOnFire) disableOnFire.SetActive(false);
-    }
 }
 
 public class SpawnedVine : MonoBehaviour { public MeshRenderer vineRenderer; }
@@ -485,7 +469,7 @@ public class Interaction : MonoBehaviour
     }
 }
 
-public class DrawPool { public Material material; public Mesh mesh; public List<Matrix4x4> matrices = new(); }
+public class DrawPool { public Material material; }
 public class SimpleDrawMesh : MonoBehaviour { public DrawPool[] drawPools = new DrawPool[0]; }
 
 namespace Peak
@@ -508,7 +492,6 @@ namespace Peak
         public GameObject[] amuletObjects = new GameObject[4];
         public GameObject gemPrefab, spawnedGem_master;
         public Transform gemSpot;
-        public Action onAmuletsChanged;
         public bool IsInteractible(Character interactor) => true;
         public bool IsConstantlyInteractable(Character interactor) => HeldAmulet(interactor) is AmuletBase a && Array.IndexOf(hasAmulets, a.amuletIndex) < 0;
         static AmuletBase HeldAmulet(Character c) => c && c.data.currentItem ? c.data.currentItem.GetComponent<AmuletBase>() : null;
@@ -532,7 +515,6 @@ namespace Peak
         {
             for (int i = 0; i < amuletObjects.Length; i++)
                 if (amuletObjects[i]) amuletObjects[i].SetActive(Array.IndexOf(hasAmulets, i) >= 0);
-            onAmuletsChanged?.Invoke();
         }
         public void SpawnGem_Master()
         {
