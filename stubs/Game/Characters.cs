@@ -46,13 +46,13 @@ public class CharacterItems : MonoBehaviour
         if (character.data.currentItem) DestroyHeldItemRpc();
         ItemSlot s = slot.IsSome && character.player ? character.player.GetItemSlot(slot.Value) : null;
         if (s == null || s.IsEmpty()) return;
-        GameObject go = Instantiate(s.prefab.gameObject, character.Center, Quaternion.identity);
+        GameObject go = PhotonNetwork.InRoom ? PhotonNetwork.Instantiate("0_Items/" + s.prefab.name, character.Center, Quaternion.identity) : null;
+        if (!go) go = Instantiate(s.prefab.gameObject, character.Center, Quaternion.identity);
         Item item = go.GetComponent<Item>();
         item.data = s.data;
         item.itemState = ItemState.Held;
         item.holderCharacter = item.trueHolderCharacter = character;
         character.data.currentItem = item;
-        go.SetActive(true);
     }
     [PunRPC] public void DestroyHeldItemRpc()
     {
@@ -176,7 +176,7 @@ public class CharacterAfflictions : MonoBehaviour
         if (character && (character.data && character.data.dead || character.statusesLocked && !ignoreLock)) return false;
         int i = (int)statusType;
         currentStatuses[i] = Mathf.Clamp(currentStatuses[i] + amount, 0f, 1f);
-        if (character && character.data && statusSum >= 1f) character.data.passedOut = character.data.fullyPassedOut = true;
+        if (character && character.data && statusSum >= 1f) { character.data.passedOut = character.data.fullyPassedOut = true; character.data.fullyConscious = false; }
         return true;
     }
     public void SubtractStatus(STATUSTYPE statusType, float amount, bool fromRPC = false, bool decreasedNaturally = false)

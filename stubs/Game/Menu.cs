@@ -19,7 +19,7 @@ public class LocalizedText : MonoBehaviour
 {
     public enum Language { English, French, Italian, German, SpanishSpain, SpanishLatam, BRPortuguese, Russian, Ukrainian, SimplifiedChinese, TraditionalChinese, Japanese, Korean, Polish, Turkish }
     public static Language CURRENT_LANGUAGE = Language.English;
-    // Key (upper case) -> one text per Language.
+    // Key -> one text per Language; a missing one falls back to the first.
     public static Dictionary<string, List<string>> mainTable = new(StringComparer.OrdinalIgnoreCase)
     {
         ["PICKUP"] = new() { "pick up" }, ["WEAR"] = new() { "wear #" }, ["SOMEONESPACK"] = new() { "#'s @" },
