@@ -10,7 +10,6 @@ public enum BodypartType { Hip, Mid, Torso, Head, Arm_L, Arm_R, Hand_L, Hand_R, 
 public class Bodypart : MonoBehaviour
 {
     public BodypartType partType;
-    public Rigidbody Rig => GetComponent<Rigidbody>();
 }
 
 public class CharacterData : MonoBehaviour
@@ -21,7 +20,7 @@ public class CharacterData : MonoBehaviour
     public MonoBehaviour carrierCondor;
     public Vector3 groundPos, lookDirection_Flat = Vector3.forward;
     public bool dead, passedOut, fullyPassedOut, fullyConscious = true, isSkeleton, isGrounded = true, isClimbing, isRopeClimbing, isVineClimbing, isInWater, isSprinting;
-    public Character carrier, carriedPlayer;
+    public Character carrier;
     public Vector3 climbPos, climbNormal;
     public MonoBehaviour currentClimbHandle;
     public float sinceGrounded, currentStamina = 1, extraStamina, fallSeconds;
@@ -36,7 +35,6 @@ public class CharacterRagdoll : MonoBehaviour
 public class CharacterAnimations : MonoBehaviour { public StormAudio stormAudio; }
 public class CharacterRopeHandling : MonoBehaviour { public Character character; public void Stop() { if (character) character.data.isRopeClimbing = false; } }
 public class CharacterVineClimbing : MonoBehaviour { public Character character; public void Stop() { if (character) character.data.isVineClimbing = false; } }
-public class CharacterCustomization : MonoBehaviour { public Renderer[] PlayerRenderers = new Renderer[0]; }
 
 public class CharacterItems : MonoBehaviour
 {
@@ -48,13 +46,13 @@ public class CharacterItems : MonoBehaviour
         if (character.data.currentItem) DestroyHeldItemRpc();
         ItemSlot s = slot.IsSome && character.player ? character.player.GetItemSlot(slot.Value) : null;
         if (s == null || s.IsEmpty()) return;
-        GameObject go = Instantiate(s.prefab.gameObject, character.Center, Quaternion.identity);
+        GameObject go = PhotonNetwork.InRoom ? PhotonNetwork.Instantiate("0_Items/" + s.prefab.name, character.Center, Quaternion.identity) : null;
+        if (!go) go = Instantiate(s.prefab.gameObject, character.Center, Quaternion.identity);
         Item item = go.GetComponent<Item>();
         item.data = s.data;
         item.itemState = ItemState.Held;
         item.holderCharacter = item.trueHolderCharacter = character;
         character.data.currentItem = item;
-        go.SetActive(true);
     }
     [PunRPC] public void DestroyHeldItemRpc()
     {
@@ -77,8 +75,6 @@ public class Character : MonoBehaviourPun
         public CharacterAnimations animations;
         public CharacterInteractible interactible;
         public CharacterBackpackHandler backpackHandler;
-        public CharacterVoiceHandler voice;
-        public CharacterCustomization customization;
         public CharacterRagdoll ragdoll;
         public PhotonView view;
         public Animator animator;
@@ -117,8 +113,6 @@ public class Character : MonoBehaviourPun
             animations = GetComponentInChildren<CharacterAnimations>(true),
             interactible = GetComponent<CharacterInteractible>(),
             backpackHandler = GetComponent<CharacterBackpackHandler>(),
-            voice = GetComponentInChildren<CharacterVoiceHandler>(true),
-            customization = GetComponentInChildren<CharacterCustomization>(true),
             ragdoll = GetComponentInChildren<CharacterRagdoll>(true),
             animator = GetComponentInChildren<Animator>(true),
             mainRenderer = GetComponentInChildren<SkinnedMeshRenderer>(true),
@@ -128,7 +122,7 @@ public class Character : MonoBehaviourPun
             if (p.partType == BodypartType.Hip) refs.hip = p;
             if (p.partType == BodypartType.Head) refs.head = p;
         }
-        foreach (var c in new MonoBehaviour[] { refs.afflictions, refs.items, refs.movement, refs.climbing, refs.ropeHandling, refs.vineClimbing, refs.interactible, refs.backpackHandler, refs.voice })
+        foreach (var c in new MonoBehaviour[] { refs.afflictions, refs.items, refs.movement, refs.climbing, refs.ropeHandling, refs.vineClimbing, refs.interactible, refs.backpackHandler })
             if (c) c.GetType().GetField("character")?.SetValue(c, this);
         AllCharacters.Add(this);
         if (IsLocal) localCharacter = observedCharacter = this;
@@ -143,7 +137,6 @@ public class Character : MonoBehaviourPun
     public void FeedItem(Item item)
     {
         if (!item) return;
-        foreach (var a in item.GetComponents<Action_RestoreHunger>()) refs.afflictions.SubtractStatus(CharacterAfflictions.STATUSTYPE.Hunger, a.restorationAmount);
         item.photonView.RPC("Consume", RpcTarget.All, photonView.ViewID);
     }
     [PunRPC] public void RPCA_Revive(Vector3 position)
@@ -183,7 +176,7 @@ public class CharacterAfflictions : MonoBehaviour
         if (character && (character.data && character.data.dead || character.statusesLocked && !ignoreLock)) return false;
         int i = (int)statusType;
         currentStatuses[i] = Mathf.Clamp(currentStatuses[i] + amount, 0f, 1f);
-        if (character && character.data && statusSum >= 1f) character.data.passedOut = character.data.fullyPassedOut = true;
+        if (character && character.data && statusSum >= 1f) { character.data.passedOut = character.data.fullyPassedOut = true; character.data.fullyConscious = false; }
         return true;
     }
     public void SubtractStatus(STATUSTYPE statusType, float amount, bool fromRPC = false, bool decreasedNaturally = false)
@@ -191,7 +184,6 @@ public class CharacterAfflictions : MonoBehaviour
         int i = (int)statusType;
         currentStatuses[i] = Mathf.Clamp(currentStatuses[i] - amount, 0f, 1f);
     }
-    public void SetStatus(STATUSTYPE statusType, float amount) => currentStatuses[(int)statusType] = Mathf.Clamp01(amount);
     public void ClearAllStatus() => Array.Clear(currentStatuses, 0, currentStatuses.Length);
 }
 
@@ -205,6 +197,11 @@ public class CharacterMovement : MonoBehaviour
     void FixedUpdate()
     {
         if (!character || character.data.dead) return;
+        var data = character.data;
+        bool grounded = Physics.Raycast(character.Center, Vector3.down, out RaycastHit hit, 2f, HelperFunctions.terrainMapMask, QueryTriggerInteraction.Ignore);
+        if (grounded) { data.groundPos = hit.point; data.sinceGrounded = 0; data.isJumping = false; }
+        else data.sinceGrounded += Time.deltaTime;
+        data.isGrounded = grounded;
         if (jumpPressed) { jumpPressed = false; TryToJump(); }
         if (jetpackHeld) TryJetpack();
         if (input != Vector2.zero) character.AddForce(new Vector3(input.x, 0, input.y) * GetMovementForce());
@@ -213,6 +210,7 @@ public class CharacterMovement : MonoBehaviour
     {
         if (!character.data.isGrounded) return;
         character.data.isGrounded = false;
+        character.data.isJumping = true;
         character.AddForce(Vector3.up * jumpImpulse);
     }
     public void TryJetpack() => character.AddForce(Vector3.up * movementForce);
@@ -223,13 +221,6 @@ public class CharacterClimbing : MonoBehaviour
     public Character character;
     public float climbingStamMinimumMultiplier = 1;
     public bool CanClimb() => character && !character.data.dead && !character.data.fullyPassedOut && character.data.currentStamina > 0;
-    public void StartClimbing(RaycastHit hit)
-    {
-        if (!CanClimb()) return;
-        character.data.isClimbing = true;
-        character.data.climbPos = hit.point;
-        character.data.climbNormal = hit.normal;
-    }
     public void CheckFallDamage(RaycastHit hit)
     {
         if (character.data.sinceGrounded > 1.5f) character.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, (character.data.sinceGrounded - 1.5f) * 0.1f);
@@ -349,11 +340,10 @@ public class Player : MonoBehaviourPun
 
 public static class PlayerHandler
 {
-    static readonly Dictionary<int, Player> players = new();
-    public static void Register(Player p) { if (p.photonView.Owner != null) players[p.photonView.Owner.ActorNumber] = p; }
-    public static void Unregister(Player p) { foreach (var kv in players) if (kv.Value == p) { players.Remove(kv.Key); break; } }
-    public static bool TryGetPlayer(int actorNumber, out Player player) => players.TryGetValue(actorNumber, out player) && player;
-    public static IEnumerable<Player> GetAllPlayers() => players.Values;
+    static readonly List<Player> players = new();
+    public static void Register(Player p) { if (!players.Contains(p)) players.Add(p); }
+    public static void Unregister(Player p) => players.Remove(p);
+    public static bool TryGetPlayer(int actorNumber, out Player player) => player = players.Find(p => p && p.photonView.OwnerActorNr == actorNumber);
 }
 
 public class CharacterCustomizationData

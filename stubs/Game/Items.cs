@@ -60,7 +60,7 @@ public class Item : MonoBehaviourPun
     {
         public string itemName;
         public Texture2D icon, altIcon;
-        public bool hasAltIcon, hasColorBlindIcon, hasMainInteract = true, hasSecondInteract, hasScrollingInteract, hideSecondInteract, hideFuel, canDrop = true, canPocket = true, canBackpack = true, canThrow = true;
+        public bool hasAltIcon, hasColorBlindIcon, hasMainInteract = true, hasSecondInteract, hasScrollingInteract, hideSecondInteract, hideFuel;
         public string mainInteractPrompt, secondaryInteractPrompt;
         public Texture2D GetIcon() => hasAltIcon && altIcon ? altIcon : icon;
         public ItemUIData Copy() => (ItemUIData)MemberwiseClone();
@@ -72,7 +72,7 @@ public class Item : MonoBehaviourPun
     public ItemUIData UIData = new();
     public ItemInstanceData data;
     public ItemState itemState;
-    public Character holderCharacter, trueHolderCharacter, lastHolderCharacter, lastThrownCharacter;
+    public Character holderCharacter, trueHolderCharacter, lastThrownCharacter, consumer;
     public Rigidbody rig;
     public Collider[] colliders;
     public Renderer mainRenderer;
@@ -91,7 +91,7 @@ public class Item : MonoBehaviourPun
     public float totalSecondaryUsingTime => usingTimePrimary;
 
     // A copy gets its own UI data and, once awake, its own instance data.
-    internal override void OnCloned() { base.OnCloned(); UIData = UIData?.Copy(); data = null; }
+    internal override void OnCloned() { base.OnCloned(); UIData = UIData?.Copy(); data = null; OnPrimaryStarted = OnPrimaryFinishedCast = OnPrimaryCancelled = OnConsumed = null; }
     void Awake()
     {
         rig = GetComponent<Rigidbody>();
@@ -100,6 +100,11 @@ public class Item : MonoBehaviourPun
         data ??= new ItemInstanceData(Guid.NewGuid());
     }
     void Start() => SetItemInstanceData(data);
+    void Update()
+    {
+        if (isUsingPrimary) ContinueUsePrimary();
+        if (isUsingSecondary) ContinueUseSecondary();
+    }
     void OnEnable() { if (!ALL_ITEMS.Contains(this)) ALL_ITEMS.Add(this); }
     void OnDisable() => ALL_ITEMS.Remove(this);
 
@@ -116,7 +121,7 @@ public class Item : MonoBehaviourPun
         return data.TryGetDataEntry(key, out T v) ? v : data.RegisterNewEntry<T>(key);
     }
     public void SetUseRemainingPercentage(float percentage) => GetData<FloatItemData>(DataEntryKey.UseRemainingPercentage).Value = percentage;
-    public string GetName() => LocalizedText.GetText("NAME_" + UIData.itemName);
+    public string GetName() { string key = "NAME_" + UIData.itemName, text = LocalizedText.GetText(key); return text == key ? UIData.itemName : text; }
     public string GetInteractionText() => LocalizedText.GetText("PICKUP");
 
     public bool CanUsePrimary() => overrideUsability.IsSome ? overrideUsability.Value : !consuming && itemState == ItemState.Held;
@@ -144,6 +149,8 @@ public class Item : MonoBehaviourPun
     [PunRPC] public void Consume(int consumerViewID)
     {
         if (consuming) return;
+        var view = PhotonView.Find(consumerViewID);
+        consumer = view ? view.GetComponent<Character>() : holderCharacter;
         var e = ConsumeDelayed(false);
         if (e.MoveNext()) StartCoroutine(e);
     }
@@ -207,8 +214,6 @@ public class BackpackReference
     public enum BackpackType { Backpack, Character, Grave }
     public BackpackType type;
     public PhotonView view;
-    public static BackpackReference GetFromBackpackItem(Item item) => new() { type = BackpackType.Backpack, view = item.photonView };
-    public static BackpackReference GetFromEquippedBackpack(Character character) => new() { type = BackpackType.Character, view = character.photonView };
     public ItemInstanceData GetData() => type == BackpackType.Character
         ? view.GetComponent<Character>()?.player?.backpackSlot?.data : view.GetComponent<Item>()?.data;
     public bool TryGetBackpackItem(out Backpack backpack)
@@ -239,7 +244,7 @@ public class InventoryItemUI : MonoBehaviour
 
 public class BackpackWheelSlice : MonoBehaviour
 {
-    public struct SliceData { public bool isBackpackWear, isStashSlot; public BackpackReference backpackReference; public byte slotID; }
+    public struct SliceData { public bool isBackpackWear; public BackpackReference backpackReference; }
     public UnityEngine.UI.RawImage image;
     public SliceData data;
     public void InitPickupBackpack(BackpackReference backpack)
@@ -319,7 +324,7 @@ public class LootData : MonoBehaviour
             GameObject pick = fallback;
             if (total > 0)
             {
-                int roll = UnityEngine.Random.Range(0, total);
+                int roll = HelperFunctions.Rng.Next(total);
                 foreach (var (id, w) in weights)
                     if ((roll -= w) < 0) { if (ItemDatabase.TryGetItem(id, out var it)) pick = it.gameObject; if (!canRepeat) weights.Remove(id); break; }
             }
@@ -391,7 +396,6 @@ public class Luggage : Spawner, IInteractible
             var spots = new List<Transform>(spawnSpots.Length > 0 ? spawnSpots : new[] { transform });
             SpawnItems(spots);
         }
-        ALL_LUGGAGE.Remove(this);
     }
 }
 
@@ -485,13 +489,49 @@ public class RopeSpool : ItemComponent
 }
 public class ItemPhysicsSyncer : MonoBehaviour { public int forcedFrames; public void ForceSyncForFrames(int frames) => forcedFrames = frames; }
 public class ItemImpactSFX : MonoBehaviour { public AudioClip[] impact = new AudioClip[0]; public float velMult = 1; }
-public class ItemAction : MonoBehaviour { public bool OnPressed, OnHeld, OnCastFinished, OnConsumed; public Item item; void Awake() => item = GetComponent<Item>(); }
-public class Action_RestoreHunger : ItemAction { public float restorationAmount; }
-public class Action_Consume : ItemAction { }
-public class Action_ReduceUses : ItemAction { public bool consumeOnFullyUsed; }
-public class Action_GiveExtraStamina : ItemAction { public float amount; }
+// An item's effect, run when its use is cast or when the item is consumed, on whoever consumes it.
+public class ItemAction : MonoBehaviour
+{
+    public bool OnCastFinished, OnConsumed;
+    public Item item;
+    protected Character Target => item.consumer ? item.consumer : item.holderCharacter;
+    void Awake()
+    {
+        item = GetComponent<Item>();
+        if (!item) return;
+        item.OnPrimaryFinishedCast += () => { if (this && OnCastFinished) RunAction(); };
+        item.OnConsumed += () => { if (this && OnConsumed) RunAction(); };
+    }
+    public virtual void RunAction() { }
+}
+public class Action_RestoreHunger : ItemAction
+{
+    public float restorationAmount;
+    public override void RunAction() { if (Target) Target.refs.afflictions.SubtractStatus(CharacterAfflictions.STATUSTYPE.Hunger, restorationAmount); }
+}
+public class Action_Consume : ItemAction
+{
+    public override void RunAction() => item.photonView.RPC("Consume", RpcTarget.All, Target ? Target.photonView.ViewID : -1);
+}
+public class Action_ReduceUses : ItemAction
+{
+    public bool consumeOnFullyUsed;
+    public override void RunAction()
+    {
+        var uses = item.GetData<OptionableIntItemData>(DataEntryKey.ItemUses);
+        if (!uses.HasData) { uses.HasData = true; uses.Value = item.totalUses; }
+        uses.Value--;
+        item.SetUseRemainingPercentage(item.totalUses > 0 ? uses.Value / (float)item.totalUses : 0);
+        if (uses.Value <= 0 && consumeOnFullyUsed) item.photonView.RPC("Consume", RpcTarget.All, Target ? Target.photonView.ViewID : -1);
+    }
+}
+public class Action_GiveExtraStamina : ItemAction
+{
+    public float amount;
+    public override void RunAction() { if (Target) Target.data.extraStamina += amount; }
+}
 public class Action_WarpToBiome : ItemAction
 {
     public Segment segmentToWarpTo;
-    public void RunAction() { if (MapHandler.Instance) MapHandler.JumpToSegment(segmentToWarpTo); }
+    public override void RunAction() { if (MapHandler.Instance) MapHandler.JumpToSegment(segmentToWarpTo); }
 }

@@ -19,7 +19,7 @@ public class LocalizedText : MonoBehaviour
 {
     public enum Language { English, French, Italian, German, SpanishSpain, SpanishLatam, BRPortuguese, Russian, Ukrainian, SimplifiedChinese, TraditionalChinese, Japanese, Korean, Polish, Turkish }
     public static Language CURRENT_LANGUAGE = Language.English;
-    // Key (upper case) -> one text per Language.
+    // Key -> one text per Language; a missing one falls back to the first.
     public static Dictionary<string, List<string>> mainTable = new(StringComparer.OrdinalIgnoreCase)
     {
         ["PICKUP"] = new() { "pick up" }, ["WEAR"] = new() { "wear #" }, ["SOMEONESPACK"] = new() { "#'s @" },
@@ -38,8 +38,7 @@ public class LocalizedText : MonoBehaviour
 public class MainCamera : MonoBehaviour
 {
     public static MainCamera instance;
-    public Camera cam;
-    void Awake() { instance = this; cam = GetComponent<Camera>(); }
+    void Awake() => instance = this;
 }
 public class MainCameraMovement : MonoBehaviour { public static bool IsSpectating; }
 
@@ -95,7 +94,6 @@ namespace Zorro.Core
     public struct Optionable<T>
     {
         public bool IsSome;
-        public bool IsNone => !IsSome;
         public T Value;
         public static Optionable<T> Some(T value) => new() { IsSome = true, Value = value };
         public static Optionable<T> None => default;

@@ -39,13 +39,16 @@ public class MapHandler : Singleton<MapHandler>
         foreach (var s in segments) if (s != null && s.biome == biome) return true;
         return false;
     }
+    internal void SetSegment(Segment segment)
+    {
+        currentSegment = segment;
+        if (Peak.VoidBiome.instance) Peak.VoidBiome.instance.isActive = segment == Segment.Peak;
+    }
     public static void JumpToSegment(Segment segment)
     {
         var map = Instance;
         if (!map) return;
-        map.currentSegment = segment;
-        for (int i = 0; i < map.segments.Length; i++)
-            if (map.segments[i]?.segmentParent) map.segments[i].segmentParent.SetActive(i == (int)segment);
+        map.SetSegment(segment);
         if (CurrentMapSegment?.reconnectSpawnPos && Character.localCharacter)
             Character.localCharacter.transform.position = CurrentMapSegment.reconnectSpawnPos.position;
     }
@@ -55,10 +58,8 @@ public class RunManager : MonoBehaviour
 {
     public static RunManager Instance;
     public Guid RunId = Guid.NewGuid();
-    public float timeSinceRunStarted;
     void Awake() => Instance = this;
     void OnDestroy() { if (Instance == this) Instance = null; }
-    void Update() => timeSinceRunStarted += Time.deltaTime;
 }
 
 public static class RunSettings
@@ -81,18 +82,17 @@ public static class Quicksave
         w.Write(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name ?? "");
         w.Write((byte)MapHandler.CurrentSegmentNumber);
     }
-    public static void Delete() { if (Exists) SaveFile.Delete(); }
 }
 
 public static class GlobalEvents
 {
     public static Action<Item> OnItemThrown;
-    public static void TriggerItemThrown(Item item) => OnItemThrown?.Invoke(item);
 }
 
 public static class HelperFunctions
 {
     public enum LayerType { AllPhysical, TerrainMap, Terrain, Map, AllPhysicalExceptCharacter, CharacterAndDefault, Default }
+    internal static readonly System.Random Rng = new();
     public const int MapLayer = 10, CharacterLayer = 12, TerrainLayer = 20;
     public static LayerMask terrainMapMask = (1 << TerrainLayer) | (1 << MapLayer);
     public static LayerMask AllPhysical = 1 | (1 << TerrainLayer) | (1 << MapLayer) | (1 << CharacterLayer);
@@ -120,7 +120,7 @@ public static class HelperFunctions
 public class DayNightManager : MonoBehaviour
 {
     public static DayNightManager instance;
-    public float snowstormWindFactor, rainstormWindFactor, specialDaySkyBlend, timeOfDay = 9;
+    public float snowstormWindFactor, rainstormWindFactor, specialDaySkyBlend;
     void Awake() => instance = this;
 }
 
@@ -128,7 +128,8 @@ public class FogConfig : MonoBehaviour
 {
     public static FogConfig currentFog;
     public float fogDensity = 0.01f;
-    public void SetFog() => currentFog = this;
+    // The fog of the storm the observed scout stands in is the current one.
+    void Update() { var zone = GetComponentInParent<WindChillZone>(); if (!zone || zone.observedCharacterInsideBounds) currentFog = this; }
 }
 
 public class BakedVolumeLight : MonoBehaviour
@@ -178,8 +179,8 @@ public class WindChillZone : MonoBehaviourPun
         bool next = !windActive;
         photonView.RPC("RPCA_ToggleWind", RpcTarget.All, next, RandomWindDirection(), GetNextWindTime(next));
     }
-    public float GetNextWindTime(bool windActive) => windActive ? UnityEngine.Random.Range(windTimeRangeOn.x, windTimeRangeOn.y) : UnityEngine.Random.Range(windTimeRangeOff.x, windTimeRangeOff.y);
-    public Vector3 RandomWindDirection() => Vector3.Lerp(Vector3.right * (UnityEngine.Random.value > 0.5f ? 1 : -1), Vector3.forward, 0.2f).normalized;
+    public float GetNextWindTime(bool windActive) { Vector2 r = windActive ? windTimeRangeOn : windTimeRangeOff; return Mathf.Lerp(r.x, r.y, (float)HelperFunctions.Rng.NextDouble()); }
+    public Vector3 RandomWindDirection() => Vector3.Lerp(Vector3.right * (HelperFunctions.Rng.Next(2) == 0 ? 1 : -1), Vector3.forward, 0.2f).normalized;
     [PunRPC] public void RPCA_ToggleWind(bool set, Vector3 windDir, float untilSwitch)
     {
         windActive = set;
@@ -225,7 +226,6 @@ public class StormAudio : MonoBehaviour
 {
     public StormVisual stormVisual;
     public AudioSource loopStorm;
-    void Update() { if (loopStorm) loopStorm.volume = stormVisual ? stormVisual.visualStrength : 0f; }
 }
 
 public class Campfire : MonoBehaviourPun, IInteractible
@@ -242,6 +242,7 @@ public class Campfire : MonoBehaviourPun, IInteractible
     [PunRPC] public void Light_Rpc()
     {
         state = FireState.Lit;
+        if (MapHandler.Instance && advanceToSegment > MapHandler.CurrentSegmentNumber) MapHandler.Instance.SetSegment(advanceToSegment);
         if (PhotonNetwork.IsMasterClient) Quicksave.SaveNow();
     }
     public string GetName() => "Campfire";
@@ -284,14 +285,14 @@ public class StatusEmitter : MonoBehaviour
         if (k > 0) c.refs.afflictions.AddStatus(statusType, k); else c.refs.afflictions.SubtractStatus(CharacterAfflictions.STATUSTYPE.Cold, -k);
     }
 }
-public class Capybara : MonoBehaviour { public Animator anim; void OnEnable() { } }
+public class Capybara : MonoBehaviour { void OnEnable() { } }
 public class ChildMaterialSwapper : MonoBehaviour
 {
     public Material[] themes = new Material[0];
     public void ApplyRandomTheme()
     {
         if (themes.Length == 0) return;
-        var m = themes[UnityEngine.Random.Range(0, themes.Length)];
+        var m = themes[HelperFunctions.Rng.Next(themes.Length)];
         foreach (var r in GetComponentsInChildren<MeshRenderer>(true)) r.sharedMaterial = m;
     }
 }
@@ -318,15 +319,13 @@ public class SpecialDayManager : MonoBehaviour
 {
     public static SpecialDayManager instance;
     public SpecialDayZone[] zones = new SpecialDayZone[0];
-    public SpecialDayZone currentZone;
     void Awake() => instance = this;
     public void AddZone(SpecialDayZone zone) => zones = [.. zones, zone];
     void Update()
     {
         Vector3 p = Character.observedCharacter ? Character.observedCharacter.Center : Vector3.zero;
         float best = 0;
-        currentZone = null;
-        foreach (var z in zones) if (z && z.isActiveAndEnabled && z.Blend(p) > best) { best = z.Blend(p); currentZone = z; }
+        foreach (var z in zones) if (z && z.isActiveAndEnabled) best = Mathf.Max(best, z.Blend(p));
         if (DayNightManager.instance) DayNightManager.instance.specialDaySkyBlend = best;
     }
 }
@@ -335,7 +334,7 @@ public class PeakHandler : Singleton<PeakHandler>
 {
     public GameObject endCutscene, endCutsceneFinal, peakSequence;
     public Animator endCutsceneAnimator;
-    public Character firstCutsceneScout;
+    public Animator firstCutsceneScout;
     public Transform[] cutsceneScoutRefs = new Transform[0];
     public bool summonedHelicopter, isPlayingCinematic;
     public void SummonHelicopter()
@@ -407,7 +406,6 @@ public class JungleVine : MonoBehaviourPun, IInteractible
     public float colliderOffset;
     public Vector3 from, mid, to;
     public int boneCount = 20;
-    public Transform[] bones = new Transform[0];
     public void ForceBuildVine()
     {
         if (!colliderRoot) { colliderRoot = new GameObject("Colliders").transform; colliderRoot.SetParent(transform, false); }
@@ -431,17 +429,7 @@ public class JungleVine : MonoBehaviourPun, IInteractible
 public class VineShooter : ItemComponent
 {
     public GameObject vinePrefab, disableOnFire;
-    public float maxLength = 30;
     public override void Awake() => base.Awake();
-    public void ShootVine(Vector3 from, Vector3 to)
-    {
-        var go = Instantiate(vinePrefab, from, Quaternion.identity);
-        go.SetActive(true);
-        var vine = go.GetComponent<JungleVine>();
-        vine.from = from; vine.to = to; vine.mid = (from + to) / 2 + Vector3.down;
-        vine.ForceBuildVine();
-        if (disableOnFire) disableOnFire.SetActive(false);
-    }
 }
 
 public class SpawnedVine : MonoBehaviour { public MeshRenderer vineRenderer; }
@@ -481,7 +469,7 @@ public class Interaction : MonoBehaviour
     }
 }
 
-public class DrawPool { public Material material; public Mesh mesh; public List<Matrix4x4> matrices = new(); }
+public class DrawPool { public Material material; }
 public class SimpleDrawMesh : MonoBehaviour { public DrawPool[] drawPools = new DrawPool[0]; }
 
 namespace Peak
@@ -504,7 +492,6 @@ namespace Peak
         public GameObject[] amuletObjects = new GameObject[4];
         public GameObject gemPrefab, spawnedGem_master;
         public Transform gemSpot;
-        public Action onAmuletsChanged;
         public bool IsInteractible(Character interactor) => true;
         public bool IsConstantlyInteractable(Character interactor) => HeldAmulet(interactor) is AmuletBase a && Array.IndexOf(hasAmulets, a.amuletIndex) < 0;
         static AmuletBase HeldAmulet(Character c) => c && c.data.currentItem ? c.data.currentItem.GetComponent<AmuletBase>() : null;
@@ -512,6 +499,7 @@ namespace Peak
         public void Interact_CastFinished(Character interactor)
         {
             AmuletBase amulet = HeldAmulet(interactor);
+            if (!amulet && interactor.data.currentItem && interactor.data.currentItem.GetComponent<Action_WarpToBiome>()) { photonView.RPC("RPC_InsertAmulet", RpcTarget.MasterClient, -2); return; }
             if (!amulet) return;
             photonView.RPC("RPC_InsertAmulet", RpcTarget.MasterClient, amulet.amuletIndex);
             interactor.data.currentItem.photonView.RPC("Consume", RpcTarget.All, interactor.photonView.ViewID);
@@ -527,7 +515,6 @@ namespace Peak
         {
             for (int i = 0; i < amuletObjects.Length; i++)
                 if (amuletObjects[i]) amuletObjects[i].SetActive(Array.IndexOf(hasAmulets, i) >= 0);
-            onAmuletsChanged?.Invoke();
         }
         public void SpawnGem_Master()
         {
