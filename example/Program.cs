@@ -31,7 +31,7 @@ foreach (string name in scenes)
     foreach (string line in ManualLogSource.Lines.Skip(logged)) Console.WriteLine("  log: " + line);
     var made = Engine.Objects(SceneManager.GetActiveScene()).Where(o => !before.Contains(o) && (!o.transform.parent || before.Contains(o.transform.parent.gameObject))).ToList();
     Console.WriteLine($"  made by the plugin: {made.Count} object(s)");
-    foreach (GameObject o in made) Console.WriteLine("    " + PathOf(o.transform));
+    foreach (var group in made.GroupBy(o => PathOf(o.transform))) Console.WriteLine($"    {group.Key}{(group.Count() > 1 ? $" x{group.Count()}" : "")}");
 }
 UnityEngine.Object.Destroy(Chainloader.PluginInfos["glacierdev.peak.winterevent"].Instance.gameObject);
 Engine.Step();

@@ -7,6 +7,7 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Logging;
 using UnityEngine;
+using StandIn;
 using Object = UnityEngine.Object;
 
 namespace PEAKLib.Core
@@ -56,7 +57,6 @@ namespace PEAKLib.Core
         private readonly Dictionary<string, Entry> entries = new(StringComparer.Ordinal);
         private readonly BaseUnityPlugin plugin;
         private readonly Type[] types;
-        private static GameObject shelf;
         public ModDefinition Mod { get; }
 
         // "<address>\t<Type>[\t<Comp,...>]" per asset; "  <child/path>\t<Comp,...>" lines add children to the prefab above.
@@ -116,24 +116,25 @@ namespace PEAKLib.Core
                 texture.Apply();
                 asset = texture;
             }
-            else if (type == typeof(Material)) asset = new Material((Shader)Blank(typeof(Shader), "Blank"));
+            // Materials take the game's item shader, which the plugin expects its materials to share.
+            else if (type == typeof(Material)) asset = new Material(Shader.Find("W/Character"));
             else if (type == typeof(AudioClip)) asset = AudioClip.Create(name, 44100, 1, 44100, false);
             else asset = (Object)Activator.CreateInstance(type, true);
             asset.name = name;
             return asset;
         }
 
-        // Prefabs wait under an inactive, persistent holder, so their components stay asleep until instantiated.
+        // Prefabs are assets: outside every scene, asleep until instantiated.
         private static GameObject Prefab(string name, Entry entry)
         {
-            if (!shelf)
-            {
-                shelf = new GameObject("PeakBundle assets");
-                shelf.SetActive(false);
-                Object.DontDestroyOnLoad(shelf);
-            }
+            Engine.BuildingAssets = true;
+            try { return Build(name, entry); }
+            finally { Engine.BuildingAssets = false; }
+        }
+
+        private static GameObject Build(string name, Entry entry)
+        {
             var root = new GameObject(name);
-            root.transform.SetParent(shelf.transform, false);
             foreach (Type component in entry.Components) root.AddComponent(component);
             foreach (var (path, components) in entry.Children)
             {
