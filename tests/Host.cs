@@ -1,0 +1,69 @@
+// Starts WinterPlugin for a test the way its host does: a fresh stand-in engine, fresh config and
+// data folders, BepInEx's chainloader, the bundles loaded; then scenes are loaded and frames stepped.
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using Photon.Pun;
+using PeakWinterEvent;
+using StandIn;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace PeakWinterEvent.Tests;
+
+internal static class Host
+{
+    internal static WinterPlugin Plugin;
+
+    static Host() => GameHost.Install();
+
+    /// <summary>Fresh engine, folders and offline room; before runs ahead of the plugin's Awake
+    /// (e.g. to load an optional plugin or write a config file). Keep is true to reuse the last
+    /// test's config and data folders, as a second start of the game would.</summary>
+    internal static WinterPlugin Start(Action before = null, bool keep = false, bool offline = true)
+    {
+        Stop();
+        Engine.Reset();
+        Chainloader.PluginInfos.Clear();
+        PhotonNetwork.OfflineMode = false;
+        PhotonNetwork.LeaveRoom();
+        if (!keep)
+        {
+            string work = Path.Combine(Path.GetTempPath(), "winter-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Engine.PersistentDataPath = Path.Combine(work, "data"));
+            Directory.CreateDirectory(BepInEx.Paths.ConfigPath = Path.Combine(work, "config"));
+        }
+        before?.Invoke();
+        PhotonNetwork.OfflineMode = offline;
+        Plugin = (WinterPlugin)Chainloader.LoadPlugin(typeof(WinterPlugin), AppContext.BaseDirectory);
+        for (int i = 0; i < 60 && !WinterAssets.CanApply; i++) Engine.Step();
+        return Plugin;
+    }
+
+    /// <summary>Destroys the plugin's object so its OnDestroy runs, as when the game quits.</summary>
+    internal static void Stop()
+    {
+        if (!Plugin) { Plugin = null; return; }
+        UnityEngine.Object.Destroy(Plugin.gameObject);
+        Engine.Step();
+        Plugin = null;
+    }
+
+    /// <summary>Sets the Hosting switches to exactly these features.</summary>
+    internal static void Switches(WinterFeatures features) => WinterSettings.ApplyPreset(features);
+
+    /// <summary>Loads a scene and steps frames so Poll, ApplyVisuals and the ticks run.</summary>
+    internal static Scene Load(string name, int frames = 60)
+    {
+        SceneManager.LoadScene(name);
+        Engine.Step(frames);
+        return SceneManager.GetActiveScene();
+    }
+
+    internal static GameObject Find(string name) =>
+        Engine.Objects(SceneManager.GetActiveScene()).FirstOrDefault(o => o.name == name);
+
+    internal static int Count(string name) =>
+        Engine.Objects(SceneManager.GetActiveScene()).Count(o => o.name == name);
+}
