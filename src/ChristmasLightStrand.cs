@@ -73,6 +73,22 @@ namespace PeakWinterEvent
             return builder.Finish("Christmas launcher lights");
         }
 
+        // A closed cord of 48 points at radius 1.1 around a campfire, in eight scallops that hang
+        // from 0.4 to 0.15 above it, with a lamp below every odd point (24 in all).
+        internal static Mesh Garland()
+        {
+            ChristmasLightStrand builder = new ChristmasLightStrand();
+            Vector3[] points = new Vector3[49];
+            for (int i = 0; i <= 48; i++)
+            {
+                float angle = i * Mathf.PI * 2f / 48f, sag = Mathf.Sin(angle * 4f);
+                points[i] = new Vector3(Mathf.Cos(angle) * 1.1f, 0.4f - 0.25f * sag * sag, Mathf.Sin(angle) * 1.1f);
+                if (i % 2 == 1) builder.Lamp(points[i], Vector3.down, 0.05f, i / 2);
+            }
+            builder.Wire(points, 0.012f);
+            return builder.Finish("Campfire string lights");
+        }
+
         internal static Mesh Span(JungleVine vine)
         {
             ChristmasLightStrand builder = new ChristmasLightStrand();
