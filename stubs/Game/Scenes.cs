@@ -212,6 +212,8 @@ public static class GameHost
         At(canvas.transform, "Vignette", typeof(RectTransform), typeof(UnityEngine.UI.Image));
         var menu = At(canvas.transform, "MainMenu", typeof(RectTransform));
         var page = At(menu.transform, "MainPage", typeof(RectTransform));
+        foreach (var r in new[] { menu, page }) { var rt = (RectTransform)r.transform; rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one; rt.sizeDelta = Vector2.zero; }
+        At(null, "EventSystem", typeof(UnityEngine.EventSystems.EventSystem));
         UnityEngine.UI.Button Button(string label)
         {
             var b = At(page.transform, "Buttons/" + label, typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(UnityEngine.UI.Button));

@@ -42,9 +42,11 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)] public class SerializeField : Attribute {}
     public static class Screen
     {
-        public static int width => 1920;
-        public static int height => 1080;
-        public static Rect safeArea => new Rect(0, 0, 1920, 1080);
+        // Settable so a test can try other screens; the safe area is the whole screen unless set.
+        public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
+        static Rect? safe;
+        public static Rect safeArea { get => safe ?? new Rect(0, 0, width, height); set => safe = value; }
     }
     public class Coroutine
     {

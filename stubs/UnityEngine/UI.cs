@@ -78,7 +78,9 @@ namespace UnityEngine
 
     public static class GUI
     {
-        public static void Box(Rect position, string text) { }
+        // What OnGUI drew in the last frame.
+        public static readonly List<(Rect position, string text)> Drawn = new();
+        public static void Box(Rect position, string text) => Drawn.Add((position, text));
     }
 }
 

@@ -116,6 +116,8 @@ namespace StandIn
                 foreach (var m in new[] { "FixedUpdate", "Update" }) foreach (var b in bs) if (b.on && b.st && !b.dead) Send(b, m);
                 foreach (var b in bs) foreach (var c in b.cos.ToArray()) c.Step();
                 foreach (var b in bs) if (b.on && b.st && !b.dead) Send(b, "LateUpdate");
+                GUI.Drawn.Clear();
+                foreach (var b in bs) if (b.on && b.st && !b.dead) Send(b, "OnGUI");
                 Raise(AfterUpdate);
                 InFrame = false;
                 var doomed = Doomed.ToArray(); Doomed.Clear();

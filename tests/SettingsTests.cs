@@ -1,0 +1,276 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using ExitGames.Client.Photon;
+using PEAKLib.ModConfig.Components;
+using Photon.Pun;
+using Photon.Realtime;
+using StandIn;
+using TMPro;
+using UnityEngine;
+using Xunit;
+using Button = UnityEngine.UI.Button;
+
+namespace PeakWinterEvent.Tests;
+
+public class SettingsTests
+{
+    const WinterFeatures Default = WinterFeatures.All & ~WinterFeatures.AlpineWind;
+    static int logged;
+
+    static WinterPlugin Start(Action before = null, bool keep = false, bool offline = true)
+    {
+        logged = ManualLogSource.Lines.Count;
+        return Host.Start(before, keep, offline);
+    }
+
+    static void Clean()
+    {
+        Assert.Empty(Engine.Exceptions);
+        Assert.DoesNotContain(ManualLogSource.Lines.Skip(logged), l => l.StartsWith("[Error:"));
+    }
+
+    static void Click(string name) { Host.Find(name).GetComponent<Button>().onClick.Invoke(); Engine.Step(); }
+    static string Label(string button) => Host.Find(button).GetComponentInChildren<TMP_Text>(true).text;
+    static string Cfg => File.ReadAllText(Host.Plugin.Config.ConfigFilePath);
+    static void ModConfig() => Chainloader.LoadPlugin(typeof(PEAKLib.ModConfig.ModConfigPlugin), AppContext.BaseDirectory);
+    static ConfigEntry<T> Entry<T>(string section, string key) => (ConfigEntry<T>)Host.Plugin.Config[new ConfigDefinition(section, key)];
+
+    [Fact]
+    public void TitleOverlayChangesAreSavedAndReadBackAtTheNextStart()
+    {
+        Start();
+        Host.Load("Title", 5);
+        var open = Host.Find("Winter Event Settings");
+        Assert.Equal(Host.Find("Buttons").transform.GetSiblingIndex() + 1, open.transform.GetSiblingIndex());
+        Assert.Same(open.GetComponent<Button>(), Host.Find("Quit").GetComponent<Button>().navigation.selectOnDown);
+        Assert.Same(open.GetComponent<Button>(), Host.Find("Credits").GetComponent<Button>().navigation.selectOnUp);
+        Click("Winter Event Settings");
+        Assert.False(open.activeSelf);
+        Assert.Equal(19, Host.Find("Winter settings").GetComponentsInChildren<Button>().Length);
+        Assert.Contains(Host.Find("Panel").GetComponentsInChildren<TMP_Text>(), t => t.text == "Presets   [Custom]");
+        Click("Original Winter Update");
+        Assert.Equal(WinterFeatures.OriginalWinterUpdate, WinterSettings.Preferences());
+        Assert.Equal("Original Winter Update   [Active]", Label("Original Winter Update"));
+        Click("Scout tracks in snow");
+        Assert.Equal("Scout tracks in snow   [ON]", Label("Scout tracks in snow"));
+        Assert.Contains("Scout tracks in snow = true", Cfg, StringComparison.OrdinalIgnoreCase);
+        Assert.Contains("Christmas Void = false", Cfg, StringComparison.OrdinalIgnoreCase);
+        var warning = Host.Find("Alpine storm warning");
+        var hover = Host.Find(WinterSettings.AlpineWindLabel).GetComponent<WinterWarningHover>();
+        Assert.False(warning.activeSelf);
+        hover.OnPointerEnter(null);
+        Assert.True(warning.activeSelf);
+        hover.OnPointerExit(null);
+        Assert.False(warning.activeSelf);
+        Click("Done");
+        Assert.Null(Host.Find("Winter settings"));
+        Assert.True(open.activeSelf);
+        Clean();
+        Start(keep: true);
+        Assert.Equal(WinterFeatures.OriginalWinterUpdate | WinterFeatures.ScoutTracks, WinterSettings.Preferences());
+    }
+
+    [Fact]
+    public void TitleButtonAndOverlayFitTheScreenAsTheCommentsWorkOut()
+    {
+        Start();
+        try
+        {
+            Screen.safeArea = new Rect(100, 0, 1720, 1080);
+            Host.Load("Title", 2);
+            var rect = (RectTransform)Host.Find("Winter Event Settings").transform;
+            Assert.Equal(100 / 1920f, rect.anchorMin.x, 5);
+            Assert.Equal((new Vector2(20, 12), new Vector2(270, 39)), (rect.anchoredPosition, rect.sizeDelta));
+            Screen.safeArea = new Rect(0, 0, 200, 100);
+            Engine.Step();
+            Assert.Equal((Vector2.zero, new Vector2(8, 4), new Vector2(184, 39)), (rect.anchorMin, rect.anchoredPosition, rect.sizeDelta));
+            (Screen.width, Screen.height, Screen.safeArea) = (800, 600, new Rect(0, 0, 800, 600));
+            Click("Winter Event Settings");
+            // Ten rows in the right column: 281 + 9 * 52 + 34 + 73 = 856 high.
+            var panel = (RectTransform)Host.Find("Panel").transform;
+            Assert.Equal(new Vector2(838, 856), panel.sizeDelta);
+            Assert.Equal(584f / 856, panel.localScale.x, 5);
+            var title = Host.Find("Panel").transform.GetChild(0) as RectTransform;
+            Assert.Equal((new Vector2(28, -76), new Vector2(-28, -12)), (title.offsetMin, title.offsetMax));
+            Clean();
+        }
+        finally { (Screen.width, Screen.height, Screen.safeArea) = (1920, 1080, new Rect(0, 0, 1920, 1080)); }
+    }
+
+    [Fact]
+    public void ModSettingsPresetAppliesAHostingChangeRelabelsAndTheListWarns()
+    {
+        Start(ModConfig);
+        Assert.Contains(ManualLogSource.Lines.Skip(logged), l => l.Contains("Host preferences are in Settings > Mod Settings."));
+        Host.Load("Title", 5);
+        Assert.Null(Host.Find("Winter Event Settings"));
+        var preset = Entry<string>("Presets", "Preset");
+        Assert.Equal("Custom", preset.Value);
+        preset.Value = "Original Winter Update";
+        Assert.Equal(WinterFeatures.OriginalWinterUpdate, WinterSettings.Preferences());
+        preset.Value = "All";
+        Assert.Equal(WinterFeatures.All, WinterSettings.Preferences());
+        Entry<bool>("Hosting", "Falling snow").Value = false;
+        Assert.Equal("Custom", preset.Value);
+        Assert.Contains("Preset = Custom", Cfg);
+        var menu = new GameObject("Mod settings", typeof(RectTransform)).AddComponent<ModSettingsMenu>();
+        menu.ShowSettings("PEAK Winter Event");
+        var cell = menu.m_spawnedCells.Single(c => c.m_text.text == WinterSettings.AlpineWindLabel);
+        var warning = cell.transform.Find("Alpine storm warning").gameObject;
+        Assert.False(warning.activeSelf);
+        cell.GetComponent<WinterWarningHover>().OnPointerEnter(null);
+        Assert.True(warning.activeSelf);
+        Assert.Single(menu.GetComponentsInChildren<WinterWarningHover>(true));
+        Clean();
+    }
+
+    [Fact]
+    public void ModSettingsResyncsAStalePresetKeepsSwitchesOnCustomAndWarnsOnlyOnItsOwnPage()
+    {
+        Start(() =>
+        {
+            File.WriteAllText(Path.Combine(BepInEx.Paths.ConfigPath, WinterPlugin.Id + ".cfg"), "[Presets]\nPreset = All\n");
+            ModConfig();
+        });
+        var preset = Entry<string>("Presets", "Preset");
+        Assert.Equal("Custom", preset.Value);
+        preset.Value = "All";
+        preset.Value = "Custom";
+        Assert.Equal(WinterFeatures.All, WinterSettings.Preferences());
+        var menu = new GameObject("Mod settings", typeof(RectTransform)).AddComponent<ModSettingsMenu>();
+        menu.ShowSettings("PEAKLib.ModConfig");
+        Assert.Empty(menu.GetComponentsInChildren<WinterWarningHover>(true));
+        // A disabled ModConfig leaves the settings on the title screen.
+        Start(() => { ModConfig(); Chainloader.PluginInfos[WinterModConfig.PluginId].Instance.enabled = false; });
+        Assert.False(WinterPlugin.UsingModConfig);
+        Host.Load("Title", 5);
+        Assert.NotNull(Host.Find("Winter Event Settings"));
+        Clean();
+    }
+
+    [Fact]
+    public void HostSwitchesGoIntoTheNewRoomAndDecideWhatTheSceneGets()
+    {
+        Start(offline: false);
+        Host.Switches(WinterFeatures.BingBongHat);
+        Assert.True(PhotonNetwork.CreateRoom("winter", NetworkingUtilities.HostRoomOptions()));
+        Assert.Equal((int)WinterFeatures.BingBongHat, PhotonNetwork.CurrentRoom.CustomProperties[WinterSettings.RoomKey]);
+        // The room's value rules, not a later local change.
+        Host.Switches(WinterFeatures.All);
+        Host.Load("Airport");
+        Assert.NotNull(Host.Find("Winter Santa hat"));
+        Assert.Equal(0, Host.Count("Winter gift ribbon"));
+        Clean();
+    }
+
+    [Fact]
+    public void JoiningClientWaitsThreeSecondsForTheHostThenUsesAllUntilItsValueArrives()
+    {
+        Start(offline: false);
+        Host.Switches(WinterFeatures.None);
+        PhotonNetwork.CreateRoom("someone else's", new RoomOptions());
+        Host.Load("Airport", 150);
+        Assert.Equal(0, Host.Count("Winter gift ribbon"));
+        Engine.Step(60);
+        Assert.Equal(4, Host.Count("Winter gift ribbon"));
+        Assert.Contains(ManualLogSource.Lines.Skip(logged), l => l.Contains("Host winter settings unavailable"));
+        PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [WinterSettings.RoomKey] = (int)WinterFeatures.BingBongHat });
+        Engine.Step(30);
+        Assert.Equal(0, Host.Count("Winter gift ribbon"));
+        Assert.NotNull(Host.Find("Winter Santa hat"));
+        Clean();
+    }
+
+    [Fact]
+    public void OfflineRunKeepsTheSwitchesItStartedWithUntilTheMenu()
+    {
+        Start();
+        Host.Switches(WinterFeatures.GiftLuggage);
+        Host.Load("Airport");
+        Assert.Equal(4, Host.Count("Winter gift ribbon"));
+        Host.Switches(WinterFeatures.None);
+        Engine.Step(30);
+        Assert.Equal(4, Host.Count("Winter gift ribbon"));
+        // Kept through the menu while in the room; a new run after leaving it reads the switches again.
+        Host.Load("Title", 5);
+        Host.Load("Airport");
+        Assert.Equal(4, Host.Count("Winter gift ribbon"));
+        PhotonNetwork.LeaveRoom();
+        Host.Load("Title", 5);
+        Host.Load("Airport");
+        Assert.Equal(0, Host.Count("Winter gift ribbon"));
+        Clean();
+    }
+
+    [Fact]
+    public void AirportShowsAVersionNoticeWhileAnotherPlayerHasAnotherVersion()
+    {
+        Start(offline: false);
+        PhotonNetwork.CreateRoom("winter", NetworkingUtilities.HostRoomOptions());
+        var ana = new Photon.Realtime.Player(2, "Ana");
+        ana.CustomProperties[WinterSettings.PlayerVersionKey] = "0.9.0";
+        PhotonNetwork.CurrentRoom.AddPlayer(ana);
+        PhotonNetwork.CurrentRoom.AddPlayer(new Photon.Realtime.Player(3, "Ben"));
+        try
+        {
+            Host.Load("Airport");
+            Assert.Equal(WinterPlugin.Version, PhotonNetwork.LocalPlayer.CustomProperties[WinterSettings.PlayerVersionKey]);
+            Assert.Equal((new Rect(12, 12, 460, 36), "Winter Event: Ana has v0.9.0. Your version is 1.0.1."), Assert.Single(GUI.Drawn));
+            // The comment's example: a 400 px screen gives a 376 px box.
+            Screen.width = 400;
+            Engine.Step();
+            Assert.Equal(376, Assert.Single(GUI.Drawn).position.width);
+            ana.SetCustomProperties(new Hashtable { [WinterSettings.PlayerVersionKey] = WinterPlugin.Version });
+            Engine.Step(130);
+            Assert.Empty(GUI.Drawn);
+            Clean();
+        }
+        finally { Screen.width = 1920; }
+    }
+
+    [Fact]
+    public void ResolveWaitsOutTheGraceFallsBackAndKeepsTheLastValidHostValue()
+    {
+        var features = new RoomFeatures(10);
+        Hashtable Value(object v) => new() { [WinterSettings.RoomKey] = v };
+        Assert.False(features.Resolve(null, 12.9f, out bool fallback));
+        Assert.False(features.Resolve(Value(1 << 16), 12.9f, out fallback));
+        Assert.True(features.Resolve(Value("3"), 13, out fallback));
+        Assert.Equal((true, WinterFeatures.All), (fallback, features.Active));
+        Assert.True(features.Resolve(Value(3), 13.1f, out fallback));
+        Assert.Equal((false, (WinterFeatures)3), (fallback, features.Active));
+        foreach (object later in new object[] { null, -1, (int)WinterFeatures.All | 1 << 16, 3L })
+        {
+            Assert.True(features.Resolve(later == null ? new Hashtable() : Value(later), 99, out fallback));
+            Assert.Equal((false, (WinterFeatures)3), (fallback, features.Active));
+        }
+        Assert.True(features.Resolve(Value(0), 99, out fallback));
+        Assert.Equal(WinterFeatures.None, features.Active);
+    }
+
+    [Fact]
+    public void SwitchesDefaultToAllButAlpineWindAndPresetsAndTogglesSave()
+    {
+        var plugin = Start();
+        Assert.Equal(Default, WinterSettings.Preferences());
+        Assert.Equal(WinterFeatures.All, WinterSettings.Choices.Aggregate(WinterFeatures.None, (all, c) => all | c.flag));
+        int alpine = Array.FindIndex(WinterSettings.Choices, c => c.flag == WinterFeatures.AlpineWind);
+        Assert.True(WinterSettings.Toggle(alpine));
+        Assert.Equal(WinterFeatures.All, WinterSettings.Preferences());
+        Assert.Contains("Alpine wind in other biomes = true", Cfg, StringComparison.OrdinalIgnoreCase);
+        Assert.False(WinterSettings.Toggle(alpine));
+        WinterSettings.ApplyPreset(WinterFeatures.OriginalWinterUpdate | (WinterFeatures)(1 << 20));
+        Assert.Equal(WinterFeatures.OriginalWinterUpdate, WinterSettings.Preferences());
+        Assert.True(plugin.Config.SaveOnConfigSet);
+        Assert.Contains("Christmas Void = false", Cfg, StringComparison.OrdinalIgnoreCase);
+        plugin.Config.SaveOnConfigSet = false;
+        WinterSettings.ApplyPreset(WinterFeatures.None);
+        Assert.False(plugin.Config.SaveOnConfigSet);
+        Assert.Contains("Christmas Airport = true", Cfg, StringComparison.OrdinalIgnoreCase);
+        Assert.Equal(WinterFeatures.None, WinterSettings.Preferences());
+    }
+}
