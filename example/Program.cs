@@ -18,6 +18,7 @@ string work = Path.Combine(pluginFolder, "host");
 Directory.CreateDirectory(Engine.PersistentDataPath = Path.Combine(work, "persistent"));
 Directory.CreateDirectory(Paths.ConfigPath = Path.Combine(work, "config"));
 GameHost.Install();
+Engine.FrameSeconds = 1 / 60.0; // frames at the game's pace, so the plugin's background work keeps up
 PhotonNetwork.OfflineMode = true;
 Chainloader.LoadPlugin(typeof(PeakWinterEvent.WinterPlugin), pluginFolder);
 Engine.Step(30);

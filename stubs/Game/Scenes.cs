@@ -209,6 +209,7 @@ public static class GameHost
     static void Title()
     {
         var canvas = At(null, "Canvas", typeof(RectTransform), typeof(Canvas));
+        canvas.layer = 5; // UI
         At(canvas.transform, "Vignette", typeof(RectTransform), typeof(UnityEngine.UI.Image));
         var menu = At(canvas.transform, "MainMenu", typeof(RectTransform));
         var page = At(menu.transform, "MainPage", typeof(RectTransform));

@@ -106,10 +106,15 @@ namespace StandIn
             Exceptions.Clear();
         }
 
+        // Real seconds a frame lasts at least (0: as fast as it can). The game's frames take real time, so work
+        // the plugin runs on other threads (e.g. a background read) is done within a few frames; the start sets 1/60.
+        public static double FrameSeconds;
+
         public static void Step(int frames = 1)
         {
             for (int i = 0; i < frames; i++)
             {
+                long begun = System.Diagnostics.Stopwatch.GetTimestamp();
                 InFrame = true; Time.fc++;
                 var bs = All().SelectMany(g => g.comps.OfType<Behaviour>()).ToList();
                 foreach (var b in bs) if (b.on && !b.st && !b.dead) { b.st = true; Send(b, "Start"); }
@@ -120,6 +125,8 @@ namespace StandIn
                 InFrame = false;
                 var doomed = Doomed.ToArray(); Doomed.Clear();
                 foreach (var o in doomed) Kill(o);
+                var left = FrameSeconds - System.Diagnostics.Stopwatch.GetElapsedTime(begun).TotalSeconds;
+                if (left > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(left));
             }
         }
 
