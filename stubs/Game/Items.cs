@@ -437,7 +437,8 @@ public class Snowball : MonoBehaviour
         if (c == null || c.contactCount == 0) return ContactType.AIR;
         if (c.gameObject.GetComponentInParent<Character>()) return ContactType.CHARACTER;
         string n = c.collider.GetComponent<Renderer>() is Renderer r && r.sharedMaterial ? r.sharedMaterial.name : c.gameObject.name;
-        return n.IndexOf("snow", StringComparison.OrdinalIgnoreCase) >= 0 ? ContactType.SNOW : ContactType.ROCK;
+        // Only the game's own snow surfaces (M_snow...) count as snow.
+        return n.StartsWith("M_snow", StringComparison.OrdinalIgnoreCase) ? ContactType.SNOW : ContactType.ROCK;
     }
     public void ProcessLastCollision()
     {

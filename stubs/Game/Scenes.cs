@@ -6,7 +6,7 @@ using UnityEngine.SceneManagement;
 using Photon.Pun;
 using StandIn;
 
-public static class GameHost
+public static partial class GameHost
 {
     static readonly Dictionary<string, Material> mats = new();
     static Mesh box, quad;
@@ -311,6 +311,7 @@ public static class GameHost
             handler.biomes.Add(biome);
         }
         At(map, "Biome_4/Caldera/VolcanoModel/VolcanoModel", typeof(MeshFilter), typeof(MeshRenderer)).GetComponent<MeshRenderer>().sharedMaterial = Mat("M_Volcano");
+        Biomes(map, variant);
         handler.segments = segments.ToArray();
         handler.respawnThePeak = segments[5].reconnectSpawnPos;
         // The void (at the peak) with its statue, and the ending.

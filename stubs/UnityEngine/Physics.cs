@@ -175,7 +175,7 @@ namespace UnityEngine
         {
             hit = default;
             if (sharedMesh == null) return false;
-            Vector3[] v = sharedMesh.vertices; int[] tri = sharedMesh.triangles;
+            Vector3[] v = sharedMesh.Points; int[] tri = sharedMesh.Triangles;
             Vector3 o = ToLocal(wo), d = ToLocalDir(wd), normal = default;
             float best = float.PositiveInfinity; int face = -1;
             for (int i = 0; i + 2 < tri.Length; i += 3)
@@ -194,9 +194,9 @@ namespace UnityEngine
         internal override IEnumerable<(Vector3[], float)> Cores()
         {
             if (sharedMesh == null) yield break;
-            var v = Array.ConvertAll(sharedMesh.vertices, ToWorld);
+            var v = Array.ConvertAll(sharedMesh.Points, ToWorld);
             if (convex) { if (v.Length > 0) yield return (v, 0); yield break; }
-            var tri = sharedMesh.triangles;
+            var tri = sharedMesh.Triangles;
             for (int i = 0; i + 2 < tri.Length; i += 3) yield return (new[] { v[tri[i]], v[tri[i + 1]], v[tri[i + 2]] }, 0);
         }
     }

@@ -1,0 +1,102 @@
+// Stand-in for the game's biome content that the winter dressing searches for (the volcano summit and its lava river, the
+// caldera, the gloom with its citadel, the void's rocks), built in code from the plugin's paths and material names: not the game.
+using UnityEngine;
+
+public static partial class GameHost
+{
+    // Where the summit rock lies; its western half is under the lava river's high water (Summit.y + 1).
+    public static readonly Vector3 Summit = new(400, 1700, 1800), Citadel = new(-600, 1300, 1400);
+
+    // A flat square of cells x cells in the XZ plane, facing up, centred on the origin.
+    static Mesh Grid(float size, int cells)
+    {
+        var v = new Vector3[(cells + 1) * (cells + 1)]; var t = new int[cells * cells * 6];
+        for (int z = 0, i = 0; z <= cells; z++) for (int x = 0; x <= cells; x++) v[i++] = new Vector3(x * size / cells - size / 2, 0, z * size / cells - size / 2);
+        for (int z = 0, k = 0; z < cells; z++) for (int x = 0; x < cells; x++, k += 6)
+        {
+            int a = z * (cells + 1) + x, b = a + cells + 1;
+            t[k] = a; t[k + 1] = b; t[k + 2] = b + 1; t[k + 3] = a; t[k + 4] = b + 1; t[k + 5] = a + 1;
+        }
+        var m = new Mesh { name = "Grid", vertices = v, triangles = t };
+        m.RecalculateNormals(); m.RecalculateBounds();
+        return m;
+    }
+
+    // A solid, static piece of the map: a box model with its collider on the terrain layer.
+    static MeshRenderer Solid(Transform parent, string path, string material, Vector3 position, Vector3 scale, string shader = "W/Character")
+    {
+        var r = Model(parent, path, material);
+        r.sharedMaterial = Mat(material, shader);
+        r.gameObject.layer = HelperFunctions.TerrainLayer;
+        r.transform.position = position;
+        r.transform.localScale = scale;
+        if (!r.GetComponent<BoxCollider>()) r.gameObject.AddComponent<BoxCollider>();
+        return r;
+    }
+
+    static void Wildflowers(Transform parent)
+    {
+        var atlas = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = "Wildflower atlas" };
+        atlas.SetPixels32(new Color32[] { new(50, 200, 60, 255), new(200, 140, 100, 255), new(60, 80, 200, 255), new(0, 0, 0, 0) });
+        atlas.Apply();
+        var flowers = Mat("Wildflowers");
+        flowers.SetTexture("_Shape", atlas);
+        At(parent, "Wildflowers", typeof(SimpleDrawMesh)).GetComponent<SimpleDrawMesh>().drawPools = new[] { new DrawPool { material = flowers } };
+    }
+
+    static void Biomes(Transform map, int variant)
+    {
+        // The summit: ground that the lava river half covers, a hold, a basalt block wholly under the lava, its wildflowers.
+        var volcano = map.Find("Biome_4/Caldera/Volcano");
+        var peak = At(volcano, "Volcano_Segment/Peak_Kiln Variant").transform;
+        var ground = At(peak, "Summit ground", typeof(MeshFilter), typeof(MeshRenderer), typeof(MeshCollider));
+        ground.layer = HelperFunctions.TerrainLayer;
+        ground.transform.position = Summit;
+        var mesh = Grid(40, 8);
+        mesh.UploadMeshData(true);
+        ground.GetComponent<MeshFilter>().sharedMesh = ground.GetComponent<MeshCollider>().sharedMesh = mesh;
+        ground.GetComponent<MeshRenderer>().sharedMaterial = Mat("M_Rock_Volcano", "W/Terrain");
+        Solid(peak, "Rock_Hold1 (1)", "M_Rock", Summit + new Vector3(12, 1, 12), Vector3.one * 2, "W/Terrain");
+        Solid(peak, "Basalt", "M_Basalt", Summit + new Vector3(-10, 0.2f, 0), Vector3.one, "W/Terrain");
+        Wildflowers(peak);
+        var river = At(volcano, "Lava River", typeof(LavaRising)).GetComponent<LavaRising>();
+        river.lava = At(river.transform, "Lava");
+        river.lava.transform.position = Summit;
+        river.topTransform = At(river.transform, "Top").transform;
+        river.topTransform.position = Summit + Vector3.up;
+        var surface = At(river.lava.transform, "Surface", typeof(Lava), typeof(MeshFilter), typeof(MeshRenderer));
+        surface.transform.position = Summit + new Vector3(-10, 0, 0);
+        surface.transform.localScale = new Vector3(20, 1, 40);
+        surface.GetComponent<MeshFilter>().sharedMesh = Quad();
+        surface.GetComponent<MeshRenderer>().sharedMaterial = Mat("M_Lava");
+        Solid(volcano, "Caldera_Segment/Caldera rocks", "M_Rock_Volcano", Summit + new Vector3(0, -100, -200), Vector3.one * 6, "W/Terrain");
+        // The void's petrified rocks.
+        var rocks = Solid(map, "VOID/Beach/Beach_Segment/Base Rocks", "M_Petrified_Stone", new Vector3(60, 1850, 2100), Vector3.one * 4);
+        rocks.sharedMaterial.SetFloat("_TopColorAmount", 0);
+        if (variant < 2) return;
+        // The gloom: swamp rocks and willows, the temple, and the citadel with its rooms and peak.
+        var gloom = At(map, "Biome_4/Gloom").transform;
+        var swampRock = Solid(gloom, "Swamp_Segment/Swamp rock", "M_SwampRock", Citadel + new Vector3(0, 0, -150), Vector3.one * 5);
+        swampRock.sharedMaterial.SetFloat("_TopColorAmount", 0);
+        var willow = Solid(gloom, "Swamp_Segment/Willow", "M_Willow_Swamp", Citadel + new Vector3(20, 0, -150), Vector3.one * 3);
+        willow.sharedMaterial.SetColor("_BaseColor", new Color(0.2f, 0.4f, 0.1f, 0.5f));
+        Solid(gloom, "Gloom Temple/Temple_Model", "M_Rock 1", Citadel + new Vector3(-40, 0, -100), Vector3.one * 8);
+        var temple = At(gloom, "Temple_Segment").transform;
+        var stone = Mat("M_temple_stone_Citadel");
+        stone.SetTexture("_TopTex", new Texture2D(8, 8, TextureFormat.RGBA32, false) { name = "Star paving" });
+        var exit = Model(temple, "Central Tower Exit/Central Tower exit", "M_temple_stone_Citadel").gameObject;
+        exit.layer = HelperFunctions.TerrainLayer;
+        exit.transform.position = Citadel;
+        exit.transform.localScale = new Vector3(20, 4, 20);
+        exit.AddComponent<MeshCollider>().sharedMesh = Box();
+        var hall = At(temple, "Central Tower Entrance").transform;
+        hall.position = Citadel + new Vector3(-60, 0, 0);
+        for (int i = 0; i < 4; i++)
+        {
+            var side = Quaternion.Euler(0, 90 * i, 0);
+            var wall = Solid(hall, "Wall " + i, "M_temple_stone_Citadel", hall.position + side * Vector3.forward * 10 + Vector3.up * 10, new Vector3(20, 30, 1));
+            wall.transform.rotation = side;
+        }
+        Wildflowers(At(temple, "Peak").transform);
+    }
+}
