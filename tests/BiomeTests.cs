@@ -60,4 +60,55 @@ public class BiomeTests
         Assert.Equal("Grid", ground.GetComponent<MeshFilter>().sharedMesh.name);
         Assert.False(cap);
     }
+
+    [Fact]
+    public void ExpandedBiomesDressTheCalderaGloomCitadelAndVoid()
+    {
+        Begin(WinterFeatures.SnowTerrain | WinterFeatures.ExpandedBiomes, "Level_2");
+        Assert.Equal("snow.summit-rock", R("Biome_4/Caldera/Volcano/Caldera_Segment/Caldera rocks").sharedMaterial.name);
+        var swamp = R("Biome_4/Gloom/Swamp_Segment/Swamp rock").sharedMaterial;
+        Assert.Equal(("M_SwampRock (Winter)", 1f), (swamp.name, swamp.GetFloat(Shader.PropertyToID("_TopColorAmount"))));
+        Assert.Equal(0.78f, R("Biome_4/Gloom/Gloom Temple/Temple_Model").sharedMaterial.GetFloat(Shader.PropertyToID("_TopColorAmount")));
+        // Frost moves 60% of the way to the canopy colour and keeps the willow's alpha.
+        var willow = R("Biome_4/Gloom/Swamp_Segment/Willow").sharedMaterial.GetColor("_BaseColor");
+        Assert.Equal(0.5f, willow.a);
+        Assert.Equal(0.16f, willow.g, 4);
+        Assert.Equal("M_Petrified_Stone (Winter)", R("VOID/Beach/Beach_Segment/Base Rocks").sharedMaterial.name);
+        var wall = R("Biome_4/Gloom/Temple_Segment/Central Tower Entrance/Wall 0").sharedMaterial;
+        Assert.Equal(new Color(.86f, .93f, .95f, 1), wall.GetColor("_Tint"));
+        // The citadel: snow on the open battlements, firs with lights between them, banners with festoons in the hall.
+        Assert.NotNull(Host.Find("Snow on the open battlements"));
+        Assert.Equal(8, Host.Count("Battlement spruce"));
+        Assert.Equal(8, Host.Count("Christmas lights along the battlements"));
+        Assert.Equal(3, Host.Count("Midwinter tower banner"));
+        Assert.True(Host.Count("Tower festoon") > 0);
+        var flowers = Host.Find("Map").transform.Find("Biome_4/Gloom/Temple_Segment/Peak/Wildflowers").GetComponent<SimpleDrawMesh>().drawPools[0].material;
+        Assert.Equal(("Wildflowers (Winter)", "Winter wildflowers"), (flowers.name, flowers.GetTexture("_Shape").name));
+        Clean();
+    }
+
+    [Fact]
+    public void ScoutWalkingOnSnowLeavesPrintsAndSnowyFootsteps()
+    {
+        Begin(WinterFeatures.SnowTerrain | WinterFeatures.ScoutTracks, "Level_0");
+        var scout = Character.localCharacter;
+        var terrain = R("Biome_3/Mesa/Terrain");
+        var snow = terrain.sharedMaterial;
+        scout.transform.position = MapHandler.Instance.segments[2].reconnectSpawnPos.position;
+        var step = Quaternion.Euler(-25, 0, 0) * Vector3.forward * (4f / 60);
+        var feet = scout.GetComponentInChildren<FootStepPlayer>();
+        for (int i = 0; i < 120; i++)
+        {
+            scout.transform.position += step;
+            if (i % 15 == 0) feet.PlayStep();
+            Engine.Step();
+        }
+        var prints = Host.Find("Scout tracks");
+        Assert.True(prints.GetComponent<MeshRenderer>().enabled);
+        Assert.True(prints.GetComponent<MeshFilter>().sharedMesh.GetSubMesh(0).indexCount >= 6 * 6);
+        // The footstep reads the snowy surface's name without giving the terrain its own material copy.
+        Assert.Equal("snow.mesa-sand (Instance)", feet.lastSurface);
+        Assert.Same(snow, terrain.sharedMaterial);
+        Clean();
+    }
 }
