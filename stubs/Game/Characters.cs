@@ -54,6 +54,8 @@ public class CharacterItems : MonoBehaviour
         item.holderCharacter = item.trueHolderCharacter = character;
         character.data.currentItem = item;
     }
+    // The master granted a pickup into this slot: the scout takes it in hand.
+    [PunRPC] public void OnPickupAccepted(byte slotID) => EquipSlot(Optionable<byte>.Some(slotID));
     [PunRPC] public void DestroyHeldItemRpc()
     {
         Item held = character.data.currentItem;

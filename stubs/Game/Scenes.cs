@@ -6,7 +6,7 @@ using UnityEngine.SceneManagement;
 using Photon.Pun;
 using StandIn;
 
-public static class GameHost
+public static partial class GameHost
 {
     static readonly Dictionary<string, Material> mats = new();
     static Mesh box, quad;
@@ -292,6 +292,7 @@ public static class GameHost
             // Terrain 60 units below the piles' search plane, so their rays meet it.
             Vector3 floor = centre + (Quaternion.Euler(65, 0, 0) * Vector3.forward) * 60f;
             Ground(parent.transform, seg == Segment.Peak ? "Ground" : "Terrain", ground, floor, slope, 260, 900);
+            Terrace(parent.transform, ground, floor);
             var spawn = At(parent.transform, "Spawn").transform;
             spawn.position = floor - along * 400 - down * 0.2f;
             var fire = At(parent.transform, "Campfire", typeof(PhotonView), typeof(Campfire));
