@@ -6,7 +6,7 @@ using UnityEngine.SceneManagement;
 using Photon.Pun;
 using StandIn;
 
-public static class GameHost
+public static partial class GameHost
 {
     static readonly Dictionary<string, Material> mats = new();
     static Mesh box, quad;
@@ -143,6 +143,7 @@ public static class GameHost
                         item.canUseOnFriend = true;
                         break;
                     case "Snowball": go.AddComponent<Snowball>(); break;
+                    case "Marshmallow": Mat("M_Marshmallow").SetTexture("_BaseTexture", new Texture2D(64, 64, TextureFormat.RGBA32, true) { name = "T_Marshmallow" }); break;
                     case "Gem": var warp = go.AddComponent<Action_WarpToBiome>(); warp.segmentToWarpTo = Segment.TheSummit; warp.OnCastFinished = true; break;
                     case "Item_Coconut": go.AddComponent<Bonkable>().item = item; break;
                     case "RopeSpool":
@@ -152,7 +153,7 @@ public static class GameHost
                     case "ChainShooter":
                         var gun = go.AddComponent<VineShooter>();
                         gun.item = item; gun.disableOnFire = go.transform.Find("Chain").gameObject;
-                        gun.vinePrefab = At(null, "ChainVine", typeof(PhotonView), typeof(JungleVine), typeof(SpawnedVine));
+                        gun.vinePrefab = At(null, "ChainShootable", typeof(PhotonView), typeof(JungleVine), typeof(SpawnedVine));
                         gun.vinePrefab.GetComponent<SpawnedVine>().vineRenderer = Model(gun.vinePrefab.transform, "Mesh", "M_Chain", 1);
                         break;
                 }
@@ -202,7 +203,7 @@ public static class GameHost
         if (name == "Airport") Airport(map); else Level(map, name);
         Scout(name == "Airport" ? new Vector3(0, 1, 0) : MapHandler.Instance.segments[0].reconnectSpawnPos.position);
         var master = At(null, "Scoutmaster", typeof(PhotonView), typeof(Scoutmaster));
-        At(master.transform, "ScoutMaster/Body", typeof(SkinnedMeshRenderer)).GetComponent<SkinnedMeshRenderer>().sharedMaterial = Mat("M_Scoutmaster");
+        ScoutmasterRig(At(master.transform, "ScoutMaster").transform, "Body");
         master.transform.position = new Vector3(0, -500, 0);
     }
 
@@ -246,7 +247,7 @@ public static class GameHost
         SpecialDayManager.instance.AddZone(zone);
         Spawn("BingBong_Prop Variant", new Vector3(3, 1, 2));
         var myres = At(null, "scoutmaster Myres");
-        At(myres.transform, "Legs", typeof(SkinnedMeshRenderer)).GetComponent<SkinnedMeshRenderer>().sharedMaterial = Mat("M_Scoutmaster");
+        ScoutmasterRig(myres.transform, "Legs");
     }
 
     // A live copy of a stock item, lying on the ground as a room object would.
@@ -329,17 +330,16 @@ public static class GameHost
         var seq = At(ending.transform, "PeakSequence", typeof(PhotonView), typeof(PeakSequence));
         var sequence = seq.GetComponent<PeakSequence>();
         sequence.ropeSpawnPoint = At(seq.transform, "Heli/RopeSpawn").transform;
-        Model(seq.transform, "Heli/Helicopter", "M_Helicopter", 4);
+        Model(seq.transform, "Heli/Helicopter/Body", "M_Helicopter", 4);
         sequence.ropeAnchorWithRopePref = (GameObject)Engine.ResourceAssets["RopeAnchorWithRope"];
         ending.peakSequence = seq;
         var scouts = At(ending.transform, "Cutscene/Scouts");
         ending.firstCutsceneScout = At(scouts.transform, "Scout", typeof(Animator)).GetComponent<Animator>();
-        At(scouts.transform, "Others/ScoutMaster/ScoutMaster Sit", typeof(SkinnedMeshRenderer));
         ending.endCutscene = At(ending.transform, "EndCutscene");
         ending.endCutsceneFinal = At(ending.transform, "EndCutsceneFinal");
-        Model(ending.endCutsceneFinal.transform, "CutsceneFinalEnding/Helicopter", "M_Helicopter", 4);
         ending.endCutsceneAnimator = At(ending.transform, "Director", typeof(Animator)).GetComponent<Animator>();
         At(ending.endCutsceneAnimator.transform, "MainCamera", typeof(Camera));
+        RescueContent(ending, scouts.transform);
         ending.endCutscene.SetActive(false);
         ending.endCutsceneFinal.SetActive(false);
         seq.SetActive(false);
