@@ -367,6 +367,11 @@ public static class GameHost
         body.sharedMesh = Box();
         body.sharedMaterial = Mat("M_Scout");
         body.rootBone = go.transform.Find("Scout/Armature/Hip");
+        // The body is skinned to the armature's bones (elbows included), each bindpose the body seen from its bone.
+        At(go.transform, torso + "/S_Shoulder_L/Arm_L/Elbow_L"); At(go.transform, torso + "/S_Shoulder_R/Arm_R/Elbow_R");
+        body.bones = Array.FindAll(body.rootBone.GetComponentsInChildren<Transform>(true), t => !t.GetComponent<Renderer>());
+        body.sharedMesh = new Mesh { name = "Scout body", vertices = Box().vertices, triangles = Box().triangles,
+            boneWeights = new BoneWeight[Box().vertexCount], bindposes = Array.ConvertAll(body.bones, b => b.worldToLocalMatrix * body.transform.localToWorldMatrix) };
         At(go.transform, "Scout/Sash", typeof(MeshRenderer));
         At(go.transform, "Scout", typeof(CharacterRagdoll), typeof(CharacterVoiceHandler), typeof(FootStepPlayer), typeof(Animator));
         At(go.transform, "Scout/Animations", typeof(CharacterAnimations), typeof(StormAudio)).GetComponent<CharacterAnimations>().stormAudio = go.transform.Find("Scout/Animations").GetComponent<StormAudio>();

@@ -71,7 +71,7 @@ namespace Photon.Pun
         {
             if (CurrentRoom == null) return false;
             CurrentRoom = null;
-            held.Clear();
+            held.Clear(); Raised.Clear();
             Each<MonoBehaviourPunCallbacks>(t => t.OnLeftRoom());
             return true;
         }
@@ -92,11 +92,14 @@ namespace Photon.Pun
             foreach (var t in targets.ToArray()) if (t is T x && targets.Contains(t)) call(x);
         }
 
+        // Every event raised in the room (cleared on leaving), so a test can read what went to remote players.
+        public static readonly List<(byte Code, object Content, RaiseEventOptions Options)> Raised = new();
         // Delivers to the local client when it is among the receivers; remote receivers get nothing here.
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
         {
             if (!InRoom) return false;
             var o = raiseEventOptions ?? new RaiseEventOptions();
+            Raised.Add((eventCode, eventContent, o));
             int me = LocalPlayer.ActorNumber;
             if (o.TargetActors != null ? Array.IndexOf(o.TargetActors, me) >= 0
                 : o.Receivers == ReceiverGroup.All || o.Receivers == ReceiverGroup.MasterClient && IsMasterClient)

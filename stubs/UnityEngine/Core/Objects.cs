@@ -154,6 +154,8 @@ namespace UnityEngine
         public bool activeSelf => act;
         public bool activeInHierarchy => act && (tr.p is null || tr.p.go.activeInHierarchy);
         public void SetActive(bool value) { if (act == value) return; act = value; Engine.Sync(this); }
+        // Calls the named message on every behaviour of an active object, disabled ones too, as collision messages reach them.
+        public void SendMessage(string methodName, object value) { if (activeInHierarchy) foreach (var c in comps.ToArray()) if (c is Behaviour b && !b.dead) Engine.Send(b, methodName, value); }
         internal void MoveTo(SceneData s, bool sync = true)
         {
             sd?.roots.Remove(this); sd = s; s?.roots.Add(this);
