@@ -134,7 +134,7 @@ public class ItemTests
         hat.Apply();
         wardrobe.skins = new[] { new CustomizationOption { name = "Red", color = new Color(1, 0, 0) }, new CustomizationOption { name = "Blue", color = new Color(0, 0, 1) } };
         wardrobe.hats = new[] { new CustomizationOption { name = "Hat_2_Fedora", texture = hat } };
-        var looks = GameHandler.GetService<PersistentPlayerDataService>().GetPlayerData(PhotonNetwork.LocalPlayer).customizationData;
+        var looks = GameHandler.GetService<PersistentPlayerDataService>().GetPlayerData(PhotonNetwork.LocalPlayer).customizationData = new();
         var cookie = Prefab("HiccupWinterGingerbreadScout");
         var red = Hold(me, cookie);
         Assert.True(red.GetComponent<GingerbreadScout>().TryGetRawModItemData(out byte[] raw));
@@ -257,6 +257,162 @@ public class ItemTests
         Engine.Step(15);
         Assert.False(globe);
         Assert.Equal(2, Host.Count("Snow globe shelter"));
+        Clean();
+    }
+
+    [Fact]
+    public void GingerbreadCutterEarsCoverTheOutlineOnce()
+    {
+        var outline = GingerbreadCutter.Outline;
+        Assert.Equal(92, outline.Length);
+        Assert.True(GingerbreadCutter.Edge(new Vector2(.5f, .5f)) > 0);
+        Assert.True(GingerbreadCutter.Edge(new Vector2(.5f, .1f)) < 0); // between the legs
+        float Cross(Vector3 a, Vector3 b, Vector3 c) => (b.x - a.x) * (c.y - a.y) - (b.y - a.y) * (c.x - a.x);
+        var mesh = GingerbreadCutter.Bake();
+        var v = mesh.vertices;
+        var t = mesh.triangles;
+        Assert.Equal(4 * 92, v.Length);
+        Assert.Equal((90 * 2 + 3 * 92 * 2) * 3, t.Length);
+        float ears = 0, shoelace = 0;
+        for (int i = 0; i < 270; i += 3)
+        {
+            Assert.All(new[] { t[i], t[i + 1], t[i + 2] }, k => Assert.InRange(k, 0, 91));
+            float area = Cross(v[t[i]], v[t[i + 1]], v[t[i + 2]]);
+            Assert.True(area < 0);
+            // No other corner of the outline lies inside an ear.
+            for (int k = 0; k < 92; k++)
+                Assert.False(k != t[i] && k != t[i + 1] && k != t[i + 2] && Cross(v[t[i]], v[t[i + 1]], v[k]) < 0 && Cross(v[t[i + 1]], v[t[i + 2]], v[k]) < 0 && Cross(v[t[i + 2]], v[t[i]], v[k]) < 0);
+            ears += area;
+        }
+        for (int i = 0; i < 92; i++) shoelace += Cross(Vector3.zero, v[i], v[(i + 1) % 92]);
+        Assert.Equal(shoelace, ears, 5);
+        Assert.Equal(new Vector2(.5f, 80 / 180f), GingerbreadHat.AtlasUV(new Vector2(.5f, .5f)));
+    }
+
+    [Fact]
+    public void GingerbreadLookPacksIntoTheStackAndComesBackWithIt()
+    {
+        var me = Begin();
+        var wardrobe = Customization.Instance;
+        CustomizationOption Named(string name) => new() { name = name };
+        wardrobe.skins = new[] { new CustomizationOption { name = "Skin", color = new Color(0, 1, 0) } };
+        wardrobe.hats = new[] { Named("Hat_1_Beret"), Named("Hat_44_Starboy") };
+        wardrobe.fits = new[] { Named("Fit_Turtle_Skirt"), new CustomizationOption { name = "Fit_Knight", overrideHat = true, overrideHatIndex = 1 } };
+        wardrobe.sashes = new[] { Named("Sash_9") };
+        wardrobe.medals = new[] { Named("Medal_Ascendant") };
+        var data = GameHandler.GetService<PersistentPlayerDataService>().GetPlayerData(PhotonNetwork.LocalPlayer).customizationData = new();
+        var look = GingerbreadLook.From(data, wardrobe);
+        Assert.True(look.Medal);
+        Assert.Equal(("Hat_1_Beret", "Fit_Turtle_Skirt", "Sash_9"), (look.Hat, look.Outfit, look.Sash));
+        byte[] packed = look.Pack();
+        packed[3] = 0xFF;
+        Assert.True(GingerbreadLook.Unpack(packed, out var back));
+        Assert.Equal(look, back);
+        Assert.False(GingerbreadLook.Unpack(new byte[9], out back));
+        Assert.Equal(GingerbreadLook.Default, back);
+        data.currentOutfit = 1;
+        Assert.Equal("Hat_44_Starboy", GingerbreadLook.From(data, wardrobe).Hat);
+        // A stack keeps its look when it is taken out again after the player changed theirs.
+        var cookie = Prefab("HiccupWinterGingerbreadScout");
+        Hold(me, cookie);
+        data.currentSkin = 5;
+        Hold(me, cookie);
+        me.refs.items.EquipSlot(Optionable<byte>.Some(0));
+        Engine.Step();
+        Assert.True(me.data.currentItem.GetComponent<GingerbreadScout>().TryGetRawModItemData(out byte[] raw));
+        Assert.True(GingerbreadLook.Unpack(raw, out back));
+        Assert.Equal(0x00FF00, back.ColorRgb);
+        Assert.Equal("Hat_44_Starboy", back.Hat);
+        Clean();
+    }
+
+    [Fact]
+    public void WrappedScoutIsSlowedMutedAndStrugglesFree()
+    {
+        var me = Begin();
+        var friend = Friend(Vector3.right * 1.5f);
+        var roll = Hold(friend, WrappingPaperItem.Roll);
+        roll.photonView.OwnerActorNr = 2;
+        string token = Guid.NewGuid().ToString("N"), receipt = WrappingPaperItem.ReceiptKey(roll.data.guid);
+        object[] Stage(int stage) => new object[] { WrappedScouts.Property, stage, token, friend.photonView.ViewID, me.photonView.ViewID, roll.photonView.ViewID };
+        // An offer from an actor that does not own the giver gets no answer.
+        PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = 180, Sender = 3, CustomData = Stage(0) });
+        Assert.DoesNotContain(PhotonNetwork.Raised, e => e.Code == 180);
+        PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [receipt] = "" });
+        Remote(180, Stage(0));
+        Assert.Equal(token, Sent(180, 5)[2]);
+        Remote(180, Stage(3));
+        Assert.Equal(token, PhotonNetwork.CurrentRoom.CustomProperties[receipt]);
+        Engine.Step(10);
+        Assert.True(WrappedScouts.IsWrapped(me));
+        Assert.Equal(2.5f, me.refs.movement.GetMovementForce());
+        Assert.False(me.refs.climbing.CanClimb());
+        Assert.True(me.GetComponentInChildren<CharacterVoiceHandler>().IsMuffled);
+        Assert.NotEqual("", PhotonNetwork.LocalPlayer.CustomProperties[WrappedScouts.Property]);
+        // Five presses at least 0.3 s apart break free; one inside the cooldown does not count.
+        for (int i = 0; i < 5; i++)
+        {
+            Assert.True(WrappedScouts.IsWrapped(me));
+            me.refs.movement.TryToJump();
+            if (i == 2) me.refs.movement.TryToJump();
+            Engine.Step(20);
+        }
+        Assert.False(WrappedScouts.IsWrapped(me));
+        Assert.Equal("", PhotonNetwork.LocalPlayer.CustomProperties[WrappedScouts.Property]);
+        Assert.Equal(10f, me.refs.movement.GetMovementForce());
+        Clean();
+    }
+
+    [Fact]
+    public void FruitcakeKeepsItsBitesAndGoesWithTheLast()
+    {
+        var me = Begin();
+        var data = new ItemInstanceData(Guid.NewGuid());
+        var left = data.RegisterNewEntry<OptionableIntItemData>(DataEntryKey.ItemUses);
+        (left.HasData, left.Value) = (true, 2);
+        var cake = Hold(me, Prefab("HiccupWinterEternalFruitcake"), data);
+        Assert.Equal(2, cake.GetData<OptionableIntItemData>(DataEntryKey.ItemUses).Value);
+        Use(cake, 1.3f);
+        Assert.True(cake);
+        Assert.Equal(0.01f, cake.GetData<FloatItemData>(DataEntryKey.UseRemainingPercentage).Value, 5);
+        cake.CancelUsePrimary();
+        Use(cake, 1.3f);
+        Assert.False(cake);
+        Assert.True(me.player.itemSlots[0].IsEmpty());
+        Clean();
+    }
+
+    [Fact]
+    public void SnowGlobeReceiptsOfTheRunLimitGlobesInPockets()
+    {
+        var me = Begin();
+        var prefab = Prefab("HiccupWinterSnowGlobe");
+        var held = Hold(me, prefab);
+        ItemInstanceData Full()
+        {
+            var data = new ItemInstanceData(Guid.NewGuid());
+            var uses = data.RegisterNewEntry<OptionableIntItemData>(DataEntryKey.ItemUses);
+            (uses.HasData, uses.Value) = (true, 2);
+            return data;
+        }
+        ItemInstanceData spent = Full(), half = Full();
+        me.player.AddItem(prefab.itemID, spent, out ItemSlot a);
+        me.player.AddItem(prefab.itemID, half, out ItemSlot b);
+        // Receipts stored in an earlier scene of this run, and two the globe must ignore.
+        string run = "frostkit.winter.snowglobe/" + RunManager.Instance.RunId.ToString("N") + "/Level_9/";
+        var shake = new object[] { Vector3.zero, PhotonNetwork.ServerTimestamp };
+        PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable
+        {
+            [run + spent.guid.ToString("N") + "/0"] = shake, [run + half.guid.ToString("N") + "/1"] = shake,
+            [run + held.data.guid.ToString("N") + "/5"] = shake, [run + held.data.guid.ToString("N") + "/00"] = shake,
+        });
+        Engine.Step(30);
+        Assert.True(a.IsEmpty());
+        Assert.True(b.data.TryGetDataEntry(DataEntryKey.ItemUses, out OptionableIntItemData uses));
+        Assert.Equal(1, uses.Value);
+        Assert.Equal(2, SnowGlobe.Remaining(held.data.guid));
+        Assert.Equal(2, held.GetData<OptionableIntItemData>(DataEntryKey.ItemUses).Value);
+        Assert.Equal(0, Host.Count("Snow globe shelter"));
         Clean();
     }
 }
