@@ -1,0 +1,418 @@
+using System;
+using System.Linq;
+using BepInEx.Logging;
+using ExitGames.Client.Photon;
+using Photon.Pun;
+using StandIn;
+using UnityEngine;
+using Xunit;
+using Zorro.Core;
+using Object = UnityEngine.Object;
+
+namespace PeakWinterEvent.Tests;
+
+public class ItemTests
+{
+    int logFrom;
+
+    // The plugin started with only the winter items on, in a run's first scene.
+    Character Begin()
+    {
+        logFrom = ManualLogSource.Lines.Count;
+        Host.Start();
+        Host.Switches(WinterFeatures.CustomWinterItems);
+        Host.Load("Level_0");
+        return Character.localCharacter;
+    }
+
+    void Clean()
+    {
+        Assert.Empty(Engine.Exceptions);
+        Assert.DoesNotContain(ManualLogSource.Lines.Skip(logFrom), l => l.Contains("[Error:"));
+    }
+
+    // A remote player's scout beside the local one: a copy of the local scout woken under actor 2.
+    static Character Friend(Vector3 offset)
+    {
+        var actor = new Photon.Realtime.Player(2, "Friend");
+        PhotonNetwork.CurrentRoom.AddPlayer(actor);
+        var me = Character.localCharacter;
+        var crate = new GameObject("crate");
+        crate.SetActive(false);
+        var go = Object.Instantiate(me.gameObject, crate.transform, false);
+        go.name = "Friend";
+        go.GetComponent<PhotonView>().OwnerActorNr = 2;
+        go.transform.SetParent(null, false);
+        go.transform.position = me.transform.position + offset;
+        var player = new GameObject("Friend player");
+        player.SetActive(false);
+        player.AddComponent<PhotonView>().OwnerActorNr = 2;
+        var friend = go.GetComponent<Character>();
+        friend.player = player.AddComponent<Player>();
+        friend.player.character = friend;
+        player.SetActive(true);
+        Object.Destroy(crate);
+        return friend;
+    }
+
+    // Puts a new stack of the item in the scout's pockets and selects it, as picking up and equipping do.
+    static Item Hold(Character c, Item prefab, ItemInstanceData data = null)
+    {
+        Assert.True(c.player.AddItem(prefab.itemID, data, out ItemSlot slot));
+        c.refs.items.EquipSlot(Optionable<byte>.Some(slot.itemSlotID));
+        Engine.Step();
+        return c.data.currentItem;
+    }
+
+    static void Remote(byte code, params object[] content) =>
+        PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = code, Sender = 2, CustomData = content });
+
+    static object[] Sent(byte code, int stage) =>
+        PhotonNetwork.Raised.Where(e => e.Code == code).Select(e => e.Content as object[]).Last(c => c != null && c.Length > 1 && Equals(c[1], stage));
+
+    static Item Prefab(string name) { Assert.True(ItemDatabase.TryGetItem(name, out Item item), name); return item; }
+
+    static Item Use(Item item, float seconds)
+    {
+        item.StartUsePrimary();
+        Engine.Step((int)(seconds * 60) + 2);
+        return item;
+    }
+
+    static float Status(Character c, CharacterAfflictions.STATUSTYPE type) => c.refs.afflictions.GetCurrentStatus(type);
+
+    [Fact]
+    public void WinterItemsRegisterAndSpawnInLuggage()
+    {
+        Begin();
+        string[] names = { "HiccupWinterWrappingPaper", "HiccupWinterGingerbreadScout", "HiccupWinterMistletoe",
+            "HiccupWinterEternalFruitcake", "HiccupWinterUglySweater", "HiccupWinterSnowGlobe" };
+        var ids = names.Select(n => { Assert.True(ItemDatabase.TryGetItem(n, out Item i), n); return i.itemID; }).ToArray();
+        Assert.All(ids, id => Assert.Contains(id, LootData.AllSpawnWeightData[(SpawnPool)1024].Keys));
+        foreach (var bag in Luggage.ALL_LUGGAGE.ToArray()) bag.Interact_CastFinished(Character.localCharacter);
+        Engine.Step();
+        Assert.Contains(Object.FindObjectsByType<Item>(FindObjectsSortMode.None), i => ids.Contains(i.itemID));
+        Clean();
+        Host.Load("Title");
+        Assert.All(LootData.AllSpawnWeightData.Values, t => Assert.Empty(t.Keys.Intersect(ids)));
+    }
+
+    [Fact]
+    public void WrappingPaperWrapsAFriendAndSpendsTheRoll()
+    {
+        var me = Begin();
+        var friend = Friend(Vector3.right * 1.5f);
+        var roll = Hold(me, WrappingPaperItem.Roll);
+        Assert.Same(friend.refs.interactible, Interaction.instance.currentHovered);
+        roll.StartUseSecondary();
+        Engine.Step(80);
+        var request = Sent(180, 0);
+        string token = (string)request[2];
+        Remote(180, WrappedScouts.Property, 5, token, request[3], request[4], request[5]);
+        Assert.Equal(token, Sent(180, 3)[2]);
+        // The friend's client claims the receipt and shows its scout wrapped.
+        var room = PhotonNetwork.CurrentRoom;
+        string receipt = WrappingPaperItem.ReceiptKey(roll.data.guid);
+        Assert.True(room.SetCustomProperties(new Hashtable { [receipt] = token }, new Hashtable { [receipt] = "" }));
+        friend.photonView.Owner.SetCustomProperties(new Hashtable { [WrappedScouts.Property] =
+            "Level_0/" + RunManager.Instance.RunId.ToString("N") + "/" + friend.photonView.ViewID });
+        Engine.Step(30);
+        Assert.True(WrappedScouts.IsWrapped(friend));
+        Assert.True(friend.GetComponent<WrappingPaperOutfit>());
+        Assert.False(roll);
+        Assert.Equal("!" + token, room.CustomProperties[receipt]);
+        Clean();
+    }
+
+    [Fact]
+    public void GingerbreadScoutTakesThePlayersLookWithAnIconPerStack()
+    {
+        var me = Begin();
+        var wardrobe = Customization.Instance;
+        var hat = new Texture2D(32, 32, TextureFormat.RGBA32, false);
+        hat.SetPixels32(Enumerable.Range(0, 32 * 32).Select(i => i % 32 is > 8 and < 24 && i / 32 is > 4 and < 20 ? new Color32(200, 40, 40, 255) : default).ToArray());
+        hat.Apply();
+        wardrobe.skins = new[] { new CustomizationOption { name = "Red", color = new Color(1, 0, 0) }, new CustomizationOption { name = "Blue", color = new Color(0, 0, 1) } };
+        wardrobe.hats = new[] { new CustomizationOption { name = "Hat_2_Fedora", texture = hat } };
+        var looks = GameHandler.GetService<PersistentPlayerDataService>().GetPlayerData(PhotonNetwork.LocalPlayer).customizationData = new();
+        var cookie = Prefab("HiccupWinterGingerbreadScout");
+        var red = Hold(me, cookie);
+        Assert.True(red.GetComponent<GingerbreadScout>().TryGetRawModItemData(out byte[] raw));
+        Assert.True(GingerbreadLook.Unpack(raw, out var look));
+        Assert.Equal(0xFF0000, look.ColorRgb);
+        Assert.Equal("Hat_2_Fedora", look.Hat);
+        Assert.True(red.GetComponentInChildren<MeshFilter>().sharedMesh.vertexCount > GingerbreadStamp.Shape.vertexCount);
+        looks.currentSkin = 1;
+        var blue = Hold(me, cookie);
+        Texture Icon(int slot)
+        {
+            var ui = new GameObject("Slot", typeof(UnityEngine.UI.RawImage)).AddComponent<InventoryItemUI>();
+            ui.icon = ui.GetComponent<UnityEngine.UI.RawImage>();
+            ui.SetItem(me.player.itemSlots[slot]);
+            return ui.icon.texture;
+        }
+        Assert.Same(blue.UIData.icon, Icon(1));
+        Assert.NotSame(Icon(0), Icon(1));
+        Assert.NotSame(cookie.UIData.icon, Icon(0));
+        Clean();
+    }
+
+    [Fact]
+    public void MistletoeHangsOnAWallAndEasesTheScoutBelow()
+    {
+        var me = Begin();
+        var head = me.refs.head.transform.position;
+        var wall = new GameObject("Wall", typeof(BoxCollider)) { layer = HelperFunctions.MapLayer };
+        wall.transform.position = head + Vector3.right * 1.3f;
+        wall.GetComponent<BoxCollider>().size = new Vector3(0.2f, 6, 6);
+        MainCamera.instance.transform.SetPositionAndRotation(head, Quaternion.LookRotation(new Vector3(1, 0.6f, 0)));
+        var sprig = Hold(me, Prefab("HiccupWinterMistletoe"));
+        me.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Cold, 0.5f);
+        Use(sprig, 0.6f);
+        Assert.False(sprig);
+        var mount = Object.FindFirstObjectByType<MistletoeSprig>();
+        Assert.True(mount);
+        Engine.Step(120);
+        Assert.InRange(Status(me, CharacterAfflictions.STATUSTYPE.Cold), 0.4f, 0.49f);
+        Clean();
+    }
+
+    [Fact]
+    public void EternalFruitcakeGivesABiteBonksAndShatters()
+    {
+        var me = Begin();
+        var friend = Friend(Vector3.right * 3);
+        me.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Hunger, 0.5f);
+        var cake = Use(Hold(me, Prefab("HiccupWinterEternalFruitcake")), 1.3f);
+        Assert.True(cake);
+        Assert.Equal(99, cake.GetData<OptionableIntItemData>(DataEntryKey.ItemUses).Value);
+        Assert.Equal(0.475f, Status(me, CharacterAfflictions.STATUSTYPE.Hunger), 4);
+        var thrown = PhotonNetwork.Instantiate("0_Items/HiccupWinterEternalFruitcake", me.Center + Vector3.up, Quaternion.identity).GetComponent<Item>();
+        Engine.Step();
+        // The scout's hip is what the cake strikes.
+        me.refs.hip.gameObject.AddComponent<CapsuleCollider>();
+        void Hit(Component target, float speed) => thrown.gameObject.SendMessage("OnCollisionEnter",
+            new Collision { collider = target.GetComponentInChildren<Collider>(), relativeVelocity = Vector3.down * speed });
+        thrown.lastThrownCharacter = me;
+        Hit(me, 20);
+        Assert.Equal(0, Status(me, CharacterAfflictions.STATUSTYPE.Injury));
+        thrown.lastThrownCharacter = friend;
+        Hit(me, 20);
+        Assert.True(me.data.fallSeconds > 0);
+        Assert.Equal(0.05f, Status(me, CharacterAfflictions.STATUSTYPE.Injury), 4);
+        var ground = Host.Find("Terrain").GetComponent<MeshCollider>();
+        Hit(ground, 40);
+        Engine.Step();
+        Assert.True(thrown);
+        Hit(ground, 46);
+        Engine.Step();
+        Assert.False(thrown);
+        Clean();
+    }
+
+    [Fact]
+    public void UglySweaterIsWornWithTwoPocketsAndKeepsOutCold()
+    {
+        var me = Begin();
+        var friend = Friend(Vector3.right * 1.5f);
+        Assert.True(friend.player.AddItem(Prefab("HiccupWinterUglySweater").itemID, null, out ItemSlot worn));
+        Assert.Same(friend.player.backpackSlot, worn);
+        Engine.Step(2);
+        Assert.Contains(friend.GetComponentsInChildren<SkinnedMeshRenderer>(), r => r.name == "Ugly Christmas Sweater" && r.enabled);
+        friend.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Cold, 0.4f);
+        Assert.Equal(0.1f, Status(friend, CharacterAfflictions.STATUSTYPE.Cold), 4);
+        // The local scout stashes into the friend's pockets: two take items, a third is refused.
+        var mix = Prefab("TrailMix");
+        Hold(me, mix);
+        friend.refs.backpackHandler.StashInBackpack(me, 1);
+        var held = Hold(me, mix);
+        friend.refs.backpackHandler.StashInBackpack(me, 2);
+        Assert.True(worn.data.TryGetDataEntry(DataEntryKey.BackpackData, out BackpackData bag));
+        Assert.False(bag.itemSlots[1].IsEmpty());
+        Assert.True(bag.itemSlots[2].IsEmpty());
+        Assert.True(held);
+        Clean();
+    }
+
+    [Fact]
+    public void SnowGlobeShelterHoldsOffWindChillForTwoCharges()
+    {
+        var me = Begin();
+        var storm = new GameObject("Storm", typeof(PhotonView)).AddComponent<WindChillZone>();
+        storm.windZoneBounds = new Bounds(me.Center, Vector3.one * 40);
+        storm.windActive = true;
+        storm.untilSwitch = 1000;
+        var globe = Hold(me, Prefab("HiccupWinterSnowGlobe"));
+        Engine.Step(120);
+        float cold = Status(me, CharacterAfflictions.STATUSTYPE.Cold);
+        Assert.True(cold > 0);
+        Use(globe, 0.8f);
+        Engine.Step(15);
+        Assert.True(Host.Find("Snow globe shelter"));
+        Assert.Equal(1, globe.GetData<OptionableIntItemData>(DataEntryKey.ItemUses).Value);
+        Engine.Step(120);
+        Assert.True(Status(me, CharacterAfflictions.STATUSTYPE.Cold) < cold);
+        Engine.Step(60);
+        Use(globe, 0.8f);
+        Engine.Step(15);
+        Assert.False(globe);
+        Assert.Equal(2, Host.Count("Snow globe shelter"));
+        Clean();
+    }
+
+    [Fact]
+    public void GingerbreadCutterEarsCoverTheOutlineOnce()
+    {
+        var outline = GingerbreadCutter.Outline;
+        Assert.Equal(92, outline.Length);
+        Assert.True(GingerbreadCutter.Edge(new Vector2(.5f, .5f)) > 0);
+        Assert.True(GingerbreadCutter.Edge(new Vector2(.5f, .1f)) < 0); // between the legs
+        float Cross(Vector3 a, Vector3 b, Vector3 c) => (b.x - a.x) * (c.y - a.y) - (b.y - a.y) * (c.x - a.x);
+        var mesh = GingerbreadCutter.Bake();
+        var v = mesh.vertices;
+        var t = mesh.triangles;
+        Assert.Equal(4 * 92, v.Length);
+        Assert.Equal((90 * 2 + 3 * 92 * 2) * 3, t.Length);
+        float ears = 0, shoelace = 0;
+        for (int i = 0; i < 270; i += 3)
+        {
+            Assert.All(new[] { t[i], t[i + 1], t[i + 2] }, k => Assert.InRange(k, 0, 91));
+            float area = Cross(v[t[i]], v[t[i + 1]], v[t[i + 2]]);
+            Assert.True(area < 0);
+            // No other corner of the outline lies inside an ear.
+            for (int k = 0; k < 92; k++)
+                Assert.False(k != t[i] && k != t[i + 1] && k != t[i + 2] && Cross(v[t[i]], v[t[i + 1]], v[k]) < 0 && Cross(v[t[i + 1]], v[t[i + 2]], v[k]) < 0 && Cross(v[t[i + 2]], v[t[i]], v[k]) < 0);
+            ears += area;
+        }
+        for (int i = 0; i < 92; i++) shoelace += Cross(Vector3.zero, v[i], v[(i + 1) % 92]);
+        Assert.Equal(shoelace, ears, 5);
+        Assert.Equal(new Vector2(.5f, 80 / 180f), GingerbreadHat.AtlasUV(new Vector2(.5f, .5f)));
+    }
+
+    [Fact]
+    public void GingerbreadLookPacksIntoTheStackAndComesBackWithIt()
+    {
+        var me = Begin();
+        var wardrobe = Customization.Instance;
+        CustomizationOption Named(string name) => new() { name = name };
+        wardrobe.skins = new[] { new CustomizationOption { name = "Skin", color = new Color(0, 1, 0) } };
+        wardrobe.hats = new[] { Named("Hat_1_Beret"), Named("Hat_44_Starboy") };
+        wardrobe.fits = new[] { Named("Fit_Turtle_Skirt"), new CustomizationOption { name = "Fit_Knight", overrideHat = true, overrideHatIndex = 1 } };
+        wardrobe.sashes = new[] { Named("Sash_9") };
+        wardrobe.medals = new[] { Named("Medal_Ascendant") };
+        var data = GameHandler.GetService<PersistentPlayerDataService>().GetPlayerData(PhotonNetwork.LocalPlayer).customizationData = new();
+        var look = GingerbreadLook.From(data, wardrobe);
+        Assert.True(look.Medal);
+        Assert.Equal(("Hat_1_Beret", "Fit_Turtle_Skirt", "Sash_9"), (look.Hat, look.Outfit, look.Sash));
+        byte[] packed = look.Pack();
+        packed[3] = 0xFF;
+        Assert.True(GingerbreadLook.Unpack(packed, out var back));
+        Assert.Equal(look, back);
+        Assert.False(GingerbreadLook.Unpack(new byte[9], out back));
+        Assert.Equal(GingerbreadLook.Default, back);
+        data.currentOutfit = 1;
+        Assert.Equal("Hat_44_Starboy", GingerbreadLook.From(data, wardrobe).Hat);
+        // A stack keeps its look when it is taken out again after the player changed theirs.
+        var cookie = Prefab("HiccupWinterGingerbreadScout");
+        Hold(me, cookie);
+        data.currentSkin = 5;
+        Hold(me, cookie);
+        me.refs.items.EquipSlot(Optionable<byte>.Some(0));
+        Engine.Step();
+        Assert.True(me.data.currentItem.GetComponent<GingerbreadScout>().TryGetRawModItemData(out byte[] raw));
+        Assert.True(GingerbreadLook.Unpack(raw, out back));
+        Assert.Equal(0x00FF00, back.ColorRgb);
+        Assert.Equal("Hat_44_Starboy", back.Hat);
+        Clean();
+    }
+
+    [Fact]
+    public void WrappedScoutIsSlowedMutedAndStrugglesFree()
+    {
+        var me = Begin();
+        var friend = Friend(Vector3.right * 1.5f);
+        var roll = Hold(friend, WrappingPaperItem.Roll);
+        roll.photonView.OwnerActorNr = 2;
+        string token = Guid.NewGuid().ToString("N"), receipt = WrappingPaperItem.ReceiptKey(roll.data.guid);
+        object[] Stage(int stage) => new object[] { WrappedScouts.Property, stage, token, friend.photonView.ViewID, me.photonView.ViewID, roll.photonView.ViewID };
+        // An offer from an actor that does not own the giver gets no answer.
+        PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = 180, Sender = 3, CustomData = Stage(0) });
+        Assert.DoesNotContain(PhotonNetwork.Raised, e => e.Code == 180);
+        PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [receipt] = "" });
+        Remote(180, Stage(0));
+        Assert.Equal(token, Sent(180, 5)[2]);
+        Remote(180, Stage(3));
+        Assert.Equal(token, PhotonNetwork.CurrentRoom.CustomProperties[receipt]);
+        Engine.Step(10);
+        Assert.True(WrappedScouts.IsWrapped(me));
+        Assert.Equal(2.5f, me.refs.movement.GetMovementForce());
+        Assert.False(me.refs.climbing.CanClimb());
+        Assert.True(me.GetComponentInChildren<CharacterVoiceHandler>().IsMuffled);
+        Assert.NotEqual("", PhotonNetwork.LocalPlayer.CustomProperties[WrappedScouts.Property]);
+        // Five presses at least 0.3 s apart break free; one inside the cooldown does not count.
+        for (int i = 0; i < 5; i++)
+        {
+            Assert.True(WrappedScouts.IsWrapped(me));
+            me.refs.movement.TryToJump();
+            if (i == 2) me.refs.movement.TryToJump();
+            Engine.Step(20);
+        }
+        Assert.False(WrappedScouts.IsWrapped(me));
+        Assert.Equal("", PhotonNetwork.LocalPlayer.CustomProperties[WrappedScouts.Property]);
+        Assert.Equal(10f, me.refs.movement.GetMovementForce());
+        Clean();
+    }
+
+    [Fact]
+    public void FruitcakeKeepsItsBitesAndGoesWithTheLast()
+    {
+        var me = Begin();
+        var data = new ItemInstanceData(Guid.NewGuid());
+        var left = data.RegisterNewEntry<OptionableIntItemData>(DataEntryKey.ItemUses);
+        (left.HasData, left.Value) = (true, 2);
+        var cake = Hold(me, Prefab("HiccupWinterEternalFruitcake"), data);
+        Assert.Equal(2, cake.GetData<OptionableIntItemData>(DataEntryKey.ItemUses).Value);
+        Use(cake, 1.3f);
+        Assert.True(cake);
+        Assert.Equal(0.01f, cake.GetData<FloatItemData>(DataEntryKey.UseRemainingPercentage).Value, 5);
+        cake.CancelUsePrimary();
+        Use(cake, 1.3f);
+        Assert.False(cake);
+        Assert.True(me.player.itemSlots[0].IsEmpty());
+        Clean();
+    }
+
+    [Fact]
+    public void SnowGlobeReceiptsOfTheRunLimitGlobesInPockets()
+    {
+        var me = Begin();
+        var prefab = Prefab("HiccupWinterSnowGlobe");
+        var held = Hold(me, prefab);
+        ItemInstanceData Full()
+        {
+            var data = new ItemInstanceData(Guid.NewGuid());
+            var uses = data.RegisterNewEntry<OptionableIntItemData>(DataEntryKey.ItemUses);
+            (uses.HasData, uses.Value) = (true, 2);
+            return data;
+        }
+        ItemInstanceData spent = Full(), half = Full();
+        me.player.AddItem(prefab.itemID, spent, out ItemSlot a);
+        me.player.AddItem(prefab.itemID, half, out ItemSlot b);
+        // Receipts stored in an earlier scene of this run, and two the globe must ignore.
+        string run = "frostkit.winter.snowglobe/" + RunManager.Instance.RunId.ToString("N") + "/Level_9/";
+        var shake = new object[] { Vector3.zero, PhotonNetwork.ServerTimestamp };
+        PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable
+        {
+            [run + spent.guid.ToString("N") + "/0"] = shake, [run + half.guid.ToString("N") + "/1"] = shake,
+            [run + held.data.guid.ToString("N") + "/5"] = shake, [run + held.data.guid.ToString("N") + "/00"] = shake,
+        });
+        Engine.Step(30);
+        Assert.True(a.IsEmpty());
+        Assert.True(b.data.TryGetDataEntry(DataEntryKey.ItemUses, out OptionableIntItemData uses));
+        Assert.Equal(1, uses.Value);
+        Assert.Equal(2, SnowGlobe.Remaining(held.data.guid));
+        Assert.Equal(2, held.GetData<OptionableIntItemData>(DataEntryKey.ItemUses).Value);
+        Assert.Equal(0, Host.Count("Snow globe shelter"));
+        Clean();
+    }
+}
