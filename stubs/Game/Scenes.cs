@@ -6,7 +6,7 @@ using UnityEngine.SceneManagement;
 using Photon.Pun;
 using StandIn;
 
-public static class GameHost
+public static partial class GameHost
 {
     static readonly Dictionary<string, Material> mats = new();
     static Mesh box, quad;
@@ -177,6 +177,7 @@ public static class GameHost
             anchor.GetComponent<RopeBoneVisualizer>().ropeMaterial = Mat("M_Rope");
             anchor.GetComponent<RopeBoneVisualizer>().StartTransform = anchor.transform;
             Engine.ResourceAssets["RopeAnchorWithRope"] = anchor;
+            Amulets();
         }
         finally { Engine.BuildingAssets = false; }
         Engine.ScenePopulator = Populate;
@@ -324,6 +325,7 @@ public static class GameHost
         for (int i = 0; i < 4; i++) statue.amuletObjects[i] = Model(statue.transform, "Mesh/Amulet " + i, "M_Amulet").gameObject;
         statue.gemSpot = At(statue.transform, "GemSpot").transform;
         statue.gemPrefab = (GameObject)Engine.ResourceAssets["0_Items/Gem"];
+        Void(peak.transform, statue.transform);
         var ending = At(map, "Peak", typeof(PeakHandler)).GetComponent<PeakHandler>();
         ending.transform.position = statue.transform.position + Vector3.forward * 30;
         var seq = At(ending.transform, "PeakSequence", typeof(PhotonView), typeof(PeakSequence));

@@ -1,0 +1,153 @@
+using System;
+using System.Linq;
+using BepInEx.Logging;
+using ExitGames.Client.Photon;
+using Peak;
+using Photon.Pun;
+using StandIn;
+using UnityEngine;
+using Xunit;
+using Zorro.Core;
+
+namespace PeakWinterEvent.Tests;
+
+public class VoidTests
+{
+    static void Clean(int logged)
+    {
+        Assert.Empty(Engine.Exceptions);
+        Assert.DoesNotContain(ManualLogSource.Lines.Skip(logged), l => l.Contains("[Error:"));
+    }
+
+    static Item Hold(int amulet)
+    {
+        var scout = Character.localCharacter;
+        Assert.True(scout.player.AddItem((ushort)(200 + amulet), null, out var slot));
+        scout.refs.items.EquipSlot(Optionable<byte>.Some(slot.itemSlotID));
+        Engine.Step();
+        return scout.data.currentItem;
+    }
+
+    [Fact]
+    public void ChristmasVoidDressesTheActiveVoidAndUndressesOnLeaving()
+    {
+        int logged = ManualLogSource.Lines.Count;
+        Host.Start();
+        Host.Switches(WinterFeatures.ChristmasVoid);
+        Host.Load("Level_0");
+        var seg = VoidBiome.instance.segment.segmentParent.transform;
+        Assert.Null(seg.Find("Christmas in the Void"));
+        MapHandler.JumpToSegment(Segment.Peak);
+        Engine.Step(60);
+        var garden = seg.Find("Christmas in the Void");
+        Assert.True(garden.gameObject.activeSelf);
+        var names = garden.GetComponentsInChildren<Transform>().Select(t => t.name).ToList();
+        foreach (var n in new[] { "Frosted fir", "Starlight garland", "Moon Gate bell", "Solstice bell", "Alpine spruce",
+            "Solstice bridge standard", "Stair garland", "Island icicle fringe", "Island storm lantern", "Canopy star lanterns" })
+            Assert.True(names.Contains(n), n);
+        Assert.Equal("Polar curtain", garden.Find("Northern lights").GetComponent<MeshRenderer>().sharedMaterial.name);
+        var sky = seg.Find("Void special day").GetComponent<SpecialDayZone>();
+        Assert.Equal(new Color(0.009f, 0.016f, 0.042f), sky.specialTopColor);
+        var gate = seg.Find("Nadir Peak/Peak Gate Moon").GetComponent<MeshRenderer>();
+        Assert.Equal("Moon Gate winter summit", gate.sharedMaterial.GetTexture("_FakePeak").name);
+        var hand = seg.Find("Default/Props/Hands/Hand");
+        var original = hand.GetComponent<MeshFilter>().sharedMesh;
+        Assert.Equal(new[] { "M_Rock", "Solstice knit on stone" }, hand.GetComponent<MeshRenderer>().sharedMaterials.Select(m => m.name));
+        Assert.Equal(2, original.subMeshCount);
+        var chain = seg.Find("Default/Props/Chains/Chain");
+        var strand = chain.Find("Light-wrapped chain").GetComponent<MeshFilter>();
+        var first = strand.sharedMesh;
+        chain.GetComponent<JungleVine>().ForceBuildVine();
+        Assert.True(strand.sharedMesh != first && strand.sharedMesh);
+
+        MapHandler.JumpToSegment(Segment.Kiln);
+        Engine.Step(30);
+        Assert.Null(seg.Find("Christmas in the Void"));
+        Assert.Null(chain.Find("Light-wrapped chain"));
+        Assert.Equal(Color.white, sky.specialTopColor);
+        Assert.Equal("M_MoonGate", gate.sharedMaterial.name);
+        Assert.Equal(new[] { "M_Rock" }, hand.GetComponent<MeshRenderer>().sharedMaterials.Select(m => m.name));
+        Assert.Equal(1, hand.GetComponent<MeshFilter>().sharedMesh.subMeshCount);
+        Clean(logged);
+    }
+
+    [Fact]
+    public void SummitTreeTakesOrnamentsThroughReceiptsAndTheGemWarpsToTheSummit()
+    {
+        int logged = ManualLogSource.Lines.Count;
+        Host.Start(offline: false);
+        Host.Switches(WinterFeatures.ChristmasVoid);
+        PhotonNetwork.CreateRoom("void", NetworkingUtilities.HostRoomOptions());
+        Host.Load("Level_0");
+        var statue = UnityEngine.Object.FindFirstObjectByType<ScoutStatue>();
+        var tree = statue.transform.Find("Winter summit tree");
+        Assert.True(statue.transform.Find("Mesh").GetComponent<MeshRenderer>().forceRenderingOff);
+        Assert.Equal("Summit Christmas tree", statue.GetName());
+        var scout = Character.localCharacter;
+        scout.transform.position = statue.transform.position - Vector3.forward * 2;
+        var room = PhotonNetwork.CurrentRoom;
+        for (int i = 0; i < 4; i++)
+        {
+            var key = TreeReceipts.Key(RunManager.Instance.RunId, statue.photonView.ViewID, i);
+            Assert.Equal("", room.CustomProperties[key]);
+            var amulet = Hold(i);
+            Assert.Equal(new[] { "Cranberry Bauble", "Evergreen Bell", "Frostglass Finial", "Golden Tree Star" }[i], amulet.GetName());
+            Assert.NotNull(amulet.GetComponentInChildren<WinterOrnamentSkin>());
+            Assert.False(tree.Find("Mount " + i).gameObject.activeSelf);
+            Assert.Equal(i == 3 ? "Place star" : "Hang ornament", statue.GetInteractionText());
+            statue.Interact_CastFinished(scout);
+            Engine.Step(60);
+            Assert.Equal("!" + TreeReceipts.Claim(1, amulet.data.guid), room.CustomProperties[key]);
+            Assert.True(tree.Find("Mount " + i).gameObject.activeSelf);
+            Assert.False(amulet);
+        }
+        var gem = statue.spawnedGem_master.GetComponent<Item>();
+        scout.data.currentItem = gem;
+        statue.Interact_CastFinished(scout);
+        Assert.Equal(Segment.TheSummit, MapHandler.CurrentSegmentNumber);
+        Clean(logged);
+    }
+
+    [Fact]
+    public void ReceiptsMoveOnlyFromTheExpectedValue()
+    {
+        Host.Start();
+        var room = PhotonNetwork.CurrentRoom;
+        Guid a = Guid.NewGuid(), b = Guid.NewGuid();
+        const string key = "hiccup.winter.tree.v1/k/1/0";
+        TreeReceipts.TryClaim(room, key, 2, a, true);
+        Assert.Null(room.CustomProperties[key]);
+        room.CustomProperties[key] = "";
+        TreeReceipts.TryClaim(room, key, 2, a, false);
+        TreeReceipts.TryClaim(room, key, 0, a, true);
+        Assert.Equal("", room.CustomProperties[key]);
+        TreeReceipts.TryClaim(room, key, 2, a, true);
+        TreeReceipts.TryClaim(room, key, 3, b, true);
+        Assert.Equal("2/" + a.ToString("N"), room.CustomProperties[key]);
+        var consumed = new System.Collections.Generic.HashSet<string>();
+        int inserts = 0, spends = 0;
+        // A failed insert leaves the claim; a stale expected value loses to a write made meanwhile.
+        TreeReceipts.Advance(room, key, true, false, () => false, _ => true, consumed);
+        Assert.Equal("2/" + a.ToString("N"), room.CustomProperties[key]);
+        TreeReceipts.Advance(room, key, true, false, () => { room.CustomProperties[key] = "3/" + b.ToString("N"); return ++inserts > 0; }, _ => true, consumed);
+        Assert.Equal("3/" + b.ToString("N"), room.CustomProperties[key]);
+        TreeReceipts.Advance(room, key, true, true, () => ++inserts > 0, g => g == b && ++spends > 0, consumed);
+        Assert.Equal("+3/" + b.ToString("N"), room.CustomProperties[key]);
+        // A non-owner spends its item once, even when the "!" write is retried.
+        room.CustomProperties[key] = "+3/" + b.ToString("N");
+        TreeReceipts.Advance(room, key, false, false, () => ++inserts > 0, g => g == b && ++spends > 0, consumed);
+        Assert.Equal("!3/" + b.ToString("N"), room.CustomProperties[key]);
+        room.CustomProperties[key] = "+3/" + b.ToString("N");
+        TreeReceipts.Advance(room, key, false, false, () => ++inserts > 0, _ => ++spends > 0, consumed);
+        Assert.Equal((1, 1), (inserts, spends));
+        // A spent slot makes an unfilled owner insert again; malformed records do nothing.
+        TreeReceipts.Advance(room, key, true, false, () => ++inserts > 0, _ => ++spends > 0, consumed);
+        foreach (var bad in new[] { "!/x", "+0/" + b.ToString("N"), "+3/" + Guid.Empty.ToString("N"), "3-" + b.ToString("N") })
+        {
+            room.CustomProperties[key] = bad;
+            TreeReceipts.Advance(room, key, true, false, () => ++inserts > 0, _ => ++spends > 0, consumed);
+            Assert.Equal(bad, room.CustomProperties[key]);
+        }
+        Assert.Equal((2, 1), (inserts, spends));
+    }
+}
