@@ -13,6 +13,7 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 using Button = UnityEngine.UI.Button;
+using Navigation = UnityEngine.UI.Navigation;
 
 namespace PeakWinterEvent.Tests;
 
@@ -102,6 +103,57 @@ public class SettingsTests
     }
 
     [Fact]
+    public void ControllerNavigationRunsThroughTheNewButtonAndWrapsTheOverlayColumns()
+    {
+        Start();
+        Host.Load("Title", 5);
+        static Button B(string name) => Host.Find(name).GetComponent<Button>();
+        // The game resets Quit's links; the next frame splices the new button in again.
+        B("Quit").navigation = new() { mode = Navigation.Mode.Explicit, selectOnUp = B("Play"), selectOnDown = B("Credits") };
+        Engine.Step();
+        Assert.Same(B("Winter Event Settings"), B("Quit").navigation.selectOnDown);
+        Assert.Same(B("Credits"), B("Winter Event Settings").navigation.selectOnDown);
+        Click("Winter Event Settings");
+        Assert.Same(B("Winter in additional biomes"), B("Christmas Airport").navigation.selectOnRight);
+        // The right column is longer: its last rows lead left to the left column's last.
+        Assert.Same(B("Santa hat on Ancient Idol"), B("Scout tracks in snow").navigation.selectOnLeft);
+        Assert.Same(B("Done"), B("Scout tracks in snow").navigation.selectOnDown);
+        Assert.Same(B("Done"), B("All").navigation.selectOnUp);
+        Assert.Same(B("Santa hat on Ancient Idol"), B("Done").navigation.selectOnUp);
+        Assert.Same(B("All"), B("Done").navigation.selectOnDown);
+        Clean();
+    }
+
+    [Fact]
+    public void OverlayStaysShutWhileEnteringARoomAndClosesOnEscapeOrWhenThePageHides()
+    {
+        Start();
+        Host.Load("Title", 5);
+        NetworkingUtilities.EnteringRoom = true;
+        try { Click("Winter Event Settings"); }
+        finally { NetworkingUtilities.EnteringRoom = false; }
+        Assert.Null(Host.Find("Winter settings"));
+        var open = Host.Find("Winter Event Settings");
+        Click("Winter Event Settings");
+        Assert.Same(Host.Find("All"), UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject);
+        UnityEngine.InputSystem.Keyboard.current = new();
+        try
+        {
+            UnityEngine.InputSystem.Keyboard.current.escapeKey.isPressed = true;
+            Engine.Step();
+        }
+        finally { UnityEngine.InputSystem.Keyboard.current = null; }
+        Assert.Null(Host.Find("Winter settings"));
+        Assert.Same(open, UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject);
+        Click("Winter Event Settings");
+        Host.Find("MainPage").SetActive(false);
+        Engine.Step();
+        Assert.Null(Host.Find("Winter settings"));
+        Assert.True(open.activeSelf);
+        Clean();
+    }
+
+    [Fact]
     public void ModSettingsPresetAppliesAHostingChangeRelabelsAndTheListWarns()
     {
         Start(ModConfig);
@@ -182,6 +234,20 @@ public class SettingsTests
         Engine.Step(30);
         Assert.Equal(0, Host.Count("Winter gift ribbon"));
         Assert.NotNull(Host.Find("Winter Santa hat"));
+        Clean();
+    }
+
+    [Fact]
+    public void ANewRoomWaitsForItsOwnHostInsteadOfKeepingTheLastRoomsSwitches()
+    {
+        Start(offline: false);
+        Host.Switches(WinterFeatures.GiftLuggage);
+        PhotonNetwork.CreateRoom("first", NetworkingUtilities.HostRoomOptions());
+        Host.Load("Airport");
+        Assert.Equal(4, Host.Count("Winter gift ribbon"));
+        PhotonNetwork.CreateRoom("second", new RoomOptions());
+        Host.Load("Airport", 120);
+        Assert.Equal(0, Host.Count("Winter gift ribbon"));
         Clean();
     }
 

@@ -260,8 +260,8 @@ namespace UnityEngine.InputSystem.Controls
     public class ButtonControl
     {
         bool down; int frame = -1;
-        // Setting it is how a test presses the button; the press counts for the frame it happens in.
-        public bool isPressed { get => down; set { if (value && !down) frame = Time.frameCount; down = value; } }
+        // Setting it is how a test presses the button; the press counts for the frame it happens in, or the next one between frames.
+        public bool isPressed { get => down; set { if (value && !down) frame = Time.frameCount + (StandIn.Engine.InFrame ? 0 : 1); down = value; } }
         public bool wasPressedThisFrame => down && frame == Time.frameCount;
     }
 }
