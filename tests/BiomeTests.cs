@@ -111,4 +111,72 @@ public class BiomeTests
         Assert.Same(snow, terrain.sharedMaterial);
         Clean();
     }
+
+    static Snowball.ContactType Throw(Collider ground, Vector3 point, Vector3 normal, int contacts = 1)
+    {
+        var ball = Object.Instantiate((GameObject)Resources.Load("0_Items/Snowball")).GetComponent<Snowball>();
+        ball._unprocessedContact = new Collision { collider = ground, contacts = Enumerable.Repeat(new ContactPoint { point = point, normal = normal }, contacts).ToArray() };
+        ball.ProcessLastCollision();
+        return ball.lastContact;
+    }
+
+    [Fact]
+    public void SnowballFindsSnowOnlyOnPaintedGroundClearOfLavaAndNotTooSteep()
+    {
+        Begin(WinterFeatures.SnowTerrain, "Level_0");
+        var mesa = R("Biome_3/Mesa/Terrain");
+        var summit = R("Biome_4/Caldera/Volcano/Volcano_Segment/Peak_Kiln Variant/Summit ground").GetComponent<Collider>();
+        var up = mesa.transform.up;
+        Assert.Equal(Snowball.ContactType.GROUND_AS_SNOW, Throw(mesa.GetComponent<Collider>(), mesa.transform.position, up));
+        Assert.Equal(Snowball.ContactType.ROCK, Throw(mesa.GetComponent<Collider>(), mesa.transform.position, new Vector3(0.9f, 0.4f, 0)));
+        Assert.Equal(Snowball.ContactType.ROCK, Throw(R("Biome_1/Beach/Terrain").GetComponent<Collider>(), R("Biome_1/Beach/Terrain").transform.position, up));
+        Assert.Equal(Snowball.ContactType.AIR, Throw(mesa.GetComponent<Collider>(), mesa.transform.position, up, 0));
+        // The summit's snowy faces lie east of the lava; the faces the lava reaches stay rock.
+        Assert.Equal(Snowball.ContactType.GROUND_AS_SNOW, Throw(summit, GameHost.Summit + Vector3.right * 10, Vector3.up));
+        Assert.Equal(Snowball.ContactType.ROCK, Throw(summit, GameHost.Summit + Vector3.left * 10, Vector3.up));
+        Clean();
+    }
+
+    static RaycastHit Hit(MeshRenderer r, float slope, int face = 0) =>
+        new RaycastHit { collider = r.GetComponent<Collider>(), point = r.transform.position, normal = new Vector3(0, slope, Mathf.Sqrt(1 - slope * slope)), triangleIndex = face };
+
+    [Fact]
+    public void TracksTakeNativeFrostPaintedSlopesAndCitadelRoofs()
+    {
+        Begin(WinterFeatures.SnowTerrain | WinterFeatures.ExpandedBiomes, "Level_3");
+        // Native alpine ice holds prints up to its own slope (.554), also once the game made it an instance; never winter-only.
+        var ice = R("Biome_3/Alpine/Terrain");
+        _ = ice.material;
+        TrackSurface.ForgetContacts();
+        RaycastHit hit = Hit(ice, 0.6f), steep = Hit(ice, 0.55f), only = Hit(ice, 0.9f);
+        Assert.Equal((true, false, false), (SnowSurfaces.TryTrackContact(ref hit), SnowSurfaces.TryTrackContact(ref steep), TrackSurface.TryContact(ref only, true)));
+        // Painted forest rock holds up to .736.
+        var roots = R("Biome_2/Roots/Terrain");
+        RaycastHit flat = Hit(roots, 0.75f), slope = Hit(roots, 0.7f);
+        Assert.Equal((true, false), (SnowSurfaces.TryTrackContact(ref flat), SnowSurfaces.TryTrackContact(ref slope)));
+        // On the citadel's battlements only the snowed roof faces hold, lifted to the snow's top.
+        var exit = R("Biome_4/Gloom/Temple_Segment/Central Tower Exit/Central Tower exit");
+        RaycastHit roof = Hit(exit, 1), side = Hit(exit, 1, 2);
+        Assert.Equal((true, false), (SnowSurfaces.TryTrackContact(ref roof), SnowSurfaces.TryTrackContact(ref side)));
+        Assert.Equal(exit.transform.position.y + CitadelDressing.RoofSnowHeight, roof.point.y, 4);
+        Clean();
+    }
+
+    [Fact]
+    public void ThemeSwapIsCoatedAgainAndRestoredToTheNewTheme()
+    {
+        Begin(WinterFeatures.SnowTerrain, "Level_1");
+        var roots = R("Biome_2/Roots/Terrain");
+        var snowy = roots.sharedMaterial;
+        var purple = new Material(Shader.Find("W/Terrain")) { name = "M_Forest_rock_purple" };
+        var swapper = roots.transform.parent.gameObject.AddComponent<ChildMaterialSwapper>();
+        swapper.themes = new[] { purple };
+        swapper.ApplyRandomTheme();
+        Engine.Step(2);
+        Assert.Same(snowy, roots.sharedMaterial);
+        PhotonNetwork.OfflineMode = false;
+        Engine.Step(30);
+        Assert.Same(purple, roots.sharedMaterial);
+        Clean();
+    }
 }
