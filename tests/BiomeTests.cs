@@ -3,6 +3,7 @@ using BepInEx.Logging;
 using Photon.Pun;
 using StandIn;
 using UnityEngine;
+using UnityEngine.Rendering;
 using Xunit;
 
 namespace PeakWinterEvent.Tests;
@@ -51,6 +52,12 @@ public class BiomeTests
         R("Biome_4/Caldera/VolcanoModel/VolcanoModel").enabled = false;
         Engine.Step(2);
         Assert.False(cap.enabled);
+        // The wildflower atlas is tinted per hue along its own ramp, at the pixel's brightest channel (200 here); (200,140,100) is red.
+        Color32[] px = null;
+        AsyncGPUReadback.Request(Host.Find("Map").transform.Find(peak + "Wildflowers").GetComponent<SimpleDrawMesh>().drawPools[0].material.GetTexture("_Shape"),
+            0, TextureFormat.RGBA32, r => px = r.GetData<Color32>().ToArray());
+        Engine.Step();
+        Assert.Equal(new[] { "97,145,129,255", "189,101,123,255", "123,158,211,255", "0,0,0,0" }, px.Select(c => $"{c.r},{c.g},{c.b},{c.a}"));
         Clean();
         // Leaving the room undoes the dressing in place.
         PhotonNetwork.OfflineMode = false;
@@ -177,6 +184,75 @@ public class BiomeTests
         PhotonNetwork.OfflineMode = false;
         Engine.Step(30);
         Assert.Same(purple, roots.sharedMaterial);
+        Clean();
+    }
+
+    [Fact]
+    public void LavaHighWaterKeepsTheSurfaceOffsetAndRoundsTheTideUp()
+    {
+        Host.Start();
+        var volcano = new GameObject("Volcano").transform;
+        var flat = new Mesh { vertices = new[] { new Vector3(-1, 0, -1), new Vector3(-1, 0, 1), new Vector3(1, 0, 1) }, triangles = new[] { 0, 1, 2 } };
+        flat.RecalculateBounds();
+        GameObject Surface(Transform parent, float y)
+        {
+            var go = new GameObject("Surface", typeof(MeshFilter), typeof(MeshRenderer), typeof(Lava));
+            go.transform.SetParent(parent);
+            go.transform.position = Vector3.up * y;
+            go.GetComponent<MeshFilter>().sharedMesh = flat;
+            return go;
+        }
+        foreach (var kind in new[] { LavaRising.RisingFieldType.RiverDeathMountain, LavaRising.RisingFieldType.Kiln })
+        {
+            var rising = new GameObject("River", typeof(LavaRising)).GetComponent<LavaRising>();
+            rising.transform.SetParent(volcano);
+            rising.risingFieldType = kind;
+            rising.lava = new GameObject("Lava");
+            rising.lava.transform.position = Vector3.up * 10;
+            Surface(rising.lava.transform, 12);
+            rising.topTransform = new GameObject("Top").transform;
+            rising.topTransform.position = Vector3.up * 50;
+        }
+        var tide = Surface(volcano, 3);
+        tide.AddComponent<LavaTides>();
+        var clip = new AnimationClip { name = "LavaRiseAndFall" };
+        clip.SetCurve("", typeof(Transform), "localPosition.y", new AnimationCurve(new Keyframe(0, 3, 0, 0), new Keyframe(1, 12.34f, 0, 0), new Keyframe(2, 3, 0, 0)));
+        tide.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController { animationClips = new[] { clip } };
+        var flood = new LavaFloodplain(volcano);
+        // A surface 2 above its lava root, with the top at 50, floods to 52; the tide's crest 12.34 rounds up to 12.4; kiln lava is no river.
+        Assert.Equal(new[] { 52f, 12.4f }, flood.Areas.Select(a => Mathf.Round(a.Max.y * 1000) / 1000));
+        Assert.True(flood.Covers(new Bounds(Vector3.up * 20, Vector3.one)));
+        Assert.False(flood.Covers(new Bounds(new Vector3(1, 20, 0), Vector3.one)));
+        Assert.True(flood.Intersects(new Bounds(new Vector3(1, -100, 0), Vector3.one)));
+        Assert.False(flood.Intersects(new Bounds(Vector3.up * 53, Vector3.one)));
+        Clean();
+    }
+
+    [Fact]
+    public void NoPrintsOnBareGroundPalmsAtALedgeClearedOnANewSegment()
+    {
+        Begin(WinterFeatures.SnowTerrain | WinterFeatures.ScoutTracks, "Level_0");
+        var scout = Character.localCharacter;
+        scout.transform.position = MapHandler.Instance.segments[1].reconnectSpawnPos.position;
+        for (int i = 0; i < 60; i++)
+        {
+            scout.transform.position += Quaternion.Euler(-25, 0, 0) * Vector3.forward * (4f / 60);
+            Engine.Step();
+        }
+        Assert.Null(Host.Find("Scout tracks"));
+        scout.transform.position = MapHandler.Instance.segments[2].reconnectSpawnPos.position;
+        Engine.Step(10);
+        Physics.Raycast(scout.Center, Vector3.down, out var ledge, 3f, HelperFunctions.terrainMapMask);
+        scout.data.isClimbing = true;
+        scout.data.climbNormal = Vector3.back;
+        Engine.Step(10);
+        scout.refs.climbing.CheckFallDamage(ledge);
+        scout.refs.climbing.StopClimbingRpc(0);
+        Engine.Step(10);
+        Assert.Equal(2 * 6, Host.Find("Scout tracks").GetComponent<MeshFilter>().sharedMesh.GetSubMesh(0).indexCount);
+        MapHandler.JumpToSegment(Segment.Desert);
+        Engine.Step(2);
+        Assert.Null(Host.Find("Scout tracks"));
         Clean();
     }
 }
