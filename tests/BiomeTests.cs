@@ -47,6 +47,7 @@ public class BiomeTests
         // Only with Winter in additional biomes: the caldera and the void.
         Assert.Equal("M_Rock_Volcano", R("Biome_4/Caldera/Volcano/Caldera_Segment/Caldera rocks").sharedMaterial.name);
         Assert.Equal("M_Petrified_Stone", R("VOID/Beach/Beach_Segment/Base Rocks").sharedMaterial.name);
+        Assert.Equal(new[] { "snow.shore-basalt", "snow.summit-rock" }, Names(R(peak + "Basalt ledge")));
         var cap = Host.Find("Winter Event distant snow cap").GetComponent<MeshRenderer>();
         Assert.True(cap.enabled);
         R("Biome_4/Caldera/VolcanoModel/VolcanoModel").enabled = false;
@@ -157,6 +158,10 @@ public class BiomeTests
         TrackSurface.ForgetContacts();
         RaycastHit hit = Hit(ice, 0.6f), steep = Hit(ice, 0.55f), only = Hit(ice, 0.9f);
         Assert.Equal((true, false, false), (SnowSurfaces.TryTrackContact(ref hit), SnowSurfaces.TryTrackContact(ref steep), TrackSurface.TryContact(ref only, true)));
+        // Each part of a painted mesh keeps its own slope: faces 0-99 basalt (.982), 100-139 summit rock (.736), none past 139.
+        var ledge = R("Biome_4/Caldera/Volcano/Volcano_Segment/Peak_Kiln Variant/Basalt ledge");
+        RaycastHit basalt = Hit(ledge, 0.9f, 99), rock = Hit(ledge, 0.9f, 120), past = Hit(ledge, 0.9f, 140);
+        Assert.Equal((false, true, false), (SnowSurfaces.TryTrackContact(ref basalt), SnowSurfaces.TryTrackContact(ref rock), SnowSurfaces.TryTrackContact(ref past)));
         // Painted forest rock holds up to .736.
         var roots = R("Biome_2/Roots/Terrain");
         RaycastHit flat = Hit(roots, 0.75f), slope = Hit(roots, 0.7f);

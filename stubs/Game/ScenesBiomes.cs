@@ -59,6 +59,14 @@ public static partial class GameHost
         Solid(peak, "Rock_Hold1 (1)", "M_Rock", Summit + new Vector3(12, 1, 12), Vector3.one * 2, "W/Terrain");
         Solid(peak, "Basalt", "M_Basalt", Summit + new Vector3(-10, 0.2f, 0), Vector3.one, "W/Terrain");
         Wildflowers(peak);
+        // A basalt ledge on summit rock: one mesh of two parts, 100 and 40 faces.
+        var ledge = At(peak, "Basalt ledge", typeof(MeshFilter), typeof(MeshRenderer), typeof(MeshCollider));
+        ledge.layer = HelperFunctions.TerrainLayer;
+        ledge.transform.position = Summit + new Vector3(30, 0, 30);
+        var parts = Grid(10, 10); var faces = parts.triangles;
+        parts.subMeshCount = 2; parts.SetTriangles(faces[..300], 0); parts.SetTriangles(faces[300..420], 1);
+        ledge.GetComponent<MeshFilter>().sharedMesh = ledge.GetComponent<MeshCollider>().sharedMesh = parts;
+        ledge.GetComponent<MeshRenderer>().sharedMaterials = new[] { Mat("M_Basalt", "W/Terrain"), Mat("M_Rock_Volcano", "W/Terrain") };
         var river = At(volcano, "Lava River", typeof(LavaRising)).GetComponent<LavaRising>();
         river.lava = At(river.transform, "Lava");
         river.lava.transform.position = Summit;
