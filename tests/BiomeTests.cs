@@ -3,6 +3,7 @@ using BepInEx.Logging;
 using Photon.Pun;
 using StandIn;
 using UnityEngine;
+using UnityEngine.Rendering;
 using Xunit;
 
 namespace PeakWinterEvent.Tests;
@@ -46,11 +47,18 @@ public class BiomeTests
         // Only with Winter in additional biomes: the caldera and the void.
         Assert.Equal("M_Rock_Volcano", R("Biome_4/Caldera/Volcano/Caldera_Segment/Caldera rocks").sharedMaterial.name);
         Assert.Equal("M_Petrified_Stone", R("VOID/Beach/Beach_Segment/Base Rocks").sharedMaterial.name);
+        Assert.Equal(new[] { "snow.shore-basalt", "snow.summit-rock" }, Names(R(peak + "Basalt ledge")));
         var cap = Host.Find("Winter Event distant snow cap").GetComponent<MeshRenderer>();
         Assert.True(cap.enabled);
         R("Biome_4/Caldera/VolcanoModel/VolcanoModel").enabled = false;
         Engine.Step(2);
         Assert.False(cap.enabled);
+        // The wildflower atlas is tinted per hue along its own ramp, at the pixel's brightest channel (200 here); (200,140,100) is red.
+        Color32[] px = null;
+        AsyncGPUReadback.Request(Host.Find("Map").transform.Find(peak + "Wildflowers").GetComponent<SimpleDrawMesh>().drawPools[0].material.GetTexture("_Shape"),
+            0, TextureFormat.RGBA32, r => px = r.GetData<Color32>().ToArray());
+        Engine.Step();
+        Assert.Equal(new[] { "97,145,129,255", "189,101,123,255", "123,158,211,255", "0,0,0,0" }, px.Select(c => $"{c.r},{c.g},{c.b},{c.a}"));
         Clean();
         // Leaving the room undoes the dressing in place.
         PhotonNetwork.OfflineMode = false;
@@ -109,6 +117,147 @@ public class BiomeTests
         // The footstep reads the snowy surface's name without giving the terrain its own material copy.
         Assert.Equal("snow.mesa-sand (Instance)", feet.lastSurface);
         Assert.Same(snow, terrain.sharedMaterial);
+        Clean();
+    }
+
+    static Snowball.ContactType Throw(Collider ground, Vector3 point, Vector3 normal, int contacts = 1)
+    {
+        var ball = Object.Instantiate((GameObject)Resources.Load("0_Items/Snowball")).GetComponent<Snowball>();
+        ball._unprocessedContact = new Collision { collider = ground, contacts = Enumerable.Repeat(new ContactPoint { point = point, normal = normal }, contacts).ToArray() };
+        ball.ProcessLastCollision();
+        return ball.lastContact;
+    }
+
+    [Fact]
+    public void SnowballFindsSnowOnlyOnPaintedGroundClearOfLavaAndNotTooSteep()
+    {
+        Begin(WinterFeatures.SnowTerrain, "Level_0");
+        var mesa = R("Biome_3/Mesa/Terrain");
+        var summit = R("Biome_4/Caldera/Volcano/Volcano_Segment/Peak_Kiln Variant/Summit ground").GetComponent<Collider>();
+        var up = mesa.transform.up;
+        Assert.Equal(Snowball.ContactType.GROUND_AS_SNOW, Throw(mesa.GetComponent<Collider>(), mesa.transform.position, up));
+        Assert.Equal(Snowball.ContactType.ROCK, Throw(mesa.GetComponent<Collider>(), mesa.transform.position, new Vector3(0.9f, 0.4f, 0)));
+        Assert.Equal(Snowball.ContactType.ROCK, Throw(R("Biome_1/Beach/Terrain").GetComponent<Collider>(), R("Biome_1/Beach/Terrain").transform.position, up));
+        Assert.Equal(Snowball.ContactType.AIR, Throw(mesa.GetComponent<Collider>(), mesa.transform.position, up, 0));
+        // The summit's snowy faces lie east of the lava; the faces the lava reaches stay rock.
+        Assert.Equal(Snowball.ContactType.GROUND_AS_SNOW, Throw(summit, GameHost.Summit + Vector3.right * 10, Vector3.up));
+        Assert.Equal(Snowball.ContactType.ROCK, Throw(summit, GameHost.Summit + Vector3.left * 10, Vector3.up));
+        Clean();
+    }
+
+    static RaycastHit Hit(MeshRenderer r, float slope, int face = 0) =>
+        new RaycastHit { collider = r.GetComponent<Collider>(), point = r.transform.position, normal = new Vector3(0, slope, Mathf.Sqrt(1 - slope * slope)), triangleIndex = face };
+
+    [Fact]
+    public void TracksTakeNativeFrostPaintedSlopesAndCitadelRoofs()
+    {
+        Begin(WinterFeatures.SnowTerrain | WinterFeatures.ExpandedBiomes, "Level_3");
+        // Native alpine ice holds prints up to its own slope (.554), also once the game made it an instance; never winter-only.
+        var ice = R("Biome_3/Alpine/Terrain");
+        _ = ice.material;
+        TrackSurface.ForgetContacts();
+        RaycastHit hit = Hit(ice, 0.6f), steep = Hit(ice, 0.55f), only = Hit(ice, 0.9f);
+        Assert.Equal((true, false, false), (SnowSurfaces.TryTrackContact(ref hit), SnowSurfaces.TryTrackContact(ref steep), TrackSurface.TryContact(ref only, true)));
+        // Each part of a painted mesh keeps its own slope: faces 0-99 basalt (.982), 100-139 summit rock (.736), none past 139.
+        var ledge = R("Biome_4/Caldera/Volcano/Volcano_Segment/Peak_Kiln Variant/Basalt ledge");
+        RaycastHit basalt = Hit(ledge, 0.9f, 99), rock = Hit(ledge, 0.9f, 120), past = Hit(ledge, 0.9f, 140);
+        Assert.Equal((false, true, false), (SnowSurfaces.TryTrackContact(ref basalt), SnowSurfaces.TryTrackContact(ref rock), SnowSurfaces.TryTrackContact(ref past)));
+        // Painted forest rock holds up to .736.
+        var roots = R("Biome_2/Roots/Terrain");
+        RaycastHit flat = Hit(roots, 0.75f), slope = Hit(roots, 0.7f);
+        Assert.Equal((true, false), (SnowSurfaces.TryTrackContact(ref flat), SnowSurfaces.TryTrackContact(ref slope)));
+        // On the citadel's battlements only the snowed roof faces hold, lifted to the snow's top.
+        var exit = R("Biome_4/Gloom/Temple_Segment/Central Tower Exit/Central Tower exit");
+        RaycastHit roof = Hit(exit, 1), side = Hit(exit, 1, 2);
+        Assert.Equal((true, false), (SnowSurfaces.TryTrackContact(ref roof), SnowSurfaces.TryTrackContact(ref side)));
+        Assert.Equal(exit.transform.position.y + CitadelDressing.RoofSnowHeight, roof.point.y, 4);
+        Clean();
+    }
+
+    [Fact]
+    public void ThemeSwapIsCoatedAgainAndRestoredToTheNewTheme()
+    {
+        Begin(WinterFeatures.SnowTerrain, "Level_1");
+        var roots = R("Biome_2/Roots/Terrain");
+        var snowy = roots.sharedMaterial;
+        var purple = new Material(Shader.Find("W/Terrain")) { name = "M_Forest_rock_purple" };
+        var swapper = roots.transform.parent.gameObject.AddComponent<ChildMaterialSwapper>();
+        swapper.themes = new[] { purple };
+        swapper.ApplyRandomTheme();
+        Engine.Step(2);
+        Assert.Same(snowy, roots.sharedMaterial);
+        PhotonNetwork.OfflineMode = false;
+        Engine.Step(30);
+        Assert.Same(purple, roots.sharedMaterial);
+        Clean();
+    }
+
+    [Fact]
+    public void LavaHighWaterKeepsTheSurfaceOffsetAndRoundsTheTideUp()
+    {
+        Host.Start();
+        var volcano = new GameObject("Volcano").transform;
+        var flat = new Mesh { vertices = new[] { new Vector3(-1, 0, -1), new Vector3(-1, 0, 1), new Vector3(1, 0, 1) }, triangles = new[] { 0, 1, 2 } };
+        flat.RecalculateBounds();
+        GameObject Surface(Transform parent, float y)
+        {
+            var go = new GameObject("Surface", typeof(MeshFilter), typeof(MeshRenderer), typeof(Lava));
+            go.transform.SetParent(parent);
+            go.transform.position = Vector3.up * y;
+            go.GetComponent<MeshFilter>().sharedMesh = flat;
+            return go;
+        }
+        foreach (var kind in new[] { LavaRising.RisingFieldType.RiverDeathMountain, LavaRising.RisingFieldType.Kiln })
+        {
+            var rising = new GameObject("River", typeof(LavaRising)).GetComponent<LavaRising>();
+            rising.transform.SetParent(volcano);
+            rising.risingFieldType = kind;
+            rising.lava = new GameObject("Lava");
+            rising.lava.transform.position = Vector3.up * 10;
+            Surface(rising.lava.transform, 12);
+            rising.topTransform = new GameObject("Top").transform;
+            rising.topTransform.position = Vector3.up * 50;
+        }
+        var tide = Surface(volcano, 3);
+        tide.AddComponent<LavaTides>();
+        var clip = new AnimationClip { name = "LavaRiseAndFall" };
+        clip.SetCurve("", typeof(Transform), "localPosition.y", new AnimationCurve(new Keyframe(0, 3, 0, 0), new Keyframe(1, 12.34f, 0, 0), new Keyframe(2, 3, 0, 0)));
+        tide.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController { animationClips = new[] { clip } };
+        var flood = new LavaFloodplain(volcano);
+        // A surface 2 above its lava root, with the top at 50, floods to 52; the tide's crest 12.34 rounds up to 12.4; kiln lava is no river.
+        Assert.Equal(new[] { 52f, 12.4f }, flood.Areas.Select(a => Mathf.Round(a.Max.y * 1000) / 1000));
+        Assert.True(flood.Covers(new Bounds(Vector3.up * 20, Vector3.one)));
+        Assert.False(flood.Covers(new Bounds(new Vector3(1, 20, 0), Vector3.one)));
+        Assert.True(flood.Intersects(new Bounds(new Vector3(1, -100, 0), Vector3.one)));
+        Assert.False(flood.Intersects(new Bounds(Vector3.up * 53, Vector3.one)));
+        Clean();
+    }
+
+    [Fact]
+    public void NoPrintsOnBareGroundPalmsAtALedgeClearedOnANewSegment()
+    {
+        Begin(WinterFeatures.SnowTerrain | WinterFeatures.ScoutTracks, "Level_0");
+        var scout = Character.localCharacter;
+        scout.transform.position = MapHandler.Instance.segments[1].reconnectSpawnPos.position;
+        for (int i = 0; i < 60; i++)
+        {
+            scout.transform.position += Quaternion.Euler(-25, 0, 0) * Vector3.forward * (4f / 60);
+            Engine.Step();
+        }
+        Assert.Null(Host.Find("Scout tracks"));
+        scout.transform.position = MapHandler.Instance.segments[2].reconnectSpawnPos.position;
+        Engine.Step(10);
+        Physics.Raycast(scout.Center, Vector3.down, out var ledge, 3f, HelperFunctions.terrainMapMask);
+        scout.data.isClimbing = true;
+        scout.data.climbNormal = Vector3.back;
+        Engine.Step(10);
+        scout.refs.climbing.CheckFallDamage(ledge);
+        scout.refs.climbing.StopClimbingRpc(0);
+        Engine.Step(10);
+        Assert.Equal(2 * 6, Host.Find("Scout tracks").GetComponent<MeshFilter>().sharedMesh.GetSubMesh(0).indexCount);
+        MapHandler.JumpToSegment(Segment.Desert);
+        Engine.Step(2);
+        Assert.Null(Host.Find("Scout tracks"));
         Clean();
     }
 }
