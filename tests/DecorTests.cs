@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using BepInEx.Bootstrap;
+using ExitGames.Client.Photon;
 using BepInEx.Logging;
 using Photon.Pun;
 using StandIn;
@@ -134,5 +136,151 @@ public class DecorTests
         Assert.Equal(72 * 12 * 3, (int)mesh.GetIndexCount(0));
         Assert.Equal(24 * 18 * 3, (int)mesh.GetIndexCount(1));
         Clean(log);
+    }
+
+    [Fact]
+    public void ARareSnowmanBreaksUnderASnowballIntoLootAndStaysBroken()
+    {
+        Assert.True(SnowmanPlacement.ShouldSpawn(Run, 0) && SnowmanLoot.HasReward(Run, 0));
+        int log = Open(WinterFeatures.Snowmen);
+        var snowman = Live("Winter Snowman").Single().transform;
+        Assert.Equal("Beach", snowman.parent.name);
+        Assert.True(Physics.Raycast(snowman.position + Vector3.up, Vector3.down, out var ground, 2, HelperFunctions.terrainMapMask));
+        Assert.Equal("Terrace", ground.collider.name);
+        var figure = snowman.Find("Snowman figure");
+        Assert.Equal(new[] { "Base", "Body", "Head", "Carrot", "Twig", "Santa hat" }, new[] { "Base", "Body", "Head", "Carrot", "Twig", "Santa hat" }.Where(n => figure.Find(n)));
+        // A snowball thrown through it between two physics steps.
+        var ball = Object.Instantiate(Resources.Load<GameObject>("0_Items/Snowball"), snowman.position + new Vector3(-4, .8f, 0), Quaternion.identity).GetComponent<Item>();
+        ball.rig.linearVelocity = Vector3.right * 10;
+        GlobalEvents.OnItemThrown(ball);
+        Engine.Step();
+        ball.transform.position += Vector3.right * 8;
+        Engine.Step();
+        Assert.Empty(Live("Winter Snowman"));
+        Assert.NotNull(figure.GetComponent<SnowmanCrumble>());
+        Engine.Step(60);
+        Assert.False(figure);
+        var loot = PhotonNetwork.PhotonViewCollection.Single(v => v.InstantiationData is { Length: 3 } d && Equals(d[0], WinterSnowmen.RoomKey));
+        Assert.True((loot.transform.position - snowman.position).magnitude < 1);
+        Quicksave.SaveNow();
+        Clean(log);
+
+        log = Open(WinterFeatures.Snowmen, keep: true);
+        Assert.Empty(Live("Winter Snowman"));
+        Assert.Equal((1, 0), (WinterSnowmen.State.Broken, WinterSnowmen.State.Pending));
+        Clean(log);
+    }
+
+    [Fact]
+    public void AHotSpringWithCapybarasGivesWinterberriesAndKeepsThemPicked()
+    {
+        Assert.True(CapybaraSprings.RolledSpring(Run, 0));
+        int log = Open(WinterFeatures.CapybaraSprings);
+        var pool = Live("Winter capybara pool").Single().transform;
+        Assert.Equal("Beach", pool.parent.name);
+        Assert.Equal(3, pool.GetComponentsInChildren<Capybara>().Length);
+        Assert.NotNull(pool.Find("Alpine hot spring/Onsen/heat zone").GetComponent<StatusEmitter>());
+        var berries = pool.GetComponentsInChildren<CapybaraFruit>();
+        Assert.Equal(2, berries.Length);
+        var scout = Walk(berries[1].Center());
+        berries[1].Interact(scout);
+        Engine.Step(5);
+        Assert.Equal("Winterberry", scout.data.currentItem.UIData.itemName);
+        Assert.False(berries[1].gameObject.activeSelf);
+        Quicksave.SaveNow();
+        Assert.Equal(Fingerprint(Quicksave.SaveFile.FullName), File.ReadAllLines(Data("winter-onsen-v1.dat"))[0]);
+        Clean(log);
+
+        log = Open(WinterFeatures.CapybaraSprings, keep: true);
+        var again = Live("Winter capybara pool").Single().transform;
+        Assert.Equal(pool.position, again.position);
+        Assert.Equal(new[] { "Winterberry" }, again.GetComponentsInChildren<CapybaraFruit>().Select(b => b.name));
+        Clean(log);
+    }
+
+    // Rules the jobs rest on.
+
+    [Fact]
+    public void PileLayoutsRoundTripAndRefuseForeignOrImpossibleOnes()
+    {
+        string run = Run.ToString("N");
+        WinterPileState Layout(int route, int count, float up = 1)
+        {
+            var layout = new WinterPileState { run = run, scene = "Level_0", revision = 2, segments = 1 << route };
+            for (int i = 0; i < count; i++) layout.piles.Add(new() { segment = route, position = new Vector3(i * 20, 5, 0), normal = new Vector3(0, up, 0) });
+            return layout;
+        }
+        WinterPileState Read(WinterPileState layout) => WinterPileState.Read(layout.Encode(), run, "Level_0");
+        var state = Layout(3, 12);
+        state.piles[4].taken = true;
+        var back = Read(state);
+        Assert.Equal((2, 8, 12, true, state.piles[11].position), (back.revision, back.segments, back.piles.Count, back.piles[4].taken, back.piles[11].position));
+        Assert.Null(WinterPileState.Read(state.Encode(), Guid.Empty.ToString("N"), "Level_0"));
+        Assert.Null(WinterPileState.Read(state.Encode(), run, "Level_1"));
+        Assert.Null(WinterPileState.Read(Convert.ToBase64String([.. Convert.FromBase64String(state.Encode()), 0]), run, "Level_0"));
+        Assert.Null(Read(Layout(3, 13)));     // Caldera holds 12
+        Assert.Null(Read(Layout(0, 1, .6f))); // steeper than about 50°
+        state.segments = 1;
+        Assert.Null(Read(state));             // route 3 never placed
+        state.segments = 8; state.revision = 0;
+        Assert.Null(Read(state));             // never published
+
+        // Taken flags travel alone: a later revision of the same layout only adds flags.
+        var taken = Layout(3, 12);
+        taken.revision = 3; taken.piles[9].taken = true;
+        back.ApplyTaken(taken.EncodeTaken());
+        Assert.Equal((3, true, true), (back.revision, back.piles[4].taken, back.piles[9].taken));
+        taken.piles[1].taken = true;
+        back.ApplyTaken(taken.EncodeTaken()); // a replay of revision 3
+        taken.revision = 4; taken.piles.RemoveAt(11);
+        back.ApplyTaken(taken.EncodeTaken()); // another layout
+        Assert.Equal((3, false), (back.revision, back.piles[1].taken));
+
+        // A pile is taken only when the award succeeds.
+        Assert.False(back.TryTake(2, () => false));
+        Assert.Throws<InvalidOperationException>(() => back.TryTake(2, () => throw new InvalidOperationException()));
+        Assert.False(back.piles[2].taken);
+        Assert.False(back.TryTake(-1, () => true) || back.TryTake(4, () => true));
+        Assert.True(back.TryTake(2, () => true) && back.piles[2].taken);
+    }
+
+    [Fact]
+    public void SnowmanStatesRoundTripAndKeepTheirMasksNested()
+    {
+        var state = new SnowmanState(Run, "Level_0");
+        state.Place(0, true, new Vector3(1, 2, 3));
+        state.Place(1, false, default);
+        Assert.True(state.Break(0, 42));
+        Assert.False(state.Break(0, 43) || state.Break(1, 43));
+        var back = SnowmanState.Read(state.Encode(), Run, "Level_0");
+        Assert.Equal((4, 3, 1, 1, 1, (ushort)42, new Vector3(1, 2, 3)), (back.Revision, back.Generated, back.Placed, back.Broken, back.Pending, back.Rewards[0], back.Positions[0]));
+        Assert.Null(SnowmanState.Read(state.Encode(), Guid.Empty, "Level_0"));
+        foreach (var broken in new Action<SnowmanState>[] { s => s.Placed = 4, s => s.Broken = 2, s => s.Pending = 2, s => s.Revision = 0, s => s.Positions[0].x = float.NaN })
+        {
+            var bad = SnowmanState.Read(state.Encode(), Run, "Level_0");
+            broken(bad);
+            Assert.Null(SnowmanState.Read(bad.Encode(), Run, "Level_0"));
+        }
+    }
+
+    [Fact]
+    public void CheckpointsAreReadBackOnlyBesideTheQuicksaveTheyWereWrittenWith()
+    {
+        string folder = Directory.CreateTempSubdirectory().FullName, save = Path.Combine(folder, "quicksave.sav"), file = Path.Combine(folder, "winter.dat");
+        File.WriteAllText(save, "a run");
+        string payload = new('p', 100);
+        WinterPileCheckpoint.WritePayload(file, save, "first");
+        WinterPileCheckpoint.WritePayload(file, save, payload); // replaces the earlier checkpoint
+        // 44 characters of fingerprint, a line break and the payload: 145 bytes fit a limit of 81.
+        Assert.Equal(payload, WinterPileCheckpoint.ReadPayload(file, save, 81));
+        Assert.Null(WinterPileCheckpoint.ReadPayload(file, save, 80));
+        File.AppendAllText(file, "\nthird");
+        Assert.Null(WinterPileCheckpoint.ReadPayload(file, save, 512));
+        WinterPileCheckpoint.WritePayload(file, save, payload);
+        Assert.NotNull(WinterPileCheckpoint.ReadPayload(file, save, 512));
+        File.AppendAllText(save, " saved again");
+        Assert.Null(WinterPileCheckpoint.ReadPayload(file, save, 512));
+        File.Delete(save);
+        Assert.Null(WinterPileCheckpoint.ReadPayload(file, save, 512));
     }
 }

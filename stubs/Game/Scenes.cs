@@ -281,7 +281,7 @@ public static partial class GameHost
             (variant % 2 == 0 ? "Biome_3/Mesa" : "Biome_3/Alpine", Segment.Desert, variant % 2 == 0 ? Biome.BiomeType.Desert : Biome.BiomeType.Alpine, new(2.9f, 1092, 725), variant % 2 == 0 ? "M_DesertSand" : "M_Rock_ice"),
             ("Biome_4/Caldera", Segment.Caldera, Biome.BiomeType.Caldera, new(2.9f, 1300, 1300), "M_Rock_Volcano"),
             ("Biome_4/Caldera/Volcano", Segment.Kiln, Biome.BiomeType.Caldera, new(2.9f, 1500, 1700), "M_Rock_Volcano"),
-            ("VOID/Beach/Beach_Segment", Segment.Peak, Biome.BiomeType.Shore, new(2.9f, 1800, 2100), "M_Rock"),
+            ("VOID/Beach/Beach_Segment", Segment.Peak, Biome.BiomeType.Shore, new(2.9f, 1800, 2100), "M_Petrified_Stone"),
         };
         var segments = new List<MapHandler.MapSegment>();
         foreach (var (path, seg, biome, centre, ground) in layout)
