@@ -283,4 +283,117 @@ public class DecorTests
         File.Delete(save);
         Assert.Null(WinterPileCheckpoint.ReadPayload(file, save, 512));
     }
+
+    [Fact]
+    public void RoutesFollowSegmentAndBiomeAndTheVoidHoldsEightPiles()
+    {
+        Assert.Equal((4, 6, 3), (PileRoutes.Resolve(Segment.Kiln, Biome.BiomeType.Caldera, true), PileRoutes.Resolve(Segment.Kiln, Biome.BiomeType.Gloom, true), PileRoutes.Resolve(Segment.Volcano, Biome.BiomeType.Caldera, true)));
+        Assert.Equal((-1, -1, -1), (PileRoutes.Resolve(Segment.Kiln, Biome.BiomeType.Thermalia, false), PileRoutes.Resolve(Segment.Peak, Biome.BiomeType.Shore, false), PileRoutes.Resolve(Segment.Beach, Biome.BiomeType.Tropics, true)));
+        int log = Open(WinterFeatures.HolidayPiles | WinterFeatures.ExpandedBiomes);
+        MapHandler.JumpToSegment(Segment.Peak);
+        Engine.Step(120);
+        var piles = Live("Winter Snow Pile");
+        Assert.Equal(8, piles.Count);
+        Assert.All(piles, p => Assert.Equal("Beach_Segment", p.transform.parent.name));
+        var placed = WinterPiles.State.piles.Where(p => p.segment == 7).Select(p => p.position).ToList();
+        Assert.All(placed, a => Assert.Single(placed, b => (a - b).sqrMagnitude < 225));
+        Clean(log);
+    }
+
+    [Fact]
+    public void PilesGoOnlyToTheirOwnScoutWithinReachAndWithAFreeHand()
+    {
+        int log = Open(WinterFeatures.HolidayPiles);
+        var piles = Live("Winter Snow Pile");
+        var scout = Walk(piles[3].transform.position);
+        int me = PhotonNetwork.LocalPlayer.ActorNumber;
+        void Ask(int sender, int pile) => PhotonNetwork.NetworkingClient.OnEvent(new EventData
+            { Code = 178, Sender = sender, CustomData = new object[] { "hiccup.winter.piles.v1", Run.ToString("N"), pile, scout.photonView.ViewID } });
+        Ask(me + 1, 3); // another player asking for this scout
+        Ask(me, 5);     // out of reach
+        Assert.True(piles[3].activeSelf && piles[5].activeSelf);
+        Ask(me, 3);
+        Assert.False(piles[3].activeSelf);
+        Walk(piles[5].transform.position);
+        foreach (var slot in scout.player.itemSlots) slot.SetItem(scout.data.currentItem, null);
+        Ask(me, 5);
+        Assert.True(piles[5].activeSelf);
+        scout.player.itemSlots[2].EmptyOut();
+        Ask(me, 5);
+        Assert.False(piles[5].activeSelf);
+        Clean(log);
+    }
+
+    [Fact]
+    public void LuggageKindsComeFromNamesAndReleaseRestoresWhatIsStillWinter()
+    {
+        Host.Start();
+        Host.Switches(WinterFeatures.None);
+        Item Spawn(string prefab) => Object.Instantiate(Resources.Load<GameObject>("0_Items/" + prefab)).GetComponent<Item>();
+        Luggage Bag(string name) { var bag = Object.Instantiate(Resources.Load<GameObject>("0_Items/LuggageBig")).GetComponent<Luggage>(); bag.name = name; HolidayItemSkins.ApplyLuggage(bag); return bag; }
+        Assert.Equal([false, false, false, true, true], new[] { "LuggageBig ()", "LuggageBig (2a)", "LuggageBag (2)", "LuggageBig (12)", "LuggageBig(Clone)" }.Select(n => HolidayItemSkins.IsApplied(Bag(n))));
+        var bag = Luggage.ALL_LUGGAGE.Last();
+        var lid = bag.transform.Find("luggage/Lid").GetComponent<MeshRenderer>();
+        Assert.Equal("items.big-lid", lid.GetComponent<MeshFilter>().sharedMesh.name);
+
+        // Winter [gold, crystal-a, crystal-b] over [stock], changed since to [gold, X, crystal-b],
+        // is released as [stock, X, crystal-b].
+        var idol = Spawn("AncientIdol");
+        var cube = idol.transform.Find("Bing Bong statue/Cube").GetComponent<MeshRenderer>();
+        var (stock, shape) = (cube.sharedMaterial, cube.GetComponent<MeshFilter>().sharedMesh);
+        HolidayItemSkins.ApplyHat(idol, true);
+        var winter = cube.sharedMaterials;
+        var other = new Material(stock);
+        cube.sharedMaterials = [winter[0], other, winter[2]];
+        HolidayItemSkins.Reset();
+        Assert.Equal([stock, other, winter[2]], cube.sharedMaterials);
+        Assert.Same(shape, cube.GetComponent<MeshFilter>().sharedMesh);
+        Assert.Equal("M_LuggageBig", lid.sharedMaterial.name);
+        Assert.False(bag.transform.Find("luggage/Handle").GetComponent<MeshRenderer>().forceRenderingOff);
+        Engine.Step();
+        Assert.Null(idol.transform.Find("Bing Bong statue/Winter Santa hat"));
+        Assert.Null(lid.transform.Find("Winter gift ribbon"));
+    }
+
+    [Fact]
+    public void CampfireLightsAlsoDressFinalAscentStageFires()
+    {
+        var ascent = typeof(TrueFinalAscent.FinalAscentSegments);
+        Host.Start(() => Chainloader.LoadPlugin(typeof(TrueFinalAscent.TrueFinalAscentPlugin), AppContext.BaseDirectory));
+        try
+        {
+            Host.Switches(WinterFeatures.CampfireLights);
+            SceneManager.LoadScene("Level_0");
+            var stage = new GameObject("Stage");
+            var fire = new GameObject("Stage campfire");
+            fire.transform.SetParent(stage.transform);
+            TrueFinalAscent.FinalAscentSegments.Stages.Add(new() { Kind = "Shore", Ordinal = 0, Root = stage, Terrain = stage, Campfire = fire });
+            TrueFinalAscent.FinalAscentBuilder.Done = TrueFinalAscent.Api.TfaBiomes.IsFinalAscentRun = true;
+            Engine.Step(30);
+            Assert.NotNull(fire.transform.Find("Campfire string lights"));
+            Assert.Empty(Engine.Exceptions);
+        }
+        finally
+        {
+            TrueFinalAscent.FinalAscentSegments.Stages.Clear();
+            TrueFinalAscent.FinalAscentBuilder.Done = TrueFinalAscent.Api.TfaBiomes.IsFinalAscentRun = false;
+            TrueFinalAscent.FinalAscentSegments.BuildGeneration++;
+        }
+    }
+
+    [Fact]
+    public void SnowmanLootComesFromTheHighestTierBelowIt()
+    {
+        Open(WinterFeatures.None);
+        var bag = Resources.Load<GameObject>("0_Items/LuggageSmall").GetComponent<Luggage>();
+        bag.spawnMode = Spawner.SpawnMode.HeightBased;
+        Spawner.HeightBasedSpawnPool Tier(float z, int pool, bool gloom = false) => new() { minimumZ = z, spawnPool = (SpawnPool)pool, hasBiomeRequirement = gloom, biomeRequirement = Biome.BiomeType.Gloom };
+        bag.heightBasedSpawnPools = [Tier(0, 1), Tier(500, 2), Tier(1000, 4, true)];
+        try
+        {
+            // With minimumZ 0, 500 and 1000, z = 700 takes tier 1; the top tier needs the Gloom.
+            Assert.Equal(new[] { (SpawnPool)1, (SpawnPool)2, (SpawnPool)2 }, new[] { -50f, 700, 1200 }.Select(z => SnowmanLoot.PoolAt(new Vector3(0, 0, z))));
+        }
+        finally { bag.spawnMode = Spawner.SpawnMode.SingleSpawnPool; bag.heightBasedSpawnPools = new(); }
+    }
 }
