@@ -4,8 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using BepInEx.Bootstrap;
-using ExitGames.Client.Photon;
 using BepInEx.Logging;
+using ExitGames.Client.Photon;
 using Photon.Pun;
 using StandIn;
 using UnityEngine;
@@ -23,13 +23,13 @@ public class DecorTests
 
     // Starts the plugin with only these switches and loads a scene; a level starts the given run, as a
     // new run or a quicksave being resumed would.
-    static int Open(WinterFeatures features, string scene = "Level_0", bool keep = false, Guid? run = null)
+    static int Open(WinterFeatures features, string scene = "Level_0", bool keep = false)
     {
-        Host.Start(keep: keep);
         int log = ManualLogSource.Lines.Count;
+        Host.Start(keep: keep);
         Host.Switches(features);
         SceneManager.LoadScene(scene);
-        if (RunManager.Instance) RunManager.Instance.RunId = run ?? Run;
+        if (RunManager.Instance) RunManager.Instance.RunId = Run;
         Engine.Step(240);
         return log;
     }
@@ -144,13 +144,14 @@ public class DecorTests
         Assert.True(SnowmanPlacement.ShouldSpawn(Run, 0) && SnowmanLoot.HasReward(Run, 0));
         int log = Open(WinterFeatures.Snowmen);
         var snowman = Live("Winter Snowman").Single().transform;
+        var at = snowman.position;
         Assert.Equal("Beach", snowman.parent.name);
-        Assert.True(Physics.Raycast(snowman.position + Vector3.up, Vector3.down, out var ground, 2, HelperFunctions.terrainMapMask));
+        Assert.True(Physics.Raycast(at + Vector3.up, Vector3.down, out var ground, 2, HelperFunctions.terrainMapMask));
         Assert.Equal("Terrace", ground.collider.name);
         var figure = snowman.Find("Snowman figure");
-        Assert.Equal(new[] { "Base", "Body", "Head", "Carrot", "Twig", "Santa hat" }, new[] { "Base", "Body", "Head", "Carrot", "Twig", "Santa hat" }.Where(n => figure.Find(n)));
+        Assert.All(new[] { "Base", "Body", "Head", "Carrot", "Twig", "Santa hat" }, part => Assert.NotNull(figure.Find(part)));
         // A snowball thrown through it between two physics steps.
-        var ball = Object.Instantiate(Resources.Load<GameObject>("0_Items/Snowball"), snowman.position + new Vector3(-4, .8f, 0), Quaternion.identity).GetComponent<Item>();
+        var ball = Object.Instantiate(Resources.Load<GameObject>("0_Items/Snowball"), at + new Vector3(-4, .8f, 0), Quaternion.identity).GetComponent<Item>();
         ball.rig.linearVelocity = Vector3.right * 10;
         GlobalEvents.OnItemThrown(ball);
         Engine.Step();
@@ -161,7 +162,7 @@ public class DecorTests
         Engine.Step(60);
         Assert.False(figure);
         var loot = PhotonNetwork.PhotonViewCollection.Single(v => v.InstantiationData is { Length: 3 } d && Equals(d[0], WinterSnowmen.RoomKey));
-        Assert.True((loot.transform.position - snowman.position).magnitude < 1);
+        Assert.True((loot.transform.position - at).magnitude < 1);
         Quicksave.SaveNow();
         Clean(log);
 
@@ -177,6 +178,7 @@ public class DecorTests
         Assert.True(CapybaraSprings.RolledSpring(Run, 0));
         int log = Open(WinterFeatures.CapybaraSprings);
         var pool = Live("Winter capybara pool").Single().transform;
+        var at = pool.position;
         Assert.Equal("Beach", pool.parent.name);
         Assert.Equal(3, pool.GetComponentsInChildren<Capybara>().Length);
         Assert.NotNull(pool.Find("Alpine hot spring/Onsen/heat zone").GetComponent<StatusEmitter>());
@@ -193,7 +195,7 @@ public class DecorTests
 
         log = Open(WinterFeatures.CapybaraSprings, keep: true);
         var again = Live("Winter capybara pool").Single().transform;
-        Assert.Equal(pool.position, again.position);
+        Assert.Equal(at, again.position);
         Assert.Equal(new[] { "Winterberry" }, again.GetComponentsInChildren<CapybaraFruit>().Select(b => b.name));
         Clean(log);
     }
