@@ -96,9 +96,11 @@ public class DecorTests
 
         log = Open(WinterFeatures.GiftLuggage);
         var bags = Luggage.ALL_LUGGAGE.Where(b => b.gameObject.scene == SceneManager.GetActiveScene()).ToList();
-        Assert.Equal(18, bags.Count);
-        Assert.All(bags, b => Assert.Equal(b.name.StartsWith("LuggageBig") ? "items.big-lid" : "items.small-lid",
+        Assert.Equal(19, bags.Count);
+        Assert.All(bags, b => Assert.Equal(b.name.StartsWith("LuggageBig") ? "items.big-lid" : b.name == "LuggageAncient" ? "items.ancient-lid" : "items.small-lid",
             b.transform.Find("luggage/Lid").GetComponent<MeshFilter>().sharedMesh.name));
+        var heart = bags.Single(b => b.name == "LuggageAncient").transform.Find("luggage/Heart (1)").GetComponent<MeshRenderer>();
+        Assert.Equal(("items.ancient-heart-alt", "items.mat-crystal"), (heart.GetComponent<MeshFilter>().sharedMesh.name, heart.sharedMaterials[1].name));
         Assert.All(bags, b => Assert.NotNull(b.transform.Find("luggage/Lid/Winter gift ribbon")));
         Clean(log);
     }

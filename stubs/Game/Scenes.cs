@@ -301,6 +301,7 @@ public static partial class GameHost
             if (seg == Segment.Beach) fire.GetComponent<Campfire>().state = Campfire.FireState.Lit;
             Spawn("Marshmallow", fire.transform.position + Vector3.right * 2);
             if (seg == Segment.Kiln) Spawn("AncientIdol", fire.transform.position + Vector3.left * 3);
+            if (seg == Segment.Kiln) AncientCase(parent.transform, fire.transform.position + Vector3.right * 6);
             for (int i = 0; i < 3; i++)
             {
                 var bag = UnityEngine.Object.Instantiate((GameObject)Engine.ResourceAssets[i == 2 ? "0_Items/LuggageBig" : "0_Items/LuggageSmall"], parent.transform, false);
