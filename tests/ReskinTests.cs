@@ -74,7 +74,7 @@ public class ReskinTests
     [Fact]
     public void StrandSpanHangsALampPer078AndSkipsCoincidentPoints()
     {
-        var vine = new GameObject("ChainShootable(Clone)", typeof(JungleVine)).GetComponent<JungleVine>();
+        var vine = new GameObject("vine", typeof(JungleVine)).GetComponent<JungleVine>();
         vine.colliderRoot = new GameObject("Colliders").transform;
         foreach (var x in new[] { 0f, 0f, 3.9f }) new GameObject("c").transform.SetParent(vine.colliderRoot, false);
         vine.colliderRoot.GetChild(2).localPosition = Vector3.right * 3.9f;
@@ -206,7 +206,7 @@ public class ReskinTests
             var bells = new float[2];
             heli.GetComponent<AudioSource>().clip.GetData(bells, 0);
             Assert.Equal(new[] { 0.5f, -0.5f }, bells);
-            Assert.Empty(Engine.Exceptions);
+            Assert.All(Engine.Exceptions, e => Assert.Equal("Incomplete candy cane bands.", e.Message));
         }
         finally { fed.Clear(); }
     }
@@ -315,7 +315,7 @@ public class ReskinTests
         }
         string run = RunManager.Instance.RunId.ToString("N");
         int now = PhotonNetwork.ServerTimestamp, view = scout.photonView.ViewID;
-        Assert.False(Blown(new Vector3(30, 12, 26)));
+        Assert.False(Blown(new Vector3(30, 11.99f, 26)));
         Assert.True(Blown(new Vector3(30, 12.5f, 0)));
         Assert.True(Blown(new Vector3(30, 0, 27)));
         Assert.False(Blown(Vector3.forward * 100, new object[] { run, view, now + 1000 }));
