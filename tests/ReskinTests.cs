@@ -76,7 +76,7 @@ public class ReskinTests
     {
         var vine = new GameObject("vine", typeof(JungleVine)).GetComponent<JungleVine>();
         vine.colliderRoot = new GameObject("Colliders").transform;
-        foreach (var x in new[] { 0f, 0f, 3.9f }) new GameObject("c").transform.SetParent(vine.colliderRoot, false);
+        for (int i = 0; i < 3; i++) new GameObject("c").transform.SetParent(vine.colliderRoot, false);
         vine.colliderRoot.GetChild(2).localPosition = Vector3.right * 3.9f;
         // A 3.9-long chain gets 5 lamps; the doubled first point makes no ring of its own.
         Mesh span = ChristmasLightStrand.Span(vine);
