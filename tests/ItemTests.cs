@@ -16,11 +16,13 @@ public class ItemTests
     int logFrom;
 
     // The plugin started with only the winter items on, in a run's first scene.
-    Character Begin()
+    // Online, a room is hosted with the game's room options, as for playing with friends.
+    Character Begin(bool online = false)
     {
         logFrom = ManualLogSource.Lines.Count;
-        Host.Start();
+        Host.Start(offline: !online);
         Host.Switches(WinterFeatures.CustomWinterItems);
+        if (online) PhotonNetwork.CreateRoom("Friends", NetworkingUtilities.HostRoomOptions());
         Host.Load("Level_0");
         return Character.localCharacter;
     }
@@ -100,12 +102,15 @@ public class ItemTests
     [Fact]
     public void WrappingPaperWrapsAFriendAndSpendsTheRoll()
     {
-        var me = Begin();
+        var me = Begin(true);
         var friend = Friend(Vector3.right * 1.5f);
         var roll = Hold(me, WrappingPaperItem.Roll);
         Assert.Same(friend.refs.interactible, Interaction.instance.currentHovered);
         roll.StartUseSecondary();
-        Engine.Step(80);
+        // Wrapping takes as long as feeding trail mix (1.2 s), not the spool's own use time.
+        Engine.Step(60);
+        Assert.DoesNotContain(PhotonNetwork.Raised, e => e.Code == 180);
+        Engine.Step(20);
         var request = Sent(180, 0);
         string token = (string)request[2];
         Remote(180, WrappedScouts.Property, 5, token, request[3], request[4], request[5]);
@@ -154,6 +159,10 @@ public class ItemTests
         Assert.Same(blue.UIData.icon, Icon(1));
         Assert.NotSame(Icon(0), Icon(1));
         Assert.NotSame(cookie.UIData.icon, Icon(0));
+        var slice = new GameObject("Slice", typeof(UnityEngine.UI.RawImage)).AddComponent<BackpackWheelSlice>();
+        slice.image = slice.GetComponent<UnityEngine.UI.RawImage>();
+        slice.SetItemIcon(cookie, me.player.itemSlots[0].data);
+        Assert.Same(Icon(0), slice.image.texture);
         Clean();
     }
 
@@ -161,26 +170,30 @@ public class ItemTests
     public void MistletoeHangsOnAWallAndEasesTheScoutBelow()
     {
         var me = Begin();
-        var head = me.refs.head.transform.position;
-        var wall = new GameObject("Wall", typeof(BoxCollider)) { layer = HelperFunctions.MapLayer };
-        wall.transform.position = head + Vector3.right * 1.3f;
-        wall.GetComponent<BoxCollider>().size = new Vector3(0.2f, 6, 6);
-        MainCamera.instance.transform.SetPositionAndRotation(head, Quaternion.LookRotation(new Vector3(1, 0.6f, 0)));
-        var sprig = Hold(me, Prefab("HiccupWinterMistletoe"));
         me.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Cold, 0.5f);
-        Use(sprig, 0.6f);
-        Assert.False(sprig);
-        var mount = Object.FindFirstObjectByType<MistletoeSprig>();
-        Assert.True(mount);
+        Assert.True(Hang(me));
         Engine.Step(120);
         Assert.InRange(Status(me, CharacterAfflictions.STATUSTYPE.Cold), 0.4f, 0.49f);
         Clean();
     }
 
+    // Hangs a held sprig on a wall ahead of and above the scout, the camera aimed at it.
+    static MistletoeSprig Hang(Character me)
+    {
+        var head = me.refs.head.transform.position;
+        var wall = new GameObject("Wall", typeof(BoxCollider)) { layer = HelperFunctions.MapLayer };
+        wall.transform.position = head + Vector3.right * 1.3f;
+        wall.GetComponent<BoxCollider>().size = new Vector3(0.2f, 6, 6);
+        MainCamera.instance.transform.SetPositionAndRotation(head, Quaternion.LookRotation(new Vector3(1, 0.6f, 0)));
+        var sprig = Use(Hold(me, Prefab("HiccupWinterMistletoe")), 0.6f);
+        Assert.False(sprig);
+        return Object.FindFirstObjectByType<MistletoeSprig>();
+    }
+
     [Fact]
     public void EternalFruitcakeGivesABiteBonksAndShatters()
     {
-        var me = Begin();
+        var me = Begin(true);
         var friend = Friend(Vector3.right * 3);
         me.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Hunger, 0.5f);
         var cake = Use(Hold(me, Prefab("HiccupWinterEternalFruitcake")), 1.3f);
@@ -213,7 +226,7 @@ public class ItemTests
     [Fact]
     public void UglySweaterIsWornWithTwoPocketsAndKeepsOutCold()
     {
-        var me = Begin();
+        var me = Begin(true);
         var friend = Friend(Vector3.right * 1.5f);
         Assert.True(friend.player.AddItem(Prefab("HiccupWinterUglySweater").itemID, null, out ItemSlot worn));
         Assert.Same(friend.player.backpackSlot, worn);
@@ -329,7 +342,7 @@ public class ItemTests
     [Fact]
     public void WrappedScoutIsSlowedMutedAndStrugglesFree()
     {
-        var me = Begin();
+        var me = Begin(true);
         var friend = Friend(Vector3.right * 1.5f);
         var roll = Hold(friend, WrappingPaperItem.Roll);
         roll.photonView.OwnerActorNr = 2;
@@ -413,6 +426,66 @@ public class ItemTests
         Assert.Equal(2, SnowGlobe.Remaining(held.data.guid));
         Assert.Equal(2, held.GetData<OptionableIntItemData>(DataEntryKey.ItemUses).Value);
         Assert.Equal(0, Host.Count("Snow globe shelter"));
+        Clean();
+    }
+
+    [Fact]
+    public void MistletoePulsesNameTwoScoutsAndClientsEaseOnlyTheirOwn()
+    {
+        var me = Begin(true);
+        var friend = Friend(Vector3.right * 0.8f);
+        friend.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Poison, 0.3f);
+        me.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, 0.3f);
+        var mount = Hang(me);
+        Engine.Step(40);
+        var pulse = (object[])PhotonNetwork.Raised.Last(e => e.Code == 181).Content;
+        Assert.Equal(new[] { friend.photonView.ViewID, me.photonView.ViewID }.OrderBy(v => v), ((int[])pulse[3]).OrderBy(v => v));
+        Assert.Equal(0.3f, Status(friend, CharacterAfflictions.STATUSTYPE.Poison));
+        // Once the friend hosts, only its pulses count here, and only for the scout they name.
+        PhotonNetwork.SetMasterClient(PhotonNetwork.CurrentRoom.GetPlayer(2));
+        Engine.Step(40);
+        float hurt = Status(me, CharacterAfflictions.STATUSTYPE.Injury);
+        object[] Pulse(int tick, int first) => new object[] { tick, pulse[1], mount.Id.ToByteArray(), new[] { first, 0 } };
+        PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = 181, Sender = 3, CustomData = Pulse(MistletoeSprig.CurrentTick, me.photonView.ViewID) });
+        Remote(181, Pulse(MistletoeSprig.CurrentTick, friend.photonView.ViewID));
+        Assert.Equal(hurt, Status(me, CharacterAfflictions.STATUSTYPE.Injury));
+        Remote(181, Pulse(MistletoeSprig.CurrentTick + 1, me.photonView.ViewID));
+        Remote(181, Pulse(MistletoeSprig.CurrentTick + 1, me.photonView.ViewID));
+        Assert.Equal(hurt - 0.0125f, Status(me, CharacterAfflictions.STATUSTYPE.Injury), 5);
+        Clean();
+    }
+
+    [Fact]
+    public void UglySweaterShowsTwoPocketsAndItsNameAndComesOffInHand()
+    {
+        var me = Begin(true);
+        var friend = Friend(Vector3.right * 1.5f);
+        friend.characterName = "Friend";
+        var loose = PhotonNetwork.Instantiate("0_Items/HiccupWinterUglySweater", me.Center + Vector3.forward, Quaternion.identity).GetComponent<Backpack>();
+        var held = Hold(me, Prefab("TrailMix"));
+        loose.Stash(me, 2);
+        Assert.True(held);
+        loose.Stash(me, 0);
+        Assert.False(held);
+        var wheel = new GameObject("Wheel", typeof(TMPro.TextMeshProUGUI)).AddComponent<BackpackWheel>();
+        wheel.chosenItemText = wheel.GetComponent<TMPro.TextMeshProUGUI>();
+        var pack = new BackpackReference { type = BackpackReference.BackpackType.Backpack, view = loose.photonView };
+        wheel.InitWheel(pack, 3);
+        Assert.Equal(2, wheel.visibleSlots);
+        wheel.Hover(new BackpackWheelSlice.SliceData { isBackpackWear = true, backpackReference = pack });
+        Assert.Equal("wear Ugly Christmas Sweater", wheel.chosenItemText.text);
+        friend.player.AddItem(loose.itemID, null, out _);
+        Engine.Step(2);
+        Assert.Contains(friend.GetComponentsInChildren<SkinnedMeshRenderer>(), r => r.name == "Ugly Christmas Sweater");
+        wheel.InitWheel(new BackpackReference { type = BackpackReference.BackpackType.Character, view = friend.photonView }, 3);
+        Assert.Equal(2, wheel.visibleSlots);
+        Assert.Equal("Friend's Ugly Christmas Sweater", friend.refs.backpackHandler.fannypackVisuals.GetName());
+        // Held in hand (slot 3 selected), the sweater is not worn: no knit and no shelter from cold.
+        friend.refs.items.currentSelectedSlot = Optionable<byte>.Some(3);
+        Engine.Step(2);
+        Assert.DoesNotContain(friend.GetComponentsInChildren<SkinnedMeshRenderer>(), r => r.name == "Ugly Christmas Sweater");
+        friend.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Cold, 0.4f);
+        Assert.Equal(0.4f, Status(friend, CharacterAfflictions.STATUSTYPE.Cold), 4);
         Clean();
     }
 }
