@@ -89,8 +89,9 @@ public class ItemTests
         Begin();
         string[] names = { "HiccupWinterWrappingPaper", "HiccupWinterGingerbreadScout", "HiccupWinterMistletoe",
             "HiccupWinterEternalFruitcake", "HiccupWinterUglySweater", "HiccupWinterSnowGlobe" };
-        var ids = names.Select(n => { Assert.True(ItemDatabase.TryGetItem(n, out Item i), n); return i.itemID; }).ToArray();
+        var ids = names.Select(n => Prefab(n).itemID).ToArray();
         Assert.All(ids, id => Assert.Contains(id, LootData.AllSpawnWeightData[(SpawnPool)1024].Keys));
+        // Opening every case of the run (18) all but surely spawns one of them (weights 180 of 310).
         foreach (var bag in Luggage.ALL_LUGGAGE.ToArray()) bag.Interact_CastFinished(Character.localCharacter);
         Engine.Step();
         Assert.Contains(Object.FindObjectsByType<Item>(FindObjectsSortMode.None), i => ids.Contains(i.itemID));
@@ -417,7 +418,7 @@ public class ItemTests
         PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable
         {
             [run + spent.guid.ToString("N") + "/0"] = shake, [run + half.guid.ToString("N") + "/1"] = shake,
-            [run + held.data.guid.ToString("N") + "/5"] = shake, [run + held.data.guid.ToString("N") + "/00"] = shake,
+            [run + held.data.guid.ToString("N") + "/-"] = shake, [run + held.data.guid.ToString("N") + "/00"] = shake,
         });
         Engine.Step(30);
         Assert.True(a.IsEmpty());
