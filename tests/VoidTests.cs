@@ -42,7 +42,7 @@ public class VoidTests
         var garden = seg.Find("Christmas in the Void");
         Assert.True(garden.gameObject.activeSelf);
         var names = garden.GetComponentsInChildren<Transform>().Select(t => t.name).ToList();
-        foreach (var n in new[] { "Frosted fir", "Starlight garland", "Moon Gate bell", "Solstice bell", "Alpine spruce",
+        foreach (var n in new[] { "Frosted fir", "Starlight garland", "Moon Gate bell", "Solstice bell", "Alpine spruce", "Cliff star lantern",
             "Solstice bridge standard", "Stair garland", "Island icicle fringe", "Island storm lantern", "Canopy star lanterns" })
             Assert.True(names.Contains(n), n);
         Assert.Equal("Polar curtain", garden.Find("Northern lights").GetComponent<MeshRenderer>().sharedMaterial.name);
@@ -109,6 +109,32 @@ public class VoidTests
     }
 
     [Fact]
+    public void OfflineTreeTakesEachOrnamentOnce()
+    {
+        Host.Start();
+        Host.Switches(WinterFeatures.ChristmasVoid);
+        Host.Load("Level_0");
+        var statue = UnityEngine.Object.FindFirstObjectByType<ScoutStatue>();
+        var scout = Character.localCharacter;
+        scout.transform.position = statue.transform.position - Vector3.forward * 2;
+        var amulet = Hold(2);
+        Assert.Equal("Frostglass Finial icon", amulet.UIData.GetIcon().name);
+        Assert.True(statue.IsConstantlyInteractable(scout));
+        statue.Interact_CastFinished(scout);
+        Engine.Step();
+        Assert.False(amulet);
+        Assert.Equal(new[] { 2, -1, -1, -1 }, statue.hasAmulets);
+        Assert.True(statue.transform.Find("Winter summit tree/Mount 2").gameObject.activeSelf);
+        amulet = Hold(2);
+        Assert.False(statue.IsConstantlyInteractable(scout));
+        statue.Interact_CastFinished(scout);
+        Engine.Step();
+        Assert.True(amulet);
+        Assert.Equal(new[] { 2, -1, -1, -1 }, statue.hasAmulets);
+        Assert.Null(statue.spawnedGem_master);
+    }
+
+    [Fact]
     public void ReceiptsMoveOnlyFromTheExpectedValue()
     {
         Host.Start();
@@ -149,5 +175,26 @@ public class VoidTests
             Assert.Equal(bad, room.CustomProperties[key]);
         }
         Assert.Equal((2, 1), (inserts, spends));
+    }
+
+    [Fact]
+    public void ReceiptChangesFlagOnlyWatchedPrefixedUpdates()
+    {
+        Host.Start();
+        var room = PhotonNetwork.CurrentRoom;
+        var changes = new ReceiptChanges("hiccup.winter.x/");
+        room.SetCustomProperties(new Hashtable { ["hiccup.winter.x/1"] = 1 });
+        Assert.False(changes.Dirty);
+        changes.Watch(true);
+        Assert.True(changes.Dirty);
+        changes.Dirty = false;
+        room.SetCustomProperties(new Hashtable { ["hiccup.winter.y/1"] = 1, [5] = 1 });
+        Assert.False(changes.Dirty);
+        room.SetCustomProperties(new Hashtable { ["a"] = 1, ["hiccup.winter.x/2"] = 1 });
+        Assert.True(changes.Dirty);
+        changes.Watch(false);
+        changes.Dirty = false;
+        room.SetCustomProperties(new Hashtable { ["hiccup.winter.x/3"] = 1 });
+        Assert.False(changes.Dirty);
     }
 }

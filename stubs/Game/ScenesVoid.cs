@@ -71,6 +71,7 @@ public static partial class GameHost
         var hand = Model(segment, "Default/Props/Hands/Hand", "M_Rock", 1);
         hand.GetComponent<MeshFilter>().sharedMesh = cyl;
         hand.transform.position = shrine + new Vector3(-20, 5, 0);
+        Rock(segment, "Default/Rock Tower", shrine + new Vector3(14, 25, 22), new Vector3(6, 30, 6));
         Rock(segment, "Default/Base Rocks/Islands Bottom/Island", spawn + new Vector3(-80, 30, 0), Vector3.one * 8);
     }
 }
