@@ -105,6 +105,15 @@ public class VoidTests
         scout.data.currentItem = gem;
         statue.Interact_CastFinished(scout);
         Assert.Equal(Segment.TheSummit, MapHandler.CurrentSegmentNumber);
+        // The host turning the void off puts the statue and the amulets back.
+        var spare = Hold(1);
+        room.SetCustomProperties(new Hashtable { [WinterSettings.RoomKey] = 0 });
+        Engine.Step(30);
+        Assert.Null(statue.transform.Find("Winter summit tree"));
+        Assert.False(statue.transform.Find("Mesh").GetComponent<MeshRenderer>().forceRenderingOff);
+        Assert.All(statue.amuletObjects, a => Assert.Equal(Vector3.zero, a.transform.localPosition));
+        Assert.Equal("Cube", spare.transform.Find("Medallion_Goat").GetComponent<MeshFilter>().sharedMesh.name);
+        Assert.Equal("Scout statue", statue.GetName());
         Clean(logged);
     }
 
