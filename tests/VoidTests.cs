@@ -42,7 +42,7 @@ public class VoidTests
         var garden = seg.Find("Christmas in the Void");
         Assert.True(garden.gameObject.activeSelf);
         var names = garden.GetComponentsInChildren<Transform>().Select(t => t.name).ToList();
-        foreach (var n in new[] { "Frosted fir", "Starlight garland", "Moon Gate bell", "Solstice bell", "Alpine spruce",
+        foreach (var n in new[] { "Frosted fir", "Starlight garland", "Moon Gate bell", "Solstice bell", "Alpine spruce", "Cliff star lantern",
             "Solstice bridge standard", "Stair garland", "Island icicle fringe", "Island storm lantern", "Canopy star lanterns" })
             Assert.True(names.Contains(n), n);
         Assert.Equal("Polar curtain", garden.Find("Northern lights").GetComponent<MeshRenderer>().sharedMaterial.name);
@@ -105,7 +105,42 @@ public class VoidTests
         scout.data.currentItem = gem;
         statue.Interact_CastFinished(scout);
         Assert.Equal(Segment.TheSummit, MapHandler.CurrentSegmentNumber);
+        // The host turning the void off puts the statue and the amulets back.
+        var spare = Hold(1);
+        room.SetCustomProperties(new Hashtable { [WinterSettings.RoomKey] = 0 });
+        Engine.Step(30);
+        Assert.Null(statue.transform.Find("Winter summit tree"));
+        Assert.False(statue.transform.Find("Mesh").GetComponent<MeshRenderer>().forceRenderingOff);
+        Assert.All(statue.amuletObjects, a => Assert.Equal(Vector3.zero, a.transform.localPosition));
+        Assert.Equal("Cube", spare.transform.Find("Medallion_Goat").GetComponent<MeshFilter>().sharedMesh.name);
+        Assert.Equal("Scout statue", statue.GetName());
         Clean(logged);
+    }
+
+    [Fact]
+    public void OfflineTreeTakesEachOrnamentOnce()
+    {
+        Host.Start();
+        Host.Switches(WinterFeatures.ChristmasVoid);
+        Host.Load("Level_0");
+        var statue = UnityEngine.Object.FindFirstObjectByType<ScoutStatue>();
+        var scout = Character.localCharacter;
+        scout.transform.position = statue.transform.position - Vector3.forward * 2;
+        var amulet = Hold(2);
+        Assert.Equal("Frostglass Finial icon", amulet.UIData.GetIcon().name);
+        Assert.True(statue.IsConstantlyInteractable(scout));
+        statue.Interact_CastFinished(scout);
+        Engine.Step();
+        Assert.False(amulet);
+        Assert.Equal(new[] { 2, -1, -1, -1 }, statue.hasAmulets);
+        Assert.True(statue.transform.Find("Winter summit tree/Mount 2").gameObject.activeSelf);
+        amulet = Hold(2);
+        Assert.False(statue.IsConstantlyInteractable(scout));
+        statue.Interact_CastFinished(scout);
+        Engine.Step();
+        Assert.True(amulet);
+        Assert.Equal(new[] { 2, -1, -1, -1 }, statue.hasAmulets);
+        Assert.Null(statue.spawnedGem_master);
     }
 
     [Fact]
@@ -149,5 +184,26 @@ public class VoidTests
             Assert.Equal(bad, room.CustomProperties[key]);
         }
         Assert.Equal((2, 1), (inserts, spends));
+    }
+
+    [Fact]
+    public void ReceiptChangesFlagOnlyWatchedPrefixedUpdates()
+    {
+        Host.Start();
+        var room = PhotonNetwork.CurrentRoom;
+        var changes = new ReceiptChanges("hiccup.winter.x/");
+        room.SetCustomProperties(new Hashtable { ["hiccup.winter.x/1"] = 1 });
+        Assert.False(changes.Dirty);
+        changes.Watch(true);
+        Assert.True(changes.Dirty);
+        changes.Dirty = false;
+        room.SetCustomProperties(new Hashtable { ["hiccup.winter.y/1"] = 1, [5] = 1 });
+        Assert.False(changes.Dirty);
+        room.SetCustomProperties(new Hashtable { ["a"] = 1, ["hiccup.winter.x/2"] = 1 });
+        Assert.True(changes.Dirty);
+        changes.Watch(false);
+        changes.Dirty = false;
+        room.SetCustomProperties(new Hashtable { ["hiccup.winter.x/3"] = 1 });
+        Assert.False(changes.Dirty);
     }
 }
