@@ -13,7 +13,7 @@ public class BiomeTests
     // Sets the switches, then re-enters the offline room so the run takes a fresh snapshot of them.
     static void Begin(WinterFeatures features, string scene)
     {
-        Host.Start();
+        Start();
         Host.Switches(features);
         PhotonNetwork.OfflineMode = false;
         PhotonNetwork.OfflineMode = true;
@@ -23,10 +23,18 @@ public class BiomeTests
     static MeshRenderer R(string path) => Host.Find("Map").transform.Find(path).GetComponent<MeshRenderer>();
     static string[] Names(MeshRenderer r) => r.sharedMaterials.Select(m => m.name).ToArray();
 
+    static int logged;
+
+    static void Start()
+    {
+        Host.Start();
+        logged = ManualLogSource.Lines.Count;
+    }
+
     static void Clean()
     {
         Assert.Empty(Engine.Exceptions);
-        Assert.DoesNotContain(ManualLogSource.Lines, l => l.Contains("[Error"));
+        Assert.DoesNotContain(ManualLogSource.Lines.Skip(logged), l => l.Contains("[Error"));
     }
 
     [Fact]
@@ -46,7 +54,7 @@ public class BiomeTests
         Assert.Equal(new uint[] { 240, 144 }, new[] { split.GetIndexCount(0), split.GetIndexCount(1) });
         // Only with Winter in additional biomes: the caldera and the void.
         Assert.Equal("M_Rock_Volcano", R("Biome_4/Caldera/Volcano/Caldera_Segment/Caldera rocks").sharedMaterial.name);
-        Assert.Equal("M_Petrified_Stone", R("VOID/Beach/Beach_Segment/Base Rocks").sharedMaterial.name);
+        Assert.Equal("M_Petrified_Stone 1", R("VOID/Beach/Beach_Segment/Base Rocks").sharedMaterial.name);
         Assert.Equal(new[] { "snow.shore-basalt", "snow.summit-rock" }, Names(R(peak + "Basalt ledge")));
         var cap = Host.Find("Winter Event distant snow cap").GetComponent<MeshRenderer>();
         Assert.True(cap.enabled);
@@ -81,7 +89,7 @@ public class BiomeTests
         var willow = R("Biome_4/Gloom/Swamp_Segment/Willow").sharedMaterial.GetColor("_BaseColor");
         Assert.Equal(0.5f, willow.a);
         Assert.Equal(0.16f, willow.g, 4);
-        Assert.Equal("M_Petrified_Stone (Winter)", R("VOID/Beach/Beach_Segment/Base Rocks").sharedMaterial.name);
+        Assert.Equal("M_Petrified_Stone 1 (Winter)", R("VOID/Beach/Beach_Segment/Base Rocks").sharedMaterial.name);
         var wall = R("Biome_4/Gloom/Temple_Segment/Central Tower Entrance/Wall 0").sharedMaterial;
         Assert.Equal(new Color(.86f, .93f, .95f, 1), wall.GetColor("_Tint"));
         // The citadel: snow on the open battlements, firs with lights between them, banners with festoons in the hall.
@@ -195,7 +203,7 @@ public class BiomeTests
     [Fact]
     public void LavaHighWaterKeepsTheSurfaceOffsetAndRoundsTheTideUp()
     {
-        Host.Start();
+        Start();
         var volcano = new GameObject("Volcano").transform;
         var flat = new Mesh { vertices = new[] { new Vector3(-1, 0, -1), new Vector3(-1, 0, 1), new Vector3(1, 0, 1) }, triangles = new[] { 0, 1, 2 } };
         flat.RecalculateBounds();

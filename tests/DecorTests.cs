@@ -132,11 +132,11 @@ public class DecorTests
         var fires = Campfire.ALL_CAMPFIRES.Where(f => f.gameObject.scene == SceneManager.GetActiveScene()).ToList();
         Assert.Equal(6, fires.Count);
         var mesh = fires.Select(f => f.transform.Find("Campfire string lights").GetComponent<MeshFilter>().sharedMesh).Distinct().Single();
-        // 48 cord rings of 6, and 24 clips and bulbs of four rings and a tip; 48 × 12 + 24 × 12 cord
-        // triangles, 24 × 18 bulb triangles.
-        Assert.Equal(48 * 6 + 24 * 25, mesh.vertexCount);
-        Assert.Equal(72 * 12 * 3, (int)mesh.GetIndexCount(0));
-        Assert.Equal(24 * 18 * 3, (int)mesh.GetIndexCount(1));
+        // 49 cord rings of 8 (the loop closes on its first point), and 24 lamps of five rings and a
+        // tip; 48 + 24 cord joins of 16 triangles, 24 × (2 × 16 + 8) bulb triangles.
+        Assert.Equal(49 * 8 + 24 * 41, mesh.vertexCount);
+        Assert.Equal(72 * 16 * 3, (int)mesh.GetIndexCount(0));
+        Assert.Equal(24 * 40 * 3, (int)mesh.GetIndexCount(1));
         Clean(log);
     }
 

@@ -79,7 +79,7 @@ public static partial class GameHost
         surface.GetComponent<MeshRenderer>().sharedMaterial = Mat("M_Lava");
         Solid(volcano, "Caldera_Segment/Caldera rocks", "M_Rock_Volcano", Summit + new Vector3(0, -100, -200), Vector3.one * 6, "W/Terrain");
         // The void's petrified rocks.
-        var rocks = Solid(map, "VOID/Beach/Beach_Segment/Base Rocks", "M_Petrified_Stone", new Vector3(60, 1850, 2100), Vector3.one * 4);
+        var rocks = Solid(map, "VOID/Beach/Beach_Segment/Base Rocks", "M_Petrified_Stone 1", new Vector3(60, 1850, 2100), Vector3.one * 4);
         rocks.sharedMaterial.SetFloat("_TopColorAmount", 0);
         if (variant < 2) return;
         // The gloom: swamp rocks and willows, the temple, and the citadel with its rooms and peak.
