@@ -30,9 +30,15 @@ foreach (string name in scenes)
     Engine.Step(180);
     Console.WriteLine($"== {name}");
     foreach (string line in ManualLogSource.Lines.Skip(logged)) Console.WriteLine("  log: " + line);
-    var made = Engine.Objects(SceneManager.GetActiveScene()).Where(o => !before.Contains(o) && (!o.transform.parent || before.Contains(o.transform.parent.gameObject))).ToList();
+    var objects = Engine.Objects(SceneManager.GetActiveScene());
+    var made = objects.Where(o => !before.Contains(o) && (!o.transform.parent || before.Contains(o.transform.parent.gameObject))).ToList();
     Console.WriteLine($"  made by the plugin: {made.Count} object(s)");
     foreach (var group in made.GroupBy(o => PathOf(o.transform))) Console.WriteLine($"    {group.Key}{(group.Count() > 1 ? $" x{group.Count()}" : "")}");
+    // Objects of the scene that carry the plugin's components (some are made while the scene loads).
+    foreach (var group in objects.Where(before.Contains).Select(o => (o, names: string.Join(", ", o.GetComponents<Component>()
+        .Where(c => c && c.GetType().Assembly == typeof(PeakWinterEvent.WinterPlugin).Assembly).Select(c => c.GetType().Name))))
+        .Where(x => x.names != "").GroupBy(x => $"{PathOf(x.o.transform)} [{x.names}]"))
+        Console.WriteLine($"  with the plugin's components: {group.Key}{(group.Count() > 1 ? $" x{group.Count()}" : "")}");
 }
 UnityEngine.Object.Destroy(Chainloader.PluginInfos["glacierdev.peak.winterevent"].Instance.gameObject);
 Engine.Step();
