@@ -15,8 +15,6 @@ public class BiomeTests
     {
         Start();
         Host.Switches(features);
-        PhotonNetwork.OfflineMode = false;
-        PhotonNetwork.OfflineMode = true;
         Host.Load(scene);
     }
 

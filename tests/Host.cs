@@ -35,9 +35,10 @@ internal static class Host
             Directory.CreateDirectory(BepInEx.Paths.ConfigPath = Path.Combine(work, "config"));
         }
         before?.Invoke();
-        PhotonNetwork.OfflineMode = offline;
         Plugin = (WinterPlugin)Chainloader.LoadPlugin(typeof(WinterPlugin), AppContext.BaseDirectory);
         for (int i = 0; i < 60 && !WinterAssets.CanApply; i++) Engine.Step();
+        // A solo run goes offline after the start, as the game does from its menu.
+        PhotonNetwork.OfflineMode = offline;
         return Plugin;
     }
 
