@@ -19,9 +19,9 @@ Directory.CreateDirectory(Engine.PersistentDataPath = Path.Combine(work, "persis
 Directory.CreateDirectory(Paths.ConfigPath = Path.Combine(work, "config"));
 GameHost.Install();
 Engine.FrameSeconds = 1 / 60.0; // frames at the game's pace, so the plugin's background work keeps up
-PhotonNetwork.OfflineMode = true;
 Chainloader.LoadPlugin(typeof(PeakWinterEvent.WinterPlugin), pluginFolder);
 Engine.Step(30);
+PhotonNetwork.OfflineMode = true; // a solo run
 foreach (string name in scenes)
 {
     int logged = ManualLogSource.Lines.Count;
