@@ -24,8 +24,7 @@ namespace Photon.Pun
         public static bool InRoom => CurrentRoom != null;
         public static Player MasterClient => CurrentRoom?.GetPlayer(CurrentRoom.MasterClientId);
         public static bool IsMasterClient => InRoom && MasterClient == LocalPlayer;
-        public static Player[] PlayerList => Sorted(false);
-        public static Player[] PlayerListOthers => Sorted(true);
+        public static Player[] PlayerList => Sorted();
         public static int ServerTimestamp => unchecked((int)(long)(Time.timeAsDouble * 1000));
         public static IPunPrefabPool PrefabPool { get; set; } = new DefaultPool();
         public static IEnumerable<PhotonView> PhotonViewCollection => views.Values;
@@ -42,10 +41,10 @@ namespace Photon.Pun
             set { queueRunning = value; while (queueRunning && held.Count > 0) NetworkingClient.OnEvent(held.Dequeue()); }
         }
 
-        static Player[] Sorted(bool others)
+        static Player[] Sorted()
         {
             var list = new List<Player>();
-            if (CurrentRoom != null) foreach (var p in CurrentRoom.Players.Values) if (!others || !p.IsLocal) list.Add(p);
+            if (CurrentRoom != null) list.AddRange(CurrentRoom.Players.Values);
             list.Sort((a, b) => a.ActorNumber.CompareTo(b.ActorNumber));
             return list.ToArray();
         }

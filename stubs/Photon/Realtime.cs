@@ -30,18 +30,11 @@ namespace Photon.Realtime
             return true;
         }
 
-        // Stand-in hooks: a remote player joins or leaves; a leaving master hands over to the lowest actor number.
+        // Stand-in hook: a remote player joins.
         public void AddPlayer(Player player)
         {
             Players[player.ActorNumber] = player;
             if (this == PhotonNetwork.CurrentRoom) PhotonNetwork.Each<IInRoomCallbacks>(t => t.OnPlayerEnteredRoom(player));
-        }
-
-        public void RemovePlayer(Player player)
-        {
-            if (!Players.Remove(player.ActorNumber) || this != PhotonNetwork.CurrentRoom) return;
-            PhotonNetwork.Each<IInRoomCallbacks>(t => t.OnPlayerLeftRoom(player));
-            if (player.ActorNumber == MasterClientId && PhotonNetwork.PlayerList.Length > 0) PhotonNetwork.SetMasterClient(PhotonNetwork.PlayerList[0]);
         }
     }
 
@@ -79,7 +72,6 @@ namespace Photon.Realtime
     public class RoomOptions
     {
         public Hashtable CustomRoomProperties;
-        public string[] CustomRoomPropertiesForLobby;
     }
 
     public class RaiseEventOptions

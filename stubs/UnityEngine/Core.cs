@@ -15,10 +15,8 @@ namespace UnityEngine
         public static double timeAsDouble => t;
         public static float deltaTime => 1 / 60f;
         public static float unscaledTime => (float)t;
-        public static float unscaledDeltaTime => 1 / 60f;
         public static float realtimeSinceStartup => (float)t;
         public static double realtimeSinceStartupAsDouble => t;
-        public static float fixedDeltaTime { get; set; } = 1 / 60f;
         public static int frameCount => fc;
     }
     public static class Application
@@ -88,7 +86,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new() { value = v };
         public static int NameToLayer(string name) => Array.IndexOf(names, name);
-        public static string LayerToName(int layer) => layer is >= 0 and < 32 ? names[layer] ?? "" : "";
         public static int GetMask(params string[] layerNames)
         {
             int m = 0;

@@ -96,6 +96,4 @@ namespace UnityEngine
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2}, {w:F2})";
     }
 
-    public struct Vector2Int {}
-    public struct Vector3Int {}
 }

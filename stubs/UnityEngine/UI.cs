@@ -92,8 +92,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> calls = new();
         public void AddListener(UnityAction call) => calls.Add(call);
-        public void RemoveListener(UnityAction call) => calls.Remove(call);
-        public void RemoveAllListeners() => calls.Clear();
         public void Invoke() { foreach (var call in calls.ToArray()) call(); }
     }
 }
@@ -163,13 +161,10 @@ namespace UnityEngine.UI
         readonly List<UIVertex> verts = new();
         readonly List<int> indices = new();
         public int currentVertCount => verts.Count;
-        public int currentIndexCount => indices.Count;
         public void Clear() { verts.Clear(); indices.Clear(); }
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => verts.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
         public void AddTriangle(int idx0, int idx1, int idx2) { indices.Add(idx0); indices.Add(idx1); indices.Add(idx2); }
-        public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = verts[i];
         // The triangles' vertices in index order.
-        public void GetUIVertexStream(List<UIVertex> stream) { stream.Clear(); foreach (var i in indices) stream.Add(verts[i]); }
     }
 
     public struct Navigation

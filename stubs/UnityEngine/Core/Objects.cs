@@ -252,6 +252,5 @@ namespace UnityEngine
         }
         public void StopCoroutine(Coroutine routine) { if (routine == null) return; routine.done = true; cos.Remove(routine); }
         public void StopCoroutine(IEnumerator routine) { foreach (var c in cos.ToArray()) if (c.s.Contains(routine)) StopCoroutine(c); }
-        public void StopAllCoroutines() => Halt();
     }
 }

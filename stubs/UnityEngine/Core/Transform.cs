@@ -49,7 +49,6 @@ namespace UnityEngine
             p.kids.Remove(this); p.kids.Insert(System.Math.Clamp(index, 0, p.kids.Count), this);
         }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public Vector3 localPosition { get => lp; set => lp = value; }
         public Quaternion localRotation { get => lr; set => lr = value; }
