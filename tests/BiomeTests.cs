@@ -1,5 +1,4 @@
 using System.Linq;
-using BepInEx.Logging;
 using Photon.Pun;
 using StandIn;
 using UnityEngine;
@@ -13,27 +12,13 @@ public class BiomeTests
     // Sets the switches, then re-enters the offline room so the run takes a fresh snapshot of them.
     static void Begin(WinterFeatures features, string scene)
     {
-        Start();
+        Host.Start();
         Host.Switches(features);
         Host.Load(scene);
     }
 
     static MeshRenderer R(string path) => Host.Find("Map").transform.Find(path).GetComponent<MeshRenderer>();
     static string[] Names(MeshRenderer r) => r.sharedMaterials.Select(m => m.name).ToArray();
-
-    static int logged;
-
-    static void Start()
-    {
-        Host.Start();
-        logged = ManualLogSource.Lines.Count;
-    }
-
-    static void Clean()
-    {
-        Assert.Empty(Engine.Exceptions);
-        Assert.DoesNotContain(ManualLogSource.Lines.Skip(logged), l => l.Contains("[Error"));
-    }
 
     [Fact]
     public void SnowTerrainCoatsTheClimbSplitsTheWaterlineAndCapsTheVolcano()
@@ -65,7 +50,7 @@ public class BiomeTests
             0, TextureFormat.RGBA32, r => px = r.GetData<Color32>().ToArray());
         Engine.Step();
         Assert.Equal(new[] { "97,145,129,255", "189,101,123,255", "123,158,211,255", "0,0,0,0" }, px.Select(c => $"{c.r},{c.g},{c.b},{c.a}"));
-        Clean();
+        Host.Clean();
         // Leaving the room undoes the dressing in place.
         PhotonNetwork.OfflineMode = false;
         Engine.Step(30);
@@ -98,7 +83,7 @@ public class BiomeTests
         Assert.True(Host.Count("Tower festoon") > 0);
         var flowers = Host.Find("Map").transform.Find("Biome_4/Gloom/Temple_Segment/Peak/Wildflowers").GetComponent<SimpleDrawMesh>().drawPools[0].material;
         Assert.Equal(("Wildflowers (Winter)", "Winter wildflowers"), (flowers.name, flowers.GetTexture("_Shape").name));
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
@@ -123,7 +108,7 @@ public class BiomeTests
         // The footstep reads the snowy surface's name without giving the terrain its own material copy.
         Assert.Equal("snow.mesa-sand (Instance)", feet.lastSurface);
         Assert.Same(snow, terrain.sharedMaterial);
-        Clean();
+        Host.Clean();
     }
 
     static Snowball.ContactType Throw(Collider ground, Vector3 point, Vector3 normal, int contacts = 1)
@@ -148,7 +133,7 @@ public class BiomeTests
         // The summit's snowy faces lie east of the lava; the faces the lava reaches stay rock.
         Assert.Equal(Snowball.ContactType.GROUND_AS_SNOW, Throw(summit, GameHost.Summit + Vector3.right * 10, Vector3.up));
         Assert.Equal(Snowball.ContactType.ROCK, Throw(summit, GameHost.Summit + Vector3.left * 10, Vector3.up));
-        Clean();
+        Host.Clean();
     }
 
     static RaycastHit Hit(MeshRenderer r, float slope, int face = 0) =>
@@ -177,7 +162,7 @@ public class BiomeTests
         RaycastHit roof = Hit(exit, 1), side = Hit(exit, 1, 2);
         Assert.Equal((true, false), (SnowSurfaces.TryTrackContact(ref roof), SnowSurfaces.TryTrackContact(ref side)));
         Assert.Equal(exit.transform.position.y + CitadelDressing.RoofSnowHeight, roof.point.y, 4);
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
@@ -195,13 +180,13 @@ public class BiomeTests
         PhotonNetwork.OfflineMode = false;
         Engine.Step(30);
         Assert.Same(purple, roots.sharedMaterial);
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
     public void LavaHighWaterKeepsTheSurfaceOffsetAndRoundsTheTideUp()
     {
-        Start();
+        Host.Start();
         var volcano = new GameObject("Volcano").transform;
         var flat = new Mesh { vertices = new[] { new Vector3(-1, 0, -1), new Vector3(-1, 0, 1), new Vector3(1, 0, 1) }, triangles = new[] { 0, 1, 2 } };
         flat.RecalculateBounds();
@@ -236,7 +221,7 @@ public class BiomeTests
         Assert.False(flood.Covers(new Bounds(new Vector3(1, 20, 0), Vector3.one)));
         Assert.True(flood.Intersects(new Bounds(new Vector3(1, -100, 0), Vector3.one)));
         Assert.False(flood.Intersects(new Bounds(Vector3.up * 53, Vector3.one)));
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
@@ -264,6 +249,6 @@ public class BiomeTests
         MapHandler.JumpToSegment(Segment.Desert);
         Engine.Step(2);
         Assert.Null(Host.Find("Scout tracks"));
-        Clean();
+        Host.Clean();
     }
 }

@@ -50,7 +50,6 @@ public class CompatTests : IDisposable
     [Fact]
     public void FinalAscentStagesScopePilesAndTheirCheckpointComesBackInANewRoom()
     {
-        int logged = ManualLogSource.Lines.Count;
         Host.Start(() => { Tfa(); TfaBiomes.IsFinalAscentRun = true; });
         Host.Switches(WinterFeatures.HolidayPiles);
         Host.Load("Level_0");
@@ -75,7 +74,7 @@ public class CompatTests : IDisposable
         Assert.Equal(layout, PhotonNetwork.CurrentRoom.CustomProperties[Piles + ".tfa.2.Shore"]);
         Assert.Equal("kept", PhotonNetwork.CurrentRoom.CustomProperties["hiccup.winter.snowmen.v1.tfa.9.Kiln"]);
         Assert.Empty(Engine.Exceptions);
-        Assert.DoesNotContain(ManualLogSource.Lines.Skip(logged), l => l.Contains("[Error:") || l.Contains("[Warning:"));
+        Assert.DoesNotContain(ManualLogSource.Lines.Skip(Host.Logged), l => l.Contains("[Error:") || l.Contains("[Warning:"));
     }
 
     [Fact]
@@ -162,7 +161,6 @@ public class CompatTests : IDisposable
     [Fact]
     public void VacationPlannerTalliesNoUpdateMadeOnlyOfWinterKeys()
     {
-        int logged = ManualLogSource.Lines.Count;
         Host.Start(() => Chainloader.LoadPlugin(typeof(VacationPlanner.VacationPlannerPlugin), AppContext.BaseDirectory), offline: false);
         Host.Switches(WinterFeatures.HolidayPiles);
         PhotonNetwork.CreateRoom("trip", NetworkingUtilities.HostRoomOptions());
@@ -178,6 +176,6 @@ public class CompatTests : IDisposable
         room.SetCustomProperties(new Hashtable { [1] = 2 });
         Assert.Equal(2, VacationPlanner.NetworkSync.Tallies);
         Assert.Empty(Engine.Exceptions);
-        Assert.DoesNotContain(ManualLogSource.Lines.Skip(logged), l => l.Contains("[Error:") || l.Contains("[Warning:"));
+        Assert.DoesNotContain(ManualLogSource.Lines.Skip(Host.Logged), l => l.Contains("[Error:") || l.Contains("[Warning:"));
     }
 }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using BepInEx.Bootstrap;
-using BepInEx.Logging;
 using ExitGames.Client.Photon;
 using Photon.Pun;
 using StandIn;
@@ -23,21 +22,13 @@ public class DecorTests
 
     // Starts the plugin with only these switches and loads a scene; a level starts the given run, as a
     // new run or a quicksave being resumed would.
-    static int Open(WinterFeatures features, string scene = "Level_0", bool keep = false)
+    static void Open(WinterFeatures features, string scene = "Level_0", bool keep = false)
     {
-        int log = ManualLogSource.Lines.Count;
         Host.Start(keep: keep);
         Host.Switches(features);
         SceneManager.LoadScene(scene);
         if (RunManager.Instance) RunManager.Instance.RunId = Run;
         Engine.Step(240);
-        return log;
-    }
-
-    static void Clean(int log)
-    {
-        Assert.Empty(Engine.Exceptions);
-        Assert.DoesNotContain(ManualLogSource.Lines.Skip(log), l => l.Contains("[Error:"));
     }
 
     static List<GameObject> Live(string name) => Engine.Objects(SceneManager.GetActiveScene()).Where(o => o.name == name && o.activeInHierarchy).ToList();
@@ -55,7 +46,7 @@ public class DecorTests
     [Fact]
     public void PilesArePlacedGiveSnowballsAndComeBackFromTheirCheckpoint()
     {
-        int log = Open(WinterFeatures.HolidayPiles);
+        Open(WinterFeatures.HolidayPiles);
         var piles = Live("Winter Snow Pile");
         Assert.Equal(120, piles.Count);
         Assert.All(piles, p => Assert.Equal("Beach", p.transform.parent.name));
@@ -75,26 +66,26 @@ public class DecorTests
         Quicksave.SaveNow();
         var lines = File.ReadAllLines(Data("winter-piles-v1.dat"));
         Assert.Equal(Fingerprint(Quicksave.SaveFile.FullName), lines[0]);
-        Clean(log);
+        Host.Clean();
 
-        log = Open(WinterFeatures.HolidayPiles, keep: true);
+        Open(WinterFeatures.HolidayPiles, keep: true);
         Assert.Equal(119, Live("Winter Snow Pile").Count);
         Assert.True(WinterPiles.State.piles.Single(p => p.taken).position == spots.Single(p => p.taken).position);
-        Clean(log);
+        Host.Clean();
     }
 
     [Fact]
     public void LuggageIsGiftWrapped()
     {
-        int log = Open(WinterFeatures.GiftLuggage, "Airport");
+        Open(WinterFeatures.GiftLuggage, "Airport");
         var marker = Host.Find("Map").transform.Find("BL_Airport/LuggageBig (1)/luggage");
         Assert.Equal("items.big-base", marker.GetComponent<MeshFilter>().sharedMesh.name);
         Assert.Equal("items.mat-wrapping", marker.GetComponent<MeshRenderer>().sharedMaterial.name);
         Assert.Equal("items.big-bow", marker.Find("Lid/Winter gift ribbon").GetComponent<MeshFilter>().sharedMesh.name);
         Assert.True(marker.Find("Handle").GetComponent<MeshRenderer>().forceRenderingOff);
-        Clean(log);
+        Host.Clean();
 
-        log = Open(WinterFeatures.GiftLuggage);
+        Open(WinterFeatures.GiftLuggage);
         var bags = Luggage.ALL_LUGGAGE.Where(b => b.gameObject.scene == SceneManager.GetActiveScene()).ToList();
         Assert.Equal(19, bags.Count);
         Assert.All(bags, b => Assert.Equal(b.name.StartsWith("LuggageBig") ? "items.big-lid" : b.name == "LuggageAncient" ? "items.ancient-lid" : "items.small-lid",
@@ -102,33 +93,33 @@ public class DecorTests
         var heart = bags.Single(b => b.name == "LuggageAncient").transform.Find("luggage/Heart (1)").GetComponent<MeshRenderer>();
         Assert.Equal(("items.ancient-heart-alt", "items.mat-crystal"), (heart.GetComponent<MeshFilter>().sharedMesh.name, heart.sharedMaterials[1].name));
         Assert.All(bags, b => Assert.NotNull(b.transform.Find("luggage/Lid/Winter gift ribbon")));
-        Clean(log);
+        Host.Clean();
     }
 
     [Fact]
     public void BingBongWearsASantaHat()
     {
-        int log = Open(WinterFeatures.BingBongHat, "Airport");
+        Open(WinterFeatures.BingBongHat, "Airport");
         var plush = Object.FindObjectsByType<Item>(FindObjectsSortMode.None).Single(i => i.UIData.itemName == "Bing Bong").transform.Find("Holder/Bing Bong Plush");
         Assert.Equal("items.hat", plush.Find("Winter Santa hat").GetComponent<MeshFilter>().sharedMesh.name);
         Assert.Equal("items.mat-plush", plush.Find("Cube").GetComponent<Renderer>().sharedMaterial.name);
-        Clean(log);
+        Host.Clean();
     }
 
     [Fact]
     public void AncientIdolWearsASantaHat()
     {
-        int log = Open(WinterFeatures.IdolHat);
+        Open(WinterFeatures.IdolHat);
         var idol = Object.FindObjectsByType<Item>(FindObjectsSortMode.None).Single(i => i.UIData.itemName == "Ancient Idol").transform.Find("Bing Bong statue");
         Assert.Equal("items.hat", idol.Find("Winter Santa hat").GetComponent<MeshFilter>().sharedMesh.name);
         Assert.Equal(new[] { "items.mat-gold", "items.mat-crystal-a", "items.mat-crystal-b" }, idol.Find("Cube").GetComponent<Renderer>().sharedMaterials.Select(m => m.name));
-        Clean(log);
+        Host.Clean();
     }
 
     [Fact]
     public void CampfiresWearStringLights()
     {
-        int log = Open(WinterFeatures.CampfireLights);
+        Open(WinterFeatures.CampfireLights);
         var fires = Campfire.ALL_CAMPFIRES.Where(f => f.gameObject.scene == SceneManager.GetActiveScene()).ToList();
         Assert.Equal(6, fires.Count);
         var mesh = fires.Select(f => f.transform.Find("Campfire string lights").GetComponent<MeshFilter>().sharedMesh).Distinct().Single();
@@ -137,14 +128,14 @@ public class DecorTests
         Assert.Equal(49 * 8 + 24 * 41, mesh.vertexCount);
         Assert.Equal(72 * 16 * 3, (int)mesh.GetIndexCount(0));
         Assert.Equal(24 * 40 * 3, (int)mesh.GetIndexCount(1));
-        Clean(log);
+        Host.Clean();
     }
 
     [Fact]
     public void ARareSnowmanBreaksUnderASnowballIntoLootAndStaysBroken()
     {
         Assert.True(SnowmanPlacement.ShouldSpawn(Run, 0) && SnowmanLoot.HasReward(Run, 0));
-        int log = Open(WinterFeatures.Snowmen);
+        Open(WinterFeatures.Snowmen);
         var snowman = Live("Winter Snowman").Single().transform;
         var at = snowman.position;
         Assert.Equal("Beach", snowman.parent.name);
@@ -166,19 +157,19 @@ public class DecorTests
         var loot = PhotonNetwork.PhotonViewCollection.Single(v => v.InstantiationData is { Length: 3 } d && Equals(d[0], WinterSnowmen.RoomKey));
         Assert.True((loot.transform.position - at).magnitude < 1);
         Quicksave.SaveNow();
-        Clean(log);
+        Host.Clean();
 
-        log = Open(WinterFeatures.Snowmen, keep: true);
+        Open(WinterFeatures.Snowmen, keep: true);
         Assert.Empty(Live("Winter Snowman"));
         Assert.Equal((1, 0), (WinterSnowmen.State.Broken, WinterSnowmen.State.Pending));
-        Clean(log);
+        Host.Clean();
     }
 
     [Fact]
     public void AHotSpringWithCapybarasGivesWinterberriesAndKeepsThemPicked()
     {
         Assert.True(CapybaraSprings.RolledSpring(Run, 0));
-        int log = Open(WinterFeatures.CapybaraSprings);
+        Open(WinterFeatures.CapybaraSprings);
         var pool = Live("Winter capybara pool").Single().transform;
         var at = pool.position;
         Assert.Equal("Beach", pool.parent.name);
@@ -193,13 +184,13 @@ public class DecorTests
         Assert.False(berries[1].gameObject.activeSelf);
         Quicksave.SaveNow();
         Assert.Equal(Fingerprint(Quicksave.SaveFile.FullName), File.ReadAllLines(Data("winter-onsen-v1.dat"))[0]);
-        Clean(log);
+        Host.Clean();
 
-        log = Open(WinterFeatures.CapybaraSprings, keep: true);
+        Open(WinterFeatures.CapybaraSprings, keep: true);
         var again = Live("Winter capybara pool").Single().transform;
         Assert.Equal(at, again.position);
         Assert.Equal(new[] { "Winterberry" }, again.GetComponentsInChildren<CapybaraFruit>().Select(b => b.name));
-        Clean(log);
+        Host.Clean();
     }
 
     // Rules the jobs rest on.
@@ -293,7 +284,7 @@ public class DecorTests
     {
         Assert.Equal((4, 6, 3), (PileRoutes.Resolve(Segment.Kiln, Biome.BiomeType.Caldera, true), PileRoutes.Resolve(Segment.Kiln, Biome.BiomeType.Gloom, true), PileRoutes.Resolve(Segment.Volcano, Biome.BiomeType.Caldera, true)));
         Assert.Equal((-1, -1, -1), (PileRoutes.Resolve(Segment.Kiln, Biome.BiomeType.Thermalia, false), PileRoutes.Resolve(Segment.Peak, Biome.BiomeType.Shore, false), PileRoutes.Resolve(Segment.Beach, Biome.BiomeType.Tropics, true)));
-        int log = Open(WinterFeatures.HolidayPiles | WinterFeatures.ExpandedBiomes);
+        Open(WinterFeatures.HolidayPiles | WinterFeatures.ExpandedBiomes);
         MapHandler.JumpToSegment(Segment.Peak);
         Engine.Step(120);
         var piles = Live("Winter Snow Pile");
@@ -301,13 +292,13 @@ public class DecorTests
         Assert.All(piles, p => Assert.Equal("Beach_Segment", p.transform.parent.name));
         var placed = WinterPiles.State.piles.Where(p => p.segment == 7).Select(p => p.position).ToList();
         Assert.All(placed, a => Assert.Single(placed, b => (a - b).sqrMagnitude < 225));
-        Clean(log);
+        Host.Clean();
     }
 
     [Fact]
     public void PilesGoOnlyToTheirOwnScoutWithinReachAndWithAFreeHand()
     {
-        int log = Open(WinterFeatures.HolidayPiles);
+        Open(WinterFeatures.HolidayPiles);
         var piles = Live("Winter Snow Pile");
         var scout = Walk(piles[3].transform.position);
         int me = PhotonNetwork.LocalPlayer.ActorNumber;
@@ -325,7 +316,7 @@ public class DecorTests
         scout.player.itemSlots[2].EmptyOut();
         Ask(me, 5);
         Assert.False(piles[5].activeSelf);
-        Clean(log);
+        Host.Clean();
     }
 
     [Fact]

@@ -4,17 +4,21 @@ using System;
 using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
+using BepInEx.Logging;
 using Photon.Pun;
 using PeakWinterEvent;
 using StandIn;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using Xunit;
 
 namespace PeakWinterEvent.Tests;
 
 internal static class Host
 {
     internal static WinterPlugin Plugin;
+    /// <summary>Log lines there were when the last Start began; Errors and Clean read those after.</summary>
+    internal static int Logged;
 
     static Host() => GameHost.Install();
 
@@ -23,6 +27,7 @@ internal static class Host
     /// test's config and data folders, as a second start of the game would.</summary>
     internal static WinterPlugin Start(Action before = null, bool keep = false, bool offline = true)
     {
+        Logged = ManualLogSource.Lines.Count;
         Stop();
         Engine.Reset();
         Chainloader.PluginInfos.Clear();
@@ -60,6 +65,15 @@ internal static class Host
         SceneManager.LoadScene(name);
         Engine.Step(frames);
         return SceneManager.GetActiveScene();
+    }
+
+    internal static string[] Errors(int from = -1) => ManualLogSource.Lines.Skip(from < 0 ? Logged : from).Where(l => l.Contains("[Error:")).ToArray();
+
+    /// <summary>No exception caught and no error logged since the start.</summary>
+    internal static void Clean()
+    {
+        Assert.Empty(Engine.Exceptions);
+        Assert.Empty(Errors());
     }
 
     internal static GameObject Find(string name) =>

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using BepInEx.Logging;
 using ExitGames.Client.Photon;
 using Photon.Pun;
 using StandIn;
@@ -13,24 +12,15 @@ namespace PeakWinterEvent.Tests;
 
 public class ItemTests
 {
-    int logFrom;
-
     // The plugin started with only the winter items on, in a run's first scene.
     // Online, a room is hosted with the game's room options, as for playing with friends.
     Character Begin(bool online = false)
     {
-        logFrom = ManualLogSource.Lines.Count;
         Host.Start(offline: !online);
         Host.Switches(WinterFeatures.CustomWinterItems);
         if (online) PhotonNetwork.CreateRoom("Friends", NetworkingUtilities.HostRoomOptions());
         Host.Load("Level_0");
         return Character.localCharacter;
-    }
-
-    void Clean()
-    {
-        Assert.Empty(Engine.Exceptions);
-        Assert.DoesNotContain(ManualLogSource.Lines.Skip(logFrom), l => l.Contains("[Error:"));
     }
 
     // A remote player's scout beside the local one: a copy of the local scout woken under actor 2.
@@ -95,7 +85,7 @@ public class ItemTests
         foreach (var bag in Luggage.ALL_LUGGAGE.ToArray()) bag.Interact_CastFinished(Character.localCharacter);
         Engine.Step();
         Assert.Contains(Object.FindObjectsByType<Item>(FindObjectsSortMode.None), i => ids.Contains(i.itemID));
-        Clean();
+        Host.Clean();
         Host.Load("Title");
         Assert.All(LootData.AllSpawnWeightData.Values, t => Assert.Empty(t.Keys.Intersect(ids)));
     }
@@ -127,7 +117,7 @@ public class ItemTests
         Assert.True(friend.GetComponent<WrappingPaperOutfit>());
         Assert.False(roll);
         Assert.Equal("!" + token, room.CustomProperties[receipt]);
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
@@ -164,7 +154,7 @@ public class ItemTests
         slice.image = slice.GetComponent<UnityEngine.UI.RawImage>();
         slice.SetItemIcon(cookie, me.player.itemSlots[0].data);
         Assert.Same(Icon(0), slice.image.texture);
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
@@ -175,7 +165,7 @@ public class ItemTests
         Assert.True(Hang(me));
         Engine.Step(120);
         Assert.InRange(Status(me, CharacterAfflictions.STATUSTYPE.Cold), 0.4f, 0.49f);
-        Clean();
+        Host.Clean();
     }
 
     // Hangs a held sprig on a wall ahead of and above the scout, the camera aimed at it.
@@ -221,7 +211,7 @@ public class ItemTests
         Hit(ground, 46);
         Engine.Step();
         Assert.False(thrown);
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
@@ -245,7 +235,7 @@ public class ItemTests
         Assert.False(bag.itemSlots[1].IsEmpty());
         Assert.True(bag.itemSlots[2].IsEmpty());
         Assert.True(held);
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
@@ -271,7 +261,7 @@ public class ItemTests
         Engine.Step(15);
         Assert.False(globe);
         Assert.Equal(2, Host.Count("Snow globe shelter"));
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
@@ -337,7 +327,7 @@ public class ItemTests
         Assert.True(GingerbreadLook.Unpack(raw, out back));
         Assert.Equal(0x00FF00, back.ColorRgb);
         Assert.Equal("Hat_44_Starboy", back.Hat);
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
@@ -374,7 +364,7 @@ public class ItemTests
         Assert.False(WrappedScouts.IsWrapped(me));
         Assert.Equal("", PhotonNetwork.LocalPlayer.CustomProperties[WrappedScouts.Property]);
         Assert.Equal(10f, me.refs.movement.GetMovementForce());
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
@@ -393,7 +383,7 @@ public class ItemTests
         Use(cake, 1.3f);
         Assert.False(cake);
         Assert.True(me.player.itemSlots[0].IsEmpty());
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
@@ -427,7 +417,7 @@ public class ItemTests
         Assert.Equal(2, SnowGlobe.Remaining(held.data.guid));
         Assert.Equal(2, held.GetData<OptionableIntItemData>(DataEntryKey.ItemUses).Value);
         Assert.Equal(0, Host.Count("Snow globe shelter"));
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
@@ -453,7 +443,7 @@ public class ItemTests
         Remote(181, Pulse(MistletoeSprig.CurrentTick + 1, me.photonView.ViewID));
         Remote(181, Pulse(MistletoeSprig.CurrentTick + 1, me.photonView.ViewID));
         Assert.Equal(hurt - 0.0125f, Status(me, CharacterAfflictions.STATUSTYPE.Injury), 5);
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
@@ -487,6 +477,6 @@ public class ItemTests
         Assert.DoesNotContain(friend.GetComponentsInChildren<SkinnedMeshRenderer>(), r => r.name == "Ugly Christmas Sweater");
         friend.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Cold, 0.4f);
         Assert.Equal(0.4f, Status(friend, CharacterAfflictions.STATUSTYPE.Cold), 4);
-        Clean();
+        Host.Clean();
     }
 }

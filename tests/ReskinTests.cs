@@ -34,27 +34,20 @@ public class ReskinTests
 
     static byte[] Real(string name) => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "../../../../src/Resources", name));
 
-    static int Start(WinterFeatures features, bool offline = true)
+    static void Start(WinterFeatures features, bool offline = true)
     {
         Host.Start(offline: offline);
         Host.Switches(features);
-        return ManualLogSource.Lines.Count;
     }
 
-    static void Clean(int logged)
-    {
-        Assert.Empty(Engine.Exceptions);
-        Assert.DoesNotContain(ManualLogSource.Lines.Skip(logged), l => l.Contains("[Error:"));
-    }
-
-    static string Errors(int logged) => string.Join("\n", ManualLogSource.Lines.Skip(logged).Where(l => l.Contains("[Error:")));
+    static string Errors(int from = -1) => string.Join("\n", Host.Errors(from));
 
     static Transform Body(string root, string path) => Host.Find(root).transform.Find(path);
 
     [Fact]
     public void ChainLauncherWearsLightsAndShootsAStrand()
     {
-        int logged = Start(WinterFeatures.WinterReskins);
+        Start(WinterFeatures.WinterReskins);
         Host.Load("Level_0");
         var launcher = Object.Instantiate((GameObject)Engine.ResourceAssets["0_Items/ChainShooter"]).GetComponent<VineShooter>();
         Engine.Step();
@@ -68,7 +61,7 @@ public class ReskinTests
         Engine.Step();
         Assert.True(vine.GetComponent<SpawnedVine>().vineRenderer.forceRenderingOff);
         Assert.Equal(2, vine.transform.Find("Deployed Christmas lights").GetComponent<MeshFilter>().sharedMesh.subMeshCount);
-        Clean(logged);
+        Host.Clean();
     }
 
     [Fact]
@@ -87,7 +80,7 @@ public class ReskinTests
     [Fact]
     public void ScoutmastersWearSantaOutfits()
     {
-        int logged = Start(WinterFeatures.WinterReskins);
+        Start(WinterFeatures.WinterReskins);
         Host.Load("Airport");
         foreach (var body in new[] { Body("scoutmaster Myres", "Legs"), Body("Scoutmaster", "ScoutMaster/Body") })
         {
@@ -105,13 +98,13 @@ public class ReskinTests
         Assert.Null(Body("Scoutmaster", "ScoutMaster/Body/Scoutmaster Santa outfit"));
         roaming.SetActive(true);
         Assert.NotNull(Body("Scoutmaster", "ScoutMaster/Body/Scoutmaster Santa outfit"));
-        Clean(logged);
+        Host.Clean();
     }
 
     [Fact]
     public void RescueHelicopterBecomesASleigh()
     {
-        int logged = Start(WinterFeatures.WinterReskins);
+        Start(WinterFeatures.WinterReskins);
         Host.Load("Level_0");
         var peak = PeakHandler.Instance;
         var anchorPrefab = ((GameObject)Engine.ResourceAssets["RopeAnchorWithRope"]).GetComponent<RopeAnchor>();
@@ -145,20 +138,20 @@ public class ReskinTests
         Assert.NotNull(film.Find("Helicopter/Helicopter/Winter rescue sleigh"));
         Assert.Equal("Wrapping paper rescue line", film.Find("Helicopter/Rope").GetComponent<LineRenderer>().sharedMaterial.name);
         Assert.NotNull(film.Find("Scout_WakeUp/ScoutMaster/Body/Scoutmaster Santa outfit"));
-        Clean(logged);
+        Host.Clean();
     }
 
     [Fact]
     public void MarshmallowsGetCandyStripesAndIconsChange()
     {
-        int logged = Start(WinterFeatures.WinterReskins);
+        Start(WinterFeatures.WinterReskins);
         Host.Load("Level_0");
         var mallow = Item.ALL_ITEMS.First(i => i.UIData.itemName == "Marshmallow");
         Assert.Equal("Winter candy cane stripes", mallow.transform.Find("Marshmallow (1)").GetComponent<MeshRenderer>().sharedMaterial.GetTexture("_BaseTexture").name);
         Assert.Equal("Winter Marshmallow icon", mallow.UIData.GetIcon().name);
         ItemDatabase.TryGetItem("ChainShooter", out var launcher);
         Assert.Equal("Winter ChainLauncher icon", launcher.UIData.GetIcon().name);
-        Clean(logged);
+        Host.Clean();
     }
 
     [Fact]
@@ -174,12 +167,12 @@ public class ReskinTests
                 fed["SkewerBands"] = packed.ToArray();
             }
             fed["SleighBells"] = new byte[] { 0, 0x40, 0, 0xC0, 7 };
-            int logged = Start(WinterFeatures.WinterReskins);
+            Start(WinterFeatures.WinterReskins);
             Host.Load("Airport");
-            Assert.Contains("Unknown Scoutmaster outfit.", Errors(logged));
+            Assert.Contains("Unknown Scoutmaster outfit.", Errors());
             Assert.Null(Body("scoutmaster Myres", "Legs/Scoutmaster Santa outfit"));
             fed["ScoutmasterOutfit"] = Real("ScoutmasterOutfit.wsm")[..40];
-            logged = ManualLogSource.Lines.Count;
+            int logged = ManualLogSource.Lines.Count;
             Host.Load("Airport");
             Assert.Contains("EndOfStreamException", Errors(logged));
             fed.Remove("ScoutmasterOutfit");
@@ -225,7 +218,7 @@ public class ReskinTests
         try
         {
             fed["ScoutmasterOutfit"] = ((MemoryStream)w.BaseStream).ToArray();
-            int logged = Start(WinterFeatures.WinterReskins);
+            Start(WinterFeatures.WinterReskins);
             Host.Load("Airport");
             var coat = Body("scoutmaster Myres", "Legs/Scoutmaster Santa outfit").GetComponent<SkinnedMeshRenderer>();
             coat.bones[1].position += Vector3.up * 10;
@@ -233,7 +226,7 @@ public class ReskinTests
             coat.BakeMesh(posed);
             Assert.Equal(new Vector2(0.625f, 0.5f), posed.uv[0]);
             Assert.Equal(10 * (1 - 64 / 255f), posed.vertices[0].y, 4);
-            Clean(logged);
+            Host.Clean();
         }
         finally { fed.Clear(); }
     }
@@ -242,7 +235,7 @@ public class ReskinTests
     public void AlpineWindBlowsOnEligibleClimbs()
     {
         PhotonNetwork.LocalPlayer.CustomProperties.Remove(SpawnKey);
-        int logged = Start(WinterFeatures.AlpineWind, offline: false);
+        Start(WinterFeatures.AlpineWind, offline: false);
         PhotonNetwork.CreateRoom("wind", NetworkingUtilities.HostRoomOptions());
         Host.Load("Level_0");
         var gust = Body("Map", "Biome_1/Beach/Winter Alpine Wind").GetComponent<WindChillZone>();
@@ -261,13 +254,13 @@ public class ReskinTests
         Engine.Step(60);
         Assert.True(gust.windActive);
         Assert.Equal(0, me.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Cold));
-        Clean(logged);
+        Host.Clean();
     }
 
     [Fact]
     public void WindFollowsRoutesAndSheltersScouts()
     {
-        int logged = Start(WinterFeatures.AlpineWind, offline: false);
+        Start(WinterFeatures.AlpineWind, offline: false);
         PhotonNetwork.CreateRoom("wind", NetworkingUtilities.HostRoomOptions());
         SceneManager.LoadScene("Level_0");
         var segments = MapHandler.Instance.segments;
@@ -333,6 +326,6 @@ public class ReskinTests
             Assert.Equal(0, Host.Count("Winter Alpine Wind"));
         }
         finally { RunSettings.IsCustomRun = false; RunSettings.values.Clear(); }
-        Clean(logged);
+        Host.Clean();
     }
 }

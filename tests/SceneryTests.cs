@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using BepInEx.Logging;
 using StandIn;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -13,23 +12,12 @@ namespace PeakWinterEvent.Tests;
 
 public class SceneryTests
 {
-    int logged;
-
     // Starts the plugin out of any room, as at the game's start, with these switches: a solo run (the scene
     // builder's offline room) snapshots them when its first scene loads.
     void Start(WinterFeatures features)
     {
         Host.Start(offline: false);
-        logged = ManualLogSource.Lines.Count;
         Host.Switches(features);
-    }
-
-    string[] Errors() => ManualLogSource.Lines.Skip(logged).Where(l => l.Contains("[Error:")).ToArray();
-
-    void AssertClean()
-    {
-        Assert.Empty(Engine.Exceptions);
-        Assert.Empty(Errors());
     }
 
     // Steps frames in real time until done (the plugin reads the Airport layout on another thread).
@@ -85,7 +73,7 @@ public class SceneryTests
         Assert.False(scenery.activeSelf);
         Assert.Equal(-1, camera.cullingMask);
         Assert.Equal(Color.white, vignette.color);
-        AssertClean();
+        Host.Clean();
     }
 
     [Fact]
@@ -114,7 +102,7 @@ public class SceneryTests
         Host.Switches(WinterFeatures.None);
         Engine.Step();
         Assert.Equal(7, camera.cullingMask);
-        AssertClean();
+        Host.Clean();
     }
 
     static Vector4 ToV(Rect r) => new(r.x, r.y, r.width, r.height);
@@ -159,7 +147,7 @@ public class SceneryTests
             Assert.InRange(flakes.particleCount, limit / 2, limit - 1);
             Assert.Equal("snow.flake-material", flakes.GetComponent<ParticleSystemRenderer>().sharedMaterial.name);
         }
-        AssertClean();
+        Host.Clean();
     }
 
     [Fact]
@@ -169,9 +157,9 @@ public class SceneryTests
         Host.Load("Airport", 1);
         Assert.True(Until(() => WinterDecor.ActiveFeatures != WinterFeatures.None));
         WinterAssets.Unload();
-        Assert.True(Until(() => Errors().Length > 0));
-        Assert.Contains("Could not restore Airport hierarchy", Errors()[0]);
-        Assert.Contains("Missing December Airport asset airport.reflection-cube", Errors()[0]);
+        Assert.True(Until(() => Host.Errors().Length > 0));
+        Assert.Contains("Could not restore Airport hierarchy", Host.Errors()[0]);
+        Assert.Contains("Missing December Airport asset airport.reflection-cube", Host.Errors()[0]);
         Engine.Step();
         Assert.Equal(0, Host.Count("Winter Airport"));
         // Once the bundle is back, the next try (5 s later) builds one wing.
@@ -200,7 +188,7 @@ public class SceneryTests
         Near(new Vector4(-4, -4, -4, 0), WhileRendering(() => Shader.GetGlobalVector(GridOffset)));
         Near(Vector4.zero, WhileRendering(() => Shader.GetGlobalVector(Centre)));
         Near(new Vector4(9, 9, 9, 9), Shader.GetGlobalVector(GridOffset));
-        AssertClean();
+        Host.Clean();
     }
 
     [Fact]
@@ -230,7 +218,7 @@ public class SceneryTests
         scout.transform.position = new Vector3(2.9f, 618, -772);
         Engine.Step(30);
         Assert.False(flakes.isPlaying);
-        AssertClean();
+        Host.Clean();
     }
 
     [Fact]
@@ -247,6 +235,6 @@ public class SceneryTests
         Engine.Step(30);
         Assert.True(Snowfall.IsFalling);
         Assert.Equal(1, Host.Count("Winter Event Snowfall"));
-        AssertClean();
+        Host.Clean();
     }
 }

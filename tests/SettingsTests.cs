@@ -20,20 +20,6 @@ namespace PeakWinterEvent.Tests;
 public class SettingsTests
 {
     const WinterFeatures Default = WinterFeatures.All & ~WinterFeatures.AlpineWind;
-    static int logged;
-
-    static WinterPlugin Start(Action before = null, bool keep = false, bool offline = true)
-    {
-        logged = ManualLogSource.Lines.Count;
-        return Host.Start(before, keep, offline);
-    }
-
-    static void Clean()
-    {
-        Assert.Empty(Engine.Exceptions);
-        Assert.DoesNotContain(ManualLogSource.Lines.Skip(logged), l => l.StartsWith("[Error:"));
-    }
-
     static void Click(string name) { Host.Find(name).GetComponent<Button>().onClick.Invoke(); Engine.Step(); }
     static string Label(string button) => Host.Find(button).GetComponentInChildren<TMP_Text>(true).text;
     static string Cfg => File.ReadAllText(Host.Plugin.Config.ConfigFilePath);
@@ -43,7 +29,7 @@ public class SettingsTests
     [Fact]
     public void TitleOverlayChangesAreSavedAndReadBackAtTheNextStart()
     {
-        Start();
+        Host.Start();
         Host.Load("Title", 5);
         var open = Host.Find("Winter Event Settings");
         Assert.Equal(Host.Find("Buttons").transform.GetSiblingIndex() + 1, open.transform.GetSiblingIndex());
@@ -70,15 +56,15 @@ public class SettingsTests
         Click("Done");
         Assert.Null(Host.Find("Winter settings"));
         Assert.True(open.activeSelf);
-        Clean();
-        Start(keep: true);
+        Host.Clean();
+        Host.Start(keep: true);
         Assert.Equal(WinterFeatures.OriginalWinterUpdate | WinterFeatures.ScoutTracks, WinterSettings.Preferences());
     }
 
     [Fact]
     public void TitleButtonAndOverlayFitTheScreenAsTheCommentsWorkOut()
     {
-        Start();
+        Host.Start();
         try
         {
             Screen.safeArea = new Rect(100, 0, 1720, 1080);
@@ -97,7 +83,7 @@ public class SettingsTests
             Assert.Equal(584f / 856, panel.localScale.x, 5);
             var title = Host.Find("Panel").transform.GetChild(0) as RectTransform;
             Assert.Equal((new Vector2(28, -76), new Vector2(-28, -12)), (title.offsetMin, title.offsetMax));
-            Clean();
+            Host.Clean();
         }
         finally { (Screen.width, Screen.height, Screen.safeArea) = (1920, 1080, new Rect(0, 0, 1920, 1080)); }
     }
@@ -105,7 +91,7 @@ public class SettingsTests
     [Fact]
     public void ControllerNavigationRunsThroughTheNewButtonAndWrapsTheOverlayColumns()
     {
-        Start();
+        Host.Start();
         Host.Load("Title", 5);
         static Button B(string name) => Host.Find(name).GetComponent<Button>();
         // The game resets Quit's links; the next frame splices the new button in again.
@@ -121,13 +107,13 @@ public class SettingsTests
         Assert.Same(B("Done"), B("All").navigation.selectOnUp);
         Assert.Same(B("Santa hat on Ancient Idol"), B("Done").navigation.selectOnUp);
         Assert.Same(B("All"), B("Done").navigation.selectOnDown);
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
     public void OverlayStaysShutWhileEnteringARoomAndClosesOnEscapeOrWhenThePageHides()
     {
-        Start();
+        Host.Start();
         Host.Load("Title", 5);
         NetworkingUtilities.EnteringRoom = true;
         try { Click("Winter Event Settings"); }
@@ -150,14 +136,14 @@ public class SettingsTests
         Engine.Step();
         Assert.Null(Host.Find("Winter settings"));
         Assert.True(open.activeSelf);
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
     public void ModSettingsPresetAppliesAHostingChangeRelabelsAndTheListWarns()
     {
-        Start(ModConfig);
-        Assert.Contains(ManualLogSource.Lines.Skip(logged), l => l.Contains("Host preferences are in Settings > Mod Settings."));
+        Host.Start(ModConfig);
+        Assert.Contains(ManualLogSource.Lines.Skip(Host.Logged), l => l.Contains("Host preferences are in Settings > Mod Settings."));
         Host.Load("Title", 5);
         Assert.Null(Host.Find("Winter Event Settings"));
         var preset = Entry<string>("Presets", "Preset");
@@ -177,13 +163,13 @@ public class SettingsTests
         cell.GetComponent<WinterWarningHover>().OnPointerEnter(null);
         Assert.True(warning.activeSelf);
         Assert.Single(menu.GetComponentsInChildren<WinterWarningHover>(true));
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
     public void ModSettingsResyncsAStalePresetKeepsSwitchesOnCustomAndWarnsOnlyOnItsOwnPage()
     {
-        Start(() =>
+        Host.Start(() =>
         {
             File.WriteAllText(Path.Combine(BepInEx.Paths.ConfigPath, WinterPlugin.Id + ".cfg"), "[Presets]\nPreset = All\n");
             ModConfig();
@@ -197,17 +183,17 @@ public class SettingsTests
         menu.ShowSettings("PEAKLib.ModConfig");
         Assert.Empty(menu.GetComponentsInChildren<WinterWarningHover>(true));
         // A disabled ModConfig leaves the settings on the title screen.
-        Start(() => { ModConfig(); Chainloader.PluginInfos[WinterModConfig.PluginId].Instance.enabled = false; });
+        Host.Start(() => { ModConfig(); Chainloader.PluginInfos[WinterModConfig.PluginId].Instance.enabled = false; });
         Assert.False(WinterPlugin.UsingModConfig);
         Host.Load("Title", 5);
         Assert.NotNull(Host.Find("Winter Event Settings"));
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
     public void HostSwitchesGoIntoTheNewRoomAndDecideWhatTheSceneGets()
     {
-        Start(offline: false);
+        Host.Start(offline: false);
         Host.Switches(WinterFeatures.BingBongHat);
         Assert.True(PhotonNetwork.CreateRoom("winter", NetworkingUtilities.HostRoomOptions()));
         Assert.Equal((int)WinterFeatures.BingBongHat, PhotonNetwork.CurrentRoom.CustomProperties[WinterSettings.RoomKey]);
@@ -216,31 +202,31 @@ public class SettingsTests
         Host.Load("Airport");
         Assert.NotNull(Host.Find("Winter Santa hat"));
         Assert.Equal(0, Host.Count("Winter gift ribbon"));
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
     public void JoiningClientWaitsThreeSecondsForTheHostThenUsesAllUntilItsValueArrives()
     {
-        Start(offline: false);
+        Host.Start(offline: false);
         Host.Switches(WinterFeatures.None);
         PhotonNetwork.CreateRoom("someone else's", new RoomOptions());
         Host.Load("Airport", 150);
         Assert.Equal(0, Host.Count("Winter gift ribbon"));
         Engine.Step(60);
         Assert.Equal(4, Host.Count("Winter gift ribbon"));
-        Assert.Contains(ManualLogSource.Lines.Skip(logged), l => l.Contains("Host winter settings unavailable"));
+        Assert.Contains(ManualLogSource.Lines.Skip(Host.Logged), l => l.Contains("Host winter settings unavailable"));
         PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [WinterSettings.RoomKey] = (int)WinterFeatures.BingBongHat });
         Engine.Step(30);
         Assert.Equal(0, Host.Count("Winter gift ribbon"));
         Assert.NotNull(Host.Find("Winter Santa hat"));
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
     public void ANewRoomWaitsForItsOwnHostInsteadOfKeepingTheLastRoomsSwitches()
     {
-        Start(offline: false);
+        Host.Start(offline: false);
         Host.Switches(WinterFeatures.GiftLuggage);
         PhotonNetwork.CreateRoom("first", NetworkingUtilities.HostRoomOptions());
         Host.Load("Airport");
@@ -248,13 +234,13 @@ public class SettingsTests
         PhotonNetwork.CreateRoom("second", new RoomOptions());
         Host.Load("Airport", 120);
         Assert.Equal(0, Host.Count("Winter gift ribbon"));
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
     public void OfflineRunKeepsTheSwitchesItStartedWithUntilTheMenu()
     {
-        Start();
+        Host.Start();
         Host.Switches(WinterFeatures.GiftLuggage);
         Host.Load("Airport");
         Assert.Equal(4, Host.Count("Winter gift ribbon"));
@@ -269,13 +255,13 @@ public class SettingsTests
         Host.Load("Title", 5);
         Host.Load("Airport");
         Assert.Equal(0, Host.Count("Winter gift ribbon"));
-        Clean();
+        Host.Clean();
     }
 
     [Fact]
     public void AirportShowsAVersionNoticeWhileAnotherPlayerHasAnotherVersion()
     {
-        Start(offline: false);
+        Host.Start(offline: false);
         PhotonNetwork.CreateRoom("winter", NetworkingUtilities.HostRoomOptions());
         var ana = new Photon.Realtime.Player(2, "Ana");
         ana.CustomProperties[WinterSettings.PlayerVersionKey] = "0.9.0";
@@ -293,7 +279,7 @@ public class SettingsTests
             ana.SetCustomProperties(new Hashtable { [WinterSettings.PlayerVersionKey] = WinterPlugin.Version });
             Engine.Step(130);
             Assert.Empty(GUI.Drawn);
-            Clean();
+            Host.Clean();
         }
         finally { Screen.width = 1920; }
     }
@@ -321,7 +307,7 @@ public class SettingsTests
     [Fact]
     public void SwitchesDefaultToAllButAlpineWindAndPresetsAndTogglesSave()
     {
-        var plugin = Start();
+        var plugin = Host.Start();
         Assert.Equal(Default, WinterSettings.Preferences());
         Assert.Equal(WinterFeatures.All, WinterSettings.Choices.Aggregate(WinterFeatures.None, (all, c) => all | c.flag));
         int alpine = Array.FindIndex(WinterSettings.Choices, c => c.flag == WinterFeatures.AlpineWind);

@@ -11,12 +11,11 @@ public class StartTests
     [Fact]
     public void AwakeBindsPatchesAndLogsThenOnDestroyUnpatches()
     {
-        int logged = ManualLogSource.Lines.Count;
         var plugin = Host.Start();
         Assert.True(WinterAssets.CanApply);
         Assert.Equal(16, plugin.Config.Keys.Count(k => k.Section == "Hosting"));
         Assert.Contains(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(WinterPlugin.Id));
-        Assert.Contains(ManualLogSource.Lines.Skip(logged), l => l.Contains("Winter event enabled."));
+        Assert.Contains(ManualLogSource.Lines.Skip(Host.Logged), l => l.Contains("Winter event enabled."));
         Host.Stop();
         Assert.False(WinterAssets.CanApply);
         Assert.Empty(StandIn.Engine.Exceptions);

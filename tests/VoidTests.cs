@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using BepInEx.Logging;
 using ExitGames.Client.Photon;
 using Peak;
 using Photon.Pun;
@@ -13,12 +12,6 @@ namespace PeakWinterEvent.Tests;
 
 public class VoidTests
 {
-    static void Clean(int logged)
-    {
-        Assert.Empty(Engine.Exceptions);
-        Assert.DoesNotContain(ManualLogSource.Lines.Skip(logged), l => l.Contains("[Error:"));
-    }
-
     static Item Hold(int amulet)
     {
         var scout = Character.localCharacter;
@@ -31,7 +24,6 @@ public class VoidTests
     [Fact]
     public void ChristmasVoidDressesTheActiveVoidAndUndressesOnLeaving()
     {
-        int logged = ManualLogSource.Lines.Count;
         Host.Start();
         Host.Switches(WinterFeatures.ChristmasVoid);
         Host.Load("Level_0");
@@ -68,13 +60,12 @@ public class VoidTests
         Assert.Equal("M_MoonGate", gate.sharedMaterial.name);
         Assert.Equal(new[] { "M_Rock" }, hand.GetComponent<MeshRenderer>().sharedMaterials.Select(m => m.name));
         Assert.Equal(1, hand.GetComponent<MeshFilter>().sharedMesh.subMeshCount);
-        Clean(logged);
+        Host.Clean();
     }
 
     [Fact]
     public void SummitTreeTakesOrnamentsThroughReceiptsAndTheGemWarpsToTheSummit()
     {
-        int logged = ManualLogSource.Lines.Count;
         Host.Start(offline: false);
         Host.Switches(WinterFeatures.ChristmasVoid);
         PhotonNetwork.CreateRoom("void", NetworkingUtilities.HostRoomOptions());
@@ -114,7 +105,7 @@ public class VoidTests
         Assert.All(statue.amuletObjects, a => Assert.Equal(Vector3.zero, a.transform.localPosition));
         Assert.Equal("Cube", spare.transform.Find("Medallion_Goat").GetComponent<MeshFilter>().sharedMesh.name);
         Assert.Equal("Scout statue", statue.GetName());
-        Clean(logged);
+        Host.Clean();
     }
 
     [Fact]
