@@ -12,8 +12,7 @@ public class BiomeTests
     // Sets the switches, then re-enters the offline room so the run takes a fresh snapshot of them.
     static void Begin(WinterFeatures features, string scene)
     {
-        Host.Start();
-        Host.Switches(features);
+        Host.Start(features);
         Host.Load(scene);
     }
 

@@ -24,8 +24,7 @@ public class DecorTests
     // new run or a quicksave being resumed would.
     static void Open(WinterFeatures features, string scene = "Level_0", bool keep = false)
     {
-        Host.Start(keep: keep);
-        Host.Switches(features);
+        Host.Start(features, keep);
         SceneManager.LoadScene(scene);
         if (RunManager.Instance) RunManager.Instance.RunId = Run;
         Engine.Step(240);
@@ -322,8 +321,7 @@ public class DecorTests
     [Fact]
     public void LuggageKindsComeFromNamesAndReleaseRestoresWhatIsStillWinter()
     {
-        Host.Start();
-        Host.Switches(WinterFeatures.None);
+        Host.Start(WinterFeatures.None);
         Item Spawn(string prefab) => Object.Instantiate(Resources.Load<GameObject>("0_Items/" + prefab)).GetComponent<Item>();
         Luggage Bag(string name) { var bag = Object.Instantiate(Resources.Load<GameObject>("0_Items/LuggageBig")).GetComponent<Luggage>(); bag.name = name; HolidayItemSkins.ApplyLuggage(bag); return bag; }
         Assert.Equal([false, false, false, true, true], new[] { "LuggageBig ()", "LuggageBig (2a)", "LuggageBag (2)", "LuggageBig (12)", "LuggageBig(Clone)" }.Select(n => HolidayItemSkins.IsApplied(Bag(n))));

@@ -47,6 +47,14 @@ internal static class Host
         return Plugin;
     }
 
+    /// <summary>Starts the plugin, then sets the Hosting switches to exactly these features.</summary>
+    internal static WinterPlugin Start(WinterFeatures switches, bool keep = false, bool offline = true)
+    {
+        Start(keep: keep, offline: offline);
+        Switches(switches);
+        return Plugin;
+    }
+
     /// <summary>Destroys the plugin's object so its OnDestroy runs, as when the game quits.</summary>
     internal static void Stop()
     {

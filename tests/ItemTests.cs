@@ -16,8 +16,7 @@ public class ItemTests
     // Online, a room is hosted with the game's room options, as for playing with friends.
     Character Begin(bool online = false)
     {
-        Host.Start(offline: !online);
-        Host.Switches(WinterFeatures.CustomWinterItems);
+        Host.Start(WinterFeatures.CustomWinterItems, offline: !online);
         if (online) PhotonNetwork.CreateRoom("Friends", NetworkingUtilities.HostRoomOptions());
         Host.Load("Level_0");
         return Character.localCharacter;

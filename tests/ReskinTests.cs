@@ -34,12 +34,6 @@ public class ReskinTests
 
     static byte[] Real(string name) => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "../../../../src/Resources", name));
 
-    static void Start(WinterFeatures features, bool offline = true)
-    {
-        Host.Start(offline: offline);
-        Host.Switches(features);
-    }
-
     static string Errors(int from = -1) => string.Join("\n", Host.Errors(from));
 
     static Transform Body(string root, string path) => Host.Find(root).transform.Find(path);
@@ -47,7 +41,7 @@ public class ReskinTests
     [Fact]
     public void ChainLauncherWearsLightsAndShootsAStrand()
     {
-        Start(WinterFeatures.WinterReskins);
+        Host.Start(WinterFeatures.WinterReskins);
         Host.Load("Level_0");
         var launcher = Object.Instantiate((GameObject)Engine.ResourceAssets["0_Items/ChainShooter"]).GetComponent<VineShooter>();
         Engine.Step();
@@ -80,7 +74,7 @@ public class ReskinTests
     [Fact]
     public void ScoutmastersWearSantaOutfits()
     {
-        Start(WinterFeatures.WinterReskins);
+        Host.Start(WinterFeatures.WinterReskins);
         Host.Load("Airport");
         foreach (var body in new[] { Body("scoutmaster Myres", "Legs"), Body("Scoutmaster", "ScoutMaster/Body") })
         {
@@ -104,7 +98,7 @@ public class ReskinTests
     [Fact]
     public void RescueHelicopterBecomesASleigh()
     {
-        Start(WinterFeatures.WinterReskins);
+        Host.Start(WinterFeatures.WinterReskins);
         Host.Load("Level_0");
         var peak = PeakHandler.Instance;
         var anchorPrefab = ((GameObject)Engine.ResourceAssets["RopeAnchorWithRope"]).GetComponent<RopeAnchor>();
@@ -144,7 +138,7 @@ public class ReskinTests
     [Fact]
     public void MarshmallowsGetCandyStripesAndIconsChange()
     {
-        Start(WinterFeatures.WinterReskins);
+        Host.Start(WinterFeatures.WinterReskins);
         Host.Load("Level_0");
         var mallow = Item.ALL_ITEMS.First(i => i.UIData.itemName == "Marshmallow");
         Assert.Equal("Winter candy cane stripes", mallow.transform.Find("Marshmallow (1)").GetComponent<MeshRenderer>().sharedMaterial.GetTexture("_BaseTexture").name);
@@ -167,7 +161,7 @@ public class ReskinTests
                 fed["SkewerBands"] = packed.ToArray();
             }
             fed["SleighBells"] = new byte[] { 0, 0x40, 0, 0xC0, 7 };
-            Start(WinterFeatures.WinterReskins);
+            Host.Start(WinterFeatures.WinterReskins);
             Host.Load("Airport");
             Assert.Contains("Unknown Scoutmaster outfit.", Errors());
             Assert.Null(Body("scoutmaster Myres", "Legs/Scoutmaster Santa outfit"));
@@ -218,7 +212,7 @@ public class ReskinTests
         try
         {
             fed["ScoutmasterOutfit"] = ((MemoryStream)w.BaseStream).ToArray();
-            Start(WinterFeatures.WinterReskins);
+            Host.Start(WinterFeatures.WinterReskins);
             Host.Load("Airport");
             var coat = Body("scoutmaster Myres", "Legs/Scoutmaster Santa outfit").GetComponent<SkinnedMeshRenderer>();
             coat.bones[1].position += Vector3.up * 10;
@@ -235,7 +229,7 @@ public class ReskinTests
     public void AlpineWindBlowsOnEligibleClimbs()
     {
         PhotonNetwork.LocalPlayer.CustomProperties.Remove(SpawnKey);
-        Start(WinterFeatures.AlpineWind, offline: false);
+        Host.Start(WinterFeatures.AlpineWind, offline: false);
         PhotonNetwork.CreateRoom("wind", NetworkingUtilities.HostRoomOptions());
         Host.Load("Level_0");
         var gust = Body("Map", "Biome_1/Beach/Winter Alpine Wind").GetComponent<WindChillZone>();
@@ -260,7 +254,7 @@ public class ReskinTests
     [Fact]
     public void WindFollowsRoutesAndSheltersScouts()
     {
-        Start(WinterFeatures.AlpineWind, offline: false);
+        Host.Start(WinterFeatures.AlpineWind, offline: false);
         PhotonNetwork.CreateRoom("wind", NetworkingUtilities.HostRoomOptions());
         SceneManager.LoadScene("Level_0");
         var segments = MapHandler.Instance.segments;

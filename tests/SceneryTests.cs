@@ -14,11 +14,7 @@ public class SceneryTests
 {
     // Starts the plugin out of any room, as at the game's start, with these switches: a solo run (the scene
     // builder's offline room) snapshots them when its first scene loads.
-    void Start(WinterFeatures features)
-    {
-        Host.Start(offline: false);
-        Host.Switches(features);
-    }
+    static void Start(WinterFeatures features) => Host.Start(features, offline: false);
 
     // Steps frames in real time until done (the plugin reads the Airport layout on another thread).
     static bool Until(Func<bool> done, double seconds = 30)

@@ -193,8 +193,7 @@ public class SettingsTests
     [Fact]
     public void HostSwitchesGoIntoTheNewRoomAndDecideWhatTheSceneGets()
     {
-        Host.Start(offline: false);
-        Host.Switches(WinterFeatures.BingBongHat);
+        Host.Start(WinterFeatures.BingBongHat, offline: false);
         Assert.True(PhotonNetwork.CreateRoom("winter", NetworkingUtilities.HostRoomOptions()));
         Assert.Equal((int)WinterFeatures.BingBongHat, PhotonNetwork.CurrentRoom.CustomProperties[WinterSettings.RoomKey]);
         // The room's value rules, not a later local change.
@@ -208,8 +207,7 @@ public class SettingsTests
     [Fact]
     public void JoiningClientWaitsThreeSecondsForTheHostThenUsesAllUntilItsValueArrives()
     {
-        Host.Start(offline: false);
-        Host.Switches(WinterFeatures.None);
+        Host.Start(WinterFeatures.None, offline: false);
         PhotonNetwork.CreateRoom("someone else's", new RoomOptions());
         Host.Load("Airport", 150);
         Assert.Equal(0, Host.Count("Winter gift ribbon"));
@@ -226,8 +224,7 @@ public class SettingsTests
     [Fact]
     public void ANewRoomWaitsForItsOwnHostInsteadOfKeepingTheLastRoomsSwitches()
     {
-        Host.Start(offline: false);
-        Host.Switches(WinterFeatures.GiftLuggage);
+        Host.Start(WinterFeatures.GiftLuggage, offline: false);
         PhotonNetwork.CreateRoom("first", NetworkingUtilities.HostRoomOptions());
         Host.Load("Airport");
         Assert.Equal(4, Host.Count("Winter gift ribbon"));
@@ -240,8 +237,7 @@ public class SettingsTests
     [Fact]
     public void OfflineRunKeepsTheSwitchesItStartedWithUntilTheMenu()
     {
-        Host.Start();
-        Host.Switches(WinterFeatures.GiftLuggage);
+        Host.Start(WinterFeatures.GiftLuggage);
         Host.Load("Airport");
         Assert.Equal(4, Host.Count("Winter gift ribbon"));
         Host.Switches(WinterFeatures.None);

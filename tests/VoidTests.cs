@@ -24,8 +24,7 @@ public class VoidTests
     [Fact]
     public void ChristmasVoidDressesTheActiveVoidAndUndressesOnLeaving()
     {
-        Host.Start();
-        Host.Switches(WinterFeatures.ChristmasVoid);
+        Host.Start(WinterFeatures.ChristmasVoid);
         Host.Load("Level_0");
         var seg = VoidBiome.instance.segment.segmentParent.transform;
         Assert.Null(seg.Find("Christmas in the Void"));
@@ -66,8 +65,7 @@ public class VoidTests
     [Fact]
     public void SummitTreeTakesOrnamentsThroughReceiptsAndTheGemWarpsToTheSummit()
     {
-        Host.Start(offline: false);
-        Host.Switches(WinterFeatures.ChristmasVoid);
+        Host.Start(WinterFeatures.ChristmasVoid, offline: false);
         PhotonNetwork.CreateRoom("void", NetworkingUtilities.HostRoomOptions());
         Host.Load("Level_0");
         var statue = UnityEngine.Object.FindFirstObjectByType<ScoutStatue>();
@@ -111,8 +109,7 @@ public class VoidTests
     [Fact]
     public void OfflineTreeTakesEachOrnamentOnce()
     {
-        Host.Start();
-        Host.Switches(WinterFeatures.ChristmasVoid);
+        Host.Start(WinterFeatures.ChristmasVoid);
         Host.Load("Level_0");
         var statue = UnityEngine.Object.FindFirstObjectByType<ScoutStatue>();
         var scout = Character.localCharacter;
