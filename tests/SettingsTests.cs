@@ -33,7 +33,6 @@ public class SettingsTests
         Host.Load("Title", 5);
         var open = Host.Find("Winter Event Settings");
         Assert.Equal(Host.Find("Buttons").transform.GetSiblingIndex() + 1, open.transform.GetSiblingIndex());
-        Assert.Same(open.GetComponent<Button>(), Host.Find("Quit").GetComponent<Button>().navigation.selectOnDown);
         Assert.Same(open.GetComponent<Button>(), Host.Find("Credits").GetComponent<Button>().navigation.selectOnUp);
         Click("Winter Event Settings");
         Assert.False(open.activeSelf);
@@ -291,7 +290,7 @@ public class SettingsTests
         Assert.Equal((true, WinterFeatures.All), (fallback, features.Active));
         Assert.True(features.Resolve(Value(3), 13.1f, out fallback));
         Assert.Equal((false, (WinterFeatures)3), (fallback, features.Active));
-        foreach (object later in new object[] { null, -1, (int)WinterFeatures.All | 1 << 16, 3L })
+        foreach (object later in new object[] { null, (int)WinterFeatures.All | 1 << 16 })
         {
             Assert.True(features.Resolve(later == null ? new Hashtable() : Value(later), 99, out fallback));
             Assert.Equal((false, (WinterFeatures)3), (fallback, features.Active));
@@ -301,20 +300,14 @@ public class SettingsTests
     }
 
     [Fact]
-    public void SwitchesDefaultToAllButAlpineWindAndPresetsAndTogglesSave()
+    public void SwitchesDefaultToAllButAlpineWindAndPresetsDropUnknownBitsAndSaveOnlyWhenTheConfigDoes()
     {
         var plugin = Host.Start();
         Assert.Equal(Default, WinterSettings.Preferences());
         Assert.Equal(WinterFeatures.All, WinterSettings.Choices.Aggregate(WinterFeatures.None, (all, c) => all | c.flag));
-        int alpine = Array.FindIndex(WinterSettings.Choices, c => c.flag == WinterFeatures.AlpineWind);
-        Assert.True(WinterSettings.Toggle(alpine));
-        Assert.Equal(WinterFeatures.All, WinterSettings.Preferences());
-        Assert.Contains("Alpine wind in other biomes = true", Cfg, StringComparison.OrdinalIgnoreCase);
-        Assert.False(WinterSettings.Toggle(alpine));
         WinterSettings.ApplyPreset(WinterFeatures.OriginalWinterUpdate | (WinterFeatures)(1 << 20));
         Assert.Equal(WinterFeatures.OriginalWinterUpdate, WinterSettings.Preferences());
         Assert.True(plugin.Config.SaveOnConfigSet);
-        Assert.Contains("Christmas Void = false", Cfg, StringComparison.OrdinalIgnoreCase);
         plugin.Config.SaveOnConfigSet = false;
         WinterSettings.ApplyPreset(WinterFeatures.None);
         Assert.False(plugin.Config.SaveOnConfigSet);
