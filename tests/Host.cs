@@ -10,6 +10,7 @@ using PeakWinterEvent;
 using StandIn;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using Zorro.Core;
 using Xunit;
 
 namespace PeakWinterEvent.Tests;
@@ -82,6 +83,39 @@ internal static class Host
     {
         Assert.Empty(Engine.Exceptions);
         Assert.Empty(Errors());
+    }
+
+    // A remote player's scout beside the local one: a copy of the local scout woken under actor 2.
+    internal static Character Friend(Vector3 offset)
+    {
+        var actor = new Photon.Realtime.Player(2, "Friend");
+        PhotonNetwork.CurrentRoom.AddPlayer(actor);
+        var me = Character.localCharacter;
+        var crate = new GameObject("crate");
+        crate.SetActive(false);
+        var go = UnityEngine.Object.Instantiate(me.gameObject, crate.transform, false);
+        go.name = "Friend";
+        go.GetComponent<PhotonView>().OwnerActorNr = 2;
+        go.transform.SetParent(null, false);
+        go.transform.position = me.transform.position + offset;
+        var player = new GameObject("Friend player");
+        player.SetActive(false);
+        player.AddComponent<PhotonView>().OwnerActorNr = 2;
+        var friend = go.GetComponent<Character>();
+        friend.player = player.AddComponent<Player>();
+        friend.player.character = friend;
+        player.SetActive(true);
+        UnityEngine.Object.Destroy(crate);
+        return friend;
+    }
+
+    // Puts a new stack of the item in the scout's pockets and selects it, as picking up and equipping do.
+    internal static Item Hold(Character c, int itemID, ItemInstanceData data = null)
+    {
+        Assert.True(c.player.AddItem((ushort)itemID, data, out ItemSlot slot));
+        c.refs.items.EquipSlot(Optionable<byte>.Some(slot.itemSlotID));
+        Engine.Step();
+        return c.data.currentItem;
     }
 
     internal static GameObject Find(string name) =>

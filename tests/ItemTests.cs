@@ -22,38 +22,7 @@ public class ItemTests
         return Character.localCharacter;
     }
 
-    // A remote player's scout beside the local one: a copy of the local scout woken under actor 2.
-    static Character Friend(Vector3 offset)
-    {
-        var actor = new Photon.Realtime.Player(2, "Friend");
-        PhotonNetwork.CurrentRoom.AddPlayer(actor);
-        var me = Character.localCharacter;
-        var crate = new GameObject("crate");
-        crate.SetActive(false);
-        var go = Object.Instantiate(me.gameObject, crate.transform, false);
-        go.name = "Friend";
-        go.GetComponent<PhotonView>().OwnerActorNr = 2;
-        go.transform.SetParent(null, false);
-        go.transform.position = me.transform.position + offset;
-        var player = new GameObject("Friend player");
-        player.SetActive(false);
-        player.AddComponent<PhotonView>().OwnerActorNr = 2;
-        var friend = go.GetComponent<Character>();
-        friend.player = player.AddComponent<Player>();
-        friend.player.character = friend;
-        player.SetActive(true);
-        Object.Destroy(crate);
-        return friend;
-    }
-
-    // Puts a new stack of the item in the scout's pockets and selects it, as picking up and equipping do.
-    static Item Hold(Character c, Item prefab, ItemInstanceData data = null)
-    {
-        Assert.True(c.player.AddItem(prefab.itemID, data, out ItemSlot slot));
-        c.refs.items.EquipSlot(Optionable<byte>.Some(slot.itemSlotID));
-        Engine.Step();
-        return c.data.currentItem;
-    }
+    static Item Hold(Character c, Item prefab, ItemInstanceData data = null) => Host.Hold(c, prefab.itemID, data);
 
     static void Remote(byte code, params object[] content) =>
         PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = code, Sender = 2, CustomData = content });
@@ -93,7 +62,7 @@ public class ItemTests
     public void WrappingPaperWrapsAFriendAndSpendsTheRoll()
     {
         var me = Begin(true);
-        var friend = Friend(Vector3.right * 1.5f);
+        var friend = Host.Friend(Vector3.right * 1.5f);
         var roll = Hold(me, WrappingPaperItem.Roll);
         Assert.Same(friend.refs.interactible, Interaction.instance.currentHovered);
         roll.StartUseSecondary();
@@ -184,7 +153,7 @@ public class ItemTests
     public void EternalFruitcakeGivesABiteBonksAndShatters()
     {
         var me = Begin(true);
-        var friend = Friend(Vector3.right * 3);
+        var friend = Host.Friend(Vector3.right * 3);
         me.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Hunger, 0.5f);
         var cake = Use(Hold(me, Prefab("HiccupWinterEternalFruitcake")), 1.3f);
         Assert.True(cake);
@@ -217,7 +186,7 @@ public class ItemTests
     public void UglySweaterIsWornWithTwoPocketsAndKeepsOutCold()
     {
         var me = Begin(true);
-        var friend = Friend(Vector3.right * 1.5f);
+        var friend = Host.Friend(Vector3.right * 1.5f);
         Assert.True(friend.player.AddItem(Prefab("HiccupWinterUglySweater").itemID, null, out ItemSlot worn));
         Assert.Same(friend.player.backpackSlot, worn);
         Engine.Step(2);
@@ -333,7 +302,7 @@ public class ItemTests
     public void WrappedScoutIsSlowedMutedAndStrugglesFree()
     {
         var me = Begin(true);
-        var friend = Friend(Vector3.right * 1.5f);
+        var friend = Host.Friend(Vector3.right * 1.5f);
         var roll = Hold(friend, WrappingPaperItem.Roll);
         roll.photonView.OwnerActorNr = 2;
         string token = Guid.NewGuid().ToString("N"), receipt = WrappingPaperItem.ReceiptKey(roll.data.guid);
@@ -423,7 +392,7 @@ public class ItemTests
     public void MistletoePulsesNameTwoScoutsAndClientsEaseOnlyTheirOwn()
     {
         var me = Begin(true);
-        var friend = Friend(Vector3.right * 0.8f);
+        var friend = Host.Friend(Vector3.right * 0.8f);
         friend.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Poison, 0.3f);
         me.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, 0.3f);
         var mount = Hang(me);
@@ -449,7 +418,7 @@ public class ItemTests
     public void UglySweaterShowsTwoPocketsAndItsNameAndComesOffInHand()
     {
         var me = Begin(true);
-        var friend = Friend(Vector3.right * 1.5f);
+        var friend = Host.Friend(Vector3.right * 1.5f);
         friend.characterName = "Friend";
         var loose = PhotonNetwork.Instantiate("0_Items/HiccupWinterUglySweater", me.Center + Vector3.forward, Quaternion.identity).GetComponent<Backpack>();
         var held = Hold(me, Prefab("TrailMix"));

@@ -283,13 +283,8 @@ public class ReskinTests
         zone.RPCA_ToggleWind(true, Vector3.right, 60);
 
         // A remote scout: exposed unless at a campfire or just spawned in this run.
-        var friend = new Photon.Realtime.Player(2, "Friend");
-        PhotonNetwork.CurrentRoom.AddPlayer(friend);
-        var holder = new GameObject("holder");
-        holder.SetActive(false);
-        var scout = Object.Instantiate(Character.localCharacter.gameObject, holder.transform).GetComponent<Character>();
-        scout.photonView.OwnerActorNr = 2;
-        scout.transform.SetParent(null);
+        var scout = Host.Friend(Vector3.zero);
+        var friend = scout.photonView.Owner;
         Vector3 fire = segments[5].segmentCampfire.transform.position;
         bool Blown(Vector3 offset, object[] stamp = null)
         {

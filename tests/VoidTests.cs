@@ -6,20 +6,12 @@ using Photon.Pun;
 using StandIn;
 using UnityEngine;
 using Xunit;
-using Zorro.Core;
 
 namespace PeakWinterEvent.Tests;
 
 public class VoidTests
 {
-    static Item Hold(int amulet)
-    {
-        var scout = Character.localCharacter;
-        Assert.True(scout.player.AddItem((ushort)(200 + amulet), null, out var slot));
-        scout.refs.items.EquipSlot(Optionable<byte>.Some(slot.itemSlotID));
-        Engine.Step();
-        return scout.data.currentItem;
-    }
+    static Item Hold(int amulet) => Host.Hold(Character.localCharacter, 200 + amulet);
 
     [Fact]
     public void ChristmasVoidDressesTheActiveVoidAndUndressesOnLeaving()
