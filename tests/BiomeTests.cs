@@ -9,7 +9,7 @@ namespace PeakWinterEvent.Tests;
 
 public class BiomeTests
 {
-    // Sets the switches, then re-enters the offline room so the run takes a fresh snapshot of them.
+    // Starts with only these switches (the offline run snapshots them) and loads the scene.
     static void Begin(WinterFeatures features, string scene)
     {
         Host.Start(features);
