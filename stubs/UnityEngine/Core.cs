@@ -22,7 +22,6 @@ namespace UnityEngine
     public static class Application
     {
         public static string persistentDataPath { get { Directory.CreateDirectory(Engine.PersistentDataPath); return Engine.PersistentDataPath; } }
-        public static bool isPlaying => true;
     }
     public static class Resources
     {
@@ -32,8 +31,6 @@ namespace UnityEngine
     }
     public static class Debug
     {
-        public static void Log(object m) => Console.WriteLine(m);
-        public static void LogWarning(object m) => Console.WriteLine("Warning: " + m);
         public static void LogError(object m) => Console.Error.WriteLine("Error: " + m);
         public static void LogException(Exception e) => Console.Error.WriteLine(e);
     }
@@ -86,12 +83,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new() { value = v };
         public static int NameToLayer(string name) => Array.IndexOf(names, name);
-        public static int GetMask(params string[] layerNames)
-        {
-            int m = 0;
-            foreach (var n in layerNames) { int i = NameToLayer(n); if (i >= 0) m |= 1 << i; }
-            return m;
-        }
     }
     public static class QualitySettings { public static ColorSpace activeColorSpace => ColorSpace.Linear; }
     public static class RenderSettings { public static Material skybox { get; set; } }
@@ -99,10 +90,8 @@ namespace UnityEngine
     public class ScriptableObject : Object {}
     public class AsyncOperation
     {
-        Action<AsyncOperation> done;
         public bool isDone { get; private set; }
-        public event Action<AsyncOperation> completed { add { if (isDone) value(this); else done += value; } remove => done -= value; }
-        internal void Finish() { if (isDone) return; isDone = true; var d = done; done = null; d?.Invoke(this); }
+        internal void Finish() => isDone = true;
     }
     public class AssetBundleRequest : AsyncOperation { public Object asset { get; internal set; } }
 }

@@ -211,7 +211,6 @@ namespace UnityEngine
         internal GameObject go;
         public GameObject gameObject => go;
         public Transform transform => go?.tr;
-        public string tag { get => go.tag; set => go.tag = value; }
         public bool CompareTag(string tag) => go.CompareTag(tag);
         public T GetComponent<T>() => go.GetComponent<T>();
         public Component GetComponent(Type type) => go.GetComponent(type);
@@ -250,7 +249,5 @@ namespace UnityEngine
             c.s.Push(routine); cos.Add(c); c.Step();
             return c;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine == null) return; routine.done = true; cos.Remove(routine); }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in cos.ToArray()) if (c.s.Contains(routine)) StopCoroutine(c); }
     }
 }
