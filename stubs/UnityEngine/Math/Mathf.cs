@@ -69,7 +69,5 @@ namespace UnityEngine
         }
         static uint Next() { var t = x ^ (x << 11); x = y; y = z; z = w; return w = w ^ (w >> 19) ^ t ^ (t >> 8); }
         public static float value => (Next() & 0x7FFFFF) / 8388607f;
-        public static float Range(float min, float max) => min + (max - min) * value;
-        public static int Range(int min, int max) => max > min ? min + (int)(Next() % (uint)(max - min)) : min;
     }
 }

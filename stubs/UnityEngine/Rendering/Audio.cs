@@ -44,7 +44,6 @@ public sealed class AudioSource : Behaviour
     // Playing until stopped, or until a non-looping clip has run its length.
     public bool isPlaying => playing && clip && isActiveAndEnabled && (loop || Time.time - started < clip.length);
     public void Play() { playing = clip; started = Time.time; }
-    public void Stop() => playing = false;
 }
 
 public class RuntimeAnimatorController : Object

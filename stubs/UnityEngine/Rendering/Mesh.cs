@@ -313,14 +313,8 @@ public sealed class Mesh : Object
         SetChannel(VertexAttribute.Normal, 3, F32f, F3(n), "normals");
     }
 
-    // ---- copies for MeshFilter.mesh and SkinnedMeshRenderer.BakeMesh ----
-    internal Component owner;
-    internal override void OnCloned() => owner = null;
+    // ---- for SkinnedMeshRenderer.BakeMesh ----
     internal Matrix4x4[] BindPoses() => binds;
-    internal void CopyFrom(Mesh s)
-    {
-        data = s.data; layout = s.layout; count = s.count; idx = s.idx; subs = s.subs; ifmt = s.ifmt; box = s.box; binds = s.binds;
-    }
     // Blends each vertex by its bone weights through the given bone matrices (unweighted vertices stay put).
     internal void SkinInto(Mesh dst, Matrix4x4[] bones)
     {

@@ -20,10 +20,7 @@ public class Renderer : Component
     public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
     public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
     public Transform probeAnchor { get; set; }
-    public int sortingLayerID { get; set; }
-    public int sortingOrder { get; set; }
     public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-    public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
     public Material sharedMaterial
     {
@@ -44,11 +41,6 @@ public class Renderer : Component
         return copy;
     }
     public Material material { get => shared.Length > 0 ? Own(0) : null; set => sharedMaterial = value; }
-    public Material[] materials
-    {
-        get { for (int i = 0; i < shared.Length; i++) Own(i); return (Material[])shared.Clone(); }
-        set => sharedMaterials = value;
-    }
     public void SetPropertyBlock(MaterialPropertyBlock properties) => SetPropertyBlock(properties, -1);
     public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
     {
@@ -112,18 +104,6 @@ public class SkinnedMeshRenderer : Renderer
 public sealed class MeshFilter : Component
 {
     public Mesh sharedMesh { get; set; }
-    // The first read gives this filter its own copy of the shared mesh, named "<name> Instance".
-    public Mesh mesh
-    {
-        get
-        {
-            if (sharedMesh && sharedMesh.owner == this) return sharedMesh;
-            var copy = new Mesh { owner = this };
-            if (sharedMesh) { copy.CopyFrom(sharedMesh); copy.name = sharedMesh.name + " Instance"; }
-            return sharedMesh = copy;
-        }
-        set => sharedMesh = value;
-    }
 }
 
 public sealed class LineRenderer : Renderer
