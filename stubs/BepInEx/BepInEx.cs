@@ -39,11 +39,8 @@ namespace BepInEx
     public class BepInDependency : Attribute
     {
         [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public Version MinimumVersion { get; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
-        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) : this(DependencyGUID) { MinimumVersion = new Version(MinimumDependencyVersion); }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) {}
+        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) {}
     }
 
     public class PluginInfo
@@ -51,7 +48,6 @@ namespace BepInEx
         public BepInPlugin Metadata { get; set; }
         public BaseUnityPlugin Instance { get; set; }
         public string Location { get; set; }
-        public IEnumerable<BepInDependency> Dependencies { get; set; } = Array.Empty<BepInDependency>();
     }
 
     public static class Paths
@@ -75,7 +71,6 @@ namespace BepInEx.Bootstrap
             {
                 Metadata = meta,
                 Location = Path.Combine(pluginFolder, Path.GetFileName(pluginType.Assembly.Location)),
-                Dependencies = pluginType.GetCustomAttributes<BepInDependency>(),
             };
             PluginInfos[meta.GUID] = info;
             var host = new UnityEngine.GameObject(meta.Name);

@@ -65,7 +65,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T value;
-        public event EventHandler SettingChanged;
 
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(file, definition, typeof(T), defaultValue, description) { value = (T)Clamp(defaultValue); }
@@ -78,7 +77,6 @@ namespace BepInEx.Configuration
                 T clamped = (T)Clamp(value);
                 if (EqualityComparer<T>.Default.Equals(clamped, this.value)) return;
                 this.value = clamped;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged(this);
             }
         }

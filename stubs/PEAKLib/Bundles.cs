@@ -57,13 +57,11 @@ namespace PEAKLib.Core
         private readonly Dictionary<string, Entry> entries = new(StringComparer.Ordinal);
         private readonly BaseUnityPlugin plugin;
         private readonly Type[] types;
-        public ModDefinition Mod { get; }
 
         // "<address>\t<Type>[\t<Comp,...>]" per asset; "  <child/path>\t<Comp,...>" lines add children to the prefab above.
         internal PeakBundle(BaseUnityPlugin plugin, string text)
         {
             this.plugin = plugin;
-            Mod = ModDefinition.GetOrCreate(plugin.Info);
             types = typeof(Object).Assembly.GetTypes().Concat(plugin.GetType().Assembly.GetTypes())
                 .Where(t => typeof(Object).IsAssignableFrom(t)).ToArray();
             Entry last = null;
@@ -81,7 +79,6 @@ namespace PEAKLib.Core
         private Type[] Resolve(string names) => names.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(n => types.FirstOrDefault(t => t.Name == n) ?? throw new TypeLoadException("Unknown type " + n)).ToArray();
 
-        public bool Contains(string address) => entries.ContainsKey(address);
 
         // A fresh blank object each time; null when the address is not listed or lists another type.
         public T LoadAsset<T>(string address) where T : Object

@@ -15,15 +15,11 @@ namespace PEAKLib.Core
     public class ModDefinition
     {
         private static readonly Dictionary<string, ModDefinition> mods = new();
-        public string Id { get; }
-        public string Name { get; }
-        public Version Version { get; }
         public List<IContent> Content { get; } = new();
-        private ModDefinition(PluginInfo info) { Id = info.Metadata.GUID; Name = info.Metadata.Name; Version = info.Metadata.Version; }
 
         public static ModDefinition GetOrCreate(PluginInfo info)
         {
-            if (!mods.TryGetValue(info.Metadata.GUID, out ModDefinition mod)) mods[info.Metadata.GUID] = mod = new ModDefinition(info);
+            if (!mods.TryGetValue(info.Metadata.GUID, out ModDefinition mod)) mods[info.Metadata.GUID] = mod = new ModDefinition();
             return mod;
         }
 

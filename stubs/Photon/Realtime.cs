@@ -48,7 +48,6 @@ namespace Photon.Realtime
         public Player(int actorNumber, string nickName = null) { ActorNumber = actorNumber; NickName = nickName; UserId = "user" + actorNumber; }
 
         public bool IsLocal => this == PhotonNetwork.LocalPlayer;
-        public bool IsMasterClient => PhotonNetwork.CurrentRoom?.MasterClientId == ActorNumber;
 
         public bool SetCustomProperties(Hashtable propertiesToSet, Hashtable expectedProperties = null)
         {
