@@ -98,7 +98,6 @@ public class Character : MonoBehaviourPun
     public bool IsLocal => photonView && photonView.IsMine && !isBot;
     public bool IsPlayerControlled => !isBot;
     public Vector3 Center => refs.hip ? refs.hip.transform.position : transform.position + Vector3.up;
-    public Vector3 Head => refs.head ? refs.head.transform.position : transform.position + Vector3.up * 1.6f;
 
     void Awake()
     {
@@ -384,7 +383,6 @@ public class FootStepPlayer : MonoBehaviour
 public class Scoutmaster : MonoBehaviourPun
 {
     public static Scoutmaster[] AllScoutmasters = new Scoutmaster[0];
-    public Character character;
     void OnEnable() { if (Array.IndexOf(AllScoutmasters, this) < 0) AllScoutmasters = [.. AllScoutmasters, this]; }
     void OnDisable() => AllScoutmasters = Array.FindAll(AllScoutmasters, s => s != this);
 }

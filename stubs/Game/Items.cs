@@ -12,9 +12,8 @@ public enum DataEntryKey : byte { ItemUses, PetterItemUses, Used, Fuel, FlareAct
 public enum Rarity { Common, Uncommon, Rare, Epic, Legendary, Mythic }
 
 public abstract class DataEntryValue { }
-public class IntItemData : DataEntryValue { public int Value; }
+public class IntItemData : DataEntryValue {}
 public class FloatItemData : DataEntryValue { public float Value; }
-public class BoolItemData : DataEntryValue { public bool Value; }
 public class OptionableIntItemData : DataEntryValue { public bool HasData; public int Value; }
 public class BackpackData : DataEntryValue
 {

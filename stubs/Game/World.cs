@@ -259,7 +259,7 @@ public class WaterZone : MonoBehaviour
     void Awake() { var c = GetComponent<Collider>(); if (c) zoneBounds = c.bounds; }
 }
 
-public class Lava : MonoBehaviour { public float height; public Bounds bounds; }
+public class Lava : MonoBehaviour {}
 public class LavaRising : MonoBehaviour
 {
     public enum RisingFieldType { RiverDeathMountain, Kiln }
@@ -269,7 +269,7 @@ public class LavaRising : MonoBehaviour
 }
 public class LavaTides : MonoBehaviour { }
 public class SpineCheck : MonoBehaviour { }
-public class SingleItemSpawner : MonoBehaviour { public GameObject prefab; }
+public class SingleItemSpawner : MonoBehaviour {}
 
 public class StatusEmitter : MonoBehaviour
 {
@@ -297,7 +297,7 @@ public class ChildMaterialSwapper : MonoBehaviour
     }
 }
 
-public struct ShaderVal { public string name; public float value; }
+public struct ShaderVal {}
 
 public class SpecialDayZone : MonoBehaviour
 {
@@ -398,7 +398,7 @@ public class RopeSegment : MonoBehaviour, IInteractible
 
 public class RopeAnchor : MonoBehaviour { public Transform anchorPoint; }
 
-public class RopeBoneVisualizer : MonoBehaviour { public Rope rope; public Material ropeMaterial; public Transform StartTransform; }
+public class RopeBoneVisualizer : MonoBehaviour { public Material ropeMaterial; public Transform StartTransform; }
 
 public class JungleVine : MonoBehaviourPun, IInteractible
 {
