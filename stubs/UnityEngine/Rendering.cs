@@ -60,7 +60,6 @@ namespace UnityEngine
         {
             if (dest == null) dest = RenderTexture.active;
             if (dest == null || source == null) return;
-            dest.Created();
             int w = dest.width, h = dest.height;
             var pixels = new Color32[w * h];
             for (int y = 0; y < h; y++)
@@ -101,10 +100,8 @@ namespace UnityEngine.Rendering
         // Each active camera renders once per frame, after LateUpdate (see RenderLoop).
         internal static void RenderCamera(Camera camera)
         {
-            Camera.current = camera;
             StandIn.Engine.Raise(beginCameraRendering, default(ScriptableRenderContext), camera);
             StandIn.Engine.Raise(endCameraRendering, default(ScriptableRenderContext), camera);
-            Camera.current = null;
         }
         internal static void RenderAllCameras() { foreach (var c in Camera.allCameras) RenderCamera(c); }
     }
@@ -129,7 +126,6 @@ namespace UnityEngine.Rendering
     {
         internal byte[] bytes;
         public bool hasError { get; internal set; }
-        public bool done { get; internal set; }
         public int width { get; internal set; }
         public int height { get; internal set; }
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct => new NativeArray<T>(bytes, 0, bytes.Length / Unsafe.SizeOf<T>());
@@ -140,9 +136,7 @@ namespace UnityEngine.Rendering
     {
         static AsyncGPUReadbackRequest Done(AsyncGPUReadbackRequest r, Action<AsyncGPUReadbackRequest> callback)
         {
-            var d = r;
-            d.done = true;
-            RenderLoop.Later(() => callback?.Invoke(d));
+            RenderLoop.Later(() => callback?.Invoke(r));
             return r;
         }
         public static AsyncGPUReadbackRequest Request(GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback = null) =>

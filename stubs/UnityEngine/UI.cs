@@ -149,22 +149,12 @@ namespace UnityEngine.UI
         protected override void OnPopulateMesh(VertexHelper vh) => Quad(vh, uv);
     }
 
-    public struct UIVertex
-    {
-        public Vector3 position;
-        public Color32 color;
-        public Vector4 uv0;
-    }
-
     public class VertexHelper
     {
-        readonly List<UIVertex> verts = new();
-        readonly List<int> indices = new();
-        public int currentVertCount => verts.Count;
-        public void Clear() { verts.Clear(); indices.Clear(); }
-        public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => verts.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
-        public void AddTriangle(int idx0, int idx1, int idx2) { indices.Add(idx0); indices.Add(idx1); indices.Add(idx2); }
-        // The triangles' vertices in index order.
+        public int currentVertCount { get; private set; }
+        public void Clear() => currentVertCount = 0;
+        public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => currentVertCount++;
+        public void AddTriangle(int idx0, int idx1, int idx2) {}
     }
 
     public struct Navigation

@@ -24,8 +24,7 @@ public struct Keyframe
 public sealed class AnimationCurve
 {
     internal Keyframe[] k;
-    public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-    public Keyframe[] keys { get => (Keyframe[])k.Clone(); set { k = (Keyframe[])(value ?? Array.Empty<Keyframe>()).Clone(); Array.Sort(k, (a, b) => a.time.CompareTo(b.time)); } }
+    public AnimationCurve(params Keyframe[] keys) { k = (Keyframe[])(keys ?? Array.Empty<Keyframe>()).Clone(); Array.Sort(k, (a, b) => a.time.CompareTo(b.time)); }
     // Cubic Hermite between the surrounding keys; clamped outside them; an infinite tangent holds the left value.
     public float Evaluate(float time)
     {
@@ -264,8 +263,7 @@ public sealed class ParticleSystem : Component
 
 public sealed class ParticleSystemRenderer : Renderer
 {
-    List<ParticleSystemVertexStream> streams = new() { ParticleSystemVertexStream.Position, ParticleSystemVertexStream.Normal, ParticleSystemVertexStream.Color, ParticleSystemVertexStream.UV };
-    public void SetActiveVertexStreams(List<ParticleSystemVertexStream> streams) => this.streams = new(streams);
+    public void SetActiveVertexStreams(List<ParticleSystemVertexStream> streams) {}
     // The box around the live particles, each padded by its size.
     internal override Matrix4x4 Space
     {

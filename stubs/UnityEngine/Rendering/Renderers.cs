@@ -162,8 +162,6 @@ public sealed class Camera : Behaviour
 {
     public int cullingMask { get; set; } = -1;
     public CameraType cameraType { get; set; } = CameraType.Game;
-    // Camera.current is set while RenderPipelineManager raises a camera's events.
-    public static Camera current { get; internal set; }
     internal static Camera[] allCameras =>
         Array.FindAll(FindObjectsByType<Camera>(FindObjectsSortMode.None), c => c.isActiveAndEnabled);
     // The first enabled camera tagged "MainCamera".

@@ -239,15 +239,13 @@ public struct RenderTextureDescriptor
 {
     public int width { get; set; }
     public int height { get; set; }
-    public GraphicsFormat graphicsFormat { get; set; }
-    public int depthBufferBits { get; set; }
     public bool useMipMap { get; set; }
     public bool autoGenerateMips { get; set; }
     public int mipCount { get; set; }
     public bool sRGB { get; set; }
     public RenderTextureDescriptor(int width, int height, GraphicsFormat colorFormat, int depthBufferBits)
     {
-        this.width = width; this.height = height; graphicsFormat = colorFormat; this.depthBufferBits = depthBufferBits;
+        this.width = width; this.height = height;
         useMipMap = false; autoGenerateMips = true; mipCount = -1; sRGB = colorFormat.ToString().EndsWith("SRGB");
     }
 }
@@ -257,9 +255,8 @@ public class RenderTexture : Texture
 {
     static RenderTexture current;
     static readonly System.Collections.Generic.List<RenderTexture> pool = new();
-    bool created, temporary;
+    bool temporary;
     public static RenderTexture active { get => current; set => current = value; }
-    public bool useMipMap { get; set; }
     public bool autoGenerateMips { get; set; } = true;
     public RenderTexture(int width, int height, int depth, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
     { Allocate(width, height, TextureFormat.RGBA32, false); linear = readWrite == RenderTextureReadWrite.Linear; }
@@ -267,9 +264,8 @@ public class RenderTexture : Texture
     {
         Allocate(desc.width, desc.height, TextureFormat.RGBA32, desc.useMipMap);
         if (desc.useMipMap && desc.mipCount > 0) { mips = Math.Min(mips, desc.mipCount); raw = new byte[MipOffset(mips)]; }
-        useMipMap = desc.useMipMap; autoGenerateMips = desc.autoGenerateMips; linear = !desc.sRGB;
+        autoGenerateMips = desc.autoGenerateMips; linear = !desc.sRGB;
     }
-    internal void Created() => created = true;
     public void GenerateMips() => BuildMips();
     public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
     {
@@ -278,7 +274,7 @@ public class RenderTexture : Texture
         return Take(rt);
     }
     public static RenderTexture GetTemporary(RenderTextureDescriptor desc) => Take(new RenderTexture(desc));
-    static RenderTexture Take(RenderTexture rt) { pool.Remove(rt); rt.temporary = true; rt.Created(); Array.Clear(rt.raw); return rt; }
+    static RenderTexture Take(RenderTexture rt) { pool.Remove(rt); rt.temporary = true; Array.Clear(rt.raw); return rt; }
     public static void ReleaseTemporary(RenderTexture temp)
     {
         if (temp == null || !temp.temporary) return;
