@@ -245,10 +245,8 @@ public class BackpackWheelSlice : MonoBehaviour
 {
     public struct SliceData { public bool isBackpackWear; public BackpackReference backpackReference; }
     public UnityEngine.UI.RawImage image;
-    public SliceData data;
     public void InitPickupBackpack(BackpackReference backpack)
     {
-        data = new SliceData { isBackpackWear = true, backpackReference = backpack };
         if (image && backpack.TryGetBackpackItem(out Backpack item)) image.texture = item.UIData.GetIcon();
     }
     public void SetItemIcon(Item iconHolder, ItemInstanceData itemInstanceData)
@@ -261,11 +259,10 @@ public class BackpackWheel : MonoBehaviour
 {
     public TMPro.TextMeshProUGUI chosenItemText;
     public BackpackWheelSlice[] slices = new BackpackWheelSlice[0];
-    public BackpackReference backpack;
     public int visibleSlots;
     public void InitWheel(BackpackReference bp, int slotCount)
     {
-        backpack = bp; visibleSlots = slotCount;
+        visibleSlots = slotCount;
         for (int i = 0; i < slices.Length; i++) if (slices[i]) slices[i].gameObject.SetActive(i < slotCount);
     }
     public void Hover(BackpackWheelSlice.SliceData sliceData)
@@ -487,7 +484,7 @@ public class RopeSpool : ItemComponent
     public bool IsOutOfRope => ropeFuel <= 0;
     public void ClearRope() => ropeFuel = 0;
 }
-public class ItemPhysicsSyncer : MonoBehaviour { public int forcedFrames; public void ForceSyncForFrames(int frames) => forcedFrames = frames; }
+public class ItemPhysicsSyncer : MonoBehaviour { public void ForceSyncForFrames(int frames) {} }
 public class ItemImpactSFX : MonoBehaviour { public AudioClip[] impact = new AudioClip[0]; public float velMult = 1; }
 // An item's effect, run when its use is cast or when the item is consumed, on whoever consumes it.
 public class ItemAction : MonoBehaviour

@@ -127,7 +127,6 @@ public class DayNightManager : MonoBehaviour
 public class FogConfig : MonoBehaviour
 {
     public static FogConfig currentFog;
-    public float fogDensity = 0.01f;
     // The fog of the storm the observed scout stands in is the current one.
     void Update() { var zone = GetComponentInParent<WindChillZone>(); if (!zone || zone.observedCharacterInsideBounds) currentFog = this; }
 }

@@ -32,7 +32,7 @@ namespace Photon.Pun
         public static bool OfflineMode
         {
             get => offline;
-            set { if (value == offline) return; LeaveRoom(); offline = value; if (value) Enter(new Room("OfflineRoom", null)); }
+            set { if (value == offline) return; LeaveRoom(); offline = value; if (value) Enter(new Room(null)); }
         }
 
         public static bool IsMessageQueueRunning
@@ -53,7 +53,7 @@ namespace Photon.Pun
         public static bool CreateRoom(string roomName, RoomOptions roomOptions = null)
         {
             LeaveRoom();
-            Enter(new Room(roomName, roomOptions));
+            Enter(new Room(roomOptions));
             return true;
         }
 
@@ -205,7 +205,7 @@ namespace Photon.Pun
         void Execute(string methodName, object[] parameters)
         {
             parameters ??= Array.Empty<object>();
-            var info = new PhotonMessageInfo(PhotonNetwork.LocalPlayer, PhotonNetwork.ServerTimestamp, this);
+            var info = new PhotonMessageInfo(PhotonNetwork.LocalPlayer, PhotonNetwork.ServerTimestamp);
             foreach (var c in GetComponents<MonoBehaviour>())
             {
                 var seen = new HashSet<MethodInfo>();
@@ -248,9 +248,8 @@ namespace Photon.Pun
     public struct PhotonMessageInfo
     {
         public readonly Player Sender;
-        public readonly PhotonView photonView;
         public readonly int SentServerTimestamp;
-        public PhotonMessageInfo(Player player, int timestamp, PhotonView view) { Sender = player; SentServerTimestamp = timestamp; photonView = view; }
+        public PhotonMessageInfo(Player player, int timestamp) { Sender = player; SentServerTimestamp = timestamp; }
     }
 
     public interface IPunPrefabPool

@@ -9,15 +9,13 @@ namespace Photon.Realtime
 {
     public class Room
     {
-        public string Name;
         public int MasterClientId;
         public readonly Hashtable CustomProperties = new();
         public readonly Dictionary<int, Player> Players = new();
         public int PlayerCount => Players.Count;
 
-        public Room(string name, RoomOptions options)
+        public Room(RoomOptions options)
         {
-            Name = name;
             if (options?.CustomRoomProperties != null) foreach (DictionaryEntry e in options.CustomRoomProperties) CustomProperties[e.Key] = e.Value;
         }
 
@@ -41,11 +39,11 @@ namespace Photon.Realtime
     public class Player
     {
         public readonly int ActorNumber;
-        public string NickName, UserId;
+        public string NickName;
         public bool IsInactive;
         public readonly Hashtable CustomProperties = new();
 
-        public Player(int actorNumber, string nickName = null) { ActorNumber = actorNumber; NickName = nickName; UserId = "user" + actorNumber; }
+        public Player(int actorNumber, string nickName = null) { ActorNumber = actorNumber; NickName = nickName; }
 
         public bool IsLocal => this == PhotonNetwork.LocalPlayer;
 
@@ -124,7 +122,6 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public bool Reliable;
-        public static readonly SendOptions SendReliable = new() { Reliable = true }, SendUnreliable = new();
+        public static readonly SendOptions SendReliable = new();
     }
 }
