@@ -280,24 +280,16 @@ public class CharacterInteractible : MonoBehaviour, IInteractible
     public bool HasItemCanUseOnFriend(Item currentItem) => currentItem && currentItem.canUseOnFriend;
     public bool IsInteractible(Character interactor) => interactor != character && HasItemCanUseOnFriend(interactor.data.currentItem);
     public void Interact(Character interactor) { }
-    public string GetName() => character ? character.characterName : "";
-    public string GetInteractionText() => "feed";
     public Vector3 Center() => character ? character.Center : transform.position;
-    public Transform GetTransform() => transform;
-    public void HoverEnter() { }
-    public void HoverExit() { }
 }
 
 public interface IInteractible
 {
     bool IsInteractible(Character interactor);
     void Interact(Character interactor);
-    void HoverEnter();
-    void HoverExit();
+    void HoverEnter() {}
+    void HoverExit() {}
     Vector3 Center();
-    Transform GetTransform();
-    string GetInteractionText();
-    string GetName();
 }
 
 public class Player : MonoBehaviourPun

@@ -369,19 +369,13 @@ public class Luggage : Spawner, IInteractible
     public static List<Luggage> ALL_LUGGAGE = new();
     public enum LuggageState { Closed, Opening, Open }
     public LuggageState state;
-    public string displayName = "Luggage";
     void Awake() { if (!ALL_LUGGAGE.Contains(this)) ALL_LUGGAGE.Add(this); }
     void OnDestroy() => ALL_LUGGAGE.Remove(this);
 
     public bool IsInteractible(Character interactor) => state == LuggageState.Closed;
     public void Interact(Character interactor) { }
     public void Interact_CastFinished(Character interactor) { if (state == LuggageState.Closed) photonView.RPC("OpenLuggageRPC", RpcTarget.All, true); }
-    public string GetName() => displayName;
-    public string GetInteractionText() => "open";
     public Vector3 Center() => transform.position;
-    public Transform GetTransform() => transform;
-    public void HoverEnter() { }
-    public void HoverExit() { }
 
     [PunRPC] public void OpenLuggageRPC(bool spawnItems)
     {

@@ -168,7 +168,6 @@ public static partial class GameHost
                 Luggage(go.transform, name);
                 var bag = go.AddComponent<Luggage>();
                 bag.spawnPool = (SpawnPool)pool;
-                bag.displayName = name;
                 bag.spawnSpots = new[] { At(go.transform, "SpawnSpot").transform };
                 bag.spawnSpots[0].localPosition = Vector3.up * 0.5f;
                 Engine.ResourceAssets["0_Items/" + name] = go;

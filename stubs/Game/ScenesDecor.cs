@@ -18,6 +18,6 @@ public static partial class GameHost
         foreach (var part in new[] { "luggage", "luggage/Lid", "luggage/brackets.003", "luggage/Armature/Chain.001", "luggage/Armature (1)/Chain.001",
             "luggage/Heart", "luggage/Heart (1)", "luggage/Handle.003", "luggage/Lid/Clasps (1)", "luggage/Lid/Clasps.001 (1)" })
             Model(go.transform, part, "M_LuggageAncient", part == "luggage" ? 1 : .5f);
-        go.AddComponent<Luggage>().displayName = "Ancient Luggage";
+        go.AddComponent<Luggage>();
     }
 }

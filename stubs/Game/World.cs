@@ -244,12 +244,7 @@ public class Campfire : MonoBehaviourPun, IInteractible
         if (MapHandler.Instance && advanceToSegment > MapHandler.CurrentSegmentNumber) MapHandler.Instance.SetSegment(advanceToSegment);
         if (PhotonNetwork.IsMasterClient) Quicksave.SaveNow();
     }
-    public string GetName() => "Campfire";
-    public string GetInteractionText() => "light";
     public Vector3 Center() => transform.position;
-    public Transform GetTransform() => transform;
-    public void HoverEnter() { }
-    public void HoverExit() { }
 }
 
 public class WaterZone : MonoBehaviour
@@ -387,12 +382,7 @@ public class RopeSegment : MonoBehaviour, IInteractible
     public Rope rope;
     public bool IsInteractible(Character interactor) => rope && rope.attachedToAnchor && !interactor.data.isRopeClimbing;
     public void Interact(Character interactor) { interactor.data.isRopeClimbing = true; }
-    public string GetName() => "Rope";
-    public string GetInteractionText() => "climb";
     public Vector3 Center() => transform.position;
-    public Transform GetTransform() => transform;
-    public void HoverEnter() { }
-    public void HoverExit() { }
 }
 
 public class RopeAnchor : MonoBehaviour { public Transform anchorPoint; }
@@ -417,12 +407,7 @@ public class JungleVine : MonoBehaviourPun, IInteractible
     }
     public bool IsInteractible(Character interactor) => !interactor.data.isVineClimbing;
     public void Interact(Character interactor) { interactor.data.isVineClimbing = true; }
-    public string GetName() => "Vine";
-    public string GetInteractionText() => "climb";
     public Vector3 Center() => transform.position;
-    public Transform GetTransform() => transform;
-    public void HoverEnter() { }
-    public void HoverExit() { }
 }
 
 public class VineShooter : ItemComponent
@@ -437,12 +422,7 @@ public class ClimbHandle : MonoBehaviour, IInteractible
 {
     public bool IsInteractible(Character interactor) => !interactor.data.currentClimbHandle;
     public void Interact(Character interactor) { interactor.data.currentClimbHandle = this; }
-    public string GetName() => "Handle";
-    public string GetInteractionText() => "grab";
     public Vector3 Center() => transform.position;
-    public Transform GetTransform() => transform;
-    public void HoverEnter() { }
-    public void HoverExit() { }
 }
 
 public class Interaction : MonoBehaviour
@@ -524,9 +504,6 @@ namespace Peak
         public string GetName() => "Scout statue";
         public string GetInteractionText() => "place amulet";
         public Vector3 Center() => transform.position;
-        public Transform GetTransform() => transform;
-        public void HoverEnter() { }
-        public void HoverExit() { }
     }
 }
 
