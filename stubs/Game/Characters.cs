@@ -245,10 +245,7 @@ public class CharacterBackpackHandler : MonoBehaviour
         Item held = interactor ? interactor.data.currentItem : null;
         if (!held) return;
         RPCAddItemToCharacterBackpack(held.itemID, backpackSlotID);
-        var sel = interactor.refs.items.currentSelectedSlot;
-        if (sel.IsSome && interactor.player) interactor.player.EmptySlot(sel, false);
-        interactor.data.currentItem = null;
-        Destroy(held.gameObject);
+        Backpack.LetGo(interactor, held);
     }
     [PunRPC] public void RPCAddItemToCharacterBackpack(ushort itemID, byte backpackSlotID)
     {

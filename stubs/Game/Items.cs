@@ -195,6 +195,10 @@ public class Backpack : Item
         var bd = GetData<BackpackData>(DataEntryKey.BackpackData);
         if (backpackSlotID >= bd.itemSlots.Length || !bd.itemSlots[backpackSlotID].IsEmpty()) return;
         RPCAddItemToBackpack(held.itemID, backpackSlotID);
+        LetGo(interactor, held);
+    }
+    internal static void LetGo(Character interactor, Item held)
+    {
         var sel = interactor.refs.items.currentSelectedSlot;
         if (sel.IsSome && interactor.player) interactor.player.EmptySlot(sel, false);
         interactor.data.currentItem = null;
