@@ -96,7 +96,6 @@ namespace Zorro.Core
         public bool IsSome;
         public T Value;
         public static Optionable<T> Some(T value) => new() { IsSome = true, Value = value };
-        public static Optionable<T> None => default;
     }
 }
 

@@ -301,7 +301,6 @@ public static partial class GameHost
             spawn.position = floor - along * 400 - down * 0.2f;
             var fire = At(parent.transform, "Campfire", typeof(PhotonView), typeof(Campfire));
             fire.transform.position = floor + along * 400 - down * 0.2f;
-            fire.GetComponent<Campfire>().advanceToSegment = seg + 1;
             if (seg == Segment.Beach) fire.GetComponent<Campfire>().state = Campfire.FireState.Lit;
             Spawn("Marshmallow", fire.transform.position + Vector3.right * 2);
             if (seg == Segment.Kiln) Spawn("AncientIdol", fire.transform.position + Vector3.left * 3);

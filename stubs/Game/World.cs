@@ -232,18 +232,10 @@ public class Campfire : MonoBehaviourPun, IInteractible
     public enum FireState { Off, Lit, Spent }
     public static List<Campfire> ALL_CAMPFIRES = new();
     public FireState state;
-    public Segment advanceToSegment;
     void Awake() { if (!ALL_CAMPFIRES.Contains(this)) ALL_CAMPFIRES.Add(this); }
     void OnDestroy() => ALL_CAMPFIRES.Remove(this);
     public bool IsInteractible(Character interactor) => state == FireState.Off;
     public void Interact(Character interactor) { }
-    public void Interact_CastFinished(Character interactor) { if (state == FireState.Off) photonView.RPC("Light_Rpc", RpcTarget.All); }
-    [PunRPC] public void Light_Rpc()
-    {
-        state = FireState.Lit;
-        if (MapHandler.Instance && advanceToSegment > MapHandler.CurrentSegmentNumber) MapHandler.Instance.SetSegment(advanceToSegment);
-        if (PhotonNetwork.IsMasterClient) Quicksave.SaveNow();
-    }
     public Vector3 Center() => transform.position;
 }
 

@@ -26,8 +26,7 @@ namespace UnityEngine
     {
         [Flags] public enum Target { Vertex = 1, Index = 2, Structured = 16, Raw = 32 }
         internal byte[] data;
-        public int count { get; }
-        public GraphicsBuffer(Target target, int count, int stride) { this.count = count; data = new byte[count * stride]; }
+        public GraphicsBuffer(Target target, int count, int stride) { data = new byte[count * stride]; }
         internal GraphicsBuffer(Target target, int count, int stride, byte[] bytes) : this(target, count, stride) { Buffer.BlockCopy(bytes, 0, data, 0, Math.Min(bytes.Length, data.Length)); }
         public void GetData<T>(T[] array, int managedBufferStartIndex, int computeBufferStartIndex, int count) where T : struct
         {

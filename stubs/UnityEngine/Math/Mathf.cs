@@ -58,16 +58,6 @@ namespace UnityEngine
         }
     }
 
-    // Xorshift128 seeded like the engine's InitState; starts from seed 0 so runs repeat.
-    public static class Random
-    {
-        static uint x, y, z, w;
-        static Random() => InitState(0);
-        public static void InitState(int seed)
-        {
-            x = (uint)seed; y = x * 1812433253u + 1; z = y * 1812433253u + 1; w = z * 1812433253u + 1;
-        }
-        static uint Next() { var t = x ^ (x << 11); x = y; y = z; z = w; return w = w ^ (w >> 19) ^ t ^ (t >> 8); }
-        public static float value => (Next() & 0x7FFFFF) / 8388607f;
-    }
+    // Named by the plugin's using-alias only.
+    public static class Random {}
 }

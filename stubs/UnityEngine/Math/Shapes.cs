@@ -1,4 +1,4 @@
-// Stand-in for Unity's Bounds, Rect, Ray and Plane, written from the plugin's calls: not the engine.
+// Stand-in for Unity's Bounds, Rect and Ray, written from the plugin's calls: not the engine.
 using System;
 namespace UnityEngine
 {
@@ -64,6 +64,4 @@ namespace UnityEngine
         public Vector3 direction { get => dir; set => dir = value.normalized; }
         public override string ToString() => $"Origin: {origin}, Dir: {dir}";
     }
-
-    public struct Plane {}
 }
