@@ -38,7 +38,6 @@ public sealed class Shader : Object
         return s;
     }
     public bool isSupported => true;
-    public int renderQueue => 2000;
     public static int PropertyToID(string name)
     {
         if (!ids.TryGetValue(name, out int id)) { ids[name] = id = names.Count + 1; names.Add(name); }
@@ -70,7 +69,6 @@ public class Material : Object
     Dictionary<int, Vector4> st = new();
     List<string> keywords = new();
     Dictionary<string, string> tags = new();
-    int queue = -1;
     internal Renderer owner;
     internal override void OnCloned() { owner = null; CopyPropertiesFromMaterial(this); }
 
@@ -81,12 +79,12 @@ public class Material : Object
         CopyPropertiesFromMaterial(source);
     }
     public Shader shader { get => sh; set => sh = value; }
-    public int renderQueue { get => queue >= 0 ? queue : sh ? sh.renderQueue : 2000; set => queue = value; }
+    public int renderQueue { get; set; }
     public bool enableInstancing { get; set; }
     public void CopyPropertiesFromMaterial(Material mat)
     {
         values = mat.values.Copy(); st = new(mat.st); keywords = new(mat.keywords); tags = new(mat.tags);
-        queue = mat.queue; enableInstancing = mat.enableInstancing;
+        renderQueue = mat.renderQueue; enableInstancing = mat.enableInstancing;
     }
     void Set(int id, object v) { values.Set(id, v); if (sh) sh.Declare(id, Props.Type(v)); }
     public bool HasProperty(int nameID) => values.Has(nameID) || (sh && sh.Has(nameID));
