@@ -97,7 +97,6 @@ public class Material : Object
     public void SetColor(int nameID, Color value) => Set(nameID, Props.V(value));
     public Color GetColor(string name) => values.C(Shader.PropertyToID(name));
     public Color GetColor(int nameID) => values.C(nameID);
-    public void SetVector(string name, Vector4 value) => Set(Shader.PropertyToID(name), value);
     public void SetVector(int nameID, Vector4 value) => Set(nameID, value);
     public Vector4 GetVector(string name) => values.V(Shader.PropertyToID(name));
     public Vector4 GetVector(int nameID) => values.V(nameID);
@@ -121,7 +120,6 @@ public class Material : Object
 public sealed class MaterialPropertyBlock
 {
     internal Props values = new();
-    public void SetFloat(string name, float value) => values.Set(Shader.PropertyToID(name), value);
     public void SetFloat(int nameID, float value) => values.Set(nameID, value);
     public void SetColor(string name, Color value) => values.Set(Shader.PropertyToID(name), Props.V(value));
     public void SetVector(string name, Vector4 value) => values.Set(Shader.PropertyToID(name), value);
