@@ -30,7 +30,6 @@ namespace VacationPlanner
         }
 
         public void OnPlayerEnteredRoom(Photon.Realtime.Player newPlayer) {}
-        public void OnPlayerLeftRoom(Photon.Realtime.Player otherPlayer) {}
         public void OnPlayerPropertiesUpdate(Photon.Realtime.Player targetPlayer, Hashtable changedProps) {}
         public void OnMasterClientSwitched(Photon.Realtime.Player newMasterClient) {}
     }

@@ -236,7 +236,6 @@ namespace Photon.Pun
         public virtual void OnJoinedRoom() {}
         public virtual void OnLeftRoom() {}
         public virtual void OnPlayerEnteredRoom(Player newPlayer) {}
-        public virtual void OnPlayerLeftRoom(Player otherPlayer) {}
         public virtual void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged) {}
         public virtual void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps) {}
         public virtual void OnMasterClientSwitched(Player newMasterClient) {}

@@ -218,8 +218,8 @@ namespace UnityEngine.EventSystems
         public PointerEventData(EventSystem eventSystem) {}
     }
 
-    public interface IPointerEnterHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler { void OnPointerExit(PointerEventData eventData); }
+    public interface IPointerEnterHandler {}
+    public interface IPointerExitHandler {}
 }
 
 namespace UnityEngine.InputSystem
