@@ -62,7 +62,6 @@ namespace UnityEngine
                 {
                     case IEnumerator n: s.Push(n); continue;
                     case Coroutine c: wait = () => c.done; break;
-                    case WaitForSeconds w: end = Time.t + w.s; wait = () => Time.t >= end; break;
                     case WaitForSecondsRealtime w: end = Time.t + w.waitTime; wait = () => Time.t >= end; break;
                     case AsyncOperation op: wait = () => op.isDone; break;
                 }
@@ -72,7 +71,6 @@ namespace UnityEngine
         }
     }
     public class WaitForSecondsRealtime { public float waitTime { get; set; } public WaitForSecondsRealtime(float time) => waitTime = time; }
-    public class WaitForSeconds { internal float s; public WaitForSeconds(float seconds) => s = seconds; }
     public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsInactive { Exclude, Include }
     public enum FindObjectsSortMode { None, InstanceID }

@@ -213,10 +213,7 @@ namespace UnityEngine.EventSystems
         void OnDisable() => enabledSystems.Remove(this);
     }
 
-    public class PointerEventData
-    {
-        public PointerEventData(EventSystem eventSystem) {}
-    }
+    public class PointerEventData {}
 
     public interface IPointerEnterHandler {}
     public interface IPointerExitHandler {}
