@@ -98,7 +98,6 @@ public class Character : MonoBehaviourPun
     public bool IsLocal => photonView && photonView.IsMine && !isBot;
     public bool IsPlayerControlled => !isBot;
     public Vector3 Center => refs.hip ? refs.hip.transform.position : transform.position + Vector3.up;
-    public Vector3 Head => refs.head ? refs.head.transform.position : transform.position + Vector3.up * 1.6f;
 
     void Awake()
     {
@@ -246,10 +245,7 @@ public class CharacterBackpackHandler : MonoBehaviour
         Item held = interactor ? interactor.data.currentItem : null;
         if (!held) return;
         RPCAddItemToCharacterBackpack(held.itemID, backpackSlotID);
-        var sel = interactor.refs.items.currentSelectedSlot;
-        if (sel.IsSome && interactor.player) interactor.player.EmptySlot(sel, false);
-        interactor.data.currentItem = null;
-        Destroy(held.gameObject);
+        Backpack.LetGo(interactor, held);
     }
     [PunRPC] public void RPCAddItemToCharacterBackpack(ushort itemID, byte backpackSlotID)
     {
@@ -281,24 +277,16 @@ public class CharacterInteractible : MonoBehaviour, IInteractible
     public bool HasItemCanUseOnFriend(Item currentItem) => currentItem && currentItem.canUseOnFriend;
     public bool IsInteractible(Character interactor) => interactor != character && HasItemCanUseOnFriend(interactor.data.currentItem);
     public void Interact(Character interactor) { }
-    public string GetName() => character ? character.characterName : "";
-    public string GetInteractionText() => "feed";
     public Vector3 Center() => character ? character.Center : transform.position;
-    public Transform GetTransform() => transform;
-    public void HoverEnter() { }
-    public void HoverExit() { }
 }
 
 public interface IInteractible
 {
     bool IsInteractible(Character interactor);
     void Interact(Character interactor);
-    void HoverEnter();
-    void HoverExit();
+    void HoverEnter() {}
+    void HoverExit() {}
     Vector3 Center();
-    Transform GetTransform();
-    string GetInteractionText();
-    string GetName();
 }
 
 public class Player : MonoBehaviourPun
@@ -384,7 +372,6 @@ public class FootStepPlayer : MonoBehaviour
 public class Scoutmaster : MonoBehaviourPun
 {
     public static Scoutmaster[] AllScoutmasters = new Scoutmaster[0];
-    public Character character;
     void OnEnable() { if (Array.IndexOf(AllScoutmasters, this) < 0) AllScoutmasters = [.. AllScoutmasters, this]; }
     void OnDisable() => AllScoutmasters = Array.FindAll(AllScoutmasters, s => s != this);
 }

@@ -12,9 +12,8 @@ public enum DataEntryKey : byte { ItemUses, PetterItemUses, Used, Fuel, FlareAct
 public enum Rarity { Common, Uncommon, Rare, Epic, Legendary, Mythic }
 
 public abstract class DataEntryValue { }
-public class IntItemData : DataEntryValue { public int Value; }
+public class IntItemData : DataEntryValue {}
 public class FloatItemData : DataEntryValue { public float Value; }
-public class BoolItemData : DataEntryValue { public bool Value; }
 public class OptionableIntItemData : DataEntryValue { public bool HasData; public int Value; }
 public class BackpackData : DataEntryValue
 {
@@ -196,6 +195,10 @@ public class Backpack : Item
         var bd = GetData<BackpackData>(DataEntryKey.BackpackData);
         if (backpackSlotID >= bd.itemSlots.Length || !bd.itemSlots[backpackSlotID].IsEmpty()) return;
         RPCAddItemToBackpack(held.itemID, backpackSlotID);
+        LetGo(interactor, held);
+    }
+    internal static void LetGo(Character interactor, Item held)
+    {
         var sel = interactor.refs.items.currentSelectedSlot;
         if (sel.IsSome && interactor.player) interactor.player.EmptySlot(sel, false);
         interactor.data.currentItem = null;
@@ -246,10 +249,8 @@ public class BackpackWheelSlice : MonoBehaviour
 {
     public struct SliceData { public bool isBackpackWear; public BackpackReference backpackReference; }
     public UnityEngine.UI.RawImage image;
-    public SliceData data;
     public void InitPickupBackpack(BackpackReference backpack)
     {
-        data = new SliceData { isBackpackWear = true, backpackReference = backpack };
         if (image && backpack.TryGetBackpackItem(out Backpack item)) image.texture = item.UIData.GetIcon();
     }
     public void SetItemIcon(Item iconHolder, ItemInstanceData itemInstanceData)
@@ -262,11 +263,10 @@ public class BackpackWheel : MonoBehaviour
 {
     public TMPro.TextMeshProUGUI chosenItemText;
     public BackpackWheelSlice[] slices = new BackpackWheelSlice[0];
-    public BackpackReference backpack;
     public int visibleSlots;
     public void InitWheel(BackpackReference bp, int slotCount)
     {
-        backpack = bp; visibleSlots = slotCount;
+        visibleSlots = slotCount;
         for (int i = 0; i < slices.Length; i++) if (slices[i]) slices[i].gameObject.SetActive(i < slotCount);
     }
     public void Hover(BackpackWheelSlice.SliceData sliceData)
@@ -373,19 +373,13 @@ public class Luggage : Spawner, IInteractible
     public static List<Luggage> ALL_LUGGAGE = new();
     public enum LuggageState { Closed, Opening, Open }
     public LuggageState state;
-    public string displayName = "Luggage";
     void Awake() { if (!ALL_LUGGAGE.Contains(this)) ALL_LUGGAGE.Add(this); }
     void OnDestroy() => ALL_LUGGAGE.Remove(this);
 
     public bool IsInteractible(Character interactor) => state == LuggageState.Closed;
     public void Interact(Character interactor) { }
     public void Interact_CastFinished(Character interactor) { if (state == LuggageState.Closed) photonView.RPC("OpenLuggageRPC", RpcTarget.All, true); }
-    public string GetName() => displayName;
-    public string GetInteractionText() => "open";
     public Vector3 Center() => transform.position;
-    public Transform GetTransform() => transform;
-    public void HoverEnter() { }
-    public void HoverExit() { }
 
     [PunRPC] public void OpenLuggageRPC(bool spawnItems)
     {
@@ -488,7 +482,7 @@ public class RopeSpool : ItemComponent
     public bool IsOutOfRope => ropeFuel <= 0;
     public void ClearRope() => ropeFuel = 0;
 }
-public class ItemPhysicsSyncer : MonoBehaviour { public int forcedFrames; public void ForceSyncForFrames(int frames) => forcedFrames = frames; }
+public class ItemPhysicsSyncer : MonoBehaviour { public void ForceSyncForFrames(int frames) {} }
 public class ItemImpactSFX : MonoBehaviour { public AudioClip[] impact = new AudioClip[0]; public float velMult = 1; }
 // An item's effect, run when its use is cast or when the item is consumed, on whoever consumes it.
 public class ItemAction : MonoBehaviour

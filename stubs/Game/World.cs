@@ -127,7 +127,6 @@ public class DayNightManager : MonoBehaviour
 public class FogConfig : MonoBehaviour
 {
     public static FogConfig currentFog;
-    public float fogDensity = 0.01f;
     // The fog of the storm the observed scout stands in is the current one.
     void Update() { var zone = GetComponentInParent<WindChillZone>(); if (!zone || zone.observedCharacterInsideBounds) currentFog = this; }
 }
@@ -233,24 +232,11 @@ public class Campfire : MonoBehaviourPun, IInteractible
     public enum FireState { Off, Lit, Spent }
     public static List<Campfire> ALL_CAMPFIRES = new();
     public FireState state;
-    public Segment advanceToSegment;
     void Awake() { if (!ALL_CAMPFIRES.Contains(this)) ALL_CAMPFIRES.Add(this); }
     void OnDestroy() => ALL_CAMPFIRES.Remove(this);
     public bool IsInteractible(Character interactor) => state == FireState.Off;
     public void Interact(Character interactor) { }
-    public void Interact_CastFinished(Character interactor) { if (state == FireState.Off) photonView.RPC("Light_Rpc", RpcTarget.All); }
-    [PunRPC] public void Light_Rpc()
-    {
-        state = FireState.Lit;
-        if (MapHandler.Instance && advanceToSegment > MapHandler.CurrentSegmentNumber) MapHandler.Instance.SetSegment(advanceToSegment);
-        if (PhotonNetwork.IsMasterClient) Quicksave.SaveNow();
-    }
-    public string GetName() => "Campfire";
-    public string GetInteractionText() => "light";
     public Vector3 Center() => transform.position;
-    public Transform GetTransform() => transform;
-    public void HoverEnter() { }
-    public void HoverExit() { }
 }
 
 public class WaterZone : MonoBehaviour
@@ -259,7 +245,7 @@ public class WaterZone : MonoBehaviour
     void Awake() { var c = GetComponent<Collider>(); if (c) zoneBounds = c.bounds; }
 }
 
-public class Lava : MonoBehaviour { public float height; public Bounds bounds; }
+public class Lava : MonoBehaviour {}
 public class LavaRising : MonoBehaviour
 {
     public enum RisingFieldType { RiverDeathMountain, Kiln }
@@ -269,7 +255,7 @@ public class LavaRising : MonoBehaviour
 }
 public class LavaTides : MonoBehaviour { }
 public class SpineCheck : MonoBehaviour { }
-public class SingleItemSpawner : MonoBehaviour { public GameObject prefab; }
+public class SingleItemSpawner : MonoBehaviour {}
 
 public class StatusEmitter : MonoBehaviour
 {
@@ -297,7 +283,7 @@ public class ChildMaterialSwapper : MonoBehaviour
     }
 }
 
-public struct ShaderVal { public string name; public float value; }
+public struct ShaderVal {}
 
 public class SpecialDayZone : MonoBehaviour
 {
@@ -388,17 +374,12 @@ public class RopeSegment : MonoBehaviour, IInteractible
     public Rope rope;
     public bool IsInteractible(Character interactor) => rope && rope.attachedToAnchor && !interactor.data.isRopeClimbing;
     public void Interact(Character interactor) { interactor.data.isRopeClimbing = true; }
-    public string GetName() => "Rope";
-    public string GetInteractionText() => "climb";
     public Vector3 Center() => transform.position;
-    public Transform GetTransform() => transform;
-    public void HoverEnter() { }
-    public void HoverExit() { }
 }
 
 public class RopeAnchor : MonoBehaviour { public Transform anchorPoint; }
 
-public class RopeBoneVisualizer : MonoBehaviour { public Rope rope; public Material ropeMaterial; public Transform StartTransform; }
+public class RopeBoneVisualizer : MonoBehaviour { public Material ropeMaterial; public Transform StartTransform; }
 
 public class JungleVine : MonoBehaviourPun, IInteractible
 {
@@ -418,12 +399,7 @@ public class JungleVine : MonoBehaviourPun, IInteractible
     }
     public bool IsInteractible(Character interactor) => !interactor.data.isVineClimbing;
     public void Interact(Character interactor) { interactor.data.isVineClimbing = true; }
-    public string GetName() => "Vine";
-    public string GetInteractionText() => "climb";
     public Vector3 Center() => transform.position;
-    public Transform GetTransform() => transform;
-    public void HoverEnter() { }
-    public void HoverExit() { }
 }
 
 public class VineShooter : ItemComponent
@@ -438,12 +414,7 @@ public class ClimbHandle : MonoBehaviour, IInteractible
 {
     public bool IsInteractible(Character interactor) => !interactor.data.currentClimbHandle;
     public void Interact(Character interactor) { interactor.data.currentClimbHandle = this; }
-    public string GetName() => "Handle";
-    public string GetInteractionText() => "grab";
     public Vector3 Center() => transform.position;
-    public Transform GetTransform() => transform;
-    public void HoverEnter() { }
-    public void HoverExit() { }
 }
 
 public class Interaction : MonoBehaviour
@@ -525,9 +496,6 @@ namespace Peak
         public string GetName() => "Scout statue";
         public string GetInteractionText() => "place amulet";
         public Vector3 Center() => transform.position;
-        public Transform GetTransform() => transform;
-        public void HoverEnter() { }
-        public void HoverExit() { }
     }
 }
 

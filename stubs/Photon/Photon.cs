@@ -32,7 +32,7 @@ namespace Photon.Pun
         public static bool OfflineMode
         {
             get => offline;
-            set { if (value == offline) return; LeaveRoom(); offline = value; if (value) Enter(new Room("OfflineRoom", null)); }
+            set { if (value == offline) return; LeaveRoom(); offline = value; if (value) Enter(new Room(null)); }
         }
 
         public static bool IsMessageQueueRunning
@@ -53,7 +53,7 @@ namespace Photon.Pun
         public static bool CreateRoom(string roomName, RoomOptions roomOptions = null)
         {
             LeaveRoom();
-            Enter(new Room(roomName, roomOptions));
+            Enter(new Room(roomOptions));
             return true;
         }
 
@@ -205,7 +205,7 @@ namespace Photon.Pun
         void Execute(string methodName, object[] parameters)
         {
             parameters ??= Array.Empty<object>();
-            var info = new PhotonMessageInfo(PhotonNetwork.LocalPlayer, PhotonNetwork.ServerTimestamp, this);
+            var info = new PhotonMessageInfo(PhotonNetwork.LocalPlayer, PhotonNetwork.ServerTimestamp);
             foreach (var c in GetComponents<MonoBehaviour>())
             {
                 var seen = new HashSet<MethodInfo>();
@@ -236,7 +236,6 @@ namespace Photon.Pun
         public virtual void OnJoinedRoom() {}
         public virtual void OnLeftRoom() {}
         public virtual void OnPlayerEnteredRoom(Player newPlayer) {}
-        public virtual void OnPlayerLeftRoom(Player otherPlayer) {}
         public virtual void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged) {}
         public virtual void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps) {}
         public virtual void OnMasterClientSwitched(Player newMasterClient) {}
@@ -248,9 +247,8 @@ namespace Photon.Pun
     public struct PhotonMessageInfo
     {
         public readonly Player Sender;
-        public readonly PhotonView photonView;
         public readonly int SentServerTimestamp;
-        public PhotonMessageInfo(Player player, int timestamp, PhotonView view) { Sender = player; SentServerTimestamp = timestamp; photonView = view; }
+        public PhotonMessageInfo(Player player, int timestamp) { Sender = player; SentServerTimestamp = timestamp; }
     }
 
     public interface IPunPrefabPool

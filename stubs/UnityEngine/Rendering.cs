@@ -26,9 +26,7 @@ namespace UnityEngine
     {
         [Flags] public enum Target { Vertex = 1, Index = 2, Structured = 16, Raw = 32 }
         internal byte[] data;
-        public int count { get; }
-        public int stride { get; }
-        public GraphicsBuffer(Target target, int count, int stride) { this.count = count; this.stride = stride; data = new byte[count * stride]; }
+        public GraphicsBuffer(Target target, int count, int stride) { data = new byte[count * stride]; }
         internal GraphicsBuffer(Target target, int count, int stride, byte[] bytes) : this(target, count, stride) { Buffer.BlockCopy(bytes, 0, data, 0, Math.Min(bytes.Length, data.Length)); }
         public void GetData<T>(T[] array, int managedBufferStartIndex, int computeBufferStartIndex, int count) where T : struct
         {
@@ -61,7 +59,6 @@ namespace UnityEngine
         {
             if (dest == null) dest = RenderTexture.active;
             if (dest == null || source == null) return;
-            dest.Created();
             int w = dest.width, h = dest.height;
             var pixels = new Color32[w * h];
             for (int y = 0; y < h; y++)
@@ -102,10 +99,8 @@ namespace UnityEngine.Rendering
         // Each active camera renders once per frame, after LateUpdate (see RenderLoop).
         internal static void RenderCamera(Camera camera)
         {
-            Camera.current = camera;
             StandIn.Engine.Raise(beginCameraRendering, default(ScriptableRenderContext), camera);
             StandIn.Engine.Raise(endCameraRendering, default(ScriptableRenderContext), camera);
-            Camera.current = null;
         }
         internal static void RenderAllCameras() { foreach (var c in Camera.allCameras) RenderCamera(c); }
     }
@@ -130,7 +125,6 @@ namespace UnityEngine.Rendering
     {
         internal byte[] bytes;
         public bool hasError { get; internal set; }
-        public bool done { get; internal set; }
         public int width { get; internal set; }
         public int height { get; internal set; }
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct => new NativeArray<T>(bytes, 0, bytes.Length / Unsafe.SizeOf<T>());
@@ -141,9 +135,7 @@ namespace UnityEngine.Rendering
     {
         static AsyncGPUReadbackRequest Done(AsyncGPUReadbackRequest r, Action<AsyncGPUReadbackRequest> callback)
         {
-            var d = r;
-            d.done = true;
-            RenderLoop.Later(() => callback?.Invoke(d));
+            RenderLoop.Later(() => callback?.Invoke(r));
             return r;
         }
         public static AsyncGPUReadbackRequest Request(GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback = null) =>
