@@ -36,14 +36,14 @@ namespace UnityEngine
         public void Dispose() {}
     }
 
+    // Answers from the host's device (StandIn.Device).
     public static class SystemInfo
     {
-        public static bool supportsAsyncGPUReadback => true;
-        public static int maxTextureSize => 4096;
+        public static bool supportsAsyncGPUReadback => StandIn.Device.AsyncGPUReadback;
+        public static int maxTextureSize => StandIn.Device.MaxTextureSize;
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Direct3D11;
-        public static CopyTextureSupport copyTextureSupport => CopyTextureSupport.Basic | CopyTextureSupport.Copy3D | CopyTextureSupport.DifferentTypes | CopyTextureSupport.TextureToRT | CopyTextureSupport.RTToTexture;
-        // A device without block-compressed formats (no DXT, no BC7).
-        public static bool SupportsTextureFormat(TextureFormat format) => Texture.Bpp(format) > 0;
+        public static CopyTextureSupport copyTextureSupport => StandIn.Device.CopyTexture;
+        public static bool SupportsTextureFormat(TextureFormat format) => StandIn.Device.Formats.Contains(format);
     }
 
     public static class GL
@@ -79,6 +79,30 @@ namespace UnityEngine
             for (int y = 0; y < srcHeight; y++)
                 for (int x = 0; x < srcWidth; x++)
                     dst.Put(dstMip, dstX + x, dstY + y, src.Texel(srcMip, srcX + x, srcY + y));
+        }
+    }
+}
+
+namespace StandIn
+{
+    using UnityEngine;
+
+    // The host's graphics device, which SystemInfo answers from. The host (the start or a test) sets it;
+    // Engine.Reset puts back the defaults: textures up to 4096, no block-compressed formats (no DXT, no BC7).
+    public static class Device
+    {
+        public static int MaxTextureSize;
+        public static bool AsyncGPUReadback;
+        public static CopyTextureSupport CopyTexture;
+        public static readonly HashSet<TextureFormat> Formats = new();
+        static Device() => Reset();
+        internal static void Reset()
+        {
+            MaxTextureSize = 4096;
+            AsyncGPUReadback = true;
+            CopyTexture = CopyTextureSupport.Basic | CopyTextureSupport.Copy3D | CopyTextureSupport.DifferentTypes | CopyTextureSupport.TextureToRT | CopyTextureSupport.RTToTexture;
+            Formats.Clear();
+            foreach (var f in Enum.GetValues<TextureFormat>()) if (Texture.Bpp(f) > 0) Formats.Add(f);
         }
     }
 }

@@ -102,6 +102,7 @@ namespace StandIn
             Kept = new SceneData("DontDestroyOnLoad");
             Loaded.Add(Active = new SceneData("Untitled"));
             Exceptions.Clear();
+            Device.Reset();
         }
 
         // Real seconds a frame lasts at least (0: as fast as it can). The game's frames take real time, so work

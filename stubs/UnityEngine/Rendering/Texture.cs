@@ -172,7 +172,7 @@ public class Texture2D : Texture
     }
     public void LoadRawTextureData(byte[] data)
     {
-        if (data.Length < raw.Length) throw new ArgumentException("LoadRawTextureData: not enough data provided (will result in overread).");
+        if (data.Length != raw.Length) throw new ArgumentException($"LoadRawTextureData: wrong data size provided (need {raw.Length} bytes, got {data.Length}).");
         Buffer.BlockCopy(data, 0, raw, 0, raw.Length);
     }
     public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
