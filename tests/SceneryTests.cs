@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using StandIn;
 using UnityEngine;
+using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
 using Xunit;
@@ -102,6 +103,24 @@ public class SceneryTests
     }
 
     static Vector4 ToV(Rect r) => new(r.x, r.y, r.width, r.height);
+
+    [Fact]
+    public void OnADeviceWithBlockCompressionTheTitleAndTheMoonGateLoadTheirRawTextures()
+    {
+        // A usual desktop card: BC7 and DXT1, textures up to 16384.
+        Host.Start(() => { Device.MaxTextureSize = 16384; Device.Formats.UnionWith(new[] { TextureFormat.BC7, TextureFormat.DXT1 }); });
+        Host.Switches(WinterFeatures.ChristmasAirport | WinterFeatures.ChristmasVoid);
+        Host.Load("Title");
+        var panorama = Host.Find("Winter title scenery").GetComponent<WinterPanorama>().texture;
+        Assert.Equal((5120, 1440, GraphicsFormat.RGBA_BC7_SRGB), (panorama.width, panorama.height, panorama.graphicsFormat));
+        Host.Load("Level_0");
+        MapHandler.JumpToSegment(Segment.Peak);
+        Engine.Step(60);
+        var vista = Host.Find("Peak Gate Moon").GetComponent<MeshRenderer>().sharedMaterial.GetTexture("_FakePeak");
+        Assert.Equal(("Moon Gate winter summit", 1536, 1536, GraphicsFormat.RGBA_DXT1_SRGB, 11),
+            (vista.name, vista.width, vista.height, vista.graphicsFormat, vista.mipmapCount));
+        Host.Clean();
+    }
 
     [Fact]
     public void ChristmasAirportBuildsTheHolidayWingWithLightingAndWindowSnow()
