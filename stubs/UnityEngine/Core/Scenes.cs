@@ -51,9 +51,10 @@ namespace UnityEngine.SceneManagement
     public enum LoadSceneMode { Single, Additive }
     public static class SceneManager
     {
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
         public static Scene GetActiveScene() => new(Engine.Active);
-        // Loads at once: a single load destroys the loaded scenes' objects (kept ones stay), then the populator builds the new scene.
+        // Loads at once: a single load destroys the loaded scenes' objects (kept ones stay), then the populator builds the new scene and sceneLoaded is raised.
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
         {
             if (mode == LoadSceneMode.Single)
@@ -67,6 +68,7 @@ namespace UnityEngine.SceneManagement
             Engine.Loaded.Add(n);
             if (mode == LoadSceneMode.Single) Engine.Active = n;
             try { Engine.ScenePopulator?.Invoke(new Scene(n)); } catch (Exception e) { Engine.Fail(e); }
+            Engine.Raise(sceneLoaded, new Scene(n), mode);
         }
         public static void MoveGameObjectToScene(GameObject go, Scene scene) { if (go.tr.p is null && scene.d != null) go.MoveTo(scene.d); }
     }
