@@ -7,63 +7,41 @@ using ExitGames.Client.Photon;
 using Photon.Pun;
 using StandIn;
 using TrueFinalAscent;
-using TrueFinalAscent.Api;
 using UnityEngine;
 using Xunit;
 
 namespace PeakWinterEvent.Tests;
 
-public class CompatTests : IDisposable
+public class CompatTests
 {
     const string Piles = "hiccup.winter.piles.v1";
     static string ChainFile => Path.Combine(Engine.PersistentDataPath, "winter-chain-placements.dat");
 
-    // The stand-in's itinerary is static: later tests must not see a Final Ascent run.
-    public void Dispose()
-    {
-        TfaBiomes.IsFinalAscentRun = FinalAscentBuilder.Done = false;
-        FinalAscentSegments.Stages.Clear();
-        FinalAscentSegments.CurrentStage = null;
-    }
-
     static void Tfa() => Chainloader.LoadPlugin(typeof(TrueFinalAscentPlugin), AppContext.BaseDirectory);
 
-    // Stages over the stand-in's segments: Shore with ordinal 2, Mesa numbered by group 2 chain 3,
-    // and one owned by another mod.
-    static FinalAscentStage[] Itinerary()
-    {
-        var segs = MapHandler.Instance.segments;
-        FinalAscentStage Make(int seg, string kind, int ordinal) => new()
-        {
-            Kind = kind, Ordinal = ordinal, SegmentIndex = 2, ChainIndex = 3, Type = segs[seg].biome,
-            Root = segs[seg].segmentParent, Terrain = segs[seg].segmentParent, Campfire = segs[seg].segmentCampfire,
-        };
-        var stages = new[] { Make(0, "Shore", 2), Make(2, "Mesa", -1), Make(1, "Roots", 7) };
-        stages[2].Mod = "other";
-        FinalAscentSegments.Stages.AddRange(stages);
-        FinalAscentSegments.CurrentStage = stages[0];
-        FinalAscentSegments.BuildGeneration++;
-        FinalAscentBuilder.Done = true;
-        return stages;
-    }
+    // The scout climbs onto a stage, beside its campfire.
+    static void Climb(FinalAscentStage stage) => Character.localCharacter.transform.position = stage.Campfire.transform.position + Vector3.up;
 
     [Fact]
     public void FinalAscentStagesScopePilesAndTheirCheckpointComesBackInANewRoom()
     {
-        Host.Start(() => { Tfa(); TfaBiomes.IsFinalAscentRun = true; });
+        Host.Start(Tfa);
         Host.Switches(WinterFeatures.HolidayPiles);
         Host.Load("Level_0");
+        // The scout is still below the stages; a stage of another mod is not the winter plugin's to dress.
         Assert.Equal(0, Host.Count("Winter Snow Pile"));
-        Itinerary();
+        var stages = FinalAscentSegments.Stages.ToArray();
+        FinalAscentSegments.Stages.Add(new() { Kind = "Roots", Ordinal = 7, Mod = "other", Root = stages[1].Root, Terrain = stages[1].Terrain });
+        FinalAscentSegments.BuildGeneration++;
+        Climb(stages[0]);
         Engine.Step(120);
-        Assert.Equal(new[] { (2, "Shore"), (35, "Mesa") }, FinalAscentCompat.Stages.Select(s => (s.Ordinal, s.Kind)));
+        Assert.Equal(new[] { (0, "Shore"), (1, "Tropics"), (2, "Mesa") }, FinalAscentCompat.Stages.Select(s => (s.Ordinal, s.Kind)));
         Assert.Equal("Shore", FinalAscentCompat.Stage.Kind);
         var room = PhotonNetwork.CurrentRoom;
-        string layout = room.CustomProperties[Piles + ".tfa.2.Shore"] as string;
+        string layout = room.CustomProperties[Piles + ".tfa.0.Shore"] as string;
         Assert.NotNull(layout);
         Assert.Null(room.CustomProperties[Piles]);
-        Assert.True(Host.Count("Winter Snow Pile") > 0);
-
+        Assert.NotNull(stages[0].Terrain.transform.Find("Winter Snow Pile"));
         // A scoped record nothing else writes shows that the new room got it from the file.
         room.CustomProperties["hiccup.winter.snowmen.v1.tfa.9.Kiln"] = "kept";
         Quicksave.SaveNow();
@@ -71,7 +49,7 @@ public class CompatTests : IDisposable
         PhotonNetwork.OfflineMode = false;
         PhotonNetwork.OfflineMode = true;
         Engine.Step(60);
-        Assert.Equal(layout, PhotonNetwork.CurrentRoom.CustomProperties[Piles + ".tfa.2.Shore"]);
+        Assert.Equal(layout, PhotonNetwork.CurrentRoom.CustomProperties[Piles + ".tfa.0.Shore"]);
         Assert.Equal("kept", PhotonNetwork.CurrentRoom.CustomProperties["hiccup.winter.snowmen.v1.tfa.9.Kiln"]);
         Assert.Empty(Engine.Exceptions);
         Assert.DoesNotContain(ManualLogSource.Lines.Skip(Host.Logged), l => l.Contains("[Error:") || l.Contains("[Warning:"));
@@ -81,32 +59,35 @@ public class CompatTests : IDisposable
     public void PlacementKeysFollowTheStageAndTheNadir()
     {
         Host.Start(Tfa);
-        Host.Load("Level_0");
         var chain = new PlacementStage("p", "q");
         Assert.False(chain.Refresh());
         Assert.Equal(("p", "q", false), (chain.Key, chain.Extra, chain.Scoped));
-        TfaBiomes.IsFinalAscentRun = true;
-        Engine.Step();
+        Host.Load("Level_0", 1);
         Assert.True(chain.Refresh());
         Assert.True(chain.Waiting);
-        var stages = Itinerary();
+        var stages = FinalAscentSegments.Stages;
+        Climb(stages[0]);
         Engine.Step();
         Assert.True(chain.Refresh());
-        Assert.Equal(("p.tfa.2.Shore", "q.tfa.2.Shore", true), (chain.Key, chain.Extra, chain.Scoped));
+        Assert.Equal(("p.tfa.0.Shore", "q.tfa.0.Shore", true), (chain.Key, chain.Extra, chain.Scoped));
         Assert.False(chain.Refresh());
         var run = Guid.NewGuid();
         var shore = chain.Seed(run);
-        FinalAscentSegments.CurrentStage = stages[1];
+        // A stage numbered only by its group and place in the chain (2, 3: 35), atop the others.
+        var top = new GameObject("Unnumbered stage");
+        top.transform.position = Vector3.up * 9000;
+        stages.Add(new() { Kind = "Alpine", SegmentIndex = 2, ChainIndex = 3, Root = top, Terrain = top, Type = Biome.BiomeType.Alpine });
+        FinalAscentSegments.BuildGeneration++;
+        Character.localCharacter.transform.position = top.transform.position + Vector3.up;
         Engine.Step();
         Assert.False(chain.Current);
         chain.Refresh();
-        Assert.Equal("p.tfa.35.Mesa", chain.Key);
+        Assert.Equal("p.tfa.35.Alpine", chain.Key);
         Assert.NotEqual(shore, chain.Seed(run));
         Assert.NotEqual(run, shore);
         Assert.Equal(run.ToByteArray()[4..], shore.ToByteArray()[4..]);
         // Stored points follow the stage terrain.
-        var terrain = stages[1].Terrain.transform;
-        Assert.Equal(terrain.InverseTransformPoint(Vector3.one), chain.StorePoint(Vector3.one));
+        Assert.Equal(top.transform.InverseTransformPoint(Vector3.one), chain.StorePoint(Vector3.one));
         MapHandler.Instance.inNadir = true;
         Engine.Step();
         chain.Refresh();
@@ -133,7 +114,8 @@ public class CompatTests : IDisposable
     [Fact]
     public void ChainCheckpointRestoresOnlyAWholeFileOfThisRunAndSave()
     {
-        Host.Start(Tfa);
+        // No final-ascent run: the save writes no chain file, but one there is still read.
+        Host.Start();
         Host.Load("Level_0");
         Quicksave.SaveNow();
         Assert.False(File.Exists(ChainFile));

@@ -351,27 +351,14 @@ public class DecorTests
     [Fact]
     public void CampfireLightsAlsoDressFinalAscentStageFires()
     {
-        var ascent = typeof(TrueFinalAscent.FinalAscentSegments);
         Host.Start(() => Chainloader.LoadPlugin(typeof(TrueFinalAscent.TrueFinalAscentPlugin), AppContext.BaseDirectory));
-        try
-        {
-            Host.Switches(WinterFeatures.CampfireLights);
-            SceneManager.LoadScene("Level_0");
-            var stage = new GameObject("Stage");
-            var fire = new GameObject("Stage campfire");
-            fire.transform.SetParent(stage.transform);
-            TrueFinalAscent.FinalAscentSegments.Stages.Add(new() { Kind = "Shore", Ordinal = 0, Root = stage, Terrain = stage, Campfire = fire });
-            TrueFinalAscent.FinalAscentBuilder.Done = TrueFinalAscent.Api.TfaBiomes.IsFinalAscentRun = true;
-            Engine.Step(30);
-            Assert.NotNull(fire.transform.Find("Campfire string lights"));
-            Assert.Empty(Engine.Exceptions);
-        }
-        finally
-        {
-            TrueFinalAscent.FinalAscentSegments.Stages.Clear();
-            TrueFinalAscent.FinalAscentBuilder.Done = TrueFinalAscent.Api.TfaBiomes.IsFinalAscentRun = false;
-            TrueFinalAscent.FinalAscentSegments.BuildGeneration++;
-        }
+        Host.Switches(WinterFeatures.CampfireLights);
+        Host.Load("Level_0", 30);
+        // The stages the scout has not reached are hidden, so their campfires are not yet among the level's.
+        var fires = TrueFinalAscent.FinalAscentSegments.Stages.Select(s => s.Campfire).ToArray();
+        Assert.NotEmpty(fires);
+        Assert.All(fires, f => Assert.NotNull(f.transform.Find("Campfire string lights")));
+        Assert.Empty(Engine.Exceptions);
     }
 
     [Fact]
