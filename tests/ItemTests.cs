@@ -92,36 +92,29 @@ public class ItemTests
     public void GingerbreadScoutTakesThePlayersLookWithAnIconPerStack()
     {
         var me = Begin();
-        var wardrobe = Customization.Instance;
-        var hat = new Texture2D(32, 32, TextureFormat.RGBA32, false);
-        hat.SetPixels32(Enumerable.Range(0, 32 * 32).Select(i => i % 32 is > 8 and < 24 && i / 32 is > 4 and < 20 ? new Color32(200, 40, 40, 255) : default).ToArray());
-        hat.Apply();
-        wardrobe.skins = new[] { new CustomizationOption { name = "Red", color = new Color(1, 0, 0) }, new CustomizationOption { name = "Blue", color = new Color(0, 0, 1) } };
-        wardrobe.hats = new[] { new CustomizationOption { name = "Hat_2_Fedora", texture = hat } };
         var looks = GameHandler.GetService<PersistentPlayerDataService>().GetPlayerData(PhotonNetwork.LocalPlayer).customizationData = new();
         var cookie = Prefab("HiccupWinterGingerbreadScout");
         var red = Hold(me, cookie);
         Assert.True(red.GetComponent<GingerbreadScout>().TryGetRawModItemData(out byte[] raw));
         Assert.True(GingerbreadLook.Unpack(raw, out var look));
+        // The wardrobe's first skin (red) and first hat.
         Assert.Equal(0xFF0000, look.ColorRgb);
-        Assert.Equal("Hat_2_Fedora", look.Hat);
+        Assert.Equal("Hat_0_Cap", look.Hat);
         Assert.True(red.GetComponentInChildren<MeshFilter>().sharedMesh.vertexCount > GingerbreadStamp.Shape.vertexCount);
         looks.currentSkin = 1;
         var blue = Hold(me, cookie);
-        Texture Icon(int slot)
-        {
-            var ui = new GameObject("Slot", typeof(UnityEngine.UI.RawImage)).AddComponent<InventoryItemUI>();
-            ui.icon = ui.GetComponent<UnityEngine.UI.RawImage>();
-            ui.SetItem(me.player.itemSlots[slot]);
-            return ui.icon.texture;
-        }
+        // The HUD's slots, and the backpack wheel once the stack is stashed, show each stack's own icon.
+        var slots = GUIManager.instance.GetComponentsInChildren<InventoryItemUI>();
+        Texture Icon(int slot) => slots[slot].icon.texture;
         Assert.Same(blue.UIData.icon, Icon(1));
         Assert.NotSame(Icon(0), Icon(1));
         Assert.NotSame(cookie.UIData.icon, Icon(0));
-        var slice = new GameObject("Slice", typeof(UnityEngine.UI.RawImage)).AddComponent<BackpackWheelSlice>();
-        slice.image = slice.GetComponent<UnityEngine.UI.RawImage>();
-        slice.SetItemIcon(cookie, me.player.itemSlots[0].data);
-        Assert.Same(Icon(0), slice.image.texture);
+        var icon = Icon(1);
+        Assert.True(me.player.AddItem(Prefab("Backpack").itemID, null, out _));
+        me.refs.backpackHandler.StashInBackpack(me, 0);
+        var wheel = Host.Find("BackpackWheel").GetComponent<BackpackWheel>();
+        wheel.InitWheel(new BackpackReference { type = BackpackReference.BackpackType.Character, view = me.photonView }, 4);
+        Assert.Same(icon, wheel.slices[0].image.texture);
         Host.Clean();
     }
 
@@ -162,14 +155,13 @@ public class ItemTests
         var thrown = PhotonNetwork.Instantiate("0_Items/HiccupWinterEternalFruitcake", me.Center + Vector3.up, Quaternion.identity).GetComponent<Item>();
         Engine.Step();
         // The scout's hip is what the cake strikes.
-        me.refs.hip.gameObject.AddComponent<CapsuleCollider>();
         void Hit(Component target, float speed) => thrown.gameObject.SendMessage("OnCollisionEnter",
             new Collision { collider = target.GetComponentInChildren<Collider>(), relativeVelocity = Vector3.down * speed });
         thrown.lastThrownCharacter = me;
-        Hit(me, 20);
+        Hit(me.refs.hip, 20);
         Assert.Equal(0, Status(me, CharacterAfflictions.STATUSTYPE.Injury));
         thrown.lastThrownCharacter = friend;
-        Hit(me, 20);
+        Hit(me.refs.hip, 20);
         Assert.True(me.data.fallSeconds > 0);
         Assert.Equal(0.05f, Status(me, CharacterAfflictions.STATUSTYPE.Injury), 4);
         var ground = Host.Find("Terrain").GetComponent<MeshCollider>();
@@ -317,6 +309,7 @@ public class ItemTests
         Assert.Equal(token, PhotonNetwork.CurrentRoom.CustomProperties[receipt]);
         Engine.Step(10);
         Assert.True(WrappedScouts.IsWrapped(me));
+        Assert.True(GUIManager.instance.strugglePrompt.gameObject.activeSelf);
         Assert.Equal(2.5f, me.refs.movement.GetMovementForce());
         Assert.False(me.refs.climbing.CanClimb());
         Assert.True(me.GetComponentInChildren<CharacterVoiceHandler>().IsMuffled);
@@ -330,6 +323,7 @@ public class ItemTests
             Engine.Step(20);
         }
         Assert.False(WrappedScouts.IsWrapped(me));
+        Assert.False(GUIManager.instance.strugglePrompt.gameObject.activeSelf);
         Assert.Equal("", PhotonNetwork.LocalPlayer.CustomProperties[WrappedScouts.Property]);
         Assert.Equal(10f, me.refs.movement.GetMovementForce());
         Host.Clean();
@@ -367,19 +361,23 @@ public class ItemTests
             (uses.HasData, uses.Value) = (true, 2);
             return data;
         }
-        ItemInstanceData spent = Full(), half = Full();
+        ItemInstanceData spent = Full(), half = Full(), packed = Full();
         me.player.AddItem(prefab.itemID, spent, out ItemSlot a);
         me.player.AddItem(prefab.itemID, half, out ItemSlot b);
+        // A spent globe stashed in a backpack on the ground goes from the pack.
+        var bag = PhotonNetwork.Instantiate("0_Items/Backpack", me.Center + Vector3.forward, Quaternion.identity).GetComponent<Backpack>();
+        bag.RPCAddItemToBackpack(prefab.itemID, 0, packed);
         // Receipts stored in an earlier scene of this run, and two the globe must ignore.
         string run = "frostkit.winter.snowglobe/" + RunManager.Instance.RunId.ToString("N") + "/Level_9/";
         var shake = new object[] { Vector3.zero, PhotonNetwork.ServerTimestamp };
         PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable
         {
-            [run + spent.guid.ToString("N") + "/0"] = shake, [run + half.guid.ToString("N") + "/1"] = shake,
+            [run + spent.guid.ToString("N") + "/0"] = shake, [run + half.guid.ToString("N") + "/1"] = shake, [run + packed.guid.ToString("N") + "/0"] = shake,
             [run + held.data.guid.ToString("N") + "/-"] = shake, [run + held.data.guid.ToString("N") + "/00"] = shake,
         });
         Engine.Step(30);
         Assert.True(a.IsEmpty());
+        Assert.True(bag.GetData<BackpackData>(DataEntryKey.BackpackData).itemSlots[0].IsEmpty());
         Assert.True(b.data.TryGetDataEntry(DataEntryKey.ItemUses, out OptionableIntItemData uses));
         Assert.Equal(1, uses.Value);
         Assert.Equal(2, SnowGlobe.Remaining(held.data.guid));
@@ -426,8 +424,7 @@ public class ItemTests
         Assert.True(held);
         loose.Stash(me, 0);
         Assert.False(held);
-        var wheel = new GameObject("Wheel", typeof(TMPro.TextMeshProUGUI)).AddComponent<BackpackWheel>();
-        wheel.chosenItemText = wheel.GetComponent<TMPro.TextMeshProUGUI>();
+        var wheel = Host.Find("BackpackWheel").GetComponent<BackpackWheel>();
         var pack = new BackpackReference { type = BackpackReference.BackpackType.Backpack, view = loose.photonView };
         wheel.InitWheel(pack, 3);
         Assert.Equal(2, wheel.visibleSlots);

@@ -142,7 +142,9 @@ public class ReskinTests
         Host.Load("Level_0");
         var mallow = Item.ALL_ITEMS.First(i => i.UIData.itemName == "Marshmallow");
         Assert.Equal("Winter candy cane stripes", mallow.transform.Find("Marshmallow (1)").GetComponent<MeshRenderer>().sharedMaterial.GetTexture("_BaseTexture").name);
-        Assert.Equal("Winter Marshmallow icon", mallow.UIData.GetIcon().name);
+        // The HUD's pocket slot shows the marshmallow's holiday icon.
+        Host.Hold(Character.localCharacter, mallow.itemID);
+        Assert.Equal("Winter Marshmallow icon", GUIManager.instance.GetComponentInChildren<InventoryItemUI>().icon.texture.name);
         ItemDatabase.TryGetItem("ChainShooter", out var launcher);
         Assert.Equal("Winter ChainLauncher icon", launcher.UIData.GetIcon().name);
         Host.Clean();

@@ -244,16 +244,16 @@ public class CharacterBackpackHandler : MonoBehaviour
     {
         Item held = interactor ? interactor.data.currentItem : null;
         if (!held) return;
-        RPCAddItemToCharacterBackpack(held.itemID, backpackSlotID);
+        RPCAddItemToCharacterBackpack(held.itemID, backpackSlotID, held.data);
         Backpack.LetGo(interactor, held);
     }
-    [PunRPC] public void RPCAddItemToCharacterBackpack(ushort itemID, byte backpackSlotID)
+    [PunRPC] public void RPCAddItemToCharacterBackpack(ushort itemID, byte backpackSlotID, ItemInstanceData instanceData)
     {
         BackpackSlot slot = character.player ? character.player.backpackSlot : null;
         if (slot == null || slot.IsEmpty() || !ItemDatabase.TryGetItem(itemID, out Item prefab)) return;
         slot.data ??= new ItemInstanceData(Guid.NewGuid());
         if (!slot.data.TryGetDataEntry(DataEntryKey.BackpackData, out BackpackData bd)) bd = slot.data.RegisterNewEntry<BackpackData>(DataEntryKey.BackpackData);
-        if (backpackSlotID < bd.itemSlots.Length) bd.itemSlots[backpackSlotID].SetItem(prefab, new ItemInstanceData(Guid.NewGuid()));
+        if (backpackSlotID < bd.itemSlots.Length) bd.itemSlots[backpackSlotID].SetItem(prefab, instanceData ?? new ItemInstanceData(Guid.NewGuid()));
     }
     public void LateUpdate()
     {

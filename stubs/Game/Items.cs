@@ -194,7 +194,7 @@ public class Backpack : Item
         if (!held || held == this) return;
         var bd = GetData<BackpackData>(DataEntryKey.BackpackData);
         if (backpackSlotID >= bd.itemSlots.Length || !bd.itemSlots[backpackSlotID].IsEmpty()) return;
-        RPCAddItemToBackpack(held.itemID, backpackSlotID);
+        RPCAddItemToBackpack(held.itemID, backpackSlotID, held.data);
         LetGo(interactor, held);
     }
     internal static void LetGo(Character interactor, Item held)
@@ -204,11 +204,12 @@ public class Backpack : Item
         interactor.data.currentItem = null;
         Destroy(held.gameObject);
     }
-    [PunRPC] public void RPCAddItemToBackpack(ushort itemID, byte backpackSlotID)
+    // The stashed stack keeps its instance data.
+    [PunRPC] public void RPCAddItemToBackpack(ushort itemID, byte backpackSlotID, ItemInstanceData instanceData)
     {
         var bd = GetData<BackpackData>(DataEntryKey.BackpackData);
         if (backpackSlotID < bd.itemSlots.Length && ItemDatabase.TryGetItem(itemID, out Item prefab))
-            bd.itemSlots[backpackSlotID].SetItem(prefab, new ItemInstanceData(Guid.NewGuid()));
+            bd.itemSlots[backpackSlotID].SetItem(prefab, instanceData ?? new ItemInstanceData(Guid.NewGuid()));
     }
 }
 
@@ -227,10 +228,39 @@ public class BackpackReference
     public BackpackVisuals GetVisuals() => view ? view.GetComponentInChildren<BackpackVisuals>(true) : null;
 }
 
-public class BackpackVisuals : MonoBehaviour { }
+// Shows what is stashed in its pack as items lying in it: InBackpack, with their slot and pack.
+public class BackpackVisuals : MonoBehaviour
+{
+    protected virtual BackpackReference Pack() => GetComponentInParent<Backpack>() is Backpack b
+        ? new BackpackReference { type = BackpackReference.BackpackType.Backpack, view = b.photonView } : null;
+    void LateUpdate()
+    {
+        BackpackReference pack = Pack();
+        BackpackData bd = null;
+        pack?.GetData()?.TryGetDataEntry(DataEntryKey.BackpackData, out bd);
+        var shown = new Item[bd?.itemSlots.Length ?? 0];
+        foreach (Item i in GetComponentsInChildren<Item>(true))
+        {
+            byte s = i.backpackReference.Value.Item1;
+            if (i.backpackReference.IsSome && s < shown.Length && !shown[s] && bd.itemSlots[s].data == i.data) shown[s] = i;
+            else Destroy(i.gameObject);
+        }
+        for (byte s = 0; s < shown.Length; s++)
+        {
+            ItemSlot slot = bd.itemSlots[s];
+            if (shown[s] || slot.IsEmpty()) continue;
+            Item item = Instantiate(slot.prefab.gameObject, transform, false).GetComponent<Item>();
+            item.itemState = ItemState.InBackpack;
+            item.data = slot.data;
+            item.backpackReference = Optionable<(byte, BackpackReference)>.Some((s, pack));
+        }
+    }
+}
 public class BackpackOnBackVisuals : BackpackVisuals
 {
     public Character character;
+    protected override BackpackReference Pack() => character && character.player
+        ? new BackpackReference { type = BackpackReference.BackpackType.Character, view = character.photonView } : null;
     public string GetName() => LocalizedText.GetText("SOMEONESPACK").Replace("@", "Backpack").Replace("#", character ? character.characterName : "");
 }
 
@@ -264,10 +294,19 @@ public class BackpackWheel : MonoBehaviour
     public TMPro.TextMeshProUGUI chosenItemText;
     public BackpackWheelSlice[] slices = new BackpackWheelSlice[0];
     public int visibleSlots;
+    // The pack's slots on the first slices, each with its stack's icon; the last slice picks the pack up.
     public void InitWheel(BackpackReference bp, int slotCount)
     {
         visibleSlots = slotCount;
-        for (int i = 0; i < slices.Length; i++) if (slices[i]) slices[i].gameObject.SetActive(i < slotCount);
+        BackpackData bd = null;
+        bp.GetData()?.TryGetDataEntry(DataEntryKey.BackpackData, out bd);
+        for (int i = 0; i < slices.Length - 1; i++)
+        {
+            slices[i].gameObject.SetActive(i < slotCount);
+            ItemSlot slot = bd != null && i < slotCount ? bd.itemSlots[i] : null;
+            slices[i].SetItemIcon(slot?.prefab, slot?.data);
+        }
+        if (slices.Length > 0) slices[^1].InitPickupBackpack(bp);
     }
     public void Hover(BackpackWheelSlice.SliceData sliceData)
     {

@@ -49,6 +49,13 @@ public class GUIManager : MonoBehaviour
     public static GUIManager instance;
     public CanvasGroup strugglePrompt;
     void Awake() => instance = this;
+    // The HUD's item slots show the local player's slots, in slot order (pockets, then the backpack).
+    void LateUpdate()
+    {
+        if (!Player.localPlayer) return;
+        var slots = GetComponentsInChildren<InventoryItemUI>(true);
+        for (int i = 0; i < slots.Length; i++) slots[i].SetItem(Player.localPlayer.GetItemSlot((byte)i));
+    }
 }
 
 public class NetworkingUtilities

@@ -129,7 +129,7 @@ public static partial class GameHost
                 item.UIData.itemName = label;
                 item.UIData.icon = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = name + " icon" };
                 item.mainRenderer = go.GetComponentInChildren<MeshRenderer>(true);
-                if (pack) { var b = (Backpack)item; b.heldMesh = go.transform.Find("Held").gameObject; b.groundMesh = go.transform.Find("Ground").gameObject; if (name == "Fannypack") { b.slotCount = 3; b.backpackType = BackpackSlot.BackpackType.Fannypack; } }
+                if (pack) { var b = (Backpack)item; b.heldMesh = go.transform.Find("Held").gameObject; b.groundMesh = go.transform.Find("Ground").gameObject; if (name == "Fannypack") { b.slotCount = 3; b.backpackType = BackpackSlot.BackpackType.Fannypack; } At(go.transform, "Visuals", typeof(BackpackVisuals)); }
                 switch (name)
                 {
                     case "TrailMix":
@@ -202,6 +202,7 @@ public static partial class GameHost
         var map = At(null, "Map").transform;
         if (name == "Airport") Airport(map); else Level(map, name);
         Scout(name == "Airport" ? new Vector3(0, 1, 0) : MapHandler.Instance.segments[0].reconnectSpawnPos.position);
+        Hud();
         var master = At(null, "Scoutmaster", typeof(PhotonView), typeof(Scoutmaster));
         ScoutmasterRig(At(master.transform, "ScoutMaster").transform, "Body");
         master.transform.position = new Vector3(0, -500, 0);
@@ -351,7 +352,7 @@ public static partial class GameHost
         seq.SetActive(false);
     }
 
-    // The local scout: its player, body parts along the game's bone paths, and per-part behaviours.
+    // The local scout: its player, body parts along the game's bone paths with their colliders, and per-part behaviours.
     static void Scout(Vector3 position)
     {
         var go = new GameObject("Character");
@@ -364,7 +365,13 @@ public static partial class GameHost
         string torso = "Scout/Armature/Hip/Mid/AimJoint/Torso";
         foreach (var (path, part) in new[] { ("Scout/Armature/Hip", BodypartType.Hip), (torso, BodypartType.Torso), (torso + "/Head", BodypartType.Head),
             (torso + "/S_Shoulder_L/Arm_L", BodypartType.Arm_L), (torso + "/S_Shoulder_R/Arm_R", BodypartType.Arm_R) })
-            At(go.transform, path, typeof(Bodypart), typeof(Rigidbody)).GetComponent<Bodypart>().partType = part;
+        {
+            var bone = At(go.transform, path, typeof(Bodypart), typeof(Rigidbody), typeof(CapsuleCollider));
+            bone.GetComponent<Bodypart>().partType = part;
+            bone.layer = HelperFunctions.CharacterLayer;
+            var limb = bone.GetComponent<CapsuleCollider>();
+            (limb.radius, limb.height) = (0.2f, 0.5f);
+        }
         go.transform.Find("Scout/Armature/Hip").localPosition = Vector3.up;
         go.transform.Find(torso).localPosition = Vector3.up * 0.5f;
         go.transform.Find(torso + "/Head").localPosition = Vector3.up * 0.5f;
