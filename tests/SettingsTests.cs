@@ -154,7 +154,7 @@ public class SettingsTests
         Entry<bool>("Hosting", "Falling snow").Value = false;
         Assert.Equal("Custom", preset.Value);
         Assert.Contains("Preset = Custom", Cfg);
-        var menu = new GameObject("Mod settings", typeof(RectTransform)).AddComponent<ModSettingsMenu>();
+        var menu = UnityEngine.Object.FindFirstObjectByType<ModSettingsMenu>();
         menu.ShowSettings("PEAK Winter Event");
         var cell = menu.m_spawnedCells.Single(c => c.m_text.text == WinterSettings.AlpineWindLabel);
         var warning = cell.transform.Find("Alpine storm warning").gameObject;
@@ -178,7 +178,8 @@ public class SettingsTests
         preset.Value = "All";
         preset.Value = "Custom";
         Assert.Equal(WinterFeatures.All, WinterSettings.Preferences());
-        var menu = new GameObject("Mod settings", typeof(RectTransform)).AddComponent<ModSettingsMenu>();
+        Host.Load("Title", 5);
+        var menu = UnityEngine.Object.FindFirstObjectByType<ModSettingsMenu>();
         menu.ShowSettings("PEAKLib.ModConfig");
         Assert.Empty(menu.GetComponentsInChildren<WinterWarningHover>(true));
         // A disabled ModConfig leaves the settings on the title screen.

@@ -4,11 +4,26 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace PEAKLib.ModConfig
 {
     [BepInPlugin("com.github.PEAKModding.PEAKLib.ModConfig", "PEAKLib.ModConfig", "1.0.0")]
-    public class ModConfigPlugin : BaseUnityPlugin {}
+    public class ModConfigPlugin : BaseUnityPlugin
+    {
+        Scene looked;
+        // Adds its Mod Settings page to the game's main menu, once in each scene that has the menu.
+        void Update()
+        {
+            if (SceneManager.GetActiveScene() == looked) return;
+            looked = SceneManager.GetActiveScene();
+            var menu = FindFirstObjectByType<MainMenuPageHandler>(FindObjectsInactive.Include);
+            if (!menu) return;
+            var page = new GameObject("ModSettingsPage", typeof(RectTransform));
+            page.transform.SetParent(menu.transform, false);
+            page.AddComponent<Components.ModSettingsMenu>();
+        }
+    }
 }
 
 namespace PEAKLib.ModConfig.Components
