@@ -30,7 +30,12 @@ Engine.Step(30);
 PhotonNetwork.OfflineMode = true; // a solo run
 foreach (string name in scenes)
 {
-    Show(name, () => SceneManager.LoadScene(name));
+    Show(name, () =>
+    {
+        SceneManager.LoadScene(name);
+        // With Mod Settings installed, a player opens its page on the winter plugin's settings.
+        UnityEngine.Object.FindFirstObjectByType<PEAKLib.ModConfig.Components.ModSettingsMenu>(FindObjectsInactive.Include)?.ShowSettings("PEAK Winter Event");
+    });
     // In a final-ascent run the scout climbs onto each stage in turn.
     foreach (var stage in TrueFinalAscent.FinalAscentSegments.Stages.ToArray())
         Show($"{name}, stage {stage.Ordinal} {stage.Kind}", () => Character.localCharacter.transform.position = stage.Campfire.transform.position + Vector3.up);

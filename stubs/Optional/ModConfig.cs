@@ -4,11 +4,25 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace PEAKLib.ModConfig
 {
     [BepInPlugin("com.github.PEAKModding.PEAKLib.ModConfig", "PEAKLib.ModConfig", "1.0.0")]
-    public class ModConfigPlugin : BaseUnityPlugin {}
+    public class ModConfigPlugin : BaseUnityPlugin
+    {
+        // Adds its Mod Settings page to the game's main menu in each scene that has the menu.
+        void Awake() => SceneManager.sceneLoaded += AddPage;
+        void OnDestroy() => SceneManager.sceneLoaded -= AddPage;
+        void AddPage(Scene scene, LoadSceneMode mode)
+        {
+            var menu = FindFirstObjectByType<MainMenuPageHandler>(FindObjectsInactive.Include);
+            if (!menu) return;
+            var page = new GameObject("ModSettingsPage", typeof(RectTransform));
+            page.transform.SetParent(menu.transform, false);
+            page.AddComponent<Components.ModSettingsMenu>();
+        }
+    }
 }
 
 namespace PEAKLib.ModConfig.Components
