@@ -94,7 +94,7 @@ namespace UnityEngine
         }
 
         static readonly Dictionary<Type, FieldInfo[]> fields = new();
-        // Copies arrays and lists, points references at the copies; fields the engine would not serialize on the plugin's own types start fresh.
+        // Copies arrays and lists, points references at the copies; fields the engine would not serialize on the game's and the plugin's types start fresh.
         static void Fix(Object c, Dictionary<Object, Object> map)
         {
             var t = c.GetType(); object fresh = null;
@@ -105,10 +105,12 @@ namespace UnityEngine
                 fields[t] = fs = l.ToArray();
             }
             foreach (var f in fs)
-                if (map != null && f.DeclaringType.Assembly != typeof(Object).Assembly && !Serialized(f))
+                if (map != null && Script(f.DeclaringType) && !Serialized(f))
                     f.SetValue(c, f.GetValue(fresh ??= Activator.CreateInstance(t, true)));
                 else f.SetValue(c, Map(f.GetValue(c), map));
         }
+        // The game's classes (no namespace, Peak, Zorro) and the plugin's; the other stand-ins keep their state as they hold it.
+        static bool Script(Type t) => t.Assembly != typeof(Object).Assembly || t.Namespace is null || t.Namespace.Split('.')[0] is "Peak" or "Zorro";
         static bool Serialized(FieldInfo f) => !f.IsDefined(typeof(NonSerializedAttribute)) && !f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && Ser(f.FieldType);
         static bool Ser(Type t) => t.IsArray ? Ser(t.GetElementType()) : t.IsGenericType ? t.GetGenericTypeDefinition() == typeof(List<>) && Ser(t.GetGenericArguments()[0])
             : t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)
