@@ -24,20 +24,20 @@ public class BiomeTests
     {
         Begin(WinterFeatures.SnowTerrain, "Level_0");
         const string peak = "Biome_4/Caldera/Volcano/Volcano_Segment/Peak_Kiln Variant/";
-        Assert.Equal("snow.mesa-sand", R("Biome_3/Mesa/Terrain").sharedMaterial.name);
+        Assert.Equal("M_DesertSand-snow", R("Biome_3/Mesa/Terrain").sharedMaterial.name);
         Assert.Equal("M_Rock", R("Biome_1/Beach/Terrain").sharedMaterial.name);
-        Assert.Equal("snow.tropics-rock", R(peak + "Rock_Hold1 (1)").sharedMaterial.name);
+        Assert.Equal("M_Rock-snow", R(peak + "Rock_Hold1 (1)").sharedMaterial.name);
         // Wholly under the lava's high water: bare. Half under: native faces and snowy faces.
         Assert.Equal("M_Basalt", R(peak + "Basalt").sharedMaterial.name);
         var ground = R(peak + "Summit ground");
-        Assert.Equal(new[] { "M_Rock_Volcano", "snow.summit-rock" }, Names(ground));
+        Assert.Equal(new[] { "M_Rock_Volcano", "M_Rock_Volcano-Snow" }, Names(ground));
         var split = ground.GetComponent<MeshFilter>().sharedMesh;
         // Five of the eight columns of the 8x8 grid touch the lava (x <= 0): 80 faces stay native, 48 take snow.
         Assert.Equal(new uint[] { 240, 144 }, new[] { split.GetIndexCount(0), split.GetIndexCount(1) });
         // Only with Winter in additional biomes: the caldera and the void.
         Assert.Equal("M_Rock_Volcano", R("Biome_4/Caldera/Volcano/Caldera_Segment/Caldera rocks").sharedMaterial.name);
         Assert.Equal("M_Petrified_Stone 1", R("VOID/Beach/Beach_Segment/Base Rocks").sharedMaterial.name);
-        Assert.Equal(new[] { "snow.shore-basalt", "snow.summit-rock" }, Names(R(peak + "Basalt ledge")));
+        Assert.Equal(new[] { "M_Basalt-Snow", "M_Rock_Volcano-Snow" }, Names(R(peak + "Basalt ledge")));
         var cap = Host.Find("Winter Event distant snow cap").GetComponent<MeshRenderer>();
         Assert.True(cap.enabled);
         R("Biome_4/Caldera/VolcanoModel/VolcanoModel").enabled = false;
@@ -63,7 +63,7 @@ public class BiomeTests
     public void ExpandedBiomesDressTheCalderaGloomCitadelAndVoid()
     {
         Begin(WinterFeatures.SnowTerrain | WinterFeatures.ExpandedBiomes, "Level_2");
-        Assert.Equal("snow.summit-rock", R("Biome_4/Caldera/Volcano/Caldera_Segment/Caldera rocks").sharedMaterial.name);
+        Assert.Equal("M_Rock_Volcano-Snow", R("Biome_4/Caldera/Volcano/Caldera_Segment/Caldera rocks").sharedMaterial.name);
         var swamp = R("Biome_4/Gloom/Swamp_Segment/Swamp rock").sharedMaterial;
         Assert.Equal(("M_SwampRock (Winter)", 1f), (swamp.name, swamp.GetFloat(Shader.PropertyToID("_TopColorAmount"))));
         Assert.Equal(0.78f, R("Biome_4/Gloom/Gloom Temple/Temple_Model").sharedMaterial.GetFloat(Shader.PropertyToID("_TopColorAmount")));
@@ -105,7 +105,7 @@ public class BiomeTests
         Assert.True(prints.GetComponent<MeshRenderer>().enabled);
         Assert.True(prints.GetComponent<MeshFilter>().sharedMesh.GetSubMesh(0).indexCount >= 6 * 6);
         // The footstep reads the snowy surface's name without giving the terrain its own material copy.
-        Assert.Equal("snow.mesa-sand (Instance)", feet.lastSurface);
+        Assert.Equal("M_DesertSand-snow (Instance)", feet.lastSurface);
         Assert.Same(snow, terrain.sharedMaterial);
         Host.Clean();
     }

@@ -51,6 +51,7 @@ namespace PEAKLib.Core
         {
             public Type Type;
             public Type[] Components;
+            public string Name;
             public readonly List<(string Path, Type[] Components)> Children = new();
         }
 
@@ -58,7 +59,8 @@ namespace PEAKLib.Core
         private readonly BaseUnityPlugin plugin;
         private readonly Type[] types;
 
-        // "<address>\t<Type>[\t<Comp,...>]" per asset; "  <child/path>\t<Comp,...>" lines add children to the prefab above.
+        // "<address>\t<Type>[\t<Comp,...> of a prefab, or the asset's name]" per asset (named after its file otherwise);
+        // "  <child/path>\t<Comp,...>" lines add children to the prefab above.
         internal PeakBundle(BaseUnityPlugin plugin, string text)
         {
             this.plugin = plugin;
@@ -72,7 +74,11 @@ namespace PEAKLib.Core
                 if (line.StartsWith("  "))
                     last.Children.Add((cols[0].Trim(), Resolve(cols.Length > 1 ? cols[1] : "")));
                 else
-                    entries[cols[0]] = last = new Entry { Type = Resolve(cols[1])[0], Components = Resolve(cols.Length > 2 ? cols[2] : "") };
+                {
+                    Type type = Resolve(cols[1])[0];
+                    bool prefab = type == typeof(GameObject);
+                    entries[cols[0]] = last = new Entry { Type = type, Components = Resolve(prefab && cols.Length > 2 ? cols[2] : ""), Name = prefab || cols.Length < 3 ? null : cols[2] };
+                }
             }
         }
 
@@ -84,7 +90,7 @@ namespace PEAKLib.Core
         public T LoadAsset<T>(string address) where T : Object
         {
             if (!entries.TryGetValue(address, out Entry entry) || !typeof(T).IsAssignableFrom(entry.Type)) return null;
-            string name = Path.GetFileNameWithoutExtension(address);
+            string name = entry.Name ?? Path.GetFileNameWithoutExtension(address);
             return (T)(entry.Type == typeof(GameObject) ? Prefab(name, entry) : Blank(entry.Type, name));
         }
 
