@@ -35,7 +35,7 @@ public class BiomeTests
         // Five of the eight columns of the 8x8 grid touch the lava (x <= 0): 80 faces stay native, 48 take snow.
         Assert.Equal(new uint[] { 240, 144 }, new[] { split.GetIndexCount(0), split.GetIndexCount(1) });
         // Only with Winter in additional biomes: the caldera and the void.
-        Assert.Equal("M_Rock_Volcano", R("Biome_4/Caldera/Volcano/Caldera_Segment/Caldera rocks").sharedMaterial.name);
+        Assert.Equal("M_Rock_Volcano", R("Biome_4/Caldera/Volcano/Caldera_Segment/Rocks").sharedMaterial.name);
         Assert.Equal("M_Petrified_Stone 1", R("VOID/Beach/Beach_Segment/Base Rocks").sharedMaterial.name);
         Assert.Equal(new[] { "M_Basalt-Snow", "M_Rock_Volcano-Snow" }, Names(R(peak + "Basalt ledge")));
         var cap = Host.Find("Winter Event distant snow cap").GetComponent<MeshRenderer>();
@@ -63,7 +63,7 @@ public class BiomeTests
     public void ExpandedBiomesDressTheCalderaGloomCitadelAndVoid()
     {
         Begin(WinterFeatures.SnowTerrain | WinterFeatures.ExpandedBiomes, "Level_2");
-        Assert.Equal("M_Rock_Volcano-Snow", R("Biome_4/Caldera/Volcano/Caldera_Segment/Caldera rocks").sharedMaterial.name);
+        Assert.Equal("M_Rock_Volcano-Snow", R("Biome_4/Caldera/Volcano/Caldera_Segment/Rocks").sharedMaterial.name);
         var swamp = R("Biome_4/Gloom/Swamp_Segment/Swamp rock").sharedMaterial;
         Assert.Equal(("M_SwampRock (Winter)", 1f), (swamp.name, swamp.GetFloat(Shader.PropertyToID("_TopColorAmount"))));
         Assert.Equal(0.78f, R("Biome_4/Gloom/Gloom Temple/Temple_Model").sharedMaterial.GetFloat(Shader.PropertyToID("_TopColorAmount")));

@@ -283,15 +283,30 @@ public class DecorTests
     {
         Assert.Equal((4, 6, 3), (PileRoutes.Resolve(Segment.Kiln, Biome.BiomeType.Caldera, true), PileRoutes.Resolve(Segment.Kiln, Biome.BiomeType.Gloom, true), PileRoutes.Resolve(Segment.Volcano, Biome.BiomeType.Caldera, true)));
         Assert.Equal((-1, -1, -1), (PileRoutes.Resolve(Segment.Kiln, Biome.BiomeType.Thermalia, false), PileRoutes.Resolve(Segment.Peak, Biome.BiomeType.Shore, false), PileRoutes.Resolve(Segment.Beach, Biome.BiomeType.Tropics, true)));
-        Open(WinterFeatures.HolidayPiles | WinterFeatures.ExpandedBiomes);
-        MapHandler.JumpToSegment(Segment.Peak);
-        Engine.Step(120);
-        var piles = Live("Winter Snow Pile");
+        // With the biomes snowed too: piles on the snowed Mesa, the caldera's rocks and the void's ledges.
+        Open(WinterFeatures.HolidayPiles | WinterFeatures.ExpandedBiomes | WinterFeatures.SnowTerrain);
+        Assert.Equal("M_DesertSand-snow", Host.Find("Map").transform.Find("Biome_3/Mesa/Terrain").GetComponent<MeshRenderer>().sharedMaterial.name);
+        Assert.NotEmpty(On(Segment.Desert, "Mesa"));
+        Assert.NotEmpty(On(Segment.Caldera, "Caldera"));
+        var piles = On(Segment.Peak, "Beach_Segment");
         Assert.Equal(8, piles.Count);
-        Assert.All(piles, p => Assert.Equal("Beach_Segment", p.transform.parent.name));
         var placed = WinterPiles.State.piles.Where(p => p.segment == 7).Select(p => p.position).ToList();
         Assert.All(placed, a => Assert.Single(placed, b => (a - b).sqrMagnitude < 225));
         Host.Clean();
+        // Where the Gloom holds the Volcano segment, piles lie in its swamp.
+        Open(WinterFeatures.HolidayPiles | WinterFeatures.ExpandedBiomes, "Level_2");
+        Assert.NotEmpty(On(Segment.Volcano, "Swamp_Segment"));
+        Host.Clean();
+    }
+
+    // Goes to the segment and returns the piles shown there, each under the segment's root.
+    static List<GameObject> On(Segment segment, string root)
+    {
+        MapHandler.JumpToSegment(segment);
+        Engine.Step(240);
+        var piles = Live("Winter Snow Pile");
+        Assert.All(piles, p => Assert.Equal(root, p.transform.parent.name));
+        return piles;
     }
 
     [Fact]

@@ -271,10 +271,12 @@ public static partial class GameHost
     }
 
     // The run's map: one segment per biome along a slope rising 25 degrees towards +z, each with its
-    // terrain, campfire and luggage, then the void at the peak.
+    // terrain, campfire and luggage, then the void at the peak. Odd levels climb the Roots and the Alpine;
+    // from Level_2 on, the Gloom's swamp is the Volcano segment and its temple the Kiln.
     static void Level(Transform map, string name)
     {
         int variant = int.TryParse(name.Substring(name.IndexOf('_') + 1), out int n) ? n : 0;
+        bool gloom = variant >= 2;
         var handler = map.gameObject.AddComponent<MapHandler>();
         MapHandler.Instance = handler;
         var slope = Quaternion.Euler(-25, 0, 0);
@@ -283,8 +285,8 @@ public static partial class GameHost
             ("Biome_1/Beach", Segment.Beach, Biome.BiomeType.Shore, new(2.9f, 841, -435), "M_Rock"),
             (variant % 2 == 0 ? "Biome_2/Tropics" : "Biome_2/Roots", Segment.Alpine, variant % 2 == 0 ? Biome.BiomeType.Tropics : Biome.BiomeType.Roots, new(2.9f, 720, 166), "M_Forest_rock"),
             (variant % 2 == 0 ? "Biome_3/Mesa" : "Biome_3/Alpine", Segment.Desert, variant % 2 == 0 ? Biome.BiomeType.Desert : Biome.BiomeType.Alpine, new(2.9f, 1092, 725), variant % 2 == 0 ? "M_DesertSand" : "M_Rock_ice"),
-            ("Biome_4/Caldera", Segment.Caldera, Biome.BiomeType.Caldera, new(2.9f, 1300, 1300), "M_Rock_Volcano"),
-            ("Biome_4/Caldera/Volcano", Segment.Kiln, Biome.BiomeType.Caldera, new(2.9f, 1500, 1700), "M_Rock_Volcano"),
+            (gloom ? "Biome_4/Gloom/Swamp_Segment" : "Biome_4/Caldera", Segment.Caldera, gloom ? Biome.BiomeType.Gloom : Biome.BiomeType.Caldera, new(2.9f, 1300, 1300), gloom ? "M_SwampRock_Swampy" : "M_Rock_Volcano"),
+            (gloom ? "Biome_4/Gloom/Temple_Segment" : "Biome_4/Caldera/Volcano", Segment.Kiln, gloom ? Biome.BiomeType.Gloom : Biome.BiomeType.Caldera, new(2.9f, 1500, 1700), gloom ? "M_Rock" : "M_Rock_Volcano"),
             ("VOID/Beach/Beach_Segment", Segment.Peak, Biome.BiomeType.Shore, new(2.9f, 1800, 2100), "M_Petrified_Stone"),
         };
         var segments = new List<MapHandler.MapSegment>();

@@ -1,5 +1,6 @@
-// Stand-in for the game's biome content that the winter dressing searches for (the volcano summit and its lava river, the
-// caldera, the gloom with its citadel, the void's rocks), built in code from the plugin's paths and material names: not the game.
+// Stand-in for the game's biome content that the winter dressing and piles search for (the volcano summit and its lava
+// river, the caldera's rocks, the gloom with its swamp water and citadel, the void's rocks), built in code from the plugin's
+// paths and material names: not the game.
 using UnityEngine;
 
 public static partial class GameHost
@@ -46,8 +47,9 @@ public static partial class GameHost
 
     static void Biomes(Transform map, int variant)
     {
-        // The summit: ground that the lava river half covers, a hold, a basalt block wholly under the lava, its wildflowers.
-        var volcano = map.Find("Biome_4/Caldera/Volcano");
+        // The summit: ground that the lava river half covers, a hold, a basalt block wholly under the lava, its wildflowers
+        // (where the Gloom holds the route, the volcano stands beside it).
+        var volcano = At(map, "Biome_4/Caldera/Volcano").transform;
         var peak = At(volcano, "Volcano_Segment/Peak_Kiln Variant").transform;
         var ground = At(peak, "Summit ground", typeof(MeshFilter), typeof(MeshRenderer), typeof(MeshCollider));
         ground.layer = HelperFunctions.TerrainLayer;
@@ -77,15 +79,20 @@ public static partial class GameHost
         surface.transform.localScale = new Vector3(20, 1, 40);
         surface.GetComponent<MeshFilter>().sharedMesh = Quad();
         surface.GetComponent<MeshRenderer>().sharedMaterial = Mat("M_Lava");
-        Solid(volcano, "Caldera_Segment/Caldera rocks", "M_Rock_Volcano", Summit + new Vector3(0, -100, -200), Vector3.one * 6, "W/Terrain");
+        // The caldera's rocks and the run-up to its lava temple, level enough for piles.
+        Ground(volcano, "Caldera_Segment/Rocks", "M_Rock_Volcano", Summit + new Vector3(0, -100, -200), Quaternion.identity, 60, 60);
+        Ground(volcano, "Caldera_Segment/Entrance/LavaTemple", "M_Rock_Volcano", Summit + new Vector3(0, -90, -260), Quaternion.identity, 20, 20);
         // The void's petrified rocks.
         var rocks = Solid(map, "VOID/Beach/Beach_Segment/Base Rocks", "M_Petrified_Stone 1", new Vector3(60, 1850, 2100), Vector3.one * 4);
         rocks.sharedMaterial.SetFloat("_TopColorAmount", 0);
         if (variant < 2) return;
-        // The gloom: swamp rocks and willows, the temple, and the citadel with its rooms and peak.
+        // The gloom: swamp rocks, water beside the swamp's terrace and willows, the temple, and the citadel with its rooms and peak.
         var gloom = At(map, "Biome_4/Gloom").transform;
         var swampRock = Solid(gloom, "Swamp_Segment/Swamp rock", "M_SwampRock", Citadel + new Vector3(0, 0, -150), Vector3.one * 5);
         swampRock.sharedMaterial.SetFloat("_TopColorAmount", 0);
+        var water = Model(gloom, "Swamp_Segment/Misc/WaterHazard_Swamp", "M_Water_Swamp", 1);
+        water.transform.position = gloom.Find("Swamp_Segment/Terrace").position + new Vector3(45, 0.5f, 0);
+        water.transform.localScale = new Vector3(30, 1, 60);
         var willow = Solid(gloom, "Swamp_Segment/Willow", "M_Willow_Swamp", Citadel + new Vector3(20, 0, -150), Vector3.one * 3);
         willow.sharedMaterial.SetColor("_BaseColor", new Color(0.2f, 0.4f, 0.1f, 0.5f));
         Solid(gloom, "Gloom Temple/Temple_Model", "M_Rock 1", Citadel + new Vector3(-40, 0, -100), Vector3.one * 8);
