@@ -14,11 +14,11 @@ public class ItemTests
 {
     // The plugin started with only the winter items on, in a run's first scene.
     // Online, a room is hosted with the game's room options, as for playing with friends.
-    Character Begin(bool online = false)
+    Character Begin(bool online = false, string level = "Level_0")
     {
         Host.Start(WinterFeatures.CustomWinterItems, offline: !online);
         if (online) PhotonNetwork.CreateRoom("Friends", NetworkingUtilities.HostRoomOptions());
-        Host.Load("Level_0");
+        Host.Load(level);
         return Character.localCharacter;
     }
 
@@ -126,9 +126,9 @@ public class ItemTests
     }
 
     [Fact]
-    public void MistletoeHangsOnAWallAndEasesTheScoutBelow()
+    public void MistletoeHangsOnACliffAndEasesTheScoutBelow()
     {
-        var me = Begin();
+        var me = AtCliff(Begin());
         me.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Cold, 0.5f);
         Assert.True(Hang(me));
         Engine.Step(120);
@@ -136,14 +136,18 @@ public class ItemTests
         Host.Clean();
     }
 
-    // Hangs a held sprig on a wall ahead of and above the scout, the camera aimed at it.
+    // Walks the scout to the foot of the beach cliff, its face 1.3 ahead (+x) of the scout's head.
+    static Character AtCliff(Character me)
+    {
+        float face = Host.Find("Cliff").GetComponent<Collider>().bounds.min.x;
+        me.transform.position += Vector3.right * (face - 1.3f - me.refs.head.transform.position.x);
+        return me;
+    }
+
+    // Hangs a held sprig on the cliff face ahead of and above the scout, the camera aimed at it.
     static MistletoeSprig Hang(Character me)
     {
-        var head = me.refs.head.transform.position;
-        var wall = new GameObject("Wall", typeof(BoxCollider)) { layer = HelperFunctions.MapLayer };
-        wall.transform.position = head + Vector3.right * 1.3f;
-        wall.GetComponent<BoxCollider>().size = new Vector3(0.2f, 6, 6);
-        MainCamera.instance.transform.SetPositionAndRotation(head, Quaternion.LookRotation(new Vector3(1, 0.6f, 0)));
+        MainCamera.instance.transform.SetPositionAndRotation(me.refs.head.transform.position, Quaternion.LookRotation(new Vector3(1, 0.6f, 0)));
         var sprig = Use(Hold(me, Prefab("HiccupWinterMistletoe")), 0.6f);
         Assert.False(sprig);
         return Object.FindFirstObjectByType<MistletoeSprig>();
@@ -209,11 +213,10 @@ public class ItemTests
     [Fact]
     public void SnowGlobeShelterHoldsOffWindChillForTwoCharges()
     {
-        var me = Begin();
-        var storm = new GameObject("Storm", typeof(PhotonView)).AddComponent<WindChillZone>();
-        storm.windZoneBounds = new Bounds(me.Center, Vector3.one * 40);
-        storm.windActive = true;
-        storm.untilSwitch = 1000;
+        var me = Begin(level: "Level_1");
+        // The odd levels' third segment is the Alpine, where the game's storm blows; a long gust begins.
+        MapHandler.JumpToSegment(Segment.Desert);
+        Host.Find("Snow Storm").GetComponent<WindChillZone>().RPCA_ToggleWind(true, Vector3.right, 1000);
         var globe = Hold(me, Prefab("HiccupWinterSnowGlobe"));
         Engine.Step(120);
         float cold = Status(me, CharacterAfflictions.STATUSTYPE.Cold);
@@ -391,14 +394,15 @@ public class ItemTests
     [Fact]
     public void MistletoePulsesNameTwoScoutsAndClientsEaseOnlyTheirOwn()
     {
-        var me = Begin(true);
+        var me = AtCliff(Begin(true));
         var friend = Host.Friend(Vector3.right * 0.8f);
         friend.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Poison, 0.3f);
         me.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, 0.3f);
         var mount = Hang(me);
         Engine.Step(40);
         var pulse = (object[])PhotonNetwork.Raised.Last(e => e.Code == 181).Content;
-        Assert.Equal(new[] { friend.photonView.ViewID, me.photonView.ViewID }.OrderBy(v => v), ((int[])pulse[3]).OrderBy(v => v));
+        // Each scout is measured from its own torso: the friend, nearer below the sprig, comes first.
+        Assert.Equal(new[] { friend.photonView.ViewID, me.photonView.ViewID }, (int[])pulse[3]);
         Assert.Equal(0.3f, Status(friend, CharacterAfflictions.STATUSTYPE.Poison));
         // Once the friend hosts, only its pulses count here, and only for the scout they name.
         PhotonNetwork.SetMasterClient(PhotonNetwork.CurrentRoom.GetPlayer(2));

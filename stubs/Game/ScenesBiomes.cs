@@ -1,7 +1,8 @@
-// Stand-in for the game's biome content that the winter dressing and piles search for (the volcano summit and its lava
-// river, the caldera's rocks, the gloom with its swamp water and citadel, the void's rocks), built in code from the plugin's
-// paths and material names: not the game.
+// Stand-in for the game's biome content that the winter dressing, piles, weather and items search for (the volcano summit
+// and its lava river, the caldera's rocks, the gloom with its swamp water and citadel, the void's rocks, the Roots wind and
+// the Alpine storm, a beach cliff), built in code from the plugin's paths and material names: not the game.
 using UnityEngine;
+using Photon.Pun;
 
 public static partial class GameHost
 {
@@ -85,6 +86,20 @@ public static partial class GameHost
         // The void's petrified rocks.
         var rocks = Solid(map, "VOID/Beach/Beach_Segment/Base Rocks", "M_Petrified_Stone 1", new Vector3(60, 1850, 2100), Vector3.one * 4);
         rocks.sharedMaterial.SetFloat("_TopColorAmount", 0);
+        // A steep cliff face on the map layer beside the beach's spawn, clear of the band the piles search.
+        Rock(map, "Biome_1/Beach/Cliff", map.Find("Biome_1/Beach/Spawn").position + Vector3.right * 115, new Vector3(6, 40, 12));
+        // The weather, each over its segment's ground: the Roots wind with its zone, the Alpine storm.
+        bool Wind(string segment, string path)
+        {
+            var parent = map.Find(segment);
+            if (!parent) return false;
+            var zone = At(parent, path, typeof(PhotonView), typeof(WindChillZone)).GetComponent<WindChillZone>();
+            zone.windZoneBounds = parent.Find("Terrain").GetComponent<Collider>().bounds;
+            zone.windZoneBounds.Expand(Vector3.up * 80);
+            return true;
+        }
+        if (Wind("Biome_2/Roots", "Wind/Wind Zone")) At(map, "Biome_2/Roots/Wind", typeof(RootsWind));
+        Wind("Biome_3/Alpine", "Snow Storm");
         if (variant < 2) return;
         // The gloom: swamp rocks, water beside the swamp's terrace and willows, the temple, and the citadel with its rooms and peak.
         var gloom = At(map, "Biome_4/Gloom").transform;
