@@ -50,10 +50,10 @@ public class BiomeTests
         Engine.Step();
         Assert.Equal(new[] { "97,145,129,255", "189,101,123,255", "123,158,211,255", "0,0,0,0" }, px.Select(c => $"{c.r},{c.g},{c.b},{c.a}"));
         Host.Clean();
-        // Leaving the room undoes the dressing in place.
+        // Leaving the room undoes the dressing in place, as soon as the game's connector hears of it.
         PhotonNetwork.OfflineMode = false;
-        Engine.Step(30);
         Assert.Equal("M_DesertSand", R("Biome_3/Mesa/Terrain").sharedMaterial.name);
+        Engine.Step();
         Assert.Equal(new[] { "M_Rock_Volcano" }, Names(ground));
         Assert.Equal("Grid", ground.GetComponent<MeshFilter>().sharedMesh.name);
         Assert.False(cap);

@@ -199,6 +199,7 @@ public static partial class GameHost
         if (name != "Airport" && name != "WilIsland" && !name.StartsWith("Level_")) return;
         if (!PhotonNetwork.InRoom) PhotonNetwork.OfflineMode = true;
         At(null, "GAME", typeof(RunManager), typeof(DayNightManager), typeof(Interaction), typeof(SpecialDayManager), typeof(GUIManager), typeof(Customization));
+        At(null, "NetworkConnector", typeof(NetworkConnector));
         var map = At(null, "Map").transform;
         if (name == "Airport") Airport(map); else Level(map, name);
         Scout(name == "Airport" ? new Vector3(0, 1, 0) : MapHandler.Instance.segments[0].reconnectSpawnPos.position);
