@@ -62,8 +62,11 @@ public class BiomeTests
     [Fact]
     public void ExpandedBiomesDressTheCalderaGloomCitadelAndVoid()
     {
-        Begin(WinterFeatures.SnowTerrain | WinterFeatures.ExpandedBiomes, "Level_2");
+        Begin(WinterFeatures.SnowTerrain | WinterFeatures.ExpandedBiomes | WinterFeatures.HolidayPiles, "Level_2");
         Assert.Equal("M_Rock_Volcano-Snow", R("Biome_4/Caldera/Volcano/Caldera_Segment/Rocks").sharedMaterial.name);
+        // The swamp's own ground and the void's ground, on the game's rock shader, take the snow rock's top.
+        Assert.Equal(new[] { "M_SwampRock_Swampy (Winter)", "M_SwampRock_Swampy (Winter)", "M_Petrified_Stone (Winter)" },
+            new[] { "Biome_4/Gloom/Swamp_Segment/Terrain", "Biome_4/Gloom/Swamp_Segment/Terrace", "VOID/Beach/Beach_Segment/Ground" }.Select(p => R(p).sharedMaterial.name));
         var swamp = R("Biome_4/Gloom/Swamp_Segment/Swamp rock").sharedMaterial;
         Assert.Equal(("M_SwampRock (Winter)", 1f), (swamp.name, swamp.GetFloat(Shader.PropertyToID("_TopColorAmount"))));
         Assert.Equal(0.78f, R("Biome_4/Gloom/Gloom Temple/Temple_Model").sharedMaterial.GetFloat(Shader.PropertyToID("_TopColorAmount")));
@@ -82,6 +85,12 @@ public class BiomeTests
         Assert.True(Host.Count("Tower festoon") > 0);
         var flowers = Host.Find("Map").transform.Find("Biome_4/Gloom/Temple_Segment/Peak/Wildflowers").GetComponent<SimpleDrawMesh>().drawPools[0].material;
         Assert.Equal(("Wildflowers (Winter)", "Winter wildflowers"), (flowers.name, flowers.GetTexture("_Shape").name));
+        // The temple's route lays piles on the temple model and on its stairs.
+        MapHandler.JumpToSegment(Segment.Kiln);
+        Engine.Step(240);
+        var on = WinterPiles.State.piles.Where(p => p.segment == 6).Select(p => Physics.Raycast(p.position + Vector3.up, Vector3.down, out var hit, 2) ? hit.collider.name : "").ToList();
+        Assert.Contains("Temple_Model", on);
+        Assert.Contains("Stairs", on);
         Host.Clean();
     }
 
@@ -170,7 +179,7 @@ public class BiomeTests
         Begin(WinterFeatures.SnowTerrain, "Level_1");
         var roots = R("Biome_2/Roots/Terrain");
         var snowy = roots.sharedMaterial;
-        var purple = new Material(Shader.Find("W/Terrain")) { name = "M_Forest_rock_purple" };
+        var purple = new Material(Shader.Find("W/Peak_Rock")) { name = "M_Forest_rock_purple" };
         var swapper = roots.transform.parent.gameObject.AddComponent<ChildMaterialSwapper>();
         swapper.themes = new[] { purple };
         swapper.ApplyRandomTheme();

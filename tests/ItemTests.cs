@@ -85,6 +85,13 @@ public class ItemTests
         Assert.True(friend.GetComponent<WrappingPaperOutfit>());
         Assert.False(roll);
         Assert.Equal("!" + token, room.CustomProperties[receipt]);
+        // The beach cliff's handhold refuses the wrapped friend; an unwrapped scout takes it.
+        var hold = Host.Find("Map").GetComponentInChildren<ClimbHandle>();
+        Assert.False(hold.IsInteractible(friend));
+        hold.Interact(friend);
+        Assert.True(hold.IsInteractible(me));
+        hold.Interact(me);
+        Assert.Equal((null, hold), (friend.data.currentClimbHandle, me.data.currentClimbHandle));
         Host.Clean();
     }
 

@@ -11,8 +11,16 @@ public static partial class GameHost
     static readonly Dictionary<string, Material> mats = new();
     static Mesh box, quad;
 
-    static Material Mat(string name, string shader = "W/Character") =>
-        mats.TryGetValue(name, out var m) && m ? m : mats[name] = new Material(Shader.Find(shader)) { name = name };
+    // The game's shaders: items and props, and rock, whose materials carry the amount of their top colour (none here).
+    const string ItemShader = "W/Character", RockShader = "W/Peak_Rock";
+
+    static Material Mat(string name, string shader = ItemShader)
+    {
+        if (mats.TryGetValue(name, out var m) && m) return m;
+        m = mats[name] = new Material(Shader.Find(shader)) { name = name };
+        if (shader == RockShader) m.SetFloat("_TopColorAmount", 0);
+        return m;
+    }
 
     static Mesh Box()
     {
@@ -78,13 +86,13 @@ public static partial class GameHost
         return t.gameObject;
     }
 
-    static MeshRenderer Model(Transform parent, string path, string material, float size = 0.3f)
+    static MeshRenderer Model(Transform parent, string path, string material, float size = 0.3f, string shader = ItemShader)
     {
         var go = At(parent, path, typeof(MeshFilter), typeof(MeshRenderer));
         go.transform.localScale = Vector3.one * size;
         go.GetComponent<MeshFilter>().sharedMesh = Box();
         var r = go.GetComponent<MeshRenderer>();
-        r.sharedMaterial = Mat(material);
+        r.sharedMaterial = Mat(material, shader);
         return r;
     }
 
@@ -266,7 +274,7 @@ public static partial class GameHost
         go.transform.SetPositionAndRotation(position, rotation);
         go.transform.localScale = new Vector3(width, 1, length);
         go.GetComponent<MeshFilter>().sharedMesh = Quad();
-        go.GetComponent<MeshRenderer>().sharedMaterial = Mat(material, "W/Terrain");
+        go.GetComponent<MeshRenderer>().sharedMaterial = Mat(material, RockShader);
         var c = go.GetComponent<MeshCollider>();
         c.sharedMesh = Quad();
         return c;

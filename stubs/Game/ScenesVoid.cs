@@ -28,9 +28,9 @@ public static partial class GameHost
         }
     }
 
-    static MeshCollider Rock(Transform parent, string path, Vector3 position, Vector3 scale)
+    static MeshCollider Rock(Transform parent, string path, Vector3 position, Vector3 scale, string material = "M_Rock")
     {
-        var r = Model(parent, path, "M_Rock", 1);
+        var r = Model(parent, path, material, 1, RockShader);
         r.gameObject.layer = HelperFunctions.MapLayer;
         r.transform.position = position;
         r.transform.localScale = scale;
@@ -68,7 +68,7 @@ public static partial class GameHost
         for (int i = 0; i < v.Length; i++) v[i].y = v[i].y * 3 - 2;
         cyl.vertices = v;
         cyl.RecalculateBounds();
-        var hand = Model(segment, "Default/Props/Hands/Hand", "M_Rock", 1);
+        var hand = Model(segment, "Default/Props/Hands/Hand", "M_Rock", 1, RockShader);
         hand.GetComponent<MeshFilter>().sharedMesh = cyl;
         hand.transform.position = shrine + new Vector3(-20, 5, 0);
         Rock(segment, "Default/Rock Tower", shrine + new Vector3(14, 25, 22), new Vector3(6, 30, 6));

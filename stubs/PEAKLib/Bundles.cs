@@ -51,7 +51,7 @@ namespace PEAKLib.Core
         {
             public Type Type;
             public Type[] Components;
-            public string Name;
+            public string Name, Shader;
             public readonly List<(string Path, Type[] Components)> Children = new();
         }
 
@@ -59,7 +59,8 @@ namespace PEAKLib.Core
         private readonly BaseUnityPlugin plugin;
         private readonly Type[] types;
 
-        // "<address>\t<Type>[\t<Comp,...> of a prefab, or the asset's name]" per asset (named after its file otherwise);
+        // "<address>\t<Type>[\t<Comp,...> of a prefab, or the asset's name[\t<shader> of a material]]" per asset (named after its
+        // file otherwise);
         // "  <child/path>\t<Comp,...>" lines add children to the prefab above.
         internal PeakBundle(BaseUnityPlugin plugin, string text)
         {
@@ -77,7 +78,7 @@ namespace PEAKLib.Core
                 {
                     Type type = Resolve(cols[1])[0];
                     bool prefab = type == typeof(GameObject);
-                    entries[cols[0]] = last = new Entry { Type = type, Components = Resolve(prefab && cols.Length > 2 ? cols[2] : ""), Name = prefab || cols.Length < 3 ? null : cols[2] };
+                    entries[cols[0]] = last = new Entry { Type = type, Components = Resolve(prefab && cols.Length > 2 ? cols[2] : ""), Name = prefab || cols.Length < 3 ? null : cols[2], Shader = cols.Length > 3 ? cols[3] : null };
                 }
             }
         }
@@ -91,7 +92,7 @@ namespace PEAKLib.Core
         {
             if (!entries.TryGetValue(address, out Entry entry) || !typeof(T).IsAssignableFrom(entry.Type)) return null;
             string name = entry.Name ?? Path.GetFileNameWithoutExtension(address);
-            return (T)(entry.Type == typeof(GameObject) ? Prefab(name, entry) : Blank(entry.Type, name));
+            return (T)(entry.Type == typeof(GameObject) ? Prefab(name, entry) : Blank(entry.Type, name, entry.Shader));
         }
 
         // Completes on a later frame, as an asynchronous load does.
@@ -109,7 +110,7 @@ namespace PEAKLib.Core
             request.Finish();
         }
 
-        private static Object Blank(Type type, string name)
+        private static Object Blank(Type type, string name, string shader)
         {
             Object asset;
             if (type == typeof(Texture2D))
@@ -119,8 +120,9 @@ namespace PEAKLib.Core
                 texture.Apply();
                 asset = texture;
             }
-            // Materials take the game's item shader, which the plugin expects its materials to share.
-            else if (type == typeof(Material)) asset = new Material(Shader.Find("W/Character"));
+            // Materials take the game's shader that their line names, or its item shader, which the plugin expects its
+            // materials to share.
+            else if (type == typeof(Material)) asset = new Material(Shader.Find(shader ?? "W/Character"));
             else if (type == typeof(AudioClip)) asset = AudioClip.Create(name, 44100, 1, 44100, false);
             else asset = (Object)Activator.CreateInstance(type, true);
             asset.name = name;
