@@ -189,7 +189,7 @@ internal sealed class CapybaraSpringSite
             var peakWit = stageRoot ? terrain.Find("Peak") ?? terrain.Find("Peak_Kiln Variant") : (ActiveHere(peak) ? peak.transform : null);
             summit = peakWit;
         }
-        foreach (var water in waters)
+        foreach (var water in WaterZones)
             if (ActiveHere(water))
                 wet.Add(water.zoneBounds);
         if (this.route == PileRoute.Gloom)

@@ -453,10 +453,10 @@ internal static class LavaSnowMesh
     {
         var template = source.Template;
         var mesh = share ? new Mesh() : UnityEngine.Object.Instantiate(template);
+        // Vertices past 65535 need 32-bit indices, set before the positions so they are accepted.
+        mesh.indexFormat = source.Positions.Length > ushort.MaxValue ? IndexFormat.UInt32 : template.indexFormat;
         // Share the immutable positions; only these derived terrain indices are duplicated.
         if (share) mesh.vertices = source.Positions;
-        // Vertices past 65535 need 32-bit indices.
-        mesh.indexFormat = source.Positions.Length > ushort.MaxValue ? IndexFormat.UInt32 : template.indexFormat;
         mesh.name = template.name + " (winter waterline)";
         mesh.hideFlags = HideFlags.DontSave;
         mesh.subMeshCount = source.Indices.Length * 2;

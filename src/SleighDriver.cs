@@ -102,6 +102,8 @@ namespace PeakWinterEvent
 
                 // The Santa outfit is baked from the posed body; with the coat on, the body
                 // switches to its under-coat mesh and winter material slots.
+                // A repeated Prepare frees the meshes it baked before.
+                if (coat) Object.Destroy(coat);
                 coat = ScoutmasterOutfit.Bake(skinned);
                 // The body is swapped only when a coat was baked and the body has three material
                 // slots. Otherwise the original mesh and materials stay.
@@ -114,6 +116,7 @@ namespace PeakWinterEvent
                     skinned.sharedMesh = undercoat;
                     uniform = ScoutmasterOutfit.WinterSlots(uniform);
                 }
+                if (driver) Object.Destroy(driver);
                 driver = new Mesh { name = "Seated Scoutmaster" };
                 // With useScale false the renderer's scale is left out; Seat applies Scale
                 // instead.

@@ -132,6 +132,9 @@ internal sealed class WinterSnowmanContact : MonoBehaviour
                 {
                     if (collider != null && collider.enabled && collider.Raycast(ray, out RaycastHit _, distance))
                     {
+                        // The crossing is reported once: this flight goes on from here.
+                        flight.Previous = current;
+                        flights[i] = flight;
                         Report(item.photonView);
                         // Leaves the loop after a hit. Flights not yet visited keep their old
                         // point until the next step.
@@ -248,7 +251,7 @@ internal static class WinterSnowmen
         {
             if (crumble && body.activeInHierarchy)
             {
-                SnowmanAppearance.Crumble(body.transform, SnowmanLoot.Seed(State.Run, route));
+                SnowmanAppearance.Crumble(body.transform, SnowmanLoot.Seed(Chain.Seed(State.Run), route));
             }
         }
         finally

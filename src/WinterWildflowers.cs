@@ -138,6 +138,8 @@ namespace PeakWinterEvent
             RenderTexture.ReleaseTemporary(staging);
             staging = null;
 
+            // A failed readback drops the entry, so a later call for this atlas tries again.
+            if (read.hasError) atlases.Remove(source);
             if (waiting.Count == 0 || !source || read.hasError) return;
 
             // Colour space and sampling settings follow the source atlas. Mipmaps are allocated

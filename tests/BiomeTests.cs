@@ -229,6 +229,16 @@ public class BiomeTests
         Assert.False(flood.Covers(new Bounds(new Vector3(1, 20, 0), Vector3.one)));
         Assert.True(flood.Intersects(new Bounds(new Vector3(1, -100, 0), Vector3.one)));
         Assert.False(flood.Intersects(new Bounds(Vector3.up * 53, Vector3.one)));
+        // Ground of more than 65535 vertices, one face under the lava and one clear of it, splits with all its positions.
+        var points = new Vector3[70000];
+        points[1] = Vector3.forward; points[2] = Vector3.right;
+        points[3] = new Vector3(5, 0, 5); points[4] = new Vector3(5, 0, 6); points[5] = new Vector3(6, 0, 5);
+        var ground = new GameObject("Ground", typeof(MeshFilter), typeof(MeshRenderer));
+        var wide = ground.GetComponent<MeshFilter>().sharedMesh = new Mesh { indexFormat = IndexFormat.UInt32, vertices = points, triangles = new[] { 0, 1, 2, 3, 4, 5 } };
+        wide.RecalculateBounds();
+        var rock = new Material(Shader.Find("W/Peak_Rock"));
+        Assert.True(LavaSnowMesh.TrySplit(ground.GetComponent<MeshRenderer>(), flood, new[] { rock }, new[] { new Material(rock) }, out _, out Mesh split, out _, out _));
+        Assert.Equal(70000, split.vertexCount);
         Host.Clean();
     }
 

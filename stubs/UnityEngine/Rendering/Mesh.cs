@@ -77,6 +77,12 @@ public sealed class Mesh : Object
     void SetChannel(VertexAttribute a, int dim, VertexAttributeFormat format, float[] values, string what)
     {
         int n = values.Length / dim;
+        // 16-bit indices reach 65535 vertices at most: more positions are refused, as the engine does.
+        if (a == VertexAttribute.Position && n > ushort.MaxValue && ifmt == IndexFormat.UInt16)
+        {
+            Debug.LogError($"Mesh.{what} is too large. A mesh with 16-bit indices may not have more than 65535 vertices.");
+            return;
+        }
         if (a == VertexAttribute.Position) { if (n != count) Resize(n); }
         else if (n != count && n != 0)
         {
