@@ -239,10 +239,10 @@ namespace PeakWinterEvent
                     CanWrapNow(deal.Giver, target, deal.Roll))
                 {
                     Room room = PhotonNetwork.CurrentRoom;
-                    var expected = new ExitGames.Client.Photon.Hashtable { [deal.Receipt] = deal.Token };
-                    var settled = new ExitGames.Client.Photon.Hashtable { [deal.Receipt] = "" };
+                    var claim = new ExitGames.Client.Photon.Hashtable { [deal.Receipt] = deal.Token };
+                    var expected = new ExitGames.Client.Photon.Hashtable { [deal.Receipt] = "" };
                     if (room != null && Equals(room.CustomProperties[deal.Receipt], "") &&
-                        room.SetCustomProperties(expected, settled))
+                        room.SetCustomProperties(claim, expected))
                     {
                         deal.Committed = true;
                         return;
