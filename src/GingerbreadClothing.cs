@@ -106,15 +106,15 @@ internal sealed class GingerbreadClothing
             Color32 p = Pixel(x, y);
             // Only dark, visible pixels are adjusted.
             if (p.a < 64 || p.r > 75 || p.g > 75 || p.b > 75) continue;
-            Vector2 alpha = new Vector2(Alpha(x + sample, y) - Alpha(x - sample, y),
+            Vector2 gradient = new Vector2(Alpha(x + sample, y) - Alpha(x - sample, y),
                 Alpha(x, y + sample) - Alpha(x, y - sample));
             // A strong alpha edge is required: the combined alpha difference across 2 * sample
             // pixels must reach 80.
-            if (alpha.sqrMagnitude < 80 * 80) continue;
+            if (gradient.sqrMagnitude < 80 * 80) continue;
             // The gradient points toward higher alpha, so this steps inward from the edge.
-            alpha = alpha.normalized * sample;
-            int fx = Mathf.Clamp(Mathf.RoundToInt(x + alpha.x), xMin, xMax);
-            int fy = Mathf.Clamp(Mathf.RoundToInt(y + alpha.y), yMin, yMax);
+            gradient = gradient.normalized * sample;
+            int fx = Mathf.Clamp(Mathf.RoundToInt(x + gradient.x), xMin, xMax);
+            int fy = Mathf.Clamp(Mathf.RoundToInt(y + gradient.y), yMin, yMax);
             Color32 fill = Pixel(fx, fy);
             if (fill.a < 230) continue;
             // Blend 70% toward the inner colour but keep the original pixel's alpha.
@@ -229,9 +229,9 @@ internal sealed class GingerbreadClothing
         if (source is null)
         {
             // Chest v is scaled by armRow so the fallback bands line up with the sleeves.
-            float generatedArmRow = chest ? v * armRow : v;
-            return generatedArmRow < .1f && Mathf.Abs(across) < .34f ? new Color32(246, 224, 172, 255) :
-                generatedArmRow < .61f ? new Color32(151, 165, 122, 255) : new Color32(103, 130, 122, 255);
+            float fallbackV = chest ? v * armRow : v;
+            return fallbackV < .1f && Mathf.Abs(across) < .34f ? new Color32(246, 224, 172, 255) :
+                fallbackV < .61f ? new Color32(151, 165, 122, 255) : new Color32(103, 130, 122, 255);
         }
 
         float centre = .5f * (xMin + xMax);
@@ -241,7 +241,7 @@ internal sealed class GingerbreadClothing
             // The one-pixel inset keeps ix + 1 within xMax.
             modelX = Mathf.Lerp(xMin + 1, xMax - 1, .5f + across * .5f);
             int ix = Mathf.FloorToInt(modelX);
-            float host = Mathf.Lerp(top[ix], top[ix + 1], modelX - ix);
+            float hostTop = Mathf.Lerp(top[ix], top[ix + 1], modelX - ix);
             float hostBottom = Mathf.Lerp(bottom[ix], bottom[ix + 1], modelX - ix);
             // Chest rows run from just under the column's top edge down to a shoulder line at
             // armRow. Toward the sides (|across| .57 to .78) that line drops to armRow + .09, kept
@@ -251,7 +251,7 @@ internal sealed class GingerbreadClothing
                 Mathf.Lerp(yMin, yMax - 1, armRow),
                 Math.Min(hostBottom - 1.5f, Row(armRow + .09f)),
                 outward);
-            modelY = Mathf.Lerp(Math.Min(host + 1f, shoulderTop), shoulderTop, v);
+            modelY = Mathf.Lerp(Math.Min(hostTop + 1f, shoulderTop), shoulderTop, v);
         }
         else
         {

@@ -62,9 +62,9 @@ sealed class GingerbreadScout : ModItemComponent {
             if (player != null && !player.IsInactive) everyone.Add(player);
         if (everyone.Count == 0) return GingerbreadLook.Default;
         // Everyone in the room reads the same unique ID and gets the same answer.
-        var even = everyone[new System.Random(id.GetHashCode()).Next(everyone.Count)];
+        var chosen = everyone[new System.Random(id.GetHashCode()).Next(everyone.Count)];
         var clothes = GameHandler.GetService<PersistentPlayerDataService>()
-            ?.GetPlayerData(even)?.customizationData;
+            ?.GetPlayerData(chosen)?.customizationData;
         return GingerbreadLook.From(clothes, catalog);
     }
 
@@ -79,7 +79,7 @@ sealed class GingerbreadScout : ModItemComponent {
             yield return delay;
         InitializeLook();
         while (!Customization.Instance && PhotonNetwork.InRoom) yield return delay;
-        if (ReadLook(out var outfit)) Dress(outfit);
+        if (ReadLook(out var look)) Dress(look);
     }
 
     void Start() {

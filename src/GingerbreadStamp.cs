@@ -285,8 +285,8 @@ static class GingerbreadStamp {
     static Color32[] MakeAlbedoTable() {
         var table = new Color32[14 * 256];
         for (var row = 0; row < 14; row++) {
-            var red = (uint)(242 + row);
-            var glow = Mathf.Clamp01((red / 255f - 0.95f) * 20f) * 0.12f;
+            var lowest = (uint)(242 + row);
+            var glow = Mathf.Clamp01((lowest / 255f - 0.95f) * 20f) * 0.12f;
             for (var col = 0; col < 256; col++) {
                 var c = new Color(col / 255f, 0, 0, 1);
                 table[row * 256 + col] = new Color(
