@@ -149,12 +149,12 @@ internal sealed class MistletoeSprig : MonoBehaviour
         var afflictions = scout.refs.afflictions;
         // Spores make a Scout eligible, but the pulse never eases them because they are not in
         // LanternStatuses.
-        bool has_lantern = afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Spores) > 0f;
-        if (!has_lantern)
+        bool afflicted = afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Spores) > 0f;
+        if (!afflicted)
             foreach (var status in LanternStatuses)
-                if (afflictions.GetCurrentStatus(status) > 0f) { has_lantern = true; break; }
+                if (afflictions.GetCurrentStatus(status) > 0f) { afflicted = true; break; }
         // Environment only, never another Character's collider.
-        return has_lantern && !Physics.Linecast(origin, scout_torso, HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap), QueryTriggerInteraction.Ignore);
+        return afflicted && !Physics.Linecast(origin, scout_torso, HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap), QueryTriggerInteraction.Ignore);
     }
 
     internal void Receive(int tick, int firstId, int secondId)
