@@ -168,10 +168,10 @@ internal static class UglySweaterArt
 
     static Mesh Sew()
     {
-        var chest = new List<Vector3>();
+        var vertices = new List<Vector3>();
         var uv = new List<Vector2>();
         var weights = new List<BoneWeight>();
-        var chestLast = -1;
+        var previousRing = -1;
         var indices = new List<int>();
 
         // An exponent below 1 pushes values toward ±1 and squares off the cross-section. For
@@ -187,7 +187,7 @@ internal static class UglySweaterArt
         // Adds one ring of vertices and stitches it to the previous ring.
         void Wrap(System.Func<float, Vector3> shape, float textureV, System.Func<Vector3, BoneWeight> skin, bool reverse = false)
         {
-            int first = chest.Count;
+            int first = vertices.Count;
             const int around = 24;
             // Makes 25 vertices for 24 segments. The first and last share a position but take u =
             // 0 and u = 1, so the texture seam gets its own vertices.
@@ -195,15 +195,15 @@ internal static class UglySweaterArt
             {
                 float along = j / (float)around;
                 Vector3 point = shape((along - .5f) * Mathf.PI * 2f);
-                chest.Add(point);
+                vertices.Add(point);
                 uv.Add(new Vector2(along, textureV));
                 weights.Add(skin(point));
                 // The first ring of each tube, and the first vertex of each ring, add no
                 // triangles.
-                if (chestLast < 0 || j == 0)
+                if (previousRing < 0 || j == 0)
                     continue;
-                int a = chestLast + j - 1;
-                int b = chestLast + j;
+                int a = previousRing + j - 1;
+                int b = previousRing + j;
                 int c = first + j - 1;
                 int d = first + j;
                 // The right sleeve is mirrored in x, so its winding is reversed to keep faces
@@ -217,7 +217,7 @@ internal static class UglySweaterArt
                     indices.AddRange([a, b, c, b, d, c]);
                 }
             }
-            chestLast = first;
+            previousRing = first;
         }
 
         // A torso ring at height z, skinned between hip, mid and torso.
@@ -251,7 +251,7 @@ internal static class UglySweaterArt
         {
             int side = sides[which];
             // Cleared so the sleeve does not stitch onto the last torso ring or the other sleeve.
-            chestLast = -1;
+            previousRing = -1;
             int upper = side < 0 ? 3 : 5;
             int lower = upper + 1;
             void Ring(float x, float outer, float textureV)
@@ -277,7 +277,7 @@ internal static class UglySweaterArt
         }
 
         var mesh = new Mesh { name = "Embroidered sweater pattern" };
-        mesh.SetVertices(chest);
+        mesh.SetVertices(vertices);
         mesh.SetUVs(0, uv);
         mesh.SetTriangles(indices, 0);
         mesh.boneWeights = weights.ToArray();

@@ -13,7 +13,7 @@ internal sealed class UglySweaterOutfit : MonoBehaviour
     Mesh fittedBody;
     CharacterBackpackHandler pack;
     MeshRenderer[] belt;
-    bool[] originalVisibility;
+    bool[] originalRenderingOff;
 
     internal void Fit(SkinnedMeshRenderer scout, BackpackOnBackVisuals visual)
     {
@@ -21,11 +21,11 @@ internal sealed class UglySweaterOutfit : MonoBehaviour
         pack = GetComponent<CharacterBackpackHandler>();
         // Hide the worn belt meshes, and restore exactly the flags they had when the sweater comes off.
         belt = BeltMeshes(visual);
-        originalVisibility = new bool[belt.Length];
+        originalRenderingOff = new bool[belt.Length];
         for (int i = 0; i < belt.Length; i++)
         {
             // Stores each flag so that Restore puts back exactly what was there.
-            originalVisibility[i] = belt[i].forceRenderingOff;
+            originalRenderingOff[i] = belt[i].forceRenderingOff;
             belt[i].forceRenderingOff = true;
         }
     }
@@ -65,9 +65,9 @@ internal sealed class UglySweaterOutfit : MonoBehaviour
         // Hidden in the local first-person view and for the local player carrying this scout.
         bool localScout = scout.IsLocal && !scout.data.fullyPassedOut
             && !scout.data.dead && !MainCameraMovement.IsSpectating;
-        bool peakScout = !scout.IsLocal && scout.data.carrier && scout.data.carrier.IsLocal;
+        bool carriedScout = !scout.IsLocal && scout.data.carrier && scout.data.carrier.IsLocal;
         // Follows the body's own visibility and shadow mode.
-        knit.enabled = !localScout && !peakScout && body.enabled && !body.forceRenderingOff && !WrappedScouts.IsWrapped(scout);
+        knit.enabled = !localScout && !carriedScout && body.enabled && !body.forceRenderingOff && !WrappedScouts.IsWrapped(scout);
         knit.shadowCastingMode = body.shadowCastingMode;
     }
 
@@ -98,7 +98,7 @@ internal sealed class UglySweaterOutfit : MonoBehaviour
         for (int i = 0; i < belt.Length; i++)
         {
             if (belt[i])
-                belt[i].forceRenderingOff = originalVisibility[i];
+                belt[i].forceRenderingOff = originalRenderingOff[i];
         }
         belt = null;
     }
