@@ -68,9 +68,9 @@ internal static class WrappingPaperItem
             foreach (System.Collections.DictionaryEntry entry in room.CustomProperties)
                 if (entry.Key is string key &&
                     key.StartsWith(PaidRoll, StringComparison.Ordinal) &&
-                    entry.Value is string value && Guid.TryParseExact(value, "N", out var claimed) &&
-                    Guid.TryParseExact(key.AsSpan(PaidRoll.Length), "N", out var claimant))
-                    claims[claimant] = (key, value);
+                    entry.Value is string value && Guid.TryParseExact(value, "N", out var token) &&
+                    Guid.TryParseExact(key.AsSpan(PaidRoll.Length), "N", out var rollId))
+                    claims[rollId] = (key, value);
         }
         if (claims.Count > 0 && CollectClaimedRoll(scout, out var payment))
         {
@@ -99,13 +99,13 @@ internal static class WrappingPaperItem
             used.photonView.IsMine && SpendWrap(used))
             return true;
 
-        var request = Player.localPlayer;
-        if (request && ReferenceEquals(request.character, scout) && request.itemSlots is not null)
+        var player = Player.localPlayer;
+        if (player && ReferenceEquals(player.character, scout) && player.itemSlots is not null)
         {
-            foreach (var backpack in request.itemSlots)
-                if (EmptyClaimedSlot(request, backpack, out claim))
+            foreach (var slot in player.itemSlots)
+                if (EmptyClaimedSlot(player, slot, out claim))
                     return true;
-            if (EmptyClaimedSlot(request, request.tempFullSlot, out claim))
+            if (EmptyClaimedSlot(player, player.tempFullSlot, out claim))
                 return true;
         }
         // Counting down keeps the remaining indices valid if collecting an item removes it from
@@ -126,13 +126,13 @@ internal static class WrappingPaperItem
         return false;
     }
 
-    private static bool EmptyClaimedSlot(Player request, ItemSlot? slot, out (string Key, string Token) claim)
+    private static bool EmptyClaimedSlot(Player player, ItemSlot? slot, out (string Key, string Token) claim)
     {
         claim = default;
         if (slot?.data is null || !claims.TryGetValue(slot.data.guid, out claim) ||
             !IsRoll(slot.prefab))
             return false;
-        request.EmptySlot(Optionable<byte>.Some(slot.itemSlotID), true);
+        player.EmptySlot(Optionable<byte>.Some(slot.itemSlotID), true);
         return true;
     }
 
