@@ -217,21 +217,21 @@ namespace PeakWinterEvent
             for (int i = 0; i < directions.Length; i++)
             {
                 Vector2 d = directions[i];
-                // help is the ellipse's reach along d for semi-axes 1.08 in x and .94 in z, and
+                // reach is the ellipse's reach along d for semi-axes 1.08 in x and .94 in z, and
                 // the vector below is the ellipse point whose outward normal is d. At d = (1, 0):
-                // help = 1.08, point = (1.08, .02, 0).
-                float help = Mathf.Sqrt(d.x * d.x * 1.08f * 1.08f + d.y * d.y * .94f * .94f);
-                var direction = new Vector3(d.x * 1.08f * 1.08f / help, 0.02f, d.y * .94f * .94f / help);
+                // reach = 1.08, point = (1.08, .02, 0).
+                float reach = Mathf.Sqrt(d.x * d.x * 1.08f * 1.08f + d.y * d.y * .94f * .94f);
+                var point = new Vector3(d.x * 1.08f * 1.08f / reach, 0.02f, d.y * .94f * .94f / reach);
                 // Picks the point on d's side of the line between the two; a tie goes to left.
                 var nearest = d.x * (left.x - right.x) + d.y * (left.z - right.z) >= 0 ? left : right;
                 // When the point pushed .61 out along d reaches past the ellipse, the strip bulges
                 // to it and takes its height.
-                if (nearest.x * d.x + nearest.z * d.y + .61f > help)
-                    direction = new Vector3(nearest.x + 0.61f * d.x, nearest.y, nearest.z + 0.61f * d.y);
+                if (nearest.x * d.x + nearest.z * d.y + .61f > reach)
+                    point = new Vector3(nearest.x + 0.61f * d.x, nearest.y, nearest.z + 0.61f * d.y);
                 // Adds +.07 at the +X side and -.35 at the -X side.
-                direction.y += d.x * 0.21f - 0.14f;
-                points[i * 2] = direction;
-                points[i * 2 + 1] = direction + Vector3.up * 0.30f;
+                point.y += d.x * 0.21f - 0.14f;
+                points[i * 2] = point;
+                points[i * 2 + 1] = point + Vector3.up * 0.30f;
             }
             // Bounds are recalculated so culling follows the moved strip.
             mesh.vertices = points; mesh.RecalculateBounds();
