@@ -358,7 +358,7 @@ namespace PeakWinterEvent {
                         minX = Mathf.Min(minX, x); maxX = Mathf.Max(maxX, x);
                         minY = Mathf.Min(minY, y); maxY = Mathf.Max(maxY, y);
                     }
-            return maxX < minX ? default : new Rect(minX / 160f, minY / 160f, (maxX - minX + 1f) / 160f, (maxY - minY + 1f) / 160f);
+            return maxX < minX ? default : new Rect(minX / (float)CookieSize, minY / (float)CookieSize, (maxX - minX + 1f) / CookieSize, (maxY - minY + 1f) / CookieSize);
         }
 
         internal Color32 Pixel(Vector2 p) {

@@ -231,7 +231,7 @@ static class GingerbreadStamp {
             // gives alpha 0.5, a quarter pixel in gives 0.75, and full alpha starts half a pixel
             // in.
             color.a = Mathf.Clamp01(inside * Size + 0.5f);
-            pixels[(i / Size) * AtlasSize + i % Size + 10] = color;
+            pixels[(i / Size) * AtlasSize + i % Size + GingerbreadHat.LeftMargin] = color;
         }
 
         PaintHat(pixels, hat, fitHatAtlas != null, crown, hatBand);
@@ -273,7 +273,7 @@ static class GingerbreadStamp {
                 Mathf.Clamp01(inside * 42f) * (0.58f + grain * 0.38f));
             cooked.a = Mathf.Clamp01(inside * Size + 0.5f);
             dough[i] = cooked;
-            undecorated[(i / Size) * AtlasSize + i % Size + 10] = cooked;
+            undecorated[(i / Size) * AtlasSize + i % Size + GingerbreadHat.LeftMargin] = cooked;
         }
     }
 
@@ -306,7 +306,7 @@ static class GingerbreadStamp {
             var uv = new Vector2((x + .5f) / Size, (y + .5f) / Size);
             var ink = hat.Pixel(uv);
             if (ink.a == 0) continue;
-            var o = y * AtlasSize + x + 10;
+            var o = y * AtlasSize + x + GingerbreadHat.LeftMargin;
             var under = (Color)pixels[o];
             var frosting = Frosting(ink);
             // With an outfit hat, light pixels are repainted. Bluish ones take the band color and

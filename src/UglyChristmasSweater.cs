@@ -85,7 +85,7 @@ internal static class UglyChristmasSweater
                 ? bp.view.GetComponent<Backpack>()
                 : bp.view.GetComponent<Character>().player.backpackSlot.prefab;
             if (WinterLuggageItems.IsSweater(item))
-                slotCount = 2;
+                slotCount = Pockets;
         }
     }
 
