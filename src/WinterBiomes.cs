@@ -98,14 +98,14 @@ namespace PeakWinterEvent
             private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
             {
                 var classify = AccessTools.Method(typeof(Snowball), "ClassifyCurrentContact");
-                var origin = new Func<Snowball.ContactType, Snowball, Snowball.ContactType>(WithPaintedGround).Method;
+                var reclassify = new Func<Snowball.ContactType, Snowball, Snowball.ContactType>(WithPaintedGround).Method;
                 foreach (var instruction in instructions)
                 {
                     yield return instruction;
                     if (instruction.Calls(classify))
                     {
                         yield return new CodeInstruction(OpCodes.Ldarg_0);
-                        yield return new CodeInstruction(OpCodes.Call, origin);
+                        yield return new CodeInstruction(OpCodes.Call, reclassify);
                     }
                 }
             }
@@ -405,10 +405,10 @@ namespace PeakWinterEvent
         /// </summary>
         private static void CheckAscent()
         {
-            var active = FinalAscentCompat.Active;
-            if (ascent == active) return;
+            var inAscent = FinalAscentCompat.Active;
+            if (ascent == inAscent) return;
             if (terrainPrepared) RestoreTerrain();
-            ascent = active;
+            ascent = inAscent;
             map = null;
             lava = null;
             nextSearch = 0;
@@ -427,24 +427,24 @@ namespace PeakWinterEvent
                 return;
             }
             if ((active & WinterFeatures.SnowTerrain) == 0) return;
-            var objects = (active & WinterFeatures.ExpandedBiomes) != 0;
+            var expanded = (active & WinterFeatures.ExpandedBiomes) != 0;
             switch (stage.Kind)
             {
                 case "Shore": Register(AscentBiomeRoot(stage), SnowRegion.Shore); break;
                 case "Tropics": Register(AscentBiomeRoot(stage), SnowRegion.Tropics); break;
                 case "Roots": Register(AscentBiomeRoot(stage), SnowRegion.Roots); break;
                 case "Mesa": Register(AscentBiomeRoot(stage), SnowRegion.Mesa); break;
-                case "Caldera" when objects: Register(terrain, SnowRegion.Caldera, AscentFlood(stage)); break;
+                case "Caldera" when expanded: Register(terrain, SnowRegion.Caldera, AscentFlood(stage)); break;
                 // The summit is always coated. The rest of the kiln terrain is Caldera, and only
                 // with ExpandedBiomes and when the summit is a separate child. Otherwise both
                 // would register the same root.
                 case "Kiln":
                     var flood = AscentFlood(stage);
                     var summit = KilnSummit(terrain);
-                    if (objects && summit != terrain) Register(terrain, SnowRegion.Caldera, flood);
+                    if (expanded && summit != terrain) Register(terrain, SnowRegion.Caldera, flood);
                     Register(summit, SnowRegion.Summit, flood);
                     break;
-                case "Gloom" when objects:
+                case "Gloom" when expanded:
                     Register(terrain, SnowRegion.Gloom);
                     if (stage.Root)
                     {
@@ -452,7 +452,7 @@ namespace PeakWinterEvent
                         Register(stage.Root.transform.Find("Gloom Temple/Stairs"), SnowRegion.Gloom);
                     }
                     break;
-                case "Citadel" when objects: RegisterCitadel(terrain); break;
+                case "Citadel" when expanded: RegisterCitadel(terrain); break;
             }
         }
 
@@ -575,10 +575,10 @@ namespace PeakWinterEvent
                     foreach (var pool in draw.drawPools)
                     {
                         if (pool == null || !pool.material) continue;
-                        var shared = SnowSurfaces.Get(pool.material, region);
-                        if (!shared || shared == pool.material) continue;
-                        meadow.Add((pool, pool.material, shared));
-                        pool.material = shared;
+                        var snowy = SnowSurfaces.Get(pool.material, region);
+                        if (!snowy || snowy == pool.material) continue;
+                        meadow.Add((pool, pool.material, snowy));
+                        pool.material = snowy;
                     }
                 }
             }
@@ -762,9 +762,9 @@ namespace PeakWinterEvent
         private static void Coat(MeshRenderer renderer, SnowRegion region, LavaFloodplain floodplain)
         {
             renderer.GetSharedMaterials(slots);
-            var raft = floodplain != null && floodplain.Intersects(renderer.bounds);
+            var overLava = floodplain != null && floodplain.Intersects(renderer.bounds);
             // One slot and no lava overlap: a shared Change per material pair, with no copies.
-            if (!raft && slots.Count == 1)
+            if (!overLava && slots.Count == 1)
             {
                 var material = slots[0];
                 if (!material) return;
@@ -789,7 +789,7 @@ namespace PeakWinterEvent
                     // The first changed slot triggers the copy. If the split source is not ready,
                     // the renderer stays uncoated here. ResumeCoating, which Tick passes to
                     // LavaSnowMesh.Pump, queues it again.
-                    if (raft && LavaSnowMesh.WaitForSource(renderer, slots.Count)) return;
+                    if (overLava && LavaSnowMesh.WaitForSource(renderer, slots.Count)) return;
                     before = slots.ToArray();
                 }
                 slots[i] = snowy;
@@ -797,7 +797,7 @@ namespace PeakWinterEvent
             if (before is null) return;
             var after = slots.ToArray();
             var change = new Change {Before = before, After = after};
-            if (raft)
+            if (overLava)
             {
                 // If the split fails, the renderer keeps its materials. Only the local slot list
                 // was edited.
