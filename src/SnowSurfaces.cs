@@ -232,11 +232,11 @@ internal static class SnowSurfaces
 	private static Material SnowyRock(Material source, float coverage = 1,
 		bool keepPaving = false)
 	{
-		var dot = TerrainMaterial("summit-rock");
+		var summitRock = TerrainMaterial("summit-rock");
 		var shader = source.shader;
 		// The copy relies on summit-rock sharing this shader's properties. Otherwise null is
 		// returned and the surface stays as it was.
-		if (shader.name != dot.shader.name || !source.HasProperty("_TopColorAmount"))
+		if (shader.name != summitRock.shader.name || !source.HasProperty("_TopColorAmount"))
 			return null;
 
 		var material = Clone(source);
@@ -256,20 +256,20 @@ internal static class SnowSurfaces
 				|| prop == "_TopUV1" || prop == "_TopUV2"))
 				continue;
 			var id = shader.GetPropertyNameId(i);
-			if (!dot.HasProperty(id)) continue;
+			if (!summitRock.HasProperty(id)) continue;
 			switch (shader.GetPropertyType(i))
 			{
 				case ShaderPropertyType.Color:
-					material.SetColor(id, dot.GetColor(id)); break;
+					material.SetColor(id, summitRock.GetColor(id)); break;
 				case ShaderPropertyType.Vector:
-					material.SetVector(id, dot.GetVector(id)); break;
+					material.SetVector(id, summitRock.GetVector(id)); break;
 				case ShaderPropertyType.Float:
 				case ShaderPropertyType.Range:
-					material.SetFloat(id, dot.GetFloat(id)); break;
+					material.SetFloat(id, summitRock.GetFloat(id)); break;
 				case ShaderPropertyType.Texture:
-					material.SetTexture(id, dot.GetTexture(id));
-					material.SetTextureScale(id, dot.GetTextureScale(id));
-					material.SetTextureOffset(id, dot.GetTextureOffset(id));
+					material.SetTexture(id, summitRock.GetTexture(id));
+					material.SetTextureScale(id, summitRock.GetTextureScale(id));
+					material.SetTextureOffset(id, summitRock.GetTextureOffset(id));
 					break;
 			}
 		}
@@ -282,18 +282,18 @@ internal static class SnowSurfaces
 
 	private static Material FrostedLeaves(Material source, float frost = 1)
 	{
-		var fernia = TerrainMaterial("canopy");
-		if (source.shader.name != fernia.shader.name) return null;
+		var canopy = TerrainMaterial("canopy");
+		if (source.shader.name != canopy.shader.name) return null;
 		var material = Clone(source);
 		var a = source.GetColor("_BaseColor");
 		// frost is the share moved toward the canopy colour. At .6 the result is 60% canopy and
 		// 40% source.
-		var frozen = Color.Lerp(a, fernia.GetColor("_BaseColor"), frost);
+		var frozen = Color.Lerp(a, canopy.GetColor("_BaseColor"), frost);
 		// The source alpha is kept so transparency does not change.
 		frozen.a = a.a;
 		material.SetColor("_BaseColor", frozen);
 		material.SetColor("_Tint",
-			Color.Lerp(source.GetColor("_Tint"), fernia.GetColor("_Tint"), frost));
+			Color.Lerp(source.GetColor("_Tint"), canopy.GetColor("_Tint"), frost));
 		return material;
 	}
 
