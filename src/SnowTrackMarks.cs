@@ -158,10 +158,10 @@ internal static class SnowTrackMarks
 
         Boolean changed = false;
         // The full fade pass runs every 0.55 clock units.
-        Boolean shared = clock >= nextFade;
-        if (shared || sinceTailFade >= 6)
+        Boolean fullPass = clock >= nextFade;
+        if (fullPass || sinceTailFade >= 6)
         {
-            if (shared) nextFade = clock + 0.55;
+            if (fullPass) nextFade = clock + 0.55;
             sinceTailFade = 0;
 
             // Once the ring holds more than its last 64 slots, the oldest
@@ -169,7 +169,7 @@ internal static class SnowTrackMarks
             Int32 tail = Mathf.Max(0, count - (Capacity - FadeTail));
             for (Int32 n = 0; n < count; n++)
             {
-                if (!shared && n >= tail) break;
+                if (!fullPass && n >= tail) break;
 
                 Int32 slot = (first + n) % Capacity;
                 Single life = (Single)(clock - born[slot]) / Lifetime;
