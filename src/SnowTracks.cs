@@ -79,8 +79,8 @@ internal static class SnowTracks
 
         if (MapHandler.ExistsAndInitialized)
         {
-            Int32 now = (Byte)MapHandler.CurrentSegmentNumber;
-            if (now != segment)
+            Int32 current = (Byte)MapHandler.CurrentSegmentNumber;
+            if (current != segment)
             {
                 // -1 marks that no segment has been read yet, so entering the first segment clears
                 // nothing.
@@ -90,7 +90,7 @@ internal static class SnowTracks
                     TrackSurface.ForgetContacts();
                     SnowTrackMarks.Clear();
                 }
-                segment = now;
+                segment = current;
             }
         }
 
