@@ -51,11 +51,11 @@ internal static class SnowSky
         if (painted || camera.cameraType != CameraType.Game ||
             !camera.CompareTag("MainCamera") || scene != SceneManager.GetActiveScene()) return;
         if (!DayNightManager.instance) return;
-        float sheltered = Mathf.Max(DayNightManager.instance.rainstormWindFactor,
+        float storm = Mathf.Max(DayNightManager.instance.rainstormWindFactor,
             DayNightManager.instance.snowstormWindFactor);
         // Storm wind, special-day sky or weather blend each suppress the tint, and any of them at
         // 1 turns it off. With blend 1 and storm 0.4, amount is 0.6.
-        float amount = blend * (1f - Mathf.Clamp01(Mathf.Max(sheltered,
+        float amount = blend * (1f - Mathf.Clamp01(Mathf.Max(storm,
             Mathf.Max(DayNightManager.instance.specialDaySkyBlend, Shader.GetGlobalFloat(weather)))));
         if (amount <= 0f) return;
         painted = camera;
