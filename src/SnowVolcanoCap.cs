@@ -23,23 +23,23 @@ internal sealed class SnowVolcanoCap : MonoBehaviour
         Material material = SnowSurfaces.TerrainMaterial("cap-material");
         if (!mesh || !material) return null;
 
-        GameObject object_ = new(
+        GameObject go = new(
             "Winter Event distant snow cap",
             typeof(MeshFilter),
             typeof(MeshRenderer)
         )
         { layer = model.gameObject.layer };
-        object_.transform.SetParent(model.parent, false);
-        object_.transform.localRotation = new(-0.49999994F, 0.5000001F, 0.5000002F, 0.49999967F);
-        object_.transform.localScale = new(0.7436801F, 0.7436802F, 0.7436802F);
-        object_.GetComponent<MeshFilter>().sharedMesh = mesh;
+        go.transform.SetParent(model.parent, false);
+        go.transform.localRotation = new(-0.49999994F, 0.5000001F, 0.5000002F, 0.49999967F);
+        go.transform.localScale = new(0.7436801F, 0.7436802F, 0.7436802F);
+        go.GetComponent<MeshFilter>().sharedMesh = mesh;
 
-        SnowVolcanoCap result = object_.AddComponent<SnowVolcanoCap>();
+        SnowVolcanoCap result = go.AddComponent<SnowVolcanoCap>();
         result.mountain = source;
         // If the mountain renderer starts disabled, its enabled flag is ignored later and only its
         // active state is followed.
         result.trackEnabled = source.enabled;
-        result.coating = object_.GetComponent<MeshRenderer>();
+        result.coating = go.GetComponent<MeshRenderer>();
         result.coating.sharedMaterial = material;
         result.Sync();
         return result;
