@@ -349,7 +349,7 @@ internal static class LavaSnowMesh
             }
         }
         // A submesh whose snow material is its native one stays native as a whole.
-        bool anyWet = false, anyDry = false;
+        bool anyDry = false, anyWet = false;
         int first = 0;
         for (int i = 0; i < native.Length; i++)
         {
@@ -362,24 +362,24 @@ internal static class LavaSnowMesh
                 // count is between 1 and 32, so a shift of 32 never occurs. For example, first =
                 // 40 and end = 45 give word = 8, count = 5 and mask = 0x1F << 8.
                 uint mask = uint.MaxValue >> (32 - count) << word;
-                ref uint areaWord = ref wetFaces[first >> 5];
+                ref uint wetWord = ref wetFaces[first >> 5];
                 // Faces of a submesh whose snow and native materials match are marked as touching
                 // lava, so they never count as clear.
-                if (!eligible) areaWord |= mask;
+                if (!eligible) wetWord |= mask;
                 else
                 {
                     // Among eligible faces, any clear bit means there is something to snow, and
                     // any set bit means something must stay native.
-                    uint existing = areaWord & mask;
-                    anyWet |= existing != mask;
-                    anyDry |= existing != 0;
+                    uint existing = wetWord & mask;
+                    anyDry |= existing != mask;
+                    anyWet |= existing != 0;
                 }
                 first += count;
             }
         }
         // No eligible face is clear of the lava, so the renderer keeps its native look.
-        if (!anyWet) return false;
-        if (!anyDry)
+        if (!anyDry) return false;
+        if (!anyWet)
         {
             // Every eligible face is clear of the lava: the original mesh draws with the snow materials.
             splitMesh = originalMesh;
@@ -484,19 +484,19 @@ internal static class LavaSnowMesh
     {
         int faceEnd = face + indices.Length / 3;
         wetCount = 0;
-        int wet = 0;
+        int dry = 0;
         int startFace = face;
         while (startFace < faceEnd)
         {
             int word = startFace & 31;
             int count = Math.Min(32 - word, faceEnd - startFace);
-            uint mask = uint.MaxValue >> (32 - count), area = (wetFaces[startFace >> 5] >> word) & mask;
-            if (area == mask) wetCount += count;
-            else if (area != 0)
+            uint mask = uint.MaxValue >> (32 - count), bits = (wetFaces[startFace >> 5] >> word) & mask;
+            if (bits == mask) wetCount += count;
+            else if (bits != 0)
             {
-                area -= (area >> 1) & 0x55555555; area = (area & 0x33333333) + ((area >> 2) & 0x33333333);
-                // This counts the set bits in parallel. For example, area = 0b1011 adds 3.
-                wetCount += (int)((((area + (area >> 4)) & 0x0F0F0F0F) * 0x01010101) >> 24);
+                bits -= (bits >> 1) & 0x55555555; bits = (bits & 0x33333333) + ((bits >> 2) & 0x33333333);
+                // This counts the set bits in parallel. For example, bits = 0b1011 adds 3.
+                wetCount += (int)((((bits + (bits >> 4)) & 0x0F0F0F0F) * 0x01010101) >> 24);
             }
             startFace += count;
         }
@@ -504,33 +504,33 @@ internal static class LavaSnowMesh
         if (wetCount == 0 || wetCount == indices.Length) return indices;
         if (splitIndices.Length < indices.Length)
             splitIndices = new int[Math.Max(splitIndices.Length < 1 << 30 ? splitIndices.Length << 1 : indices.Length, indices.Length)];
-        int dry = 0;
-        wet = wetCount;
+        int wet = 0;
+        dry = wetCount;
         int remaining = 0;
         while (remaining < indices.Length)
         {
             int word = face & 31;
             // The count is in faces and is capped by the triangles left in this submesh.
             int count = Math.Min(32 - word, (indices.Length - remaining) / 3);
-            uint mask = uint.MaxValue >> (32 - count), area = (wetFaces[face >> 5] >> word) & mask;
+            uint mask = uint.MaxValue >> (32 - count), bits = (wetFaces[face >> 5] >> word) & mask;
             face += count;
             int next = remaining + count * 3;
-            if (area == 0) { Array.Copy(indices, remaining, splitIndices, wet, count * 3); wet += count * 3; remaining = next; continue; }
+            if (bits == 0) { Array.Copy(indices, remaining, splitIndices, dry, count * 3); dry += count * 3; remaining = next; continue; }
             // Faces whose bit is set fill the front of the buffer and the rest follow from
             // wetCount, so Split's first range keeps the native slot and the second goes to the
             // snow slot.
-            if (area == mask) { Array.Copy(indices, remaining, splitIndices, dry, count * 3); dry += count * 3; remaining = next; continue; }
+            if (bits == mask) { Array.Copy(indices, remaining, splitIndices, wet, count * 3); wet += count * 3; remaining = next; continue; }
             while (remaining < next)
             {
-                bool faceWet = (area & 1) != 0;
-                int output = faceWet ? dry : wet;
+                bool faceWet = (bits & 1) != 0;
+                int output = faceWet ? wet : dry;
                 splitIndices[output] = indices[remaining];
                 splitIndices[output + 1] = indices[remaining + 1];
                 splitIndices[output + 2] = indices[remaining + 2];
-                if (faceWet) dry += 3; else wet += 3;
+                if (faceWet) wet += 3; else dry += 3;
                 remaining += 3;
                 // Bits are taken lowest first, which matches the face order within the word.
-                area >>= 1;
+                bits >>= 1;
             }
         }
         return splitIndices;
