@@ -208,11 +208,11 @@ internal sealed class CitadelDressing
             var indices = reader.GetTriangles(slot);
             var triangles = new System.Collections.Generic.List<int>();
             var roof = new System.Collections.Generic.HashSet<int>();
-            var base_ = 0;
+            var firstFace = 0;
             // Turns the slot's local triangle numbers into mesh-wide ones by counting the
             // triangles of earlier submeshes; TrackSurface.SetRoof receives these mesh-wide
             // numbers.
-            for (var s = 0; s < slot; s++) base_ += (int)(reader.GetIndexCount(s) / 3);
+            for (var s = 0; s < slot; s++) firstFace += (int)(reader.GetIndexCount(s) / 3);
             var snow = new System.Collections.Generic.List<Vector3>();
             var uv = new System.Collections.Generic.List<Vector2>();
             var tr = r.transform;
@@ -243,7 +243,7 @@ internal sealed class CitadelDressing
                     Physics.Raycast(centre + Vector3.up * .12f, Vector3.up, 100f, HelperFunctions.terrainMapMask, QueryTriggerInteraction.Ignore))
                     continue;
                 Add(a); Add(b); Add(c);
-                roof.Add(base_ + t / 3);
+                roof.Add(firstFace + t / 3);
             }
             if (snow.Count == 0) yield break;
             foreach (var step in PavingSnow(r.sharedMaterials[slot]))
@@ -297,8 +297,8 @@ internal sealed class CitadelDressing
     {
         if (paving) yield break;
         var shader = Shader.Find("Universal Render Pipeline/Lit");
-        var altar = masonry.GetTexture("_TopTex");
-        if (!altar || !shader) yield break;
+        var topTexture = masonry.GetTexture("_TopTex");
+        if (!topTexture || !shader) yield break;
         if (!shader.isSupported)
             yield break;
         var tile = new Texture2D(512, 512, TextureFormat.RGBA32, true)
@@ -316,7 +316,7 @@ internal sealed class CitadelDressing
             {
                 // The blit gives a readable copy even when the source texture is not CPU-readable;
                 // the active target is restored afterwards.
-                Graphics.Blit(altar, copy);
+                Graphics.Blit(topTexture, copy);
                 RenderTexture.active = copy;
                 tile.ReadPixels(new Rect(0, 0, 512, 512), 0, 0, false);
             }
@@ -386,7 +386,7 @@ internal sealed class CitadelDressing
     private bool DressRoof(MeshRenderer r)
     {
         var centre = r.bounds.center;
-        var snowy = new System.Collections.Generic.List<Vector3>();
+        var treetops = new System.Collections.Generic.List<Vector3>();
         var radius = Mathf.Min(r.bounds.extents.x, r.bounds.extents.z);
         for (var side = 0; side < 8; side++)
         {
@@ -401,21 +401,21 @@ internal sealed class CitadelDressing
                     QueryTriggerInteraction.Ignore) || hit.normal.y < .88f || !hit.transform.IsChildOf(r.transform))
                     continue;
                 Place(r.transform, "Battlement spruce", art.Fir, hit.point, 6.9f, side * 64f);
-                snowy.Add(hit.point + Vector3.up * 5.85f);
+                treetops.Add(hit.point + Vector3.up * 5.85f);
                 break;
             }
         }
-        for (var i = 0; i < snowy.Count; i++)
+        for (var i = 0; i < treetops.Count; i++)
         {
-            var previous = snowy[i];
+            var previous = treetops[i];
             // The last fir links back to the first; a single fir gives a zero span and no lights,
             // and spans over 28 m are skipped.
-            var next = snowy[(i + 1) % snowy.Count] - previous;
+            var next = treetops[(i + 1) % treetops.Count] - previous;
             if (next.sqrMagnitude < 1f || next.sqrMagnitude > 28f * 28f) continue;
             Place(r.transform, "Christmas lights along the battlements",
                 art.Swag(next), previous, 1f, 0f);
         }
-        return snowy.Count > 0;
+        return treetops.Count > 0;
     }
 
     private void Place(Transform parent, string name, Mesh mesh, Vector3 world, float scale, float yaw)
