@@ -68,21 +68,21 @@ namespace PeakWinterEvent
             MapHandler.MapSegment segment = PileRoutes.ActiveSegment(scene, out Segment real);
             int active = segment == null ? -1
                 : PileRoutes.Resolve(real, segment.biome, true);
-            RunManager summit = RunManager.Instance;
+            RunManager run = RunManager.Instance;
             // Spawn stamps are published before the eligibility check, so they are ready when a
             // windy section begins.
-            if (summit && summit.RunId != Guid.Empty && PhotonNetwork.InRoom) TrackSpawn(summit.RunId);
-            if (!Eligible(active) || !summit || summit.RunId == Guid.Empty || PhotonNetwork.CurrentRoom == null)
+            if (run && run.RunId != Guid.Empty && PhotonNetwork.InRoom) TrackSpawn(run.RunId);
+            if (!Eligible(active) || !run || run.RunId == Guid.Empty || PhotonNetwork.CurrentRoom == null)
             { if (route >= 0) Leave(); return; }
             int staged = FinalAscentCompat.Stage?.Ordinal ?? -1;
             // A change of route, run or ascent stage rebuilds the zone under a new scope, so
             // clocks from the old section no longer match.
-            if (active != route || runId != summit.RunId || staged != ascentStage)
+            if (active != route || runId != run.RunId || staged != ascentStage)
             {
                 Leave();
                 route = active;
                 ascentStage = staged;
-                runId = summit.RunId;
+                runId = run.RunId;
                 // Custom runs with the Clouds setting at zero get no storm.
                 stormsAllowed = !RunSettings.IsCustomRun
                     || RunSettings.GetValue(RunSettings.SETTINGTYPE.Clouds) != 0;
