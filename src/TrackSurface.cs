@@ -147,10 +147,10 @@ internal static class TrackSurface
         IReadOnlyList<Material> slots;
         if (native)
         {
-            Transform runtime = contact.Renderer.transform;
+            Transform ancestor = contact.Renderer.transform;
             // Native frost counts only under an ancestor named "Alpine".
-            while (runtime && runtime.name != "Alpine") { runtime = runtime.parent; }
-            if (!runtime) { return; }
+            while (ancestor && ancestor.name != "Alpine") { ancestor = ancestor.parent; }
+            if (!ancestor) { return; }
             contact.Renderer.GetSharedMaterials(nativeSlots);
             slots = nativeSlots;
         }
@@ -176,8 +176,8 @@ internal static class TrackSurface
                 // Per-submesh slopes need exactly one submesh per remaining slot.
                 if (!mesh || mesh.subMeshCount != slots.Count - first) { return; }
                 // Unsplit surfaces also need the renderer to draw the colliding mesh.
-                if (first == 0 && (!contact.Renderer.TryGetComponent(out MeshFilter collision)
-                                   || collision.sharedMesh != mesh)) { return; }
+                if (first == 0 && (!contact.Renderer.TryGetComponent(out MeshFilter filter)
+                                   || filter.sharedMesh != mesh)) { return; }
                 int triangles = 0;
                 float[] slopes = new float[mesh.subMeshCount];
                 int[] ends = new int[slopes.Length];
