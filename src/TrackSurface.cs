@@ -65,7 +65,7 @@ internal static class TrackSurface
         if (roofs.TryGetValue(contact.Renderer, out var roof)
             && contact.CollisionMesh == roof.Mesh && roof.Faces.Contains(triangleIndex))
         {
-            hit.point += Vector3.up * 0.025f;
+            hit.point += Vector3.up * CitadelDressing.RoofSnowHeight;
             return true;
         }
         WinterBiomes.Change paint = WinterBiomes.Coating(contact.Renderer);
