@@ -349,7 +349,7 @@ namespace PeakWinterEvent
                 for(int i=0;i<Choices.Length;i++)
                 {
                     // A choice defaults to on only when its flag bit is set in this mask.
-                    bool includeInAll=(49151 & (int)Choices[i].flag)!=0;
+                    bool defaultOn=(49151 & (int)Choices[i].flag)!=0;
                     string description=Choices[i].flag==WinterFeatures.ChristmasAirport
                         ? "Decorate the Airport when you host. This also selects the winter background on your own main menu."
                         : Choices[i].flag==WinterFeatures.WinterReskins
@@ -359,7 +359,7 @@ namespace PeakWinterEvent
                         : Choices[i].flag==WinterFeatures.AlpineWind
                         ? "WARNING: This is VERY hard, and may even be impossible to win. Add shared Alpine gusts on eligible climbs. Scouts have 30 seconds of shelter after spawning and can take shelter at campfires."
                         : "Enable this feature when starting a new lobby or solo run.";
-                    Entries[i]=config.Bind("Hosting",Choices[i].label,includeInAll,description);
+                    Entries[i]=config.Bind("Hosting",Choices[i].label,defaultOn,description);
                 }
             }
             finally { config.SaveOnConfigSet=save; }
