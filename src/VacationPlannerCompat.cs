@@ -43,11 +43,11 @@ internal static class VacationPlannerCompat
         if (__0 == null || __0.Count == 0)
             return true;
 
-        foreach (System.Collections.DictionaryEntry room in __0)
+        foreach (System.Collections.DictionaryEntry entry in __0)
         {
             // The tally is skipped only when every key is a string with this add-on's prefix. Any
             // other key lets it run.
-            if (!(room.Key is string key) || !key.StartsWith("hiccup.winter.", System.StringComparison.Ordinal))
+            if (!(entry.Key is string key) || !key.StartsWith("hiccup.winter.", System.StringComparison.Ordinal))
                 return true;
         }
         return false;
