@@ -39,11 +39,11 @@ internal static class TreeReceipts
         bool filled, Func<bool> insert, Func<Guid, bool> spend, HashSet<string> consumed)
     {
         if (room.CustomProperties[key] is not string stored || stored.Length == 0) { return; }
-        bool request = stored[0] == '!';
-        bool complete = request || stored[0] == '+';
+        bool spent = stored[0] == '!';
+        bool complete = spent || stored[0] == '+';
         // A spent slot only makes an owner whose tree isn't filled insert again; nothing is
         // written.
-        if (request && (!ownsTree || filled)) { return; }
+        if (spent && (!ownsTree || filled)) { return; }
         int separator = stored.IndexOf('/');
         int itemStart = complete ? 1 : 0;
         if (separator <= itemStart || !int.TryParse(stored.Substring(itemStart, separator - itemStart), out int actor)
@@ -55,7 +55,7 @@ internal static class TreeReceipts
             if ((filled || insert()) && !complete) { SetIfUnchanged(room, key, stored, "+" + stored); }
         }
         // consumed keeps a retried "!" write from spending the item twice.
-        if (complete && !request && (consumed.Contains(key) || spend(item)))
+        if (complete && !spent && (consumed.Contains(key) || spend(item)))
         { consumed.Add(key); SetIfUnchanged(room, key, stored, "!" + stored.Substring(1)); }
     }
 }
