@@ -384,25 +384,25 @@ internal sealed class WinterControls
 
     internal UnityEngine.UI.Button MakeButton(Transform parent, string text, out TextMeshProUGUI label)
     {
-        PeakButton button = MenuAPI.CreateButton(text);
-        button.transform.SetParent(parent, false);
-        UnityEngine.UI.Button peakButton = button.Button;
+        PeakButton peakButton = MenuAPI.CreateButton(text);
+        peakButton.transform.SetParent(parent, false);
+        UnityEngine.UI.Button button = peakButton.Button;
         // A white image lets the tint colours below show as set, because the tint multiplies the
         // image colour.
-        peakButton.image.color = Color.white;
-        ColorBlock colors = peakButton.colors;
+        button.image.color = Color.white;
+        ColorBlock colors = button.colors;
         colors.normalColor = Pine;
         colors.highlightedColor = colors.selectedColor = new Color32(60, 103, 100, 255);
         colors.pressedColor = new Color32(107, 63, 52, 255);
-        peakButton.colors = colors;
-        label = button.Text.TextMesh;
+        button.colors = colors;
+        label = peakButton.Text.TextMesh;
         if (font) label.font = font;
         label.fontStyle = FontStyles.Normal;
         label.enableAutoSizing = false;
         label.fontSize = 25;
         label.color = Paper;
         label.raycastTarget = false;
-        return peakButton;
+        return button;
     }
 }
 
