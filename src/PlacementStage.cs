@@ -12,14 +12,14 @@ internal sealed class PlacementStage
 {
     private readonly string primary, secondary;
     private FinalAscentCompat.StageInfo stage;
-    private bool expedition, secret;
+    private bool expedition, inNadir;
 
     internal string Key { get; private set; }
     internal string Extra { get; private set; }
     /// <summary>
     /// The expedition has started but no stage is known yet, outside the Nadir.
     /// </summary>
-    internal bool Waiting => expedition && stage == null && !secret;
+    internal bool Waiting => expedition && stage == null && !inNadir;
     internal bool Scoped => expedition && !Waiting;
     internal Transform Terrain => stage?.Terrain ? stage.Terrain.transform : null;
 
@@ -38,14 +38,14 @@ internal sealed class PlacementStage
         var now = FinalAscentCompat.Stage;
         bool active = FinalAscentCompat.Active;
         bool nadir = active && MapHandler.ExistsAndInitialized && Singleton<MapHandler>.Instance.inNadir;
-        if (ReferenceEquals(stage, now) && expedition == active && secret == nadir) return false;
+        if (ReferenceEquals(stage, now) && expedition == active && inNadir == nadir) return false;
         stage = now;
         expedition = active;
-        secret = nadir;
+        inNadir = nadir;
         // For primary "p", stage ordinal 2 and kind "Mesa", the key is "p.tfa.2.Mesa". In the
         // Nadir it is "p.tfa.nadir". The ".tfa." scope matches StagePlacementSave.Marker.
         string scope = Scoped ? ".tfa." +
-            (secret ? "nadir" : stage.Ordinal.ToString(CultureInfo.InvariantCulture) + "." + stage.Kind) : "";
+            (inNadir ? "nadir" : stage.Ordinal.ToString(CultureInfo.InvariantCulture) + "." + stage.Kind) : "";
         Key = primary + scope;
         if (secondary != null) Extra = secondary + scope;
         return true;
@@ -53,7 +53,7 @@ internal sealed class PlacementStage
 
     internal bool Current => ReferenceEquals(stage, FinalAscentCompat.Stage) &&
         expedition == FinalAscentCompat.Active &&
-        (!expedition || secret == (MapHandler.ExistsAndInitialized && Singleton<MapHandler>.Instance.inNadir));
+        (!expedition || inNadir == (MapHandler.ExistsAndInitialized && Singleton<MapHandler>.Instance.inNadir));
 
     // Each route gets its own seed derived from the run; XOR keeps it reproducible.
     internal Guid Seed(Guid run)
