@@ -228,16 +228,16 @@ internal static class WinterPiles
             if (heldSnow && heldSnow.sharedMaterial && heldSnow.sharedMaterial.shader.name == borrowed.shader.name)
             { moundMaterial.shader = heldSnow.sharedMaterial.shader; moundMaterial.shaderKeywords = borrowed.shaderKeywords; }
         }
-        var object_ = new GameObject("Winter Snow Pile");
-        object_.transform.SetParent(parent, false);
+        var pile = new GameObject("Winter Snow Pile");
+        pile.transform.SetParent(parent, false);
         // 137.508° steps scatter the piles' spin, e.g. index 3 gives 412.524 mod 360 = 52.524°.
         float angle = Mathf.Repeat(index * 137.508f, 360);
         var normal = Chain.Terrain ? Chain.Terrain.TransformDirection(entry.normal) : entry.normal;
         // Sunk 0.2 units along the surface normal.
-        object_.transform.SetPositionAndRotation(Chain.WorldPoint(entry.position) - normal * .2f,
+        pile.transform.SetPositionAndRotation(Chain.WorldPoint(entry.position) - normal * .2f,
             Quaternion.FromToRotation(Vector3.up, normal) * Quaternion.AngleAxis(angle, Vector3.up));
         var view = new GameObject("Snow");
-        view.transform.SetParent(object_.transform, false);
+        view.transform.SetParent(pile.transform, false);
         view.transform.localRotation = Quaternion.Euler(90, 0, 0);
         view.transform.localScale = Vector3.one * .822473f;
         view.AddComponent<MeshFilter>().sharedMesh = mound;
@@ -245,7 +245,7 @@ internal static class WinterPiles
         renderer.sharedMaterial = moundMaterial;
         // The collider shares the mound mesh so the interaction raycast hits the visible shape.
         view.AddComponent<MeshCollider>().sharedMesh = mound;
-        var interaction = object_.AddComponent<WinterPileInteraction>();
+        var interaction = pile.AddComponent<WinterPileInteraction>();
         interaction.Initialize(index, snowball, renderer);
         return interaction;
     }
