@@ -109,16 +109,16 @@ internal static class WinterPrefabs
             return go;
         }
 
-        public void Destroy(GameObject obj)
+        public void Destroy(GameObject go)
         {
             // Objects this wrapper did not create go to the inner pool.
-            if (live.Remove(obj))
+            if (live.Remove(go))
             {
-                Templates.Destroy(obj);
+                Templates.Destroy(go);
                 return;
             }
 
-            Inner.Destroy(obj);
+            Inner.Destroy(go);
         }
     }
 }
