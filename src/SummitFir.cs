@@ -283,11 +283,11 @@ internal static class SummitFir
                     // so the patch faces up either way.
                     int high = (segment & 1) == 0 ? segment : next, low = high == segment ? next : segment;
                     Vector3 tuck = Vector3.Lerp(tip[high], tip[low], 0.78f);
-                    Vector3 shade_ = Vector3.Lerp(tip[high], shoulder[high], 0.58f);
+                    Vector3 inner = Vector3.Lerp(tip[high], shoulder[high], 0.58f);
                     // Lifted 0.014 so it doesn't z-fight the needles below.
                     Vector3 lift = Vector3.up * 0.014f;
-                    if (high == segment) { Triangle(tip[high] + lift, shade_ + lift, tuck + lift, 4); }
-                    else { Triangle(tuck + lift, shade_ + lift, tip[high] + lift, 4); }
+                    if (high == segment) { Triangle(tip[high] + lift, inner + lift, tuck + lift, 4); }
+                    else { Triangle(tuck + lift, inner + lift, tip[high] + lift, 4); }
                 }
             }
         }
