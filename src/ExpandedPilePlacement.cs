@@ -282,14 +282,14 @@ internal sealed class ExpandedPilePlacement
         if (matched == 0 || collider.convex || !renderer.TryGetComponent(out MeshFilter filter)
             || filter.sharedMesh != mesh) return false;
         (int end, bool matches)[] spans = new (int, bool)[mesh.subMeshCount];
-        int end2 = 0;
+        int triangleEnd = 0;
         for (int i = 0; i < spans.Length; i++)
         {
             // Any non-triangle submesh makes the mapping useless, so the whole collider is
             // rejected.
             if (mesh.GetTopology(i) != MeshTopology.Triangles) return false;
-            end2 += (int)(mesh.GetIndexCount(i) / 3);
-            spans[i] = (end2, i < materials.Count && Matches(materials[i]));
+            triangleEnd += (int)(mesh.GetIndexCount(i) / 3);
+            spans[i] = (triangleEnd, i < materials.Count && Matches(materials[i]));
         }
         mixedGround.Add(collider, spans);
         return true;
@@ -366,8 +366,8 @@ internal sealed class ExpandedPilePlacement
             foreach (Vector3 offset in supportOffsets)
             {
                 // Each probe starts 1.5 above the point and casts 3 down, reaching 1.5 below it.
-                Vector3 origin2 = point + offset * radius + Vector3.up * 1.5f;
-                if (!RayDown(origin2, 3, out RaycastHit support)
+                Vector3 probe = point + offset * radius + Vector3.up * 1.5f;
+                if (!RayDown(probe, 3, out RaycastHit support)
                     || Mathf.Abs(support.point.y - point.y) > minimumEdge) return;
                 // A single sloped plane can otherwise pass the vertical check while its side collapses.
                 if (route == PileRoute.Gloom && Mathf.Abs(Vector3.Dot(support.point - point, hit.normal)) > 0.18f) return;
