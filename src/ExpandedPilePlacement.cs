@@ -407,7 +407,7 @@ internal sealed class ExpandedPilePlacement
         }
         // The slope limits are about 50° (0.6427 ≈ cos 50°) on lower routes and about 38.7° (0.78)
         // on upper ones.
-        if (hit.normal.y < (lower ? 0.6427f : 0.78f)) return false;
+        if (hit.normal.y < (lower ? WinterPilePlacement.MinUp : 0.78f)) return false;
         if (lower)
         {
             // Lower routes accept only surfaces of this stage's terrain with a matching material.
