@@ -10,7 +10,7 @@ namespace PeakWinterEvent;
 
 internal static class WinterSummitTree
 {
-    private const Segment SummitSegment = Segment.TheSummit;
+    private const Segment SummitSegment = (Segment)6;
 
     private static readonly Dictionary<ScoutStatue, Tree> trees = new Dictionary<ScoutStatue, Tree>();
     private static Scene scene;
