@@ -145,10 +145,10 @@ internal static class HolidayVoid
             for (var i = -1; i <= 1; i += 2)
             {
                 var pylon = gate.position + gateSide * (5.8f * i);
-                var brazier = Plant(segment, peak, pylon - gateForward * 5f, 4.5f, 30f * i, sea, out var braziers);
-                var summit = Plant(segment, peak, pylon - gateForward * .65f, 2.8f, 64f, sea, out var reliquary);
-                if (brazier && summit)
-                    Hang(braziers + Vector3.up * 3.8f, reliquary + Vector3.up * 2.35f);
+                var outerPlanted = Plant(segment, peak, pylon - gateForward * 5f, 4.5f, 30f * i, sea, out var outerFir);
+                var innerPlanted = Plant(segment, peak, pylon - gateForward * .65f, 2.8f, 64f, sea, out var innerFir);
+                if (outerPlanted && innerPlanted)
+                    Hang(outerFir + Vector3.up * 3.8f, innerFir + Vector3.up * 2.35f);
                 var bell = gate.position + gateSide * (4.4f * i) - gateForward * 1.9f;
                 if (OnGround(segment, peak, bell, sea, out var marker))
                     art.Place(garden.transform, "Moon Gate bell", art.Bells, marker, .89f,
@@ -168,7 +168,7 @@ internal static class HolidayVoid
         var y = Mathf.Lerp(b.min.y, b.max.y, .83f);
 
         var width = b.size.x + .2f;
-        var half = 0f;
+        var widest = 0f;
         point = default;
         // Fifteen cuts across z, skipping the bounds edges. Each pairs a ray in from each x side,
         // and the widest chord's midpoint wins.
@@ -178,9 +178,9 @@ internal static class HolidayVoid
             var start = new Vector3(b.min.x - .1f, y, z);
             if (trunk.Raycast(new Ray(start, Vector3.right), out var west, width) &&
                 trunk.Raycast(new Ray(start + width * Vector3.right, Vector3.left), out var east, width) &&
-                east.point.x - west.point.x > half) { half = east.point.x - west.point.x; point = (west.point + east.point) * .5f; }
+                east.point.x - west.point.x > widest) { widest = east.point.x - west.point.x; point = (west.point + east.point) * .5f; }
         }
-        if (half <= 0 || !mesh) return false;
+        if (widest <= 0 || !mesh) return false;
         collars.Add(mesh, trunk.transform.InverseTransformPoint(point));
         return true;
     }
@@ -289,10 +289,10 @@ internal static class HolidayVoid
         var parent = garden.transform;
 
         var best = float.PositiveInfinity;
-        var visible = Vector3.zero;
-        var scenery = Quaternion.identity;
-        var gateway = Vector3.zero;
-        var deck = Quaternion.identity;
+        var chaletFloor = Vector3.zero;
+        var chaletFacing = Quaternion.identity;
+        var sledSeat = Vector3.zero;
+        var sledRotation = Quaternion.identity;
 
         if (!shore.TryGetComponent<MeshCollider>(out var beach)) return;
 
@@ -406,18 +406,18 @@ internal static class HolidayVoid
                 // sled as a pair. A chalet spot with no valid sled on either side is never chosen.
                 if (sledScore >= best) continue;
                 best = sledScore;
-                visible = floor;
-                scenery = facing;
-                gateway = seat;
-                deck = rotation;
+                chaletFloor = floor;
+                chaletFacing = facing;
+                sledSeat = seat;
+                sledRotation = rotation;
             }
         }
 
         if (float.IsPositiveInfinity(best)) return;
 
-        art.Place(parent, "Trailhead chalet", art.Chalet, visible, 1, scenery.eulerAngles.y);
+        art.Place(parent, "Trailhead chalet", art.Chalet, chaletFloor, 1, chaletFacing.eulerAngles.y);
         // Place takes only a yaw, so the sled's full tilt is applied afterwards.
-        art.Place(parent, "Chalet parcel sled", art.Sled, gateway, 1, 0).rotation = deck;
+        art.Place(parent, "Chalet parcel sled", art.Sled, sledSeat, 1, 0).rotation = sledRotation;
     }
 
     static bool OverlapsBoat(Mesh decoration, Vector3 baseCenter, Quaternion rotation, List<Bounds> protectedAreas)
@@ -470,9 +470,9 @@ internal static class HolidayVoid
         // parent is not nativeChains. Remove clears it, so rebuilds outside a dressing do nothing.
         nativeChains = segment.Find("Default/Props/Chains");
         if (nativeChains)
-            foreach (Transform depth in nativeChains)
+            foreach (Transform chain in nativeChains)
             {
-                if (depth.TryGetComponent<JungleVine>(out var chainJungleVine)) DressChain(chainJungleVine);
+                if (chain.TryGetComponent<JungleVine>(out var vine)) DressChain(vine);
                 yield return true;
             }
 
@@ -490,16 +490,16 @@ internal static class HolidayVoid
         // Icicles and a storm lantern per high island rock.
         var bottom = segment.Find("Default/Base Rocks/Islands Bottom");
         if (!bottom) yield break;
-        var dusk = new List<Vector3>();
+        var lanterns = new List<Vector3>();
         var island = 0;
         foreach (Transform block in bottom)
         {
             yield return true;
             var rock = block.GetComponent<MeshCollider>() ?? block.GetComponentInChildren<MeshCollider>();
             if (!rock || !rock.enabled || !rock.gameObject.activeInHierarchy) continue;
-            var ice = rock.bounds;
+            var bounds = rock.bounds;
             // Only rocks at least 4 m tall whose centre is 10 m above the water get dressing.
-            if (ice.size.y < 4 || ice.center.y < sea + 10) continue;
+            if (bounds.size.y < 4 || bounds.center.y < sea + 10) continue;
 
             // phase counts accepted rocks only. It alternates sides and cycles the outward yaw
             // through −21°, 0° and 21°.
@@ -509,18 +509,18 @@ internal static class HolidayVoid
             Rime(rock, outward * (phase % 2 == 0 ? Vector3.right : Vector3.left), phase + 5);
 
             var side = phase % 2 == 0 ? .46f : -.46f;
-            var above = ice.center + new Vector3(side * ice.extents.x, ice.extents.y + 2, -ice.extents.z * .38f);
+            var above = bounds.center + new Vector3(side * bounds.extents.x, bounds.extents.y + 2, -bounds.extents.z * .38f);
             // Lanterns stay 10 m apart (100 = 10²).
-            if (!rock.Raycast(new Ray(above, Vector3.down), out var top, ice.size.y + 3) ||
+            if (!rock.Raycast(new Ray(above, Vector3.down), out var top, bounds.size.y + 3) ||
                 top.normal.y < .66f ||
-                dusk.Exists(p => (top.point - p).sqrMagnitude < 100)) continue;
+                lanterns.Exists(p => (top.point - p).sqrMagnitude < 100)) continue;
 
             // Only where there is open sky above the lantern.
             var physics = scene.GetPhysicsScene();
             if (physics.Raycast(top.point + Vector3.up * .22f, Vector3.up, out _, 3.5f,
                 HelperFunctions.terrainMapMask, QueryTriggerInteraction.Ignore)) continue;
             art.Place(garden.transform, "Island storm lantern", art.Beacon, top.point, 1.18f, phase * 137.5f);
-            dusk.Add(top.point);
+            lanterns.Add(top.point);
         }
     }
 
@@ -593,14 +593,14 @@ internal static class HolidayVoid
                     var point = ground.point;
                     // Ranges from 4.5 to 6.4 m. It serves as both the spruce height and the
                     // headroom the ray must find clear.
-                    var rise2 = 4.5f + 1.9f * (.5f + .5f * Mathf.Sin(seed * .54f));
+                    var height = 4.5f + 1.9f * (.5f + .5f * Mathf.Sin(seed * .54f));
                     if (!markers.Exists(p => (p - point).sqrMagnitude < 110) &&
-                        !physics.Raycast(point + Vector3.up * .18f, Vector3.up, out _, rise2,
+                        !physics.Raycast(point + Vector3.up * .18f, Vector3.up, out _, height,
                         HelperFunctions.terrainMapMask, QueryTriggerInteraction.Ignore))
                     {
                         art.Place(garden.transform, seed % 3 == 0 ? "Peppermint trail marker" : "Alpine spruce",
                             seed % 3 == 0 ? art.Pole : art.AlpineFir, point - Vector3.up * .08f,
-                            seed % 3 == 0 ? 1.13f : rise2, seed * 37f);
+                            seed % 3 == 0 ? 1.13f : height, seed * 37f);
                         markers.Add(point);
                     }
                 }
@@ -609,10 +609,10 @@ internal static class HolidayVoid
                 if ((row + column + echo) % 2 == 0)
                 {
                     // Casts back toward the grid centre, jittered from −35° to +34°.
-                    var force = Quaternion.AngleAxis(seed % 70 - 35, Vector3.up)
+                    var direction = Quaternion.AngleAxis(seed % 70 - 35, Vector3.up)
                         * (echo < 0 ? forward : echo > 0 ? -forward : column < 0 ? side : -side);
                     // A normal.y between −.86 and .55 accepts steep walls and moderate overhangs.
-                    if (!physics.Raycast(sample, force, out var face, 14,
+                    if (!physics.Raycast(sample, direction, out var face, 14,
                         HelperFunctions.terrainMapMask, QueryTriggerInteraction.Ignore) || face.normal.y > .55f || face.normal.y < -.86f ||
                         !IsRock(segment, face.transform))
                         continue;
@@ -643,7 +643,7 @@ internal static class HolidayVoid
         var offset = Mathf.Abs(Vector3.Dot(bounds.extents, side));
         for (var direction = -1; direction <= 1; direction += 2)
         {
-            var fende = forward * direction;
+            var outward = forward * direction;
             for (var echo = -2; echo <= 2; echo++)
             {
                 // Five positions at 0, ±32% and ±64% of the half-length, each at 4.4 m and 16.4 m
@@ -651,14 +651,14 @@ internal static class HolidayVoid
                 var sign = bounds.center + side * (echo * offset * .32f);
                 for (var depth = 0; depth < 2; depth++)
                 {
-                    var start = sign + fende * (bounds.extents.magnitude + 1);
+                    var start = sign + outward * (bounds.extents.magnitude + 1);
                     start.y = bounds.max.y - (4.4f + depth * 12);
                     // The face must point outward within about 34° of the cast direction.
-                    if (!span.Raycast(new Ray(start, -fende), out var hit, 2 * bounds.extents.magnitude) ||
-                        Vector3.Dot(hit.normal, fende) < .83f) continue;
+                    if (!span.Raycast(new Ray(start, -outward), out var hit, 2 * bounds.extents.magnitude) ||
+                        Vector3.Dot(hit.normal, outward) < .83f) continue;
                     art.Place(garden.transform,
-                        "Solstice bridge standard", art.Banner, hit.point + fende * .07f, depth == 0 ? 1.25f : 1.48f,
-                        Quaternion.LookRotation(-fende).eulerAngles.y);
+                        "Solstice bridge standard", art.Banner, hit.point + outward * .07f, depth == 0 ? 1.25f : 1.48f,
+                        Quaternion.LookRotation(-outward).eulerAngles.y);
                 }
             }
         }
@@ -668,21 +668,21 @@ internal static class HolidayVoid
     static void DressStairs(Transform group)
     {
         if (!group) return;
-        var opFlag = new Dictionary<Mesh, Mesh>();
+        var garlands = new Dictionary<Mesh, Mesh>();
         foreach (Transform stair in group)
         {
             if (!stair.gameObject.activeInHierarchy || !stair.TryGetComponent<MeshCollider>(out var solid) ||
                 !solid.sharedMesh) continue;
             // A null garland is cached too, so a mesh that yields none is not retried.
-            if (!opFlag.TryGetValue(solid.sharedMesh, out var garland))
+            if (!garlands.TryGetValue(solid.sharedMesh, out var garland))
             {
                 garland = art.StairGarlands(solid);
-                opFlag.Add(solid.sharedMesh, garland);
+                garlands.Add(solid.sharedMesh, garland);
             }
             if (!garland) continue;
-            var feed = art.Place(garden.transform, "Stair garland", garland, stair.position);
-            feed.rotation = stair.rotation;
-            feed.localScale = stair.lossyScale;
+            var placed = art.Place(garden.transform, "Stair garland", garland, stair.position);
+            placed.rotation = stair.rotation;
+            placed.localScale = stair.lossyScale;
         }
     }
 
