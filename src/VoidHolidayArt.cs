@@ -47,7 +47,7 @@ internal sealed class VoidHolidayArt
         paint = Palette("Void holiday enamel", colours);
         var shining = new Color32[colours.Length];
         for (var i = 0; i < colours.Length; i++)
-            shining[i] = (Color)colours[i] * (i is >= 8 and <= 11 ? 1f : .14f);
+            shining[i] = (Color)colours[i] * (i is >= (int)Ink.Amber and <= (int)Ink.Ivory ? 1f : .14f);
         glow = Palette("Void holiday lamplight", shining);
         var pipeline = Shader.Find("Universal Render Pipeline/Lit");
         if (pipeline && pipeline.isSupported)
