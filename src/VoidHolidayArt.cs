@@ -121,11 +121,10 @@ internal sealed class VoidHolidayArt
     private void Cord(Vector3 a, Vector3 b, float radius, Ink color)
     {
         var along = (b - a).normalized;
-        var side = along;
         // Near-vertical segments are crossed with forward instead of up, because a cross with a
         // parallel up would be zero. drop has length radius because along and right are
         // perpendicular.
-        var right = Vector3.Cross(side, Mathf.Abs(side.y) > .9f ? Vector3.forward : Vector3.up).normalized * radius;
+        var right = Vector3.Cross(along, Mathf.Abs(along.y) > .9f ? Vector3.forward : Vector3.up).normalized * radius;
         var drop = Vector3.Cross(along, right);
         for (var i = 0; i < 5; i++)
         {
