@@ -38,12 +38,12 @@ internal sealed class VoidKnitwear
             {
                 // Distance from the middle column of each 16-pixel repeat (0..8), so the 64-pixel
                 // width holds four diamonds.
-                int angle = Mathf.Abs((x % 16) - 8);
+                int across = Mathf.Abs((x % 16) - 8);
                 int height = Mathf.Abs(y - 12);
-                // Brass marks the diamond outline (angle + height == 5), a centre dot at (x % 16
+                // Brass marks the diamond outline (across + height == 5), a centre dot at (x % 16
                 // == 8, y == 12), and rows 4 and 19. Rows 0-2 and 21-23 stay green as borders.
                 bool diamond = y > 2 && y < 21 && (y is 4 or 19 ||
-                    angle + height == 5 || (angle + height == 0 && x % 2 == 0));
+                    across + height == 5 || (across + height == 0 && x % 2 == 0));
                 pixels[(y * 64) + x] = diamond ? brass :
                     y is < 3 or > 20 ? green : red;
             }
@@ -156,7 +156,7 @@ internal sealed class VoidKnitwear
             }
             while (uvs[0].Count < source.vertexCount) uvs[0].Add(Vector4.zero);
 
-            List<int> first = new List<int>();
+            List<int> trim = new List<int>();
             int[][] parts = new int[source.subMeshCount][];
             // A triangle cut by two planes has at most five corners.
             List<Vector3> polygon = new List<Vector3>(5), clipped = new List<Vector3>(5);
@@ -184,7 +184,7 @@ internal sealed class VoidKnitwear
                     // degenerate triangle gives a zero vector here.
                     Vector3 faceNormal =
                         Vector3.Cross(q - p, r - p).normalized;
-                    float previous = Longitude(polygon[0]);
+                    float firstAngle = Longitude(polygon[0]);
                     int firstVertex = vertices.Count;
                     foreach (Vector3 v in polygon)
                     {
@@ -199,22 +199,22 @@ internal sealed class VoidKnitwear
                         // within half a turn of the first one, so no polygon smears across the
                         // seam. Example: first 0.48, this -0.49 gives -0.49 + 1 = 0.51. Repeat
                         // wrap in U hides the shift.
-                        angle += Mathf.Round(previous - angle);
+                        angle += Mathf.Round(firstAngle - angle);
                         uvs[0].Add(new Vector4(angle, (v.y - Hem) / 2.04f, 0, 0));
                         for (int uv = 1; uv < uvs.Length; uv++)
                             if (uvs[uv].Count > 0) uvs[uv].Add(Vector4.zero);
                     }
                     // Fan triangulation works because the clipped triangle stays convex.
-                    for (int i2 = 1; i2 < polygon.Count - 1; i2++)
+                    for (int j = 1; j < polygon.Count - 1; j++)
                     {
-                        first.Add(firstVertex);
-                        first.Add(firstVertex + i2);
-                        first.Add(firstVertex + i2 + 1);
+                        trim.Add(firstVertex);
+                        trim.Add(firstVertex + j);
+                        trim.Add(firstVertex + j + 1);
                     }
                 }
             }
             // Returns null when nothing falls in the band, leaving the renderer untouched.
-            if (first.Count == 0) return null;
+            if (trim.Count == 0) return null;
 
             Mesh mesh = new Mesh
             {
@@ -233,7 +233,7 @@ internal sealed class VoidKnitwear
             mesh.subMeshCount = parts.Length + 1;
             for (int i = 0; i < parts.Length; i++)
                 mesh.SetTriangles(parts[i], i, false);
-            mesh.SetTriangles(first, parts.Length, false);
+            mesh.SetTriangles(trim, parts.Length, false);
             mesh.bounds = original.bounds;
             // Frees the CPU copy, so the variant is no longer readable.
             mesh.UploadMeshData(true);
