@@ -34,11 +34,11 @@ internal static class MoonGateVista
         {
             // With DXT1 support, a precompressed mip chain is copied in raw. Otherwise an encoded
             // image is decoded.
-            bool supportsRelease = SystemInfo.SupportsTextureFormat(TextureFormat.DXT1);
+            bool supportsDxt1 = SystemInfo.SupportsTextureFormat(TextureFormat.DXT1);
             using var image = typeof(MoonGateVista).Assembly.GetManifestResourceStream(
-                supportsRelease ? "PeakWinterEvent.MoonGateMipmaps" : "PeakWinterEvent.MoonGateSnow");
+                supportsDxt1 ? "PeakWinterEvent.MoonGateMipmaps" : "PeakWinterEvent.MoonGateSnow");
             if (image == null) throw new InvalidDataException("Missing snowy Moon Gate vista.");
-            if (supportsRelease)
+            if (supportsDxt1)
             {
                 vista = new(1536, 1536, TextureFormat.DXT1, true, false);
                 var data = vista.GetRawTextureData<byte>();
