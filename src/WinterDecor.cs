@@ -114,11 +114,11 @@ namespace PeakWinterEvent
                 || !component.gameObject.activeInHierarchy
                 || HolidayItemSkins.IsApplied(component))
                 return;
-            if (component is Luggage logged)
+            if (component is Luggage luggage)
             {
                 // Only luggage in the scene passed to Apply is wrapped.
-                if ((flags & WinterFeatures.GiftLuggage) != 0 && logged.gameObject.scene == scene)
-                    HolidayItemSkins.ApplyLuggage(logged);
+                if ((flags & WinterFeatures.GiftLuggage) != 0 && luggage.gameObject.scene == scene)
+                    HolidayItemSkins.ApplyLuggage(luggage);
                 return;
             }
             // Transforms are the airport markers handled below. Any other component must be an
