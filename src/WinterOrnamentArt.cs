@@ -116,8 +116,8 @@ internal static class WinterOrnamentArt
 
             // Borrows the shader of the TrailMix item so ornaments shade like other items. This
             // throws if that prefab or its child renderer is missing.
-            var backpack = Resources.Load<GameObject>("0_Items/TrailMix").transform.Find("TrailMix");
-            var source = backpack.GetComponent<MeshRenderer>()!.sharedMaterial;
+            var trailMix = Resources.Load<GameObject>("0_Items/TrailMix").transform.Find("TrailMix");
+            var source = trailMix.GetComponent<MeshRenderer>()!.sharedMaterial;
             material = new Material(source.shader)
             {
                 name = "Ornament enamel",
@@ -438,8 +438,8 @@ internal static class WinterOrnamentArt
                     0f);
                 for (var j = 0; j < 6; j++)
                 {
-                    var around2 = Mathf.PI * 2f * j / 6;
-                    loop[i, j] = center + .014f * (outward * Mathf.Cos(around2) + Vector3.forward * Mathf.Sin(around2));
+                    var aroundTube = Mathf.PI * 2f * j / 6;
+                    loop[i, j] = center + .014f * (outward * Mathf.Cos(aroundTube) + Vector3.forward * Mathf.Sin(aroundTube));
                 }
             }
             for (var i = 0; i < 12; i++)
