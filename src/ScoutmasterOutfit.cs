@@ -95,20 +95,20 @@ internal static class ScoutmasterOutfit
         Mesh serialized = stock.sharedMesh;
         // True when this stock mesh has no cached fitted copy yet. Only then are bind poses
         // gathered and a copy built.
-        bool foundBinding = !bound.TryGetValue(serialized, out Mesh fitted);
-        Matrix4x4[] neverlandBindings = foundBinding ? serialized.bindposes : null;
-        Matrix4x4[] scoutmasterBindings = foundBinding ? new Matrix4x4[joints.Length] : null;
+        bool needsBinding = !bound.TryGetValue(serialized, out Mesh fitted);
+        Matrix4x4[] stockBindings = needsBinding ? serialized.bindposes : null;
+        Matrix4x4[] scoutmasterBindings = needsBinding ? new Matrix4x4[joints.Length] : null;
         for (int i = 0; i < joints.Length; i++)
         {
             int joint = Joint(skeleton, joints[i]);
             // Any missing joint, or a bind-pose index past the stock array, drops the whole coat.
             // The bone scan still runs for cached meshes, because bones must follow the order of
             // the joints.
-            if (joint < 0 || foundBinding && joint >= neverlandBindings.Length) return null;
+            if (joint < 0 || needsBinding && joint >= stockBindings.Length) return null;
             clothingSkeleton[i] = skeleton[joint];
-            if (foundBinding) scoutmasterBindings[i] = neverlandBindings[joint];
+            if (needsBinding) scoutmasterBindings[i] = stockBindings[joint];
         }
-        if (foundBinding)
+        if (needsBinding)
         {
             // Each stock mesh gets its own copy, so its bind poses never leak into another
             // skeleton's coat.
