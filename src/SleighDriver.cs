@@ -55,15 +55,15 @@ namespace PeakWinterEvent
                 // Where the hat sits, held in the head's frame so it follows the seated pose.
                 var head = Bone("Head");
                 // Measured on the unposed copy, before the clip is sampled.
-                var headGaze = head.InverseTransformPoint(body.TransformPoint(new Vector3(0f, 30.15f, 2.3f)));
-                var climbing = Array.Find(instance.GetComponent<Animator>().runtimeAnimatorController.animationClips,
+                var headCrown = head.InverseTransformPoint(body.TransformPoint(new Vector3(0f, 30.15f, 2.3f)));
+                var landing = Array.Find(instance.GetComponent<Animator>().runtimeAnimatorController.animationClips,
                     clip => clip.name == "A_Scoutmaster_PlaneLand");
                 // World point onto a given seat's crop.
                 Vector3 FromSeat(Vector3 world) => seat + (body.InverseTransformPoint(world) - hip) * Scale;
                 // Without the landing clip there is no seated pose. The finally block still
                 // destroys the copy.
-                if (!climbing) return false;
-                climbing.SampleAnimation(instance, 0f);
+                if (!landing) return false;
+                landing.SampleAnimation(instance, 0f);
                 // Measured after sampling. FromSeat maps this hip exactly onto seat.
                 hip = body.InverseTransformPoint(Bone("Hip").position);
                 foreach (string side in new[] { "L", "R" })
@@ -82,7 +82,7 @@ namespace PeakWinterEvent
                 // values.
                 bodyOffset = FromSeat(skinned.transform.position);
                 bodyRotation = Quaternion.Inverse(body.rotation) * skinned.transform.rotation;
-                crown = FromSeat(head.TransformPoint(headGaze));
+                crown = FromSeat(head.TransformPoint(headCrown));
                 // Cleared so a repeated Prepare does not seat extra eyes.
                 eyes.Clear();
                 // Eyes are separate mesh objects under the head. They are found by material name
@@ -136,7 +136,7 @@ namespace PeakWinterEvent
         private static void TuckLeg(Transform thigh, Transform knee, Transform foot, Vector3 ankle, Vector3 bend)
         {
             // The foot's world rotation is kept so turning the thigh and knee does not swing it.
-            var toe = foot.rotation;
+            var footRotation = foot.rotation;
             var toAnkle = ankle - thigh.position;
             var dir = toAnkle.normalized;
             float upper = Vector3.Distance(thigh.position, knee.position);
@@ -152,7 +152,7 @@ namespace PeakWinterEvent
             // Thigh first: the knee's new position feeds the lower bone's rotation.
             thigh.rotation = Quaternion.FromToRotation(knee.position - thigh.position, wanted) * thigh.rotation;
             knee.rotation = Quaternion.FromToRotation(foot.position - knee.position, ankle - knee.position) * knee.rotation;
-            foot.rotation = toe;
+            foot.rotation = footRotation;
         }
 
         internal static void Seat(Transform sleigh, int layer)
@@ -267,22 +267,22 @@ namespace PeakWinterEvent
                 sleigh == null || !sleigh.gameObject.activeInHierarchy) return;
             var pose = camera.transform;
             // Fully reframed within 4 m of the sleigh, fading back to the original view by 13 m.
-            float shipfallSeparation = sleigh.InverseTransformPoint(pose.position).magnitude;
-            float shipfallBlend = 1f - Mathf.SmoothStep(0f,1f,Mathf.InverseLerp(4f,13f,shipfallSeparation));
+            float distance = sleigh.InverseTransformPoint(pose.position).magnitude;
+            float blend = 1f - Mathf.SmoothStep(0f,1f,Mathf.InverseLerp(4f,13f,distance));
             // Past 13 nothing is saved, so moved stays null and Restore leaves the camera alone.
-            if (shipfallBlend <= 0f) return;
+            if (blend <= 0f) return;
 
             // Both views are placed in the sleigh's own frame.
-            Vector3 target, eye;
+            Vector3 cameraSpot, lookAt;
             if (camera == boarding && climbingHead)
             {
                 // Look at the climbing scout's head, pulled a little toward a fixed point
                 // in the sleigh, from a camera spot beside it.
-                eye = Vector3.Lerp(sleigh.InverseTransformPoint(climbingHead.position),
+                lookAt = Vector3.Lerp(sleigh.InverseTransformPoint(climbingHead.position),
                     new Vector3(-1.6f, 0.7f, 0f), 0.22f);
                 // The camera sits 1.06 above the look point's height, so it looks down at the
                 // head.
-                target = new Vector3(-5.2f, eye.y + 1.06f, 3.25f);
+                cameraSpot = new Vector3(-5.2f, lookAt.y + 1.06f, 3.25f);
             }
             else
             {
@@ -293,9 +293,9 @@ namespace PeakWinterEvent
                     if (reference && reference.gameObject.activeInHierarchy)
                     { cx += sleigh.InverseTransformPoint(reference.transform.position).x; count++; }
                 // Look across at the average sideways position of the visible scouts.
-                eye = new Vector3(count > 0 ? cx / count : 0f, 1.25f, -0.94f);
-                // Here too, target is where the camera stands and eye is the point it looks at.
-                target = new Vector3(3.05f, 2.30f, 2.75f);
+                lookAt = new Vector3(count > 0 ? cx / count : 0f, 1.25f, -0.94f);
+                // Here too, cameraSpot is where the camera stands and lookAt is the point it looks at.
+                cameraSpot = new Vector3(3.05f, 2.30f, 2.75f);
             }
 
             // The animated pose is saved before moving. Restore puts it back after this camera
@@ -303,15 +303,15 @@ namespace PeakWinterEvent
             previousPosition = pose.position;
             previousRotation = pose.rotation;
             moved = camera;
-            Vector3 externalPosition = sleigh.TransformPoint(target);
+            Vector3 externalPosition = sleigh.TransformPoint(cameraSpot);
             // Up follows the sleigh, so the framing tilts with it.
             Quaternion externalRotation = Quaternion.LookRotation(
-                sleigh.TransformPoint(eye) - externalPosition, sleigh.up);
+                sleigh.TransformPoint(lookAt) - externalPosition, sleigh.up);
 
             // Restored after rendering, so the animated pose stays untouched.
             pose.SetPositionAndRotation(
-                Vector3.Lerp(previousPosition,externalPosition,shipfallBlend),
-                Quaternion.Slerp(previousRotation,externalRotation,shipfallBlend));
+                Vector3.Lerp(previousPosition,externalPosition,blend),
+                Quaternion.Slerp(previousRotation,externalRotation,blend));
         }
 
         void Restore(ScriptableRenderContext context, Camera camera)
