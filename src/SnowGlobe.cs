@@ -207,11 +207,11 @@ static class SnowGlobe
             if (!(entry.Key is string key) || seen.Contains(key) || !key.StartsWith(runPrefix, StringComparison.Ordinal) ||
                 !(entry.Value is object[] value) || value.Length != 2 || !(value[0] is Vector3 center) ||
                 !(value[1] is int timestamp)) continue;
-            int g = key.LastIndexOf('/');
+            int slash = key.LastIndexOf('/');
             // The key must end in 32 hex digits, a slash and exactly one character.
-            if (g < runPrefix.Length + 32 || key.Length != g + 2 ||
-                !Guid.TryParseExact(key.Substring(g - 32, 32), "N", out Guid id)) continue;
-            int remaining = key[g + 1] - '0';
+            if (slash < runPrefix.Length + 32 || key.Length != slash + 2 ||
+                !Guid.TryParseExact(key.Substring(slash - 32, 32), "N", out Guid id)) continue;
+            int remaining = key[slash + 1] - '0';
             // Cast to uint, a negative digit becomes large, so only 0 or 1 pass; centers 100000
             // units or more from the origin are dropped.
             if ((uint)remaining > 1u || center.sqrMagnitude >= 10_000_000_000f) continue;

@@ -30,7 +30,7 @@ namespace PeakWinterEvent {
         }
         internal static void Configure(Item item) {
             EnsureArt();
-            var eye = item.transform.Find("Compass"); if (eye) eye.gameObject.SetActive(false);
+            var compass = item.transform.Find("Compass"); if (compass) compass.gameObject.SetActive(false);
             var hold = item.transform.Find("Hand_L"); var support = item.transform.Find("Hand_R");
             hold.localPosition = new Vector3(-.05f,-.087f,-.038f); support.localPosition = new Vector3(.164f,-.02f,-.092f);
             hold.localRotation = new Quaternion(-.232f,.1586f,.5631f,-.7771f).normalized;
@@ -138,10 +138,10 @@ namespace PeakWinterEvent {
             // the span is about .607.
             float length = direction.magnitude / bounds.size.z;
             var scale = new Vector3(.052f, .052f, length);
-            var root0 = new Vector3(bounds.center.x, bounds.center.y, bounds.min.z);
+            var twigBase = new Vector3(bounds.center.x, bounds.center.y, bounds.min.z);
             // Shifts the piece so the twig's centred base, at min z in its bounds, lands exactly
             // on from.
-            var position = from - rotation * Vector3.Scale(root0, scale);
+            var position = from - rotation * Vector3.Scale(twigBase, scale);
             Vector3 Point(float x, float y, float z) { return position + rotation * Vector3.Scale(new Vector3(x, y, z), scale); }
             Piece(figure, "Twig", twig, wood, position, rotation, scale);
             // Contact coordinates are given in twig-mesh units and go through the same rotation

@@ -115,11 +115,11 @@ internal sealed class SnowGlobeShake : ItemComponent
     void MoveHands()
     {
         if (!shaking) return;
-        bool primary = item.photonView.IsMine;
-        float progress = primary
+        bool mine = item.photonView.IsMine;
+        float progress = mine
             ? item.castProgress
             : Mathf.Max(0, PhotonNetwork.ServerTimestamp - remoteStart) * .001f / item.usingTimePrimary;
-        if (progress >= 1 || primary && (!item.isUsingPrimary || item.finishedCast) ||
+        if (progress >= 1 || mine && (!item.isUsingPrimary || item.finishedCast) ||
             item.itemState != ItemState.Held || !holderCharacter ||
             holderCharacter.data.currentItem != item) { Rest(); return; }
         // Eases in over the first 12% of the cast and out over the last; at progress 0.06 the ease
