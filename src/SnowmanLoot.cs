@@ -43,7 +43,7 @@ internal static class SnowmanLoot
         // Returns the default pool when the prefab cannot be loaded; Roll treats that as no table.
         if (!standard) return default;
 
-        var placement = standard!;
+        var luggage = standard!;
         var stage = FinalAscentCompat.Stage;
         if (stage is not null && stage.Terrain)
         {
@@ -59,27 +59,27 @@ internal static class SnowmanLoot
                 float distance = (candidate.transform.position - point).sqrMagnitude;
                 if (distance >= nearest) continue;
                 nearest = distance;
-                placement = candidate;
+                luggage = candidate;
             }
 
             // With no finale luggage found, the point is shifted by the stage offset before it is
             // compared with the prefab's minimumZ values.
-            if (placement == standard) point.z -= stage.Offset.z;
+            if (luggage == standard) point.z -= stage.Offset.z;
         }
 
         // Tiers are scanned from the last down. The first whose minimumZ lies below the point and
         // whose biome is present wins, and tier 0 is taken regardless. With minimumZ 0, 500 and
         // 1000 and z = 700, tier 1 is chosen.
-        if (placement.spawnMode == Spawner.SpawnMode.HeightBased)
-            for (int index = placement.heightBasedSpawnPools.Count - 1; index >= 0; index--)
+        if (luggage.spawnMode == Spawner.SpawnMode.HeightBased)
+            for (int index = luggage.heightBasedSpawnPools.Count - 1; index >= 0; index--)
             {
-                var tier = placement.heightBasedSpawnPools[index];
+                var tier = luggage.heightBasedSpawnPools[index];
                 if (index == 0 || (point.z > tier.minimumZ &&
                     (!tier.hasBiomeRequirement ||
                      Singleton<MapHandler>.Instance.BiomeIsPresent(tier.biomeRequirement))))
                     return tier.spawnPool;
             }
-        return placement.spawnPool;
+        return luggage.spawnPool;
     }
 
     /// <summary>Host chooses and records a loot item whenever the seeded coin permits.</summary>
