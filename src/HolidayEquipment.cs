@@ -139,11 +139,11 @@ internal sealed class ChainLightAppearance : MonoBehaviour
     /// </summary>
     MeshRenderer Add(string label, Transform parent, Mesh mesh, Material[] materials, MeshRenderer source)
     {
-        GameObject renderer = new GameObject(label, typeof(MeshFilter), typeof(MeshRenderer));
-        renderer.transform.SetParent(parent, false);
-        renderer.layer = source.gameObject.layer;
-        renderer.GetComponent<MeshFilter>().sharedMesh = mesh;
-        MeshRenderer result = renderer.GetComponent<MeshRenderer>();
+        GameObject go = new GameObject(label, typeof(MeshFilter), typeof(MeshRenderer));
+        go.transform.SetParent(parent, false);
+        go.layer = source.gameObject.layer;
+        go.GetComponent<MeshFilter>().sharedMesh = mesh;
+        MeshRenderer result = go.GetComponent<MeshRenderer>();
         result.sharedMaterials = materials;
         result.shadowCastingMode = source.shadowCastingMode;
         result.receiveShadows = source.receiveShadows;

@@ -373,12 +373,12 @@ internal static class HolidayItemSkins
         owner.Target = target;
         try
         {
-            foreach (var item in parts)
+            foreach (var part in parts)
             {
-                var transform = item.Path.Length == 0 ? root : root.Find(item.Path);
+                var transform = part.Path.Length == 0 ? root : root.Find(part.Path);
                 if (!transform || !transform.TryGetComponent(out Renderer renderer))
-                    throw new InvalidOperationException("Missing item renderer " + root.name + "/" + item.Path);
-                owner.Replace(renderer, item.MeshFor(renderer), item.Materials);
+                    throw new InvalidOperationException("Missing item renderer " + root.name + "/" + part.Path);
+                owner.Replace(renderer, part.MeshFor(renderer), part.Materials);
             }
             finish(owner);
             // Added last, so a target is registered only after every part and the accessory
@@ -399,21 +399,21 @@ internal static class HolidayItemSkins
     {
         var mesh = part.Mesh;
         var materials = part.Materials;
-        var transform = new GameObject(name, typeof(MeshFilter), typeof(MeshRenderer), typeof(WinterMeshLifetime));
-        owner.Attachments.Add(transform);
-        transform.transform.SetParent(parent, false);
-        transform.transform.SetLocalPositionAndRotation(position, rotation);
-        transform.transform.localScale = Vector3.one * scale;
+        var accessory = new GameObject(name, typeof(MeshFilter), typeof(MeshRenderer), typeof(WinterMeshLifetime));
+        owner.Attachments.Add(accessory);
+        accessory.transform.SetParent(parent, false);
+        accessory.transform.SetLocalPositionAndRotation(position, rotation);
+        accessory.transform.localScale = Vector3.one * scale;
         // Layer, visibility, forced-off state and shadow mode are copied from the body so the
         // accessory matches it when created.
-        transform.layer = body.gameObject.layer;
-        transform.GetComponent<MeshFilter>().sharedMesh = mesh;
-        var renderer = transform.GetComponent<MeshRenderer>();
+        accessory.layer = body.gameObject.layer;
+        accessory.GetComponent<MeshFilter>().sharedMesh = mesh;
+        var renderer = accessory.GetComponent<MeshRenderer>();
         renderer.sharedMaterials = materials;
         renderer.enabled = body.enabled && body.gameObject.activeInHierarchy;
         renderer.forceRenderingOff = body.forceRenderingOff;
         renderer.shadowCastingMode = body.shadowCastingMode;
-        transform.GetComponent<WinterMeshLifetime>().Bind(body, renderer, parent == body.transform);
+        accessory.GetComponent<WinterMeshLifetime>().Bind(body, renderer, parent == body.transform);
     }
 
     internal static void ApplyHat(Item item, bool isIdol)
@@ -487,13 +487,13 @@ internal static class HolidayItemSkins
         {
             // Also accepts a numbered copy, so "LuggageBig (2)" maps to "LuggageBig". The length
             // check needs at least one digit, so "LuggageBig ()" is rejected.
-            var count = kind.LastIndexOf(" (", StringComparison.Ordinal);
-            if (count < 0 || kind[kind.Length - 1] != ')' || count + 3 >= kind.Length)
+            var paren = kind.LastIndexOf(" (", StringComparison.Ordinal);
+            if (paren < 0 || kind[kind.Length - 1] != ')' || paren + 3 >= kind.Length)
                 return;
-            for (var i = count + 2; i < kind.Length - 1; i++)
+            for (var i = paren + 2; i < kind.Length - 1; i++)
                 if (kind[i] is < '0' or > '9')
                     return;
-            if (!gifts.TryGetValue(kind.Substring(0, count), out gift))
+            if (!gifts.TryGetValue(kind.Substring(0, paren), out gift))
                 return;
         }
         var shell = luggage.transform.Find("luggage");
@@ -503,13 +503,13 @@ internal static class HolidayItemSkins
         Apply(luggage, shell, gift.Parts, owner =>
         {
             if (gift.HideHardware)
-                foreach (var item in shell.GetComponentsInChildren<MeshRenderer>(true))
+                foreach (var renderer in shell.GetComponentsInChildren<MeshRenderer>(true))
                 {
-                    var name = item.name;
+                    var name = renderer.name;
                     foreach (var prefix in hardware)
                         if (name.StartsWith(prefix, StringComparison.Ordinal))
                         {
-                            owner.Hide(item);
+                            owner.Hide(renderer);
                             break;
                         }
                 }
@@ -521,9 +521,9 @@ internal static class HolidayItemSkins
     {
         // Iterates a copy because Release removes entries from active. Destroyed components are
         // skipped, and the Clear then drops their entries.
-        foreach (var item in new List<HolidayItemAppearance>(active.Values))
-            if (item)
-                item.Release();
+        foreach (var appearance in new List<HolidayItemAppearance>(active.Values))
+            if (appearance)
+                appearance.Release();
         active.Clear();
     }
 

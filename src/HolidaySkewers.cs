@@ -73,7 +73,7 @@ internal sealed class HolidaySkewers : MonoBehaviour
 
     private static Texture2D PaintAtlas(Texture source, bool gpuCopy)
     {
-        var linearData = source.isDataSRGB;
+        var sRGBData = source.isDataSRGB;
         // Global render state is changed below and restored in finally.
         var previous = RenderTexture.active;
         var sRGBWrite = GL.sRGBWrite;
@@ -82,7 +82,7 @@ internal sealed class HolidaySkewers : MonoBehaviour
         try
         {
             // The atlas gets the same color encoding as the source, at a fixed 128×1024.
-            atlas = new Texture2D(128, 1024, TextureFormat.RGBA32, true, !linearData)
+            atlas = new Texture2D(128, 1024, TextureFormat.RGBA32, true, !sRGBData)
             {
                 name = "Winter candy cane stripes",
                 hideFlags = HideFlags.DontSave,
@@ -93,7 +93,7 @@ internal sealed class HolidaySkewers : MonoBehaviour
             render = RenderTexture.GetTemporary(new RenderTextureDescriptor(
                 128, 1024, atlas.graphicsFormat, 0) { useMipMap = gpuCopy, autoGenerateMips = false,
                     mipCount = gpuCopy ? atlas.mipmapCount : 1 });
-            GL.sRGBWrite = linearData && QualitySettings.activeColorSpace == ColorSpace.Linear;
+            GL.sRGBWrite = sRGBData && QualitySettings.activeColorSpace == ColorSpace.Linear;
             Graphics.Blit(source, render);
             if (!gpuCopy)
             {
@@ -179,9 +179,9 @@ internal sealed class HolidaySkewers : MonoBehaviour
     {
         // Materials are restored before the atlases are destroyed, so none is left pointing at
         // one. The components stay attached.
-        foreach (var item in active)
-            if (item)
-                item.Restore();
+        foreach (var skewer in active)
+            if (skewer)
+                skewer.Restore();
         active.Clear();
         foreach (var stripe in stripes.Values)
             if (stripe)
