@@ -114,7 +114,7 @@ internal sealed class CapybaraSpringSite
     /// On unload, tracked objects of that scene and destroyed ones are dropped, and the landmark
     /// cache is reset if it belonged to that scene.
     /// </summary>
-    private static void Receive(Scene scene)
+    private static void SceneUnloaded(Scene scene)
     {
         waters.RemoveAll(water => !water || water.gameObject.scene == scene);
         luggage.RemoveAll(bag => !bag || bag.gameObject.scene == scene);
@@ -127,7 +127,7 @@ internal sealed class CapybaraSpringSite
         }
     }
 
-    static CapybaraSpringSite() => SceneManager.sceneUnloaded += Receive;
+    static CapybaraSpringSite() => SceneManager.sceneUnloaded += SceneUnloaded;
     /// <summary>
     /// Rejects destroyed components, other scenes and inactive objects.
     /// </summary>
@@ -293,16 +293,16 @@ internal sealed class CapybaraSpringSite
                 {
                     if (current.TryGetComponent(out Capybara _))
                         keepClear.Add(current.position);
-                    if (current.TryGetComponent(out Spawner rolledItem))
+                    if (current.TryGetComponent(out Spawner _))
                     {
                         current.GetComponents(spawners);
-                        foreach (var item in spawners)
+                        foreach (var spawner in spawners)
                         {
                             // Each spawner component adds a spare, used only if fewer than eight
                             // anchors exist at the end.
                             if (anchors.Count < 8)
                                 spareAnchors.Add(current.position);
-                            if (item is Luggage)
+                            if (spawner is Luggage)
                             {
                                 keepClear.Add(current.position);
                                 anchors.Add(current.position);
@@ -395,7 +395,7 @@ internal sealed class CapybaraSpringSite
         // The deadline is checked only after a failed candidate, so each call tests at least one.
         // The seeded random draws come in the same order whatever the frame timing.
         var frameDeadline = Time.realtimeSinceStartup + 0.0015f;
-        for (int stacks = 0; stacks < 32; stacks++)
+        for (int attempt = 0; attempt < 32; attempt++)
         {
             Vector3 above; float depth = 32;
             if (tries++ < 5200 && anchors.Count > 0)
@@ -445,7 +445,7 @@ internal sealed class CapybaraSpringSite
             }
             // A normal above .88 limits the centre to slopes under about 28 degrees. Fits then
             // tests the whole rim.
-            if (!Floor(above, depth, out var ray) || ray.normal.y <= .88f || !Fits(ray.point, out chosen))
+            if (!Floor(above, depth, out var hit) || hit.normal.y <= .88f || !Fits(hit.point, out chosen))
             {
                 if (Time.realtimeSinceStartup >= frameDeadline)
                     break;
@@ -461,8 +461,8 @@ internal sealed class CapybaraSpringSite
     private bool Fits(Vector3 center, out Vector3 at)
     {
         at = center;
-        foreach (var owned in keepClear)
-            if (TooClose(center, owned))
+        foreach (var point in keepClear)
+            if (TooClose(center, point))
                 return false;
         foreach (var player in Character.AllCharacters)
             if (player && player.gameObject.scene == scene && TooClose(center, player.Center))
@@ -529,8 +529,8 @@ internal sealed class CapybaraSpringSite
         // more than 3.5 above or 2.9 below always fails. A normal of at least .66 allows slopes up
         // to about 49 degrees.
         var origin = center + direction * radius + Vector3.up * 3.5f;
-        bool ok = Floor(origin, 6.4f, out var ray) && ray.normal.y >= .66f;
-        y = ray.point.y;
+        bool ok = Floor(origin, 6.4f, out var hit) && hit.normal.y >= .66f;
+        y = hit.point.y;
         return ok;
     }
 

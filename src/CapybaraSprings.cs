@@ -317,8 +317,8 @@ static class CapybaraSprings
         ReadRoom(room);
         if (host && dirty) Publish();
 
-        var mesa = PileRoutes.ActiveSegment(scene, out var segment);
-        int current = mesa == null ? -1 : PileRoutes.Resolve(segment, mesa.biome, true);
+        var segment = PileRoutes.ActiveSegment(scene, out var kind);
+        int current = segment == null ? -1 : PileRoutes.Resolve(kind, segment.biome, true);
         if (current != route) ChangeRoute(current);
         if (route < 0 || !PhotonNetwork.IsMessageQueueRunning) return;
 
@@ -330,7 +330,7 @@ static class CapybaraSprings
                 if (CapybaraSpringArt.Ready)
                 {
                     float yaw = chain.Terrain ? spring.w + chain.Terrain.eulerAngles.y : spring.w;
-                    Pool = CapybaraSpringArt.Place(mesa.segmentParent.transform,
+                    Pool = CapybaraSpringArt.Place(segment.segmentParent.transform,
                         chain.WorldPoint(spring), yaw, sizes[route]);
                     if (Pool) PlaceFruit();
                 }
@@ -341,7 +341,7 @@ static class CapybaraSprings
         else if (host && won && !nativeOasis && search == null &&
             Time.unscaledTime >= retryAt)
         {
-            if (route == 2 && HasNativeOasis(mesa.segmentParent))
+            if (route == 2 && HasNativeOasis(segment.segmentParent))
             {
                 // One attempt only: nobody destroys an existing hot spring.
                 nativeOasis = true;
@@ -349,7 +349,7 @@ static class CapybaraSprings
             }
             // Each retry shifts the seed by attempts, so a failed spot isn't searched the same way
             // again.
-            search = new CapybaraSpringSite(scene, mesa, route,
+            search = new CapybaraSpringSite(scene, segment, route,
                 Seed(chain.Seed(run), route) + attempts++ * 7919);
         }
     }
@@ -366,9 +366,9 @@ static class CapybaraSprings
 
     static void Publish()
     {
-        var room = new Hashtable { [chain.Key] = Encode() };
+        var properties = new Hashtable { [chain.Key] = Encode() };
         // Dirty clears only when the room accepted the write.
-        if (chain.Publish(PhotonNetwork.CurrentRoom, room)) dirty = false;
+        if (chain.Publish(PhotonNetwork.CurrentRoom, properties)) dirty = false;
     }
 
     static void ReadRoom(Room room)
