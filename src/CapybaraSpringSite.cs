@@ -186,8 +186,7 @@ internal sealed class CapybaraSpringSite
             var peak = PeakHandler.Instance;
             // With a stage root the peak is looked up under this segment; otherwise the global
             // peak counts only if it is active in this scene.
-            var peakWit = stageRoot ? terrain.Find("Peak") ?? terrain.Find("Peak_Kiln Variant") : (ActiveHere(peak) ? peak.transform : null);
-            summit = peakWit;
+            summit = stageRoot ? terrain.Find("Peak") ?? terrain.Find("Peak_Kiln Variant") : (ActiveHere(peak) ? peak.transform : null);
         }
         foreach (var water in WaterZones)
             if (ActiveHere(water))

@@ -415,8 +415,7 @@ static class CapybaraSprings
         {
             using var ms = new MemoryStream(Convert.FromBase64String(wire));
             using var r = new BinaryReader(ms);
-            bool mineRun = new Guid(r.ReadBytes(16)) == run;
-            if (!mineRun || r.ReadString() != scene.name) return false;
+            if (new Guid(r.ReadBytes(16)) != run || r.ReadString() != scene.name) return false;
             int bits = r.ReadByte();
             var values = new Vector4[8];
             var scales = new float[8];
