@@ -37,7 +37,7 @@ static class CapybaraSprings
     static int attempts;
     static string lastWire; // Avoids reparsing unchanged data
     static bool dirty, wasHost, nativeOasis, won;
-    static readonly PlacementStage chain = new("hiccup.winter.onsen.v1", null);
+    static readonly PlacementStage chain = new(RoomKey, null);
 
     [HarmonyPatch(typeof(Quicksave), nameof(Quicksave.SaveNow))]
     static class Checkpoint

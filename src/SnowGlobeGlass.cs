@@ -56,7 +56,7 @@ namespace PeakWinterEvent {
             var go=new GameObject(name,typeof(MeshFilter),typeof(MeshRenderer)){layer=parent.gameObject.layer}; go.transform.SetParent(parent,false); go.transform.localPosition=at; go.transform.localScale=scale;
             go.GetComponent<MeshFilter>().sharedMesh=mesh; var r=go.GetComponent<MeshRenderer>(); r.sharedMaterial=finish; r.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off; return r;
         }
-        internal static GameObject Dome(Vector3 center) { EnsureArt(); var d=new GameObject("Snow globe shelter"){transform={position=center}}; Part(d.transform,"Frosted glass",dome,ice,Vector3.zero,Vector3.one*3.4f); Part(d.transform,"Frost flecks",frost,flakes,Vector3.zero,Vector3.one*3.4f); Part(d.transform,"Snow rim",rim,ice,Vector3.zero,Vector3.one*3.4f); return d; }
+        internal static GameObject Dome(Vector3 center) { EnsureArt(); var d=new GameObject("Snow globe shelter"){transform={position=center}}; Part(d.transform,"Frosted glass",dome,ice,Vector3.zero,Vector3.one*SnowGlobe.Radius); Part(d.transform,"Frost flecks",frost,flakes,Vector3.zero,Vector3.one*SnowGlobe.Radius); Part(d.transform,"Snow rim",rim,ice,Vector3.zero,Vector3.one*SnowGlobe.Radius); return d; }
         static Mesh FrostedGlass() {
             // The fixed seed gives the same flecks on every build. 220 vertices make 55 quads and
             // 330 indices.
