@@ -30,7 +30,7 @@ namespace PeakWinterEvent {
         }
         internal static void Configure(Item item) {
             EnsureArt();
-            var eye = item.transform.Find("Compass"); if (eye) eye.gameObject.SetActive(false);
+            var compass = item.transform.Find("Compass"); if (compass) compass.gameObject.SetActive(false);
             var hold = item.transform.Find("Hand_L"); var support = item.transform.Find("Hand_R");
             hold.localPosition = new Vector3(-.05f,-.087f,-.038f); support.localPosition = new Vector3(.164f,-.02f,-.092f);
             hold.localRotation = new Quaternion(-.232f,.1586f,.5631f,-.7771f).normalized;
@@ -56,7 +56,7 @@ namespace PeakWinterEvent {
             var go=new GameObject(name,typeof(MeshFilter),typeof(MeshRenderer)){layer=parent.gameObject.layer}; go.transform.SetParent(parent,false); go.transform.localPosition=at; go.transform.localScale=scale;
             go.GetComponent<MeshFilter>().sharedMesh=mesh; var r=go.GetComponent<MeshRenderer>(); r.sharedMaterial=finish; r.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off; return r;
         }
-        internal static GameObject Dome(Vector3 center) { EnsureArt(); var d=new GameObject("Snow globe shelter"){transform={position=center}}; Part(d.transform,"Frosted glass",dome,ice,Vector3.zero,Vector3.one*3.4f); Part(d.transform,"Frost flecks",frost,flakes,Vector3.zero,Vector3.one*3.4f); Part(d.transform,"Snow rim",rim,ice,Vector3.zero,Vector3.one*3.4f); return d; }
+        internal static GameObject Dome(Vector3 center) { EnsureArt(); var d=new GameObject("Snow globe shelter"){transform={position=center}}; Part(d.transform,"Frosted glass",dome,ice,Vector3.zero,Vector3.one*SnowGlobe.Radius); Part(d.transform,"Frost flecks",frost,flakes,Vector3.zero,Vector3.one*SnowGlobe.Radius); Part(d.transform,"Snow rim",rim,ice,Vector3.zero,Vector3.one*SnowGlobe.Radius); return d; }
         static Mesh FrostedGlass() {
             // The fixed seed gives the same flecks on every build. 220 vertices make 55 quads and
             // 330 indices.
@@ -138,10 +138,10 @@ namespace PeakWinterEvent {
             // the span is about .607.
             float length = direction.magnitude / bounds.size.z;
             var scale = new Vector3(.052f, .052f, length);
-            var root0 = new Vector3(bounds.center.x, bounds.center.y, bounds.min.z);
+            var twigBase = new Vector3(bounds.center.x, bounds.center.y, bounds.min.z);
             // Shifts the piece so the twig's centred base, at min z in its bounds, lands exactly
             // on from.
-            var position = from - rotation * Vector3.Scale(root0, scale);
+            var position = from - rotation * Vector3.Scale(twigBase, scale);
             Vector3 Point(float x, float y, float z) { return position + rotation * Vector3.Scale(new Vector3(x, y, z), scale); }
             Piece(figure, "Twig", twig, wood, position, rotation, scale);
             // Contact coordinates are given in twig-mesh units and go through the same rotation
